@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Zensatra.UI.Teamfiles
+{
+    /// <summary>
+    /// Has no behaviour; it can only serve as a marker component.
+    /// </summary>
+    public class TeamFilesVideoController : MonoBehaviour
+    {
+    }
+}

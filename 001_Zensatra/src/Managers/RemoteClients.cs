@@ -86,7 +86,7 @@ namespace Zensatra.Managers
 
         private void Start()
         {
-            SessionClient.Instance.OnReady(Initialize, once: true);
+            SessionClient.Instance.OnReady(Initialize, persist: false);
             SessionClient.Instance.SessionDisconnect += OnDisconnected;
             LocalScene.AfterSceneLoaded += OnAfterSceneLoaded;
         }
@@ -274,7 +274,7 @@ namespace Zensatra.Managers
                 // Creation finishes in the callback, which is where the avatar is registered.
                 Avatars.Avatars.AddRemote(type: model.Type,
                     data: model.Data,
-                    cb: avatar => InitializeAvatar(avatar: avatar, clientId: model.ClientId, events: model.Events));
+                    onSuccess: avatar => InitializeAvatar(avatar: avatar, clientId: model.ClientId, events: model.Events));
             }
         }
 
@@ -312,8 +312,8 @@ namespace Zensatra.Managers
 
             // The slot stays null until the server answers this request and SetModel builds the
             // avatar.
-            SessionClient.Instance.SendReliable(eventName: AvatarMessage.GetModel,
-                obj: new ClientIdentity
+            SessionClient.Instance.SendReliable(messageName: AvatarMessage.GetModel,
+                message: new ClientIdentity
                 {
                     ClientId = clientId
                 });
@@ -392,9 +392,8 @@ namespace Zensatra.Managers
             Clients.TryGetValue(@event?.ClientId ?? 0, out Avatar avatar);
             avatar?.SetEvent(type: @event.Type,
                 bodyPart: @event.BodyPart,
-                e: @event.Event,
-                fireLocally: false,
-                recursive: true);
+                @event: @event.Event,
+                @internal: true);
         }
 
         /// <summary>
@@ -416,13 +415,12 @@ namespace Zensatra.Managers
             events.ForEach(@event =>
                 avatar.SetEvent(type: @event.Type,
                     bodyPart: @event.BodyPart,
-                    e: @event.Event,
-                    fireLocally: false,
-                    recursive: true));
+                    @event: @event.Event,
+                    @internal: true));
 
             avatar.gameObject.AddComponent<AvatarIK>()
                 .SetType(type: AvatarIK.AvatarIKType.Consumer,
-                    target: clientId);
+                    clientId: clientId);
 
             var inv = firstInitialization ? ClientAvatarAdd : ClientAvatarChange;
             inv?.Invoke(clientId, avatar);
@@ -433,8 +431,8 @@ namespace Zensatra.Managers
         /// </summary>
         public void SetPosition(uint clientId, Vector3 position)
         {
-            SessionClient.Instance.SendReliable(eventName: InputMessage.SetPosition,
-                obj: new InputSetPosition
+            SessionClient.Instance.SendReliable(messageName: InputMessage.SetPosition,
+                message: new InputSetPosition
                 {
                     ClientId = clientId,
                     Position = position.ToVector3()
@@ -443,8 +441,8 @@ namespace Zensatra.Managers
 
         public void SetRotation(uint clientId, Vector3 targetRotation)
         {
-            SessionClient.Instance.SendReliable(eventName: InputMessage.SetRotation,
-                obj: new InputSetRotation
+            SessionClient.Instance.SendReliable(messageName: InputMessage.SetRotation,
+                message: new InputSetRotation
                 {
                     ClientId = clientId,
                     Rotation = targetRotation.ToVector3()

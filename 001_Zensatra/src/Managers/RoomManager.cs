@@ -7,6 +7,7 @@ using Zensatra.JalnoRel.UI;
 using Zensatra.Network;
 using Zensatra.Platforms;
 using Zensatra.Protocol.Message;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Tools;
 using Zensatra.UI;

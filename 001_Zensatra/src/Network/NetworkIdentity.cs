@@ -77,7 +77,7 @@ namespace Zensatra.Network {
         private void Start() {
             // Scene objects are woken elsewhere; objects loaded at runtime wake their own network
             // components here, once Start has run.
-            if (CreationMethod == ObjectCreationMethod.LoadedDynamically) {
+            if (CreationMethod == ObjectCreationMethod.CreatedLocally) {
                 // this reflects the outcomes of 'NetworkAwake()'
                 GetComponents<INetworkComponent>().ForEach(c => { c.NetworkAwake(); });
             }

@@ -11,12 +11,6 @@ using System.Linq;
 
 namespace Zensatra.Network
 {
-    public enum Channel {
-        ordered = 0,
-        unordered = 1,
-        control = 2
-    }
-
     [Zensatra.Managers.AllowImplicitInstantiation]
     public class RTCPipeManager : Zensatra.Managers.ZensatraManager< RTCPipeManager > {
 

@@ -19,7 +19,7 @@ namespace Zensatra.Network
     /// its own dispatch. A new transport pair is created on every connect, so listeners registered
     /// through ListenReliable or ListenUnreliable belong only to the current connection.
     /// </summary>
-    [Managers.AllowImplicitInstantiation]
+    [Zensatra.Managers.AllowImplicitInstantiation]
     public class SessionClient : ZensatraManager<SessionClient>
     {
         public enum LogLevel
@@ -666,7 +666,7 @@ namespace Zensatra.Network
             this.transport.Disconnected += this.OnDisconnected;
             this.SetupLogging();
 
-            this.udpTransport = new UdpTransport(this.transport);
+            this.udpTransport = new UdpTransport(this.transport, 0);
             this.udpTransport.Error += this.OnUdpTransportError;
             this.SetupUdpLogging();
 
@@ -699,7 +699,7 @@ namespace Zensatra.Network
             this.NetworkPingStatus = NetworkPingStatus.Ok;
             this.dispatch = new MessageDispatch();
             Debug.Log("### Creating WebRTC connection wrapper...");
-            connection = new WebRTCSessionConnection(serverKey, UnityEngine.Application.streamingAssetsPath, SendControlMessage, SendOrderedData, SendUnorderedData, RTCPipeManager.Instance.orderedInputStream, RTCPipeManager.instance.unorderedInputStream);
+            connection = new WebRTCSessionConnection(serverKey, UnityEngine.Application.streamingAssetsPath, SendControlMessage, SendOrderedData, SendUnorderedData, RTCPipeManager.Instance.orderedInputStream, RTCPipeManager.Instance.unorderedInputStream);
             this.transport = new StreamTransport(WebRTCSessionConnection.customTcpStream);
             this.udpDispatch = new MessageDispatch();
 

@@ -172,7 +172,7 @@ namespace Zensatra.Tools
                 // not meaningful before that.
                 identity.WhenReady(() =>
                 {
-                    if (identity.CreationMethod == NetworkIdentity.CreationType.Instantiated)
+                    if (identity.CreationMethod == ObjectCreationMethod.CreatedLocally)
                     {
                         webView.LoadUrl(whiteboardEntrypoint, true);
                     }
@@ -249,7 +249,7 @@ namespace Zensatra.Tools
             // instances.
             identity.WhenReady(() =>
             {
-                if (identity.CreationMethod == NetworkIdentity.CreationType.Instantiated && url.Contains(whiteboardEditorIdentifier))
+                if (identity.CreationMethod == ObjectCreationMethod.CreatedLocally && url.Contains(whiteboardEditorIdentifier))
                 {
                     webView.LoadUrl(url, true);
                 }

@@ -4,6 +4,7 @@ using Zensatra.Managers;
 using Zensatra.Network;
 using Zensatra.Protocol.Proto;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using UnityEngine;
 
 namespace Zensatra.UI

@@ -3,6 +3,7 @@ using System.Linq;
 using Zensatra.Avatars;
 using Zensatra.Managers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Systems.IK;
 using Google.Protobuf.Collections;

@@ -1,4 +1,5 @@
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using Zensatra.Managers;
@@ -84,7 +85,7 @@ namespace Zensatra.Network.Handlers
                 DynamicObjectInstatiator.Instance.RegisterNetworkObject(this);
                 // Only locally instantiated objects announce themselves; objects created from
                 // network responses are already known to the server.
-                if (networkIdentity.CreationMethod == ObjectCreationMethod.Instantiated && !networkIdentity.IsSceneObject) // don't send a request for an instance that was already in the scene
+                if (networkIdentity.CreationMethod == ObjectCreationMethod.CreatedLocally && !networkIdentity.IsSceneObject) // don't send a request for an instance that was already in the scene
                 {
                     var parentPath = this.GetNetworkObjectPath();
                     SessionClient.Instance.SendReliable(Message.DynamicObject.AddRequest,

@@ -2,6 +2,7 @@
 using System.Linq;
 using System;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Interfaces;
 using Zensatra.Managers;
@@ -38,7 +39,7 @@ namespace Zensatra.Network.Handlers
         {
             base.Awake();
             DynamicObjectPrefabs.Initialize();
-            SessionClient.Instance.OnReady(SetupListeners, runOnAwake: true);
+            SessionClient.Instance.OnReady(SetupListeners, persist: true);
             // Fresh collections for each scene drop the entries of the previous one.
             LocalScene.BeforeSceneLoaded += () =>
             {

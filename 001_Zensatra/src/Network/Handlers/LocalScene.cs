@@ -4,6 +4,7 @@ using Zensatra.JalnoRel.Components;
 using Zensatra.Managers;
 using Zensatra.Network;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.UI;
 using UnityEngine;

@@ -1,6 +1,7 @@
 using System;
 using Zensatra.Managers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,6 +1,8 @@
 using Zensatra.Interfaces;
 using Zensatra.Managers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
+using Proto = Zensatra.Protocol.Proto;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using UnityEngine.Events;

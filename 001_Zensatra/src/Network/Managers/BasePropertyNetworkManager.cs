@@ -96,7 +96,7 @@ namespace Zensatra.Network.Managers {
                 Instance.objects.Add(identity.InstanceId, baseComponent);
 
                 // Check if the object was instantiated locally 
-                if (identity.CreationMethod == NetworkIdentity.CreationMethods.Instantiate || identity.IsSceneObject) {
+                if (identity.CreationMethod == ObjectCreationMethod.CreatedLocally || identity.IsSceneObject) {
                     // The object stays hidden until the session's response arrives; LoadEnumerator
                     // shows it again once the received value is applied.
                     component.gameObject.SetActive(false);
@@ -106,7 +106,7 @@ namespace Zensatra.Network.Managers {
                 ZensatraManager<SessionClient>.Instance.SendReliable<MessageType>(Instance.requestMessageName, Instance.GetCurrentData(component.GetComponent<BaseComponentType>()));
             });
 
-            if (identity.CreationMethod != NetworkIdentity.CreationMethods.Instantiate || !identity.IsSceneObject) {
+            if (identity.CreationMethod != ObjectCreationMethod.CreatedLocally || !identity.IsSceneObject) {
                 Instance.subscribeToPropertyChange(baseComponent, true);
             }
         }

@@ -170,7 +170,7 @@ namespace Zensatra.Network.Managers
             NetworkIdentity identity = canvas.GetComponent<NetworkIdentity>();
             identity?.WhenReady(delegate
             {
-                SessionClient.instance.SendReliable(Zensatra.Protocol.Message.Drawing2D.Clear, new Protocol.Proto.Drawing2D
+                SessionClient.Instance.SendReliable(Zensatra.Protocol.Message.Drawing2D.Clear, new Protocol.Proto.Drawing2D
                 {
                     InstanceId = identity.InstanceId
                 });

@@ -106,7 +106,7 @@ namespace Zensatra.Network.Managers
             {
                 // Lines created elsewhere ask for their existing data. A locally created line
                 // instead announces its start and colour.
-                if (identity.CreationMethod != CreationMethod.Local)
+                if (identity.CreationMethod != ObjectCreationMethod.CreatedLocally)
                 {
                     SessionClient.Instance.SendReliable(Zensatra.Protocol.Message.Drawing.DataRequest, new DrawingRequest
                     {
@@ -126,7 +126,7 @@ namespace Zensatra.Network.Managers
             });
             // Only locally created lines forward their edits. Remote lines are driven by incoming
             // messages and must not re-send them.
-            if (identity.CreationMethod == CreationMethod.Local)
+            if (identity.CreationMethod == ObjectCreationMethod.CreatedLocally)
             {
                 drawing.PointAdded += OnPointAdded;
                 drawing.LineEnded += OnLineEnded;

@@ -6,6 +6,7 @@ using Zensatra.Collections;
 using Zensatra.Managers;
 using Zensatra.Network.Handlers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Utils;
 using Unity.Burst;

@@ -1,6 +1,7 @@
 using Zensatra.Managers;
 using Zensatra.Network.Handlers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Tools;
 

@@ -5,6 +5,7 @@ using Zensatra.Managers;
 using Zensatra.Network.Handlers;
 using Zensatra.Network.Managers;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using Transform = Zensatra.Protocol.Proto.Transform;
@@ -40,7 +41,7 @@ namespace Zensatra.Network.Managers
                 SessionClient.Instance.ListenReliable<NoteResponse>(Message.Note.Response, OnNoteResponse);
                 SessionClient.Instance.ListenReliable<NoteEditResponse>(Message.Note.EditResponse, OnNoteEditResponse);
                 SessionClient.Instance.ListenReliable<NoteEditEnd>(Message.Note.EditEnd, OnNoteEditEnd);
-                SessionClient.instance.ListenReliable<Transform>(Message.Transform.Response, OnTransformResponse);
+                SessionClient.Instance.ListenReliable<Transform>(Message.Transform.Response, OnTransformResponse);
                 
             }, true);
 
@@ -229,7 +230,7 @@ namespace Zensatra.Network.Managers
             identity.WhenReady(() => {
                 // A note created on another client has no local content, so this client asks for
                 // it. A note created locally pushes its own content to the others.
-                if(identity.CreationMethod != NetworkIdentity.MethodOfCreation.Local)
+                if(identity.CreationMethod != ObjectCreationMethod.CreatedLocally)
                 {
                     Debug.Log($"Adding remotely created note with instanceId {identity.InstanceId}, requesting content.");
                     SessionClient.Instance.SendReliable<NoteRequest>(Message.Note.Request, new NoteRequest

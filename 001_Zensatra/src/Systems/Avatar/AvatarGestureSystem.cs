@@ -6,6 +6,7 @@ using Zensatra.Managers;
 using Zensatra.Network;
 using Zensatra.Platforms;
 using Zensatra.Protocol;
+using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.Protocol.Proto.Avatar;
 using System;

@@ -17,32 +17,32 @@ namespace Zensatra.Audio
 
         void Update()
         {
-            if (Input.GetKeyDown(KeyCode.R))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.R))
             {
                 // The null-conditional call skips silently when no AudioEventManager exists.
                 ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(keyR,obj);
             }
-            if (Input.GetKeyDown(KeyCode.T))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.T))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(keyT,obj);
             }
-            if (Input.GetKeyDown(KeyCode.Y))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Y))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(keyY, obj);
             }
-            if (Input.GetKeyDown(KeyCode.U))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.U))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(keyU, obj);
             }
-            if (Input.GetKeyDown(KeyCode.I))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.I))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(keyI, obj);
             }
-            if (Input.GetKeyDown(KeyCode.O))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.O))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerLiveEvents(keyO);
             }
-            if (Input.GetKeyDown(KeyCode.P))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.P))
             {
                 ZensatraManager<AudioEventManager>.Instance?.TriggerLiveEvents(keyP);
             }

@@ -87,7 +87,7 @@ namespace Zensatra.Audio
         private readonly int rawFramePoolInitialSize = 5; // must be larger than 1
         private ConcurrentBag<float[]> rawFramePool; // not used while isProcessRunning is true
         private readonly ConcurrentQueue<float[]> rawFrames = new ConcurrentQueue<float[]>();
-        private readonly Channels opusChannels = Channels.OneChannel;
+        private readonly Channels opusChannels = Channels.Mono;
         private readonly ConcurrentQueue<byte[]> encodedFrames = new ConcurrentQueue<byte[]>();
 
         // Wait (in seconds) from mic input changing to committing to that decision;

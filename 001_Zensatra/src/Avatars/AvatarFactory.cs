@@ -23,7 +23,7 @@ namespace Zensatra.Avatars
     {
         [SerializeField] private List<BlueprintTemplate> templates = new List<BlueprintTemplate>();
 
-        private static Dictionary<string, (Action<Avatars.Avatar>, Action)> bundleRequests =
+        private static Dictionary<string, (Action<Avatar>, Action)> bundleRequests =
             new Dictionary<string, (Action<Avatar>, Action)>();
 
         private static DefaultAvatars defaultAvatars = null;
@@ -39,7 +39,7 @@ namespace Zensatra.Avatars
         }
 
         public void InstantiateInternal(Zensatra.Protocol.Proto.Avatar.ModelType type, IList<string> data, Transform parent,
-            Action<Avatars.Avatar> onSuccess, Action<string> onError) {
+            Action<Avatar> onSuccess, Action<string> onError) {
             switch (type) {
                 case Zensatra.Protocol.Proto.Avatar.ModelType.Assetbundle:
                     InstantiateAssetBundle(data, parent, onSuccess, onError);
@@ -54,7 +54,7 @@ namespace Zensatra.Avatars
         }
 
         private void InstantiateAssetBundle(IList<string> data, Transform parent,
-            Action<Avatars.Avatar> onSuccess, Action<string> onError) {
+            Action<Avatar> onSuccess, Action<string> onError) {
             if (data.Count != 2 || string.IsNullOrEmpty(data[0]) ||
                 string.IsNullOrEmpty(data[1])) {
                 onError?.Invoke("Malformed model data. Cannot instantiate avatar!");
@@ -62,14 +62,14 @@ namespace Zensatra.Avatars
             }
 
             StartCoroutine(LoadPrefab(data[0], data[1], (prefab) => {
-                Avatars.Avatar a = Instantiate(prefab, parent);
+                Avatar a = Instantiate(prefab, parent);
                 a.SetModel(Zensatra.Protocol.Proto.Avatar.ModelType.Assetbundle, data);
                 onSuccess?.Invoke(a);
             }, () => { onError?.Invoke($"Failed to load prefab, see previous log output for detailed error."); }));
         }
 
         private void InstantiateBlueprint(IList<string> data, Transform parent,
-            Action<Avatars.Avatar> onSuccess, Action<string> onError) {
+            Action<Avatar> onSuccess, Action<string> onError) {
             if (data.Count != 1 || string.IsNullOrEmpty(data[0])) {
                 onError?.Invoke("Malformed model data. Cannot instantiate avatar!");
                 return;
@@ -85,7 +85,7 @@ namespace Zensatra.Avatars
         }
 
         private void InstantiateBlueprint(Blueprint blueprint, Transform parent,
-            Action<Avatars.Avatar> onSuccess, Action<string> onError) {
+            Action<Avatar> onSuccess, Action<string> onError) {
             AvatarTemplate t = templates.FirstOrDefault(bt => bt.Type == blueprint.Type).Template;
 
             if (t == null) {
@@ -93,7 +93,7 @@ namespace Zensatra.Avatars
                 return;
             }
 
-            Avatars.Avatar a = t.Instantiate(blueprint.Data, parent, (error) => { onError?.Invoke(error); });
+            Avatar a = t.Instantiate(blueprint.Data, parent, (error) => { onError?.Invoke(error); });
 
             if (a) {
                 a.SetModel(Zensatra.Protocol.Proto.Avatar.ModelType.Blueprint, new List<string>() {JsonConvert.SerializeObject(blueprint)});
@@ -101,7 +101,7 @@ namespace Zensatra.Avatars
             }
         }
 
-        private void InstantiateDefaultBlueprint(Transform parent, Action<Avatars.Avatar> onSuccess,
+        private void InstantiateDefaultBlueprint(Transform parent, Action<Avatar> onSuccess,
             Action<string> onError) {
             //Instantiate a random preset blueprint
             int count = defaultAvatars.DefaultPresets.Length;
@@ -142,7 +142,7 @@ namespace Zensatra.Avatars
          * If multiple requests are made for the same URL,
          * the callbacks of further requests will be added to the existing request.
          */
-        private static IEnumerator LoadPrefab(string name, string url, Action<Avatars.Avatar> onSuccess,
+        private static IEnumerator LoadPrefab(string name, string url, Action<Avatar> onSuccess,
             Action onError) {
             if (bundleRequests.TryGetValue(url, out var requests)) {
                 //Request already pending, add to requests
@@ -187,10 +187,10 @@ namespace Zensatra.Avatars
                 AssetBundleRequest asset = bundle?.LoadAssetAsync<GameObject>(name);
                 yield return asset;
                 var prefab = asset?.asset as GameObject;
-                Avatars.Avatar avatar = null;
+                Avatar avatar = null;
 
                 if (prefab != null) {
-                    avatar = prefab.GetComponent<Avatars.Avatar>();
+                    avatar = prefab.GetComponent<Avatar>();
                 }
 
                 if (!bundleRequests.TryGetValue(url, out requests)) {
@@ -212,7 +212,7 @@ namespace Zensatra.Avatars
             }
         }
 
-        public static void UpdateColor(Avatars.Avatar avatar, ColorMutation data) {
+        public static void UpdateColor(Avatar avatar, ColorMutation data) {
             if (avatar.ModelType != Zensatra.Protocol.Proto.Avatar.ModelType.Blueprint) {
                 Debug.LogError($"AvatarFactory::UpdateColor: Avatar model is not a blueprint!");
                 return;
@@ -291,7 +291,7 @@ namespace Zensatra.Avatars
             }
         }
 
-        private static void RefreshVisibility(Avatars.Avatar avatar) {
+        private static void RefreshVisibility(Avatar avatar) {
             Array.ForEach((Zensatra.Protocol.Proto.Avatar.BodyPart[]) Enum.GetValues(typeof(Zensatra.Protocol.Proto.Avatar.BodyPart)), b => {
                 bool value = avatar.TryGetBodyPart(b).GetComponent<VisilibityBehaviour>().Visible;
                 avatar.SetEvent(Zensatra.Protocol.Proto.Avatar.EventType.UpdateVisibility, b, new Zensatra.Protocol.Proto.Avatar.Event() {
@@ -302,7 +302,7 @@ namespace Zensatra.Avatars
             });
         }
 
-        public static void UpdateAsset(Avatars.Avatar avatar, AssetMutation data) {
+        public static void UpdateAsset(Avatar avatar, AssetMutation data) {
             if (avatar.ModelType != Zensatra.Protocol.Proto.Avatar.ModelType.Blueprint) {
                 Debug.LogError($"Avatar::UpdateAsset: Avatar model is not a blueprint!");
                 return;
@@ -363,16 +363,16 @@ namespace Zensatra.Avatars
         }
 
         public static void Instantiate(Zensatra.Protocol.Proto.Avatar.ModelType type, IList<string> data, Transform parent,
-            Action<Avatars.Avatar> onSuccess, Action<string> onError) {
+            Action<Avatar> onSuccess, Action<string> onError) {
             Instance?.InstantiateInternal(type, data, parent, onSuccess, onError);
         }
 
-        public static void Instantiate(Blueprint blueprint, Transform parent, Action<Avatars.Avatar> onSuccess,
+        public static void Instantiate(Blueprint blueprint, Transform parent, Action<Avatar> onSuccess,
             Action<string> onError) {
             Instance?.InstantiateBlueprint(blueprint, parent, onSuccess, onError);
         }
 
-        public static void InstantiateDefault(Transform parent, Action<Avatars.Avatar> onSuccess,
+        public static void InstantiateDefault(Transform parent, Action<Avatar> onSuccess,
             Action<string> onError) {
             Instance?.InstantiateDefaultBlueprint(parent, onSuccess, onError);
         }

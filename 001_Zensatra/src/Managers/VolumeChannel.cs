@@ -14,5 +14,5 @@ namespace Zensatra.Managers
     /// Volume groups. ZensatraAudioMixerChannel pairs each one with an exposed mixer variable.
     /// </summary>
     [System.Serializable]
-    public enum VolumeChannel { Master, UITools, Scene }
+    public enum VolumeChannel { Master, UITools, Scene, Call }
 }

@@ -54,75 +54,75 @@ namespace Zensatra.Managers
                 transform.SetPositionAndRotation(pivot.position, pivot.rotation);
             }
 
-            if (Input.GetKeyDown(KeyCode.UpArrow))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.UpArrow))
             {
                 target.SendKey("ArrowUp");
             }
 
-            if (Input.GetKeyDown(KeyCode.DownArrow))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.DownArrow))
             {
                 target.SendKey("ArrowDown");
             }
 
-            if (Input.GetKeyDown(KeyCode.RightArrow))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.RightArrow))
             {
                 target.SendKey("ArrowRight");
             }
 
-            if (Input.GetKeyDown(KeyCode.LeftArrow))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.LeftArrow))
             {
                 target.SendKey("ArrowLeft");
             }
 
             // Each shortcut has four checks so it fires once whichever key goes down last, Ctrl or
             // the letter, and with either Ctrl key.
-            if ((Input.GetKeyDown(KeyCode.LeftControl) && Input.GetKey(PasteKey)) ||
-                (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(PasteKey)) ||
-                (Input.GetKeyDown(KeyCode.RightControl) && Input.GetKey(PasteKey)) ||
-                (Input.GetKey(KeyCode.RightControl) && Input.GetKeyDown(PasteKey)))
+            if ((UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) && UnityEngine.Input.GetKey(PasteKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.LeftControl) && UnityEngine.Input.GetKeyDown(PasteKey)) ||
+                (UnityEngine.Input.GetKeyDown(KeyCode.RightControl) && UnityEngine.Input.GetKey(PasteKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.RightControl) && UnityEngine.Input.GetKeyDown(PasteKey)))
             {
-                // The letter itself also shows up in Input.inputString on this frame and is
+                // The letter itself also shows up in UnityEngine.Input.inputString on this frame and is
                 // forwarded below as well.
                 HandleHardwareInput(GUIUtility.systemCopyBuffer);
             }
 
-            if ((Input.GetKeyDown(KeyCode.LeftControl) && Input.GetKey(CopyKey)) ||
-                (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(CopyKey)) ||
-                (Input.GetKeyDown(KeyCode.RightControl) && Input.GetKey(CopyKey)) ||
-                (Input.GetKey(KeyCode.RightControl) && Input.GetKeyDown(CopyKey)))
+            if ((UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) && UnityEngine.Input.GetKey(CopyKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.LeftControl) && UnityEngine.Input.GetKeyDown(CopyKey)) ||
+                (UnityEngine.Input.GetKeyDown(KeyCode.RightControl) && UnityEngine.Input.GetKey(CopyKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.RightControl) && UnityEngine.Input.GetKeyDown(CopyKey)))
             {
                 target.Copy();
             }
 
-            if ((Input.GetKeyDown(KeyCode.LeftControl) && Input.GetKey(CutKey)) ||
-                (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(CutKey)) ||
-                (Input.GetKeyDown(KeyCode.RightControl) && Input.GetKey(CutKey)) ||
-                (Input.GetKey(KeyCode.RightControl) && Input.GetKeyDown(CutKey)))
+            if ((UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) && UnityEngine.Input.GetKey(CutKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.LeftControl) && UnityEngine.Input.GetKeyDown(CutKey)) ||
+                (UnityEngine.Input.GetKeyDown(KeyCode.RightControl) && UnityEngine.Input.GetKey(CutKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.RightControl) && UnityEngine.Input.GetKeyDown(CutKey)))
             {
                 target.Cut();
             }
 
-            if ((Input.GetKeyDown(KeyCode.LeftControl) && Input.GetKey(SelectAllKey)) ||
-                (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(SelectAllKey)) ||
-                (Input.GetKeyDown(KeyCode.RightControl) && Input.GetKey(SelectAllKey)) ||
-                (Input.GetKey(KeyCode.RightControl) && Input.GetKeyDown(SelectAllKey)))
+            if ((UnityEngine.Input.GetKeyDown(KeyCode.LeftControl) && UnityEngine.Input.GetKey(SelectAllKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.LeftControl) && UnityEngine.Input.GetKeyDown(SelectAllKey)) ||
+                (UnityEngine.Input.GetKeyDown(KeyCode.RightControl) && UnityEngine.Input.GetKey(SelectAllKey)) ||
+                (UnityEngine.Input.GetKey(KeyCode.RightControl) && UnityEngine.Input.GetKeyDown(SelectAllKey)))
             {
                 target.SelectAll();
             }
 
-            // Tab and Delete are checked first because they may not appear in Input.inputString.
+            // Tab and Delete are checked first because they may not appear in UnityEngine.Input.inputString.
             // Only one branch runs per frame.
-            if (Input.GetKeyDown(KeyCode.Tab))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Tab))
             {
                 HandleHardwareInput(TabString);
             }
-            else if (Input.GetKeyDown(KeyCode.Delete))
+            else if (UnityEngine.Input.GetKeyDown(KeyCode.Delete))
             {
                 HandleHardwareInput(DeleteString);
             }
             else
             {
-                HandleHardwareInput(Input.inputString);
+                HandleHardwareInput(UnityEngine.Input.inputString);
             }
         }
 

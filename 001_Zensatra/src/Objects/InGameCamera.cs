@@ -62,8 +62,8 @@ namespace Zensatra.Objects
             VideoTapRoot.localScale = new Vector3(camera.aspect, 1, 1);
 
             // zoom in/out
-            if (Input.GetAxis("LeftGrip") != 0 || Input.GetAxis("RightGrip") != 0) {
-                float amt = Input.GetAxis("PrimaryTrackpadVertical") + Input.GetAxis("SecondaryTrackpadVertical");
+            if (UnityEngine.Input.GetAxis("LeftGrip") != 0 || UnityEngine.Input.GetAxis("RightGrip") != 0) {
+                float amt = UnityEngine.Input.GetAxis("PrimaryTrackpadVertical") + UnityEngine.Input.GetAxis("SecondaryTrackpadVertical");
                 // The sign is flipped so pushing up shortens the focal length; with both pads at 1
                 // and speed 0.25, it drops by 0.5 mm per frame.
                 amt *= -ZoomSpeed;

@@ -477,8 +477,8 @@ namespace Zensatra.Systems {
             // on the main thread, at points where no job is using the arrays. Anonymous lambdas
             // cannot be unsubscribed, and each OnEnable adds another set of them.
             Avatars.Avatars.LocalSet += () => { this.reAllocLocalData = true; };
-            RemoteClients.ClientAvatarAdd += (uint id, Avatar avatar) => { this.reAllocRemoteData = true; };
-            RemoteClients.ClientAvatarRemove += (uint id, Avatar avatar) => { this.reAllocRemoteData = true; };
+            RemoteClients.ClientAvatarAdd += (uint id, Zensatra.Avatars.Avatar avatar) => { this.reAllocRemoteData = true; };
+            RemoteClients.ClientAvatarRemove += (uint id, Zensatra.Avatars.Avatar avatar) => { this.reAllocRemoteData = true; };
             RemoteClients.ClientAvatarChange += (id, avatar) => { this.reAllocRemoteData = true; };
             ZensatraManager<SessionClient>.Instance.Disconnected += (object s, EventArgs e) => { freeMemory = true; };
         }
@@ -808,7 +808,7 @@ namespace Zensatra.Systems {
         /// If the hand body part is missing, only handTransform is cleared. The palm, knuckle and
         /// visibility references keep their earlier values.
         /// </summary>
-        private static void AllocateLocalHandData(Avatar avatar, BodyPart targetHand, ref Transform handTransform, ref Transform palmTransform, 
+        private static void AllocateLocalHandData(Zensatra.Avatars.Avatar avatar, BodyPart targetHand, ref Transform handTransform, ref Transform palmTransform, 
             ref Transform knuckleTransform, ref VisilibityBehaviour visilibity) {
             var localHandBodyPart = avatar.TryGetBodyPart(targetHand);
             handTransform = localHandBodyPart ? localHandBodyPart.transform : null;
@@ -829,7 +829,7 @@ namespace Zensatra.Systems {
         /// Exactly one entry is appended to each of the four lists whatever the outcome, with null
         /// standing in for a missing part. This keeps the lists aligned by client index.
         /// </summary>
-        private static void AllocateRemoteHandData(Avatar avatar, BodyPart bodyPart, 
+        private static void AllocateRemoteHandData(Zensatra.Avatars.Avatar avatar, BodyPart bodyPart, 
             List<Transform> hands, List<Transform> palms, List<Transform> knuckles, List<VisilibityBehaviour> visibilities) {
             var remoteHandBodyPart = avatar.TryGetBodyPart(bodyPart);
             if (remoteHandBodyPart) {

@@ -580,7 +580,7 @@ namespace Zensatra.Systems
             disconnected = true;
         }
 
-        private void OnRemoteAvatarSet(uint clientId, Avatar avatar)
+        private void OnRemoteAvatarSet(uint clientId, Zensatra.Avatars.Avatar avatar)
         {
             QueuedAudioSource audioSource = avatar.GetComponentInChildren<QueuedAudioSource>();
             // Unity's bool conversion also rejects destroyed components. An avatar without a
@@ -633,7 +633,7 @@ namespace Zensatra.Systems
             remoteAudioDirty = true;
         }
         
-        private void OnRemoteAvatarRemove(uint clientId, Avatar avatar)
+        private void OnRemoteAvatarRemove(uint clientId, Zensatra.Avatars.Avatar avatar)
         {
             RemoveRemoteVOIP(clientId);
         }

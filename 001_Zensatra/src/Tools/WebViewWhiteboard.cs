@@ -214,7 +214,7 @@ namespace Zensatra.Tools
                 List<RaycastResult> hits = new List<RaycastResult>();
                 // A new PointerEventData is built each frame from the mouse position, and only the
                 // first raycast hit is used.
-                graphicRaycaster.Raycast(new PointerEventData(EventSystem.current){ position = Input.mousePosition }, hits);
+                graphicRaycaster.Raycast(new PointerEventData(EventSystem.current){ position = UnityEngine.Input.mousePosition }, hits);
 
                 if (hits.Count >= 1)
                 {

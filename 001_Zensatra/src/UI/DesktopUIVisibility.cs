@@ -14,7 +14,7 @@ namespace Zensatra.UI
 
         private void Update()
         {
-            if (Input.GetKeyDown(KeyCode.F12))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.F12))
             {
                 // Any alpha other than exactly 1 switches to 1.
                 canvasGroup.alpha = canvasGroup.alpha == 1 ? 0 : 1;

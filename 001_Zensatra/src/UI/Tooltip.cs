@@ -32,7 +32,7 @@ namespace Zensatra.UI
         private void Update()
         {
             // Follows the mouse every frame, offset equally on x and y by OffsetValue.
-            var tooltipPos = new Vector3(Input.mousePosition.x + OffsetValue, Input.mousePosition.y + OffsetValue, 0);
+            var tooltipPos = new Vector3(UnityEngine.Input.mousePosition.x + OffsetValue, UnityEngine.Input.mousePosition.y + OffsetValue, 0);
             transform.position = tooltipPos;
         }
     }

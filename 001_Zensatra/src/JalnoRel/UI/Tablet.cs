@@ -450,7 +450,7 @@ namespace Zensatra.JalnoRel.UI
 
 		private void Update()
 		{
-			if (Input.GetKeyDown(KeyCode.T))
+			if (UnityEngine.Input.GetKeyDown(KeyCode.T))
 			{
 				// The pointer drag mode in VR will drag only if the pointer is near the collider.
 				SetCollidersActive(true);

@@ -15,7 +15,7 @@ namespace Zensatra.Systems.IK
     /// Moves an avatar's body parts and its VRIK solve under AvatarIKSystem, with per-part
     /// overrides for consumers.
     /// </summary>
-    [RequireComponent(typeof(Avatar))]
+    [RequireComponent(typeof(Zensatra.Avatars.Avatar))]
     public class AvatarIK : MonoBehaviour
     {
         public bool HasOverride => hasOverride;
@@ -30,7 +30,7 @@ namespace Zensatra.Systems.IK
 
         public AvatarIKType Type { get; private set; }
 
-        private Avatar avatar;
+        private Zensatra.Avatars.Avatar avatar;
         private VRIK vrik;
         private IKSolver solver;
 
@@ -43,7 +43,7 @@ namespace Zensatra.Systems.IK
         private bool hasOverride = false;
 
         private void Awake() {
-            avatar = GetComponent<Avatar>();
+            avatar = GetComponent<Zensatra.Avatars.Avatar>();
         }
 
         private void OnDestroy() {

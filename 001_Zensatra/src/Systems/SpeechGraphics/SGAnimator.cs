@@ -8,7 +8,7 @@ namespace Zensatra.Systems.SpeechGraphics {
 	using UnityEngine;
 
 
-	[RequireComponent(typeof(Avatars.Avatar))]
+	[RequireComponent(typeof(Zensatra.Avatars.Avatar))]
 	public class SGAnimator : MonoBehaviour {
 		/// <summary>
 		/// Parallel to Infos: entry k of Transforms is the bone whose animation node and starting
@@ -56,7 +56,7 @@ namespace Zensatra.Systems.SpeechGraphics {
 
 				// Only joint nodes with channels are mapped; eye, lid, head, neck and shape joints
 				// are left to other systems. The checks are case sensitive.
-				if(!string.IsNullOrEmpty(jointName) && node.type == SG.SG_AnimationNodeType.SG_ANIMATION_JOINT && node.num_channels > 0 && !jointName.Contains("jntShape") && !jointName.Contains("eye") &&
+				if(!string.IsNullOrEmpty(jointName) && node.type == SG.SG_AnimationNodeType.SG_JOINT && node.num_channels > 0 && !jointName.Contains("jntShape") && !jointName.Contains("eye") &&
 					!jointName.Contains("Lid") && !jointName.Contains("head") && !jointName.Contains("neck")) {
 					if(transforms.TryGetValue(jointName, out Transform t)) {
 						nTransforms.Add(t);

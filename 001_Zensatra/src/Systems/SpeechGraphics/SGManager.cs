@@ -70,7 +70,7 @@ namespace Zensatra.Systems.SpeechGraphics {
 		private void Initialize(string licenseString) {
 			Debug.Log("SGManager::Start: Trying to initialize speech graphics");
 			SG_COM.SG_COM_Error ec = SG_COM.SG_COM_Initialize(SG.SG_LoggingLevel.SG_LOGLEVEL_ERROR, null, licenseString);
-			if(ec != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE) {
+			if(ec != SG_COM.SG_COM_Error.SG_COM_ERROR_OK) {
 				Debug.Log("SGManager::Start: Failed to initialise SG Com");
 				LogException(ec);
 				return;
@@ -157,7 +157,7 @@ namespace Zensatra.Systems.SpeechGraphics {
 			Marshal.FreeHGlobal(unmanagedCharacterPtr);
 			Debug.Log("SGManager::OnDestroy: Shutting down speech graphics");
 			SG_COM.SG_COM_Error ec = SG_COM.SG_COM_Shutdown();
-			if(ec != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE) {
+			if(ec != SG_COM.SG_COM_Error.SG_COM_ERROR_OK) {
 				Debug.Log("SGManager::OnDestroy: Failed to shutdown SG Com");
 				LogException(ec);
 			}

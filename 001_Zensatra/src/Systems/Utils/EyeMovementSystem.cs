@@ -100,7 +100,7 @@ namespace Zensatra.Systems.Utils
 
         private void AddInternal(AnimatorEyeMovement eyeMovement)
         {
-            var avatar = eyeMovement.GetComponentInParent<Avatar>();
+            var avatar = eyeMovement.GetComponentInParent<Zensatra.Avatars.Avatar>();
             if (avatar != null)
             {
                 var avatarBodyPart = avatar.TryGetBodyPart(BodyPart.Head);

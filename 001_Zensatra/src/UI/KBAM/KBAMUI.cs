@@ -39,7 +39,7 @@ namespace Zensatra.UI.KBAM
 
         private void Update()
         {
-            if (Input.GetKeyDown(KeyCode.BackQuote))
+            if (UnityEngine.Input.GetKeyDown(KeyCode.BackQuote))
             {
                 // The crosshair is only touched when crosshair mode is on. It hides while the
                 // toolbar is open and returns when the toolbar closes.
@@ -58,7 +58,7 @@ namespace Zensatra.UI.KBAM
                 Toolbar.SetVisibility(!Toolbar.Visible);
             }
 
-            if (IsCameraOn && Input.GetKeyDown(KeyCode.Escape))
+            if (IsCameraOn && UnityEngine.Input.GetKeyDown(KeyCode.Escape))
             {
                 KBAMPlatform.ToggleMouselook();
             }

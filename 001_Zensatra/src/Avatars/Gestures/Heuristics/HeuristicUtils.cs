@@ -83,13 +83,13 @@ namespace Zensatra.Avatars.Gestures.Heuristics
 
     public static bool GrabbableObjectNearby(bool isLeftHand)
     {
-      if (Tools.VRTools.Instance == null)
+      if (Zensatra.Tools.VRTools.Instance == null)
       {
         return false;
       }
 
       // Tools that are not DefaultTool count as having nothing grabbable.
-      var tool = (isLeftHand ? Tools.VRTools.Instance.LeftTool : Tools.VRTools.Instance.RightTool) as Tools.DefaultTool;
+      var tool = (isLeftHand ? Zensatra.Tools.VRTools.Instance.LeftTool : Zensatra.Tools.VRTools.Instance.RightTool) as Zensatra.Tools.DefaultTool;
       if (tool == null)
       {
         return false;

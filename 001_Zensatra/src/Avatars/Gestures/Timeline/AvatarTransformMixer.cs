@@ -82,7 +82,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                 isVRMode &&
                 Type == GestureAvatarType.Leader &&
                 (
-                    director.VROverrideMode == GestureVROverrideFlags.None ||
+                    director.VROverrideMode == GestureVROverrideFlags.Never ||
                     (targetIsLocal && (director.VROverrideMode & GestureVROverrideFlags.Local) != GestureVROverrideFlags.Local) ||
                     (!targetIsLocal && (director.VROverrideMode & GestureVROverrideFlags.Remote) != GestureVROverrideFlags.Remote)
                 );

@@ -38,7 +38,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                 // side; unlike the transform mixer, this check applies to followers as well.
                 if (isVRMode)
                 {
-                    if (director.VROverrideMode == GestureVROverrideFlags.None ||
+                    if (director.VROverrideMode == GestureVROverrideFlags.Never ||
                         (targetIsLocal && (director.VROverrideMode & GestureVROverrideFlags.Local) != GestureVROverrideFlags.Local) ||
                         (!targetIsLocal && (director.VROverrideMode & GestureVROverrideFlags.Remote) != GestureVROverrideFlags.Remote)
                     )

@@ -1,4 +1,6 @@
 using Zensatra.Protocol.Proto;
+using MediaObject = Zensatra.Protocol.Proto.MediaObject;
+using Presentation = Zensatra.Protocol.Proto.Presentation;
 
 namespace Zensatra.Interfaces
 {

@@ -12,6 +12,6 @@ namespace Zensatra.Interfaces
 
     public interface IObjectContextMulti
     {
-        public (string, Action)[] GetObjectContext();
+        public (string label, Action action)[] GetObjectContext();
     }
 }

@@ -328,7 +328,7 @@ namespace Zensatra.JalnoRel
         }
 
 
-        public static string MakeURLForEmbeddedJalnoRel(string path = "/", string[] queryParams = null)
+        public static string MakeURLForEmbeddedJalnoRel(string path = "/", params string[] queryParams)
         {
             var uriBuilder = new UriBuilder(ConfigManager.Config.JalnoRelUrl);
             uriBuilder.Path = path;

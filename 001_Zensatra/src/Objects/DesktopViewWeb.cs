@@ -128,7 +128,7 @@ namespace Zensatra.Objects
             // request. desktopView must already exist.
             if (active && !MediaManager.IsPresenting(desktopView.Id))
             {
-                MediaManager.StartPresentation(desktopView.Id, Start.Types.Type.AllDevices);
+                MediaManager.StartPresentation(desktopView.Id, Start.Types.Type.DesktopView);
             }
             else if (!active && MediaManager.IsPresenting(desktopView.Id))
             {

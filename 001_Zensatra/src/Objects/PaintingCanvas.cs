@@ -710,9 +710,9 @@ namespace Zensatra.Objects
                     bool sharededFolder = true;
                     File.WriteAllBytes(filePath, image.EncodeToPNG());
                     
-                    // The local file is deleted once the upload finishes, and on success the
-                    // confirmation modal is shown.
-                    TeamFilesManager.StoreObject(teamId, filePath, deleteSavedFileAfterUpload:sharededFolder, successCallback:OnUploadSuccess);
+                    // The upload gets a file postfix, and on success the confirmation modal is
+                    // shown.
+                    TeamFilesManager.StoreObject(teamId, filePath, generateFilePostfix:sharededFolder, successCallback:OnUploadSuccess);
                 }
 
                 catch (Exception e)

@@ -512,7 +512,7 @@ namespace Zensatra.JalnoRel.Components
                 {
                     var imagePath = ImageAsset.GetImagePath(teamId, ImageType.Png);
                     AWSManager.Instance.StoreObject(imagePath, pngData,
-                        onError: error => { Debug.LogError("Web::CaptureScreenshot: Failed to fetch image, error " + error); });
+                        successCallback: null, failedCallback: error => { Debug.LogError("Web::CaptureScreenshot: Failed to fetch image, error " + error); });
 
                     try
                     {
@@ -529,9 +529,9 @@ namespace Zensatra.JalnoRel.Components
                             teamId,
                             outputPath,
                             successful,
-                            onMetaComplete: statusItemId => { SendCaptureScreenshotState(source.ControlId, false); },
-                            onProgress: progress => { },
-                            onError: error =>
+                            successCallback: statusItemId => { SendCaptureScreenshotState(source.ControlId, false); },
+                            progressCallback: progress => { },
+                            failedCallback: error =>
                             {
                                 Debug.LogError("Web::CaptureScreenshot: Failed to store object, error " + error);
                                 SendCaptureScreenshotState(source.ControlId, false);
@@ -908,8 +908,8 @@ namespace Zensatra.JalnoRel.Components
                 TeamFilesManager.StoreObject(
                     importMessage.teamId,
                     importMessage.fileUrl,
-                    successful: false,
-                    onMetaComplete: statusItemId =>
+                    generateFilePostfix: false,
+                    successCallback: statusItemId =>
                     {
                         if (string.IsNullOrEmpty(importMessage.serverKey))
                         {
@@ -953,7 +953,7 @@ namespace Zensatra.JalnoRel.Components
                             });
                         });
                     },
-                    onProgress: progress =>
+                    progressCallback: progress =>
                     {
                         onStateChange?.Invoke(new FileImportState()
                         {
@@ -963,7 +963,7 @@ namespace Zensatra.JalnoRel.Components
                             error = null
                         });
                     },
-                    onError: error =>
+                    failedCallback: error =>
                     {
                         onStateChange?.Invoke(new FileImportState()
                         {

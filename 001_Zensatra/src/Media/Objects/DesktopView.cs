@@ -65,7 +65,7 @@ namespace Zensatra.Media.Objects
             // picture.
             WebViewBlitSystem.SetAlwaysEnabled(webView, true);
             
-            webView.LoadUrl(Belmetor.LocalDesktopView);
+            webView.LoadUrl(Dailyshare.LocalDesktopView);
             
             Initialize();
         }

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Threading;
-using Dailyshare;
+using static Zensatra.Media.Dailyshare;
 using Zensatra.JalnoRel;
 using Zensatra.Interfaces;
 using Zensatra.Managers;
@@ -82,7 +82,7 @@ namespace Zensatra.Media.Presentation
         private Coroutine receiveFallbackCoroutine;
 
         public MediaProxyTextureStream(string id, uint sourceClientId, IMediaObject sourceMediaObject)
-            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.Mediaproxytextureoutbound, sourceClientId, sourceMediaObject)
+            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.TextureProxyStream, sourceClientId, sourceMediaObject)
         {
             sourceId = sourceMediaObject.GetId();
         }

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Threading;
-using Dailyshare;
+using static Zensatra.Media.Dailyshare;
 using Zensatra.JalnoRel;
 using Zensatra.Interfaces;
 using Zensatra.Managers;
@@ -40,7 +40,7 @@ namespace Zensatra.Media.Presentation
         private Coroutine receiveFallbackCoroutine;
 
         public TextureStream(string id, uint sourceClientId, IMediaObject sourceMediaObject)
-            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.Carouseltextureoutbound, sourceClientId, sourceMediaObject)
+            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.TextureStream, sourceClientId, sourceMediaObject)
         {
             sourceId = sourceMediaObject.GetId();
         }

@@ -17,7 +17,7 @@ namespace Zensatra.Media.Presentation
         private Zensatra.Protocol.Proto.MediaObject.VideoState prevState; // Used to gate duplicate events
 
         public VideoPlayer(string id, uint sourceClientId, IMediaObject sourceMediaObject)
-            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.Remotevideoplayer, sourceClientId, sourceMediaObject)
+            : base(id, Zensatra.Protocol.Proto.Presentation.Start.Types.Type.Video, sourceClientId, sourceMediaObject)
         {
             videoPlayer = sourceMediaObject as Zensatra.Media.Objects.VideoPlayer;
         }
@@ -29,6 +29,21 @@ namespace Zensatra.Media.Presentation
 
         protected override bool CanReuse()
         {
+            return true;
+        }
+
+        protected override bool JoinPresentation(MediaObjectState state)
+        {
+            // A joiner takes the presenter's complete state, then forwards its own changes.
+            if (state.Video?.StateCase != VideoState.StateOneofCase.CompleteState)
+            {
+                Debug.LogError($"VideoPlayer::JoinPresentation: Unknown state {state}");
+                return false;
+            }
+
+            prevState = state.Video;
+            videoPlayer.QueueExternalState(ConvertToState(state.Video.CompleteState));
+            videoPlayer.StateChange += OnVideoPlayerStateChange;
             return true;
         }
 

@@ -21,7 +21,7 @@ namespace Zensatra.Network.Managers {
 			updateMessageName=Message.Video.Update;
 
 			// Values from the network are applied with updateFromNetwork false.
-			updateProperty=(controller,update) => controller.SetState(update.State,update.Frame,update.Url,update.Volume,update.Loop,updateFromNetwork: false);
+			updateProperty=(controller,update) => controller.SetState(update.State,update.Frame,update.Url,update.Volume,update.Loop,invokeUpdate: false);
 			subscribeToPropertyChange=(videoController,subscribe) => {
 				if(subscribe)
 					videoController.StateUpdated+=OnPropertyChanged;

@@ -18,7 +18,7 @@ namespace Zensatra.Network.Managers {
 			responseMessageName=Message.WebView.Response;
 			updateMessageName=Message.WebView.Update;
 
-			updateProperty=(controller,update) => controller.LoadUrl(update.Url,updateFromNetwork: false);
+			updateProperty=(controller,update) => controller.LoadUrl(update.Url,invokeUpdate: false);
 			subscribeToPropertyChange=(webViewController,subscribe) => {
 				if(subscribe)
 					webViewController.StateUpdated+=OnPropertyChanged;

@@ -666,7 +666,7 @@ namespace Zensatra.Network
             this.transport.Disconnected += this.OnDisconnected;
             this.SetupLogging();
 
-            this.udpTransport = new UdpTransport(this.transport, 0);
+            this.udpTransport = new UdpTransport(this.transport);
             this.udpTransport.Error += this.OnUdpTransportError;
             this.SetupUdpLogging();
 

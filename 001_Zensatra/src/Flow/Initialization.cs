@@ -198,7 +198,7 @@ namespace Zensatra.Flow
             
             Debug.Log("Initialization::Start: Creating JalnoRel UI WebViews.");
 
-            Tablet.Hide();
+            JalnoRel.UI.Tablet.Hide();
             yield return new WaitForSeconds(0.5f);
             Context.Hide();
             yield return new WaitForSeconds(0.5f);
@@ -214,7 +214,7 @@ namespace Zensatra.Flow
                 RoomManager.GetRoomByServerKey(parameters.Key, delegate (RoomManager.Room room)
                 {
                     Debug.Log("Initialization::Start: Fetching space by server key " + parameters.Key + " succeeded!");
-                    Tablet.ShowOnLogin(false);
+                    JalnoRel.UI.Tablet.ShowOnLogin(false);
                     RoomManager.EnterRoom(room);
                 }, delegate (string error)
                 {

@@ -44,7 +44,7 @@ namespace Zensatra.Input
 
                 if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.VR || Application.platform == RuntimePlatform.Android)
                 {
-                    localTabletPosition = Tablet.GetPosition() - InputManager.Instance.CurrentRoot.position;
+                    localTabletPosition = JalnoRel.UI.Tablet.GetPosition() - InputManager.Instance.CurrentRoot.position;
                 }
 
                 // This must run between reading and restoring the tablet offset; moving it earlier
@@ -54,7 +54,7 @@ namespace Zensatra.Input
                 // Move the tablet along with the root
                 if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.VR || Application.platform == RuntimePlatform.Android)
                 {
-                    Tablet.SetPosition(InputManager.Instance.CurrentRoot.position + localTabletPosition);
+                    JalnoRel.UI.Tablet.SetPosition(InputManager.Instance.CurrentRoot.position + localTabletPosition);
                 }
             }
         }

@@ -154,7 +154,7 @@ namespace Zensatra.Managers
                               Application.platform == RuntimePlatform.Android;
             if (moveTablet)
             {
-                prevTabletOffset = Tablet.GetPosition() - ZensatraManager<InputManager>.Instance.CurrentRoot.position;
+                prevTabletOffset = JalnoRel.UI.Tablet.GetPosition() - ZensatraManager<InputManager>.Instance.CurrentRoot.position;
             }
 
             // Choose marker by name
@@ -223,7 +223,7 @@ namespace Zensatra.Managers
             if (moveTablet)
             {
                 // Restore relative position of the tablet
-                Tablet.SetPosition(ZensatraManager<InputManager>.Instance.CurrentRoot.position + prevTabletOffset);
+                JalnoRel.UI.Tablet.SetPosition(ZensatraManager<InputManager>.Instance.CurrentRoot.position + prevTabletOffset);
             }
         }
 

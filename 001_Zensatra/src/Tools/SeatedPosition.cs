@@ -91,12 +91,12 @@ namespace Zensatra.Tools
 
             ZensatraManager<InputManager>.Instance?.SetPosition(rootPos, null);
             
-            var tablet = Tablet.GetPosition();
+            var tablet = JalnoRel.UI.Tablet.GetPosition();
             
             // The tablet keeps its offset from the root. For example, a tablet 0.5 to the right of
             // the old root stays 0.5 to the right of the new root.
             var offset = tablet - oldRootPos;
-            Tablet.SetPosition(rootPos + offset);
+            JalnoRel.UI.Tablet.SetPosition(rootPos + offset);
 
             if (audioTrigger != null)
             {

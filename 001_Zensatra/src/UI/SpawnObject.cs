@@ -75,9 +75,9 @@ namespace Zensatra.UI
                 {
                     if (UseHeadRotation)
                     {
-                        rotation = Tablet.GetRotation();
+                        rotation = JalnoRel.UI.Tablet.GetRotation();
                         // Placed just beside and below the tablet, using its rotation.
-                        position = Tablet.GetPosition() + rotation * new Vector3(-0.15f, -0.1f, -0.1f);
+                        position = JalnoRel.UI.Tablet.GetPosition() + rotation * new Vector3(-0.15f, -0.1f, -0.1f);
                     }
                 }
                 else

@@ -244,7 +244,7 @@ namespace Zensatra.UI
         {
             // Touches Tablet.Instance before the thread check so that singleton exists when the
             // dialog is shown.
-            _ = Tablet.Instance;
+            _ = JalnoRel.UI.Tablet.Instance;
             if(Thread.CurrentThread.ManagedThreadId != mainThreadId)
             {
                 lock (queueLockObject)
@@ -294,7 +294,7 @@ namespace Zensatra.UI
         public static void ShowErrorDialog(string headerText, string breadText, string confirmButtonText,
             Action confirmAction, Action dismissAction = null, string dismissButtonText = "", int identifier = 0)
         {
-            _ = Tablet.Instance;
+            _ = JalnoRel.UI.Tablet.Instance;
             if(Thread.CurrentThread.ManagedThreadId != mainThreadId)
             {
                 lock (queueLockObject)

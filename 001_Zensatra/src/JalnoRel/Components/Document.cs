@@ -430,8 +430,8 @@ namespace Zensatra.JalnoRel.Components
 
         private static void GetSpawnPositionAndRotation(out Vector3 position, out Quaternion rotation)
         {
-            position = Tablet.ImageSpawnpoint.position;
-            rotation = Tablet.ImageSpawnpoint.rotation;
+            position = JalnoRel.UI.Tablet.ImageSpawnpoint.position;
+            rotation = JalnoRel.UI.Tablet.ImageSpawnpoint.rotation;
             
             var root = Avatars.Avatars.TryGetLocalBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform;
             // In keyboard-and-mouse mode the view spawns 1 m in front of the avatar root, not at

@@ -97,7 +97,7 @@ namespace Zensatra.JalnoRel.Components
       }
       public void GetVRSpawnPoint(out Vector3 position, out Quaternion rotation)
       {
-         Transform spawnlocation = Tablet.GetNoteSpawnLocation();
+         Transform spawnlocation = JalnoRel.UI.Tablet.GetNoteSpawnLocation();
          position = spawnlocation.position;
          rotation = spawnlocation.rotation;
       }

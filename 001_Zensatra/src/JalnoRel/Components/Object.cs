@@ -61,7 +61,7 @@ namespace Zensatra.JalnoRel.Components
                handler.HandleObjectSpawnArgs(msg.args);
             }
             // The tablet is hidden only after a successful spawn.
-            Tablet.Hide();
+            JalnoRel.UI.Tablet.Hide();
          }
          else
          {

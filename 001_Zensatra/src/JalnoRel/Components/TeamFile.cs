@@ -146,7 +146,7 @@ namespace Zensatra.JalnoRel.Components
             Messaging.Send(new Message<BooleanMessage> { topic = FileImportStatusTopic, args = new BooleanMessage { value = false } });
             if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.KBAM)
             {
-                Tablet.Hide();
+                JalnoRel.UI.Tablet.Hide();
             }
         }
 
@@ -171,7 +171,7 @@ namespace Zensatra.JalnoRel.Components
             }
             else
             {
-                transform = (Tablet.ImageSpawnpoint.position, Tablet.ImageSpawnpoint.rotation);
+                transform = (JalnoRel.UI.Tablet.ImageSpawnpoint.position, JalnoRel.UI.Tablet.ImageSpawnpoint.rotation);
             }
 
             if (fromFile)
@@ -343,10 +343,10 @@ namespace Zensatra.JalnoRel.Components
             var args = JsonUtility.FromJson<StringMessage>(message);
             string teamId = args.value;
             Debug.Log("TeamFile::StartAddingFile: Start adding file to team " + teamId);
-            Tablet.ShowLoadFileDialog(
+            JalnoRel.UI.Tablet.ShowLoadFileDialog(
                 paths =>
                 {
-                    Tablet.HideFileDialog();
+                    JalnoRel.UI.Tablet.HideFileDialog();
                     foreach (string path in paths)
                     {
                         Debug.Log("TeamFile::StartAddingFile: Start uploading to team files. File path: " + path);

@@ -207,7 +207,7 @@ namespace Zensatra.JalnoRel.Components
             if (spawnableTools == null)
             {
                 spawnableTools = new Dictionary<VRTool, Transform>();
-                Tablet.GetTools().Where(t => t.prefab && t.spawn).ForEach(t =>
+                JalnoRel.UI.Tablet.GetTools().Where(t => t.prefab && t.spawn).ForEach(t =>
                 {
                     spawnableTools.Add(t.prefab, t.spawn);
                 });

@@ -2,7 +2,7 @@ using Zensatra.JalnoRel.UI;
 using Zensatra.Platforms;
 using Zensatra.Media.Objects;
 using Zensatra.Managers;
-using Zensatra.JalnoRel.UI.Tablet;
+using static Zensatra.JalnoRel.UI.Tablet;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -605,10 +605,10 @@ namespace Zensatra.JalnoRel.Components
                 return;
             }
 
-            Tablet.ShowLoadFileDialog(
+            JalnoRel.UI.Tablet.ShowLoadFileDialog(
                 onSuccess: (string[] paths) =>
                 {
-                    Tablet.HideFileDialog();
+                    JalnoRel.UI.Tablet.HideFileDialog();
                     uploads[parsedId].Continue(paths);
 
                     Messaging.Send(new Message<FileUploadStateMessage>
@@ -1236,8 +1236,8 @@ namespace Zensatra.JalnoRel.Components
 
         private static void GetSpawnPositionAndRotation(out Vector3 position, out Quaternion rotation)
         {
-            position = Tablet.ImageSpawnpoint.position;
-            rotation = Tablet.ImageSpawnpoint.rotation;
+            position = JalnoRel.UI.Tablet.ImageSpawnpoint.position;
+            rotation = JalnoRel.UI.Tablet.ImageSpawnpoint.rotation;
             var head = Avatars.Avatars.TryGetLocalBodyPart(Protocol.Proto.Avatar.BodyPart.Head).transform;
 
             if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.KBAM)

@@ -196,7 +196,7 @@ namespace Zensatra.Network.Handlers
                 topic = NoteEditMessage,
                 args = note
             });
-            Tablet.Show();
+            JalnoRel.UI.Tablet.Show();
         }
 
         public void DuplicateNote() {

@@ -475,13 +475,13 @@ namespace Zensatra.Tools.VR
             }
 
             // Save original tablet offset
-            Vector3 offset = Tablet.GetPosition() - InputManager.Instance.CurrentRoot.position;
+            Vector3 offset = JalnoRel.UI.Tablet.GetPosition() - InputManager.Instance.CurrentRoot.position;
 
             // Set root position & parent based on ray hit for teleport location
             InputManager.Instance.SetPosition(TeleportBeamHit.point, TeleportBeamHit.transform);
 
             // Now fix-up any tablet placement/movement that happened due to player movement
-            Tablet.SetPosition(InputManager.Instance.CurrentRoot.position + offset);
+            JalnoRel.UI.Tablet.SetPosition(InputManager.Instance.CurrentRoot.position + offset);
             AudioGroundMaterial groundMaterial = TeleportBeamHit.transform.GetComponent<AudioGroundMaterial>();
 
             // trigger footstep audio

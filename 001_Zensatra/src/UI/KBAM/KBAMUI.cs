@@ -27,14 +27,14 @@ namespace Zensatra.UI.KBAM
         {
             KBAMPlatform.ModeChange += OnKBAMPlatformModeChange;
             DesktopPlatform.ModeChange += OnDesktopPlatformModeChange;
-            Tablet.VisibilityChange += OnTabletVisibilityChange;
+            JalnoRel.UI.Tablet.VisibilityChange += OnTabletVisibilityChange;
         }
 
         private void OnDisable()
         {
             KBAMPlatform.ModeChange -= OnKBAMPlatformModeChange;
             DesktopPlatform.ModeChange -= OnDesktopPlatformModeChange;
-            Tablet.VisibilityChange -= OnTabletVisibilityChange;
+            JalnoRel.UI.Tablet.VisibilityChange -= OnTabletVisibilityChange;
         }
 
         private void Update()
@@ -72,7 +72,7 @@ namespace Zensatra.UI.KBAM
             // Entering crosshair mode closes the tablet unless the camera is on.
             if (IsCrosshairActive && !IsCameraOn)
             {
-                Tablet.Hide();
+                JalnoRel.UI.Tablet.Hide();
             }
         }
 
@@ -85,7 +85,7 @@ namespace Zensatra.UI.KBAM
             else
             {
                 // Outside VR, the toolbar and the tablet are shown exclusively of each other.
-                Toolbar.SetVisibility(!Tablet.Visible);
+                Toolbar.SetVisibility(!JalnoRel.UI.Tablet.Visible);
             }
         }
         

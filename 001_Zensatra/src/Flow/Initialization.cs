@@ -73,7 +73,7 @@ namespace Zensatra.Flow
             }
             else
             {
-                Web.EnableRemoteDebugging();
+                Vuplex.WebView.Web.EnableRemoteDebugging();
             }
 
             if (PlayerPrefs.HasKey(vuplexCacheVersionKey) &&
@@ -87,8 +87,8 @@ namespace Zensatra.Flow
             Debug.Log("Initialization::Start: ZensatraBaseUrl " + ConfigManager.Config.ZensatraBaseUrl);
             Debug.Log($"Initialization::Start: Vuplex cache version set to {vuplexCacheVersion}");
             PlayerPrefs.SetInt(vuplexCacheVersionKey, vuplexCacheVersion);
-            Web.SetUserAgent("Mozilla/5.0 (Windows NT 10.0) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/113.0.0.0 Safari/537.36");
-            Web.SetCameraAndMicrophoneEnabled(true);
+            Vuplex.WebView.Web.SetUserAgent("Mozilla/5.0 (Windows NT 10.0) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/113.0.0.0 Safari/537.36");
+            Vuplex.WebView.Web.SetCameraAndMicrophoneEnabled(true);
 
             // Need to check here because we need to wipe data before any initializations
             var hasParameters = GetParameters(out parameters);
@@ -97,7 +97,7 @@ namespace Zensatra.Flow
                 try
                 {
                     Debug.Log("Initialization::Start: Clearing Web Cache");
-                    Web.ClearAllData();
+                    Vuplex.WebView.Web.ClearAllData();
                     Debug.Log("Initialization::Start: Cleared all Vuplex data, starting to clear player prefs");
                     PlayerPrefs.DeleteKey(ConfigManager.Config.ClearWebCache);
                     Debug.Log("Initialization::Start: Cleared web cache reset key");

@@ -705,7 +705,7 @@ namespace Zensatra.Objects
                     // The name holds only the day, so a second snapshot on the same day overwrites
                     // the local file.
                     string fileName = $"Whiteboard_{date}.png";
-                    string filePath = Application.persistentDataPath + "/" + fileName;
+                    string filePath = UnityEngine.Application.persistentDataPath + "/" + fileName;
 
                     bool sharededFolder = true;
                     File.WriteAllBytes(filePath, image.EncodeToPNG());

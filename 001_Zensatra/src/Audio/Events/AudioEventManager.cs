@@ -50,12 +50,12 @@ namespace Zensatra.Audio.Events
             // The manager outlives scene loads, so live events are dropped explicitly in
             // OnActiveSceneChange.
             DontDestroyOnLoad(gameObject);
-            SceneManager.activeSceneChanged += OnActiveSceneChange;
+            UnityEngine.SceneManagement.SceneManager.activeSceneChanged += OnActiveSceneChange;
         }
         
         private void OnDestroy()
         {
-            SceneManager.activeSceneChanged -= OnActiveSceneChange;
+            UnityEngine.SceneManagement.SceneManager.activeSceneChanged -= OnActiveSceneChange;
         }
 
         private void Update()

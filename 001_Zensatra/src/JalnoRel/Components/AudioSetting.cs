@@ -101,7 +101,7 @@ namespace Zensatra.JalnoRel.Components {
             Messaging.AddListener(SetDspTogglesTopic, SetDspToggles);
             Messaging.AddListener(SetDspSettingsTopic, SetDspSettings);
 
-            Microphone.DeviceChange += OnMicrophoneChanged;
+            Zensatra.Audio.Microphone.DeviceChange += OnMicrophoneChanged;
         }
 
         private void OnDisable() {
@@ -116,7 +116,7 @@ namespace Zensatra.JalnoRel.Components {
             Messaging.RemoveListener(SetDspTogglesTopic, SetDspToggles);
             Messaging.RemoveListener(SetDspSettingsTopic, SetDspSettings);
 
-            Microphone.DeviceChange -= OnMicrophoneChanged;
+            Zensatra.Audio.Microphone.DeviceChange -= OnMicrophoneChanged;
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace Zensatra.JalnoRel.Components {
                 topic = AvailableMicrophoneDevicesTopic,
                 args = new MicrophoneList {
                     availableDevices = UnityEngine.Microphone.devices,
-                    currentAudioDevice = Microphone.CurrentDevice
+                    currentAudioDevice = Zensatra.Audio.Microphone.CurrentDevice
                 }
             });
         }
@@ -148,7 +148,7 @@ namespace Zensatra.JalnoRel.Components {
                 return;
             }
 
-            Microphone.SetInputDevice(data.value);
+            Zensatra.Audio.Microphone.SetInputDevice(data.value);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace Zensatra.JalnoRel.Components {
         }
 
         private void SetDspTogglesInternal(bool normalization, bool noiseGate, bool echoCancellation) {
-            Microphone.ToggleDspFeatures(normalization, noiseGate, echoCancellation);
+            Zensatra.Audio.Microphone.ToggleDspFeatures(normalization, noiseGate, echoCancellation);
         }
 
         public static void SetVoiceComm(bool active) {
@@ -221,7 +221,7 @@ namespace Zensatra.JalnoRel.Components {
         public static void SetDspSettings(string message) {
             var settings = JsonUtility.FromJson<DspSettings>(message);
 
-            Microphone.SetDspParameters(
+            Zensatra.Audio.Microphone.SetDspParameters(
                 settings.lowerThreshold,
                 settings.upperThreshold,
                 settings.holdTime,

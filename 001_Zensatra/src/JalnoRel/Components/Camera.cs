@@ -311,7 +311,7 @@ namespace Zensatra.JalnoRel.Components
                 string formattedTime = now.ToString("yyMMddHmmssff");
 
                 string fileName = $"Photo_{formattedTime}.jpg";
-                string filePath = $"{Application.persistentDataPath}/{fileName}";
+                string filePath = $"{UnityEngine.Application.persistentDataPath}/{fileName}";
 
                 // JPG quality 98 of 100.
                 byte[] bytes = image.EncodeToJPG(98);

@@ -50,7 +50,7 @@ namespace Zensatra.JalnoRel.Components
             Debug.Log("Document::Start: Clearing Vuplex temp file cache");
             
             // split Unity temp folder path into segments separated by '/' or '\'
-            var userPath = Application.temporaryCachePath.Split('/', '\\');
+            var userPath = UnityEngine.Application.temporaryCachePath.Split('/', '\\');
 
             // get windows user profile path (ex. "C:\Users\<user>\")
             var path = Environment.GetEnvironmentVariable("userprofile");

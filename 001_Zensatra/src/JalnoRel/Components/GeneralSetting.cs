@@ -127,7 +127,7 @@ namespace Zensatra.JalnoRel.Components
 
         private static void SendClientVersion()
         {
-            Messaging.Send(ClientVersionTopic, Application.version);
+            Messaging.Send(ClientVersionTopic, UnityEngine.Application.version);
         }
 
         private static void SendClientHash()

@@ -518,7 +518,7 @@ namespace Zensatra.JalnoRel.Components
                     {
                         var time = DateTime.Now;
                         var fileName = "WebScreenshot_" + time.ToString("yyMMdd") + ".png";
-                        var outputPath = Application.persistentDataPath + "/" + fileName;
+                        var outputPath = UnityEngine.Application.persistentDataPath + "/" + fileName;
 
                         var successful = true;
 
@@ -1014,7 +1014,7 @@ namespace Zensatra.JalnoRel.Components
         private string GetDownloadsFolderPath()
         {
             var pathComponentSeparators = new char[] { '/', '\\' };
-            var pathComponents = Application.temporaryCachePath.Split(pathComponentSeparators);
+            var pathComponents = UnityEngine.Application.temporaryCachePath.Split(pathComponentSeparators);
 
             var downloadsFolderPath = System.Environment.GetEnvironmentVariable("userprofile");
             for (var i = 3; i < pathComponents.Length; ++i)

@@ -340,7 +340,7 @@ namespace Zensatra.JalnoRel.UI
 
         void SetDistanceTracker()
         {
-            if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.VR  || Application.platform == RuntimePlatform.Android)
+            if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.VR  || UnityEngine.Application.platform == RuntimePlatform.Android)
             {
                 Transform target = FirstPersonCamera.GetFirstPersonCameraTransform();
 

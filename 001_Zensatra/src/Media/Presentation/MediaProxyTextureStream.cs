@@ -213,7 +213,7 @@ namespace Zensatra.Media.Presentation
                     type = MessageType.Connect,
                     room = dailyRoomName,
                     token = RoomManager.Current.dailyMeetingToken,
-                    chunkBufferSize = Components.Streaming.GetEncoderSettings().TargetFramerate // FPS
+                    chunkBufferSize = JalnoRel.Components.Streaming.GetEncoderSettings().TargetFramerate // FPS
                 };
 
                 dataClient.SendData(Channel.ordered, JsonConvert.SerializeObject(connectDailyMsg));
@@ -284,7 +284,7 @@ namespace Zensatra.Media.Presentation
             int width = sourceTexture.width;
             int height = sourceTexture.height;
 
-            EncoderSettings encoderSettings = Components.Streaming.GetEncoderSettings();
+            EncoderSettings encoderSettings = JalnoRel.Components.Streaming.GetEncoderSettings();
             
             frameBufferSize = encoderSettings.OutputBufferSize;
             maxOutboundFrames = Mathf.Max(1, Mathf.RoundToInt(encoderSettings.TargetFramerate * maxOutboundFPSPercentage));

@@ -126,7 +126,7 @@ namespace Zensatra.Media.Presentation
         {
             // The port is known only after OpenSocketServer has run, which happens before the page
             // URL is loaded.
-            string command = $"openSocketConnection({socketServerPort}, {Components.Streaming.GetEncoderSettings().TargetFramerate})";
+            string command = $"openSocketConnection({socketServerPort}, {JalnoRel.Components.Streaming.GetEncoderSettings().TargetFramerate})";
             Debug.Log($"TextureStream::OpenSocketConnection: {id}, Executing command; {command}");
             outbound.ExecuteJavaScript(command);
         }
@@ -155,7 +155,7 @@ namespace Zensatra.Media.Presentation
             int height = sourceTexture.height;
 
             Debug.Log($"TextureStream::EnableEncoder: width {width}, height {height}");
-            encoder = new Encoder(width, height, sourceTexture.graphicsFormat, Components.Streaming.GetEncoderSettings());
+            encoder = new Encoder(width, height, sourceTexture.graphicsFormat, JalnoRel.Components.Streaming.GetEncoderSettings());
 
             // Subscribed before Init, so no frame produced during initialisation is missed.
             encoder.EncodedFrame += OnEncodedFrame;

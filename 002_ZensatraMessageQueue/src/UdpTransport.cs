@@ -44,7 +44,7 @@ namespace Zensatra.MessageQueue
         private SendCounter sentCounter = new SendCounter();
         private StreamTransport transport;
 
-        public UdpTransport(StreamTransport streamTransport, ushort localPort, CustomUdpTransport customUdpTransport = null)
+        public UdpTransport(StreamTransport streamTransport, ushort localPort = 0, CustomUdpTransport customUdpTransport = null)
         {
             this.transport = streamTransport;
             try
@@ -245,7 +245,8 @@ namespace Zensatra.MessageQueue
                 catch (Exception e)
                 {
                     Log.Error("Failed to encode UDP message: {Error}", e);
-                    Error?.Invoke(this, new UdpTransportError(UdpTransportError.ErrorCode.DataSendError, e));
+                    if (!isDisposing)
+                        Error?.Invoke(this, new UdpTransportError(UdpTransportError.ErrorCode.DataSendError, e));
                     break;
                 }
             }

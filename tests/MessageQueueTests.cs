@@ -98,6 +98,7 @@ namespace Zensatra.Tests
         {
             var (server, client, port) = Pair();
             using var udpServer = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            udpServer.Client.ReceiveTimeout = 5000;
             var udp = new UdpTransport(client);
             UdpTransportError udpError = null;
             udp.Error += (_, e) => udpError = e;

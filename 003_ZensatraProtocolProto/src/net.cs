@@ -77,3 +77,42 @@ namespace Zensatra.Protocol.Proto {
 }
 
 #endregion Designer generated code
+
+// Reflection class that protoc writes for this schema, so that other schemas can import it.
+#region Designer generated code
+namespace Zensatra.Protocol.Proto {
+
+  /// <summary>Holder for reflection information generated from net.proto</summary>
+  public static partial class NetReflection {
+
+    #region Descriptor
+    /// <summary>File descriptor for net.proto</summary>
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
+    }
+    private static pbr::FileDescriptor descriptor;
+
+    static NetReflection() {
+      byte[] descriptorData = global::System.Convert.FromBase64String(
+          string.Concat(
+            "CgluZXQucHJvdG8SEXplbnNhdHJhLnByb3RvY29sKkIKC1RyaWdnZXJUeXBl",
+            "EgkKBUVNUFRZEAASCAoEQk9PTBABEgcKA0lOVBACEgkKBUZMT0FUEAMSCgoG",
+            "U1RSSU5HEAQqnAEKDU5vdGVBbGlnbm1lbnQSDgoKTkFfVE9QTEVGVBAAEgoK",
+            "Bk5BX1RPUBABEg8KC05BX1RPUFJJR0hUEAISCwoHTkFfTEVGVBADEg0KCU5B",
+            "X0NFTlRFUhAEEgwKCE5BX1JJR0hUEAUSEQoNTkFfQk9UVE9NTEVGVBAGEg0K",
+            "CU5BX0JPVFRPTRAHEhIKDk5BX0JPVFRPTVJJR0hUEAgqPgoITm90ZUZvbnQS",
+            "EAoMTkZfU0FOU1NFUklGEAASDAoITkZfU0VSSUYQARISCg5ORl9IQU5EV1JJ",
+            "VFRFThACKjQKCU5vdGVTdHlsZRILCgdOU19OT05FEAASCwoHTlNfQk9MRBAB",
+            "Eg0KCU5TX0lUQUxJQxACQhqqAhdaZW5zYXRyYS5Qcm90b2NvbC5Qcm90b2IG",
+            "cHJvdG8z"));
+      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+          new pbr::FileDescriptor[] { },
+          new pbr::GeneratedClrTypeInfo(new[] {typeof(global::Zensatra.Protocol.Proto.TriggerType), typeof(global::Zensatra.Protocol.Proto.NoteAlignment), typeof(global::Zensatra.Protocol.Proto.NoteFont), typeof(global::Zensatra.Protocol.Proto.NoteStyle), }, null, null));
+    }
+    #endregion
+
+  }
+
+}
+
+#endregion Designer generated code

@@ -294,7 +294,7 @@ namespace Zensatra.Avatars
         private static void RefreshVisibility(Avatars.Avatar avatar) {
             Array.ForEach((Zensatra.Protocol.Proto.Avatar.BodyPart[]) Enum.GetValues(typeof(Zensatra.Protocol.Proto.Avatar.BodyPart)), b => {
                 bool value = avatar.TryGetBodyPart(b).GetComponent<VisilibityBehaviour>().Visible;
-                avatar.SetEvent(Zensatra.Protocol.Proto.Avatar.EventType.UpdateVisibility, b, new Zensatra.Protocol.Proto.Avatar.Event() {
+                avatar.SetEvent(Zensatra.Protocol.Proto.Avatar.EventType.Visibility, b, new Zensatra.Protocol.Proto.Avatar.Event() {
                     Visibility = new Zensatra.Protocol.Proto.Avatar.VisibilityEvent() {
                         Visible = value
                     }

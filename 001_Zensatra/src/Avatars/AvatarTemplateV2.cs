@@ -355,7 +355,7 @@ namespace Zensatra.Avatars
             // and the GetComponentInChildren calls below then throw.
             avatarData.RootJoint = avatar.transform.Find(baseAsset.RootJoint);
             var body = avatar.transform;
-            avatarData.BodyParts[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Body] = body;
+            avatarData.BodyParts[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Root] = body;
             var head = avatar.transform.Find(baseAsset.Head);
             avatarData.BodyParts[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Head] = head;
             var leftHand = avatar.transform.Find(baseAsset.LeftHand);
@@ -363,7 +363,7 @@ namespace Zensatra.Avatars
             var rightHand = avatar.transform.Find(baseAsset.RightHand);
             avatarData.BodyParts[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.RightHand] = rightHand;
             
-            avatarData.LODGroups[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Body] = body.GetComponentInChildren<LODGroup>();
+            avatarData.LODGroups[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Root] = body.GetComponentInChildren<LODGroup>();
             avatarData.LODGroups[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.Head] = head.GetComponentInChildren<LODGroup>();
             avatarData.LODGroups[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand] = leftHand.GetComponentInChildren<LODGroup>();
             avatarData.LODGroups[(int) Zensatra.Protocol.Proto.Avatar.BodyPart.RightHand] = rightHand.GetComponentInChildren<LODGroup>();

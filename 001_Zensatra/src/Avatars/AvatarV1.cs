@@ -28,13 +28,13 @@ namespace Zensatra.Avatars
         {
             switch (bodyPart)
             {
-                case Zensatra.Protocol.Proto.Avatar.BodyPart.Body:
+                case Zensatra.Protocol.Proto.Avatar.BodyPart.Root:
                     return transform;
                 case Zensatra.Protocol.Proto.Avatar.BodyPart.Head:
                     return Head.transform;
-                case Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft:
+                case Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand:
                     return LeftHand.transform;
-                case Zensatra.Protocol.Proto.Avatar.BodyPart.HandRight:
+                case Zensatra.Protocol.Proto.Avatar.BodyPart.RightHand:
                     return RightHand.transform;
             }
 

@@ -130,7 +130,7 @@ namespace Zensatra.Input
         public void UpdateRootTransform()
         {
             // Sends world-space pose; rotation goes as a four-component quaternion.
-            Avatars.Avatars.SetLocalEvent(Avatar.EventType.Transform, Avatar.BodyPart.Origin, new() 
+            Avatars.Avatars.SetLocalEvent(Avatar.EventType.Transform, Avatar.BodyPart.Root, new() 
             { 
                 Transform = new() 
                 { 

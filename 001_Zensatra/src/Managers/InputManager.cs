@@ -14,7 +14,7 @@ namespace Zensatra.Managers
         /// </summary>
         public Input.Input Input { get; private set; }
 
-        public Transform CurrentRoot => Avatars.Avatars.TryGetLocalBodyPart(Protocol.Proto.Avatar.BodyPart.Hips)?.transform;
+        public Transform CurrentRoot => Avatars.Avatars.TryGetLocalBodyPart(Protocol.Proto.Avatar.BodyPart.Root)?.transform;
 
         private void Update()
         {

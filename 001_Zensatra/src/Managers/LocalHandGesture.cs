@@ -71,7 +71,7 @@ namespace Zensatra.Managers
         private static void SetHandGestureEventInternal(HandGestureEvent.Types.HandGesture gesture, BodyPart bodyPart)
         {
             Avatars.Avatars.SetLocalEvent(
-                EventType.HandGesture, 
+                EventType.Handgesture, 
                 bodyPart, 
                 new Protocol.Proto.Avatar.Event{
                     HandGesture = new HandGestureEvent

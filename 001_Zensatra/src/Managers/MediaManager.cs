@@ -681,8 +681,8 @@ namespace Zensatra.Managers
         {
             switch (mediaObjectType)
             {
-                case MediaObjectType.Web: return stateType == StateType.State_WebView;
-                case MediaObjectType.Video: return stateType == StateType.State_VideoPlayer;
+                case MediaObjectType.Web: return stateType == StateType.Web;
+                case MediaObjectType.Video: return stateType == StateType.Video;
 
                 default:
                     return false;

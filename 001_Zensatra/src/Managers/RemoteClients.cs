@@ -457,8 +457,8 @@ namespace Zensatra.Managers
             // no nickname.
             if (Clients.TryGetValue(clientId, out Avatar avatar)
                 && avatar != null
-                && avatar.TryGetEvent(type: ProtoAvatar.EventType.IdentityChange,
-                    bodyPart: ProtoAvatar.BodyPart.Core,
+                && avatar.TryGetEvent(type: ProtoAvatar.EventType.Identity,
+                    bodyPart: ProtoAvatar.BodyPart.Head,
                     @event: out ProtoAvatar.Event @event))
             {
                 return @event?.Identity?.Nickname ?? "?";

@@ -50,7 +50,7 @@ namespace Zensatra.Managers
         private void PlaceInCircle()
         {
             // Try get nessesary instances
-            AvatarBodyPart localRoot = Avatars.TryGetLocalBodyPart(BodyPart.ROOT);
+            AvatarBodyPart localRoot = Avatars.TryGetLocalBodyPart(BodyPart.Root);
             if (!localRoot)
             {
                 Debug.LogError("Regroup::RegroupImmediate: Unable to find local avatar root!");
@@ -255,8 +255,8 @@ namespace Zensatra.Managers
         {
             if (avatar)
             {
-                AvatarBodyPart simpleRoot = avatar.TryGetBodyPart(BodyPart.ROOT);
-                AvatarBodyPart headSphere = avatar.TryGetBodyPart(BodyPart.HEAD);
+                AvatarBodyPart simpleRoot = avatar.TryGetBodyPart(BodyPart.Root);
+                AvatarBodyPart headSphere = avatar.TryGetBodyPart(BodyPart.Head);
                 // Lowers the target by the head-to-root height, so a marker placed at head height
                 // puts the root where the feet go; this assumes both body parts exist.
                 return new Vector3(target.x, target.y - (headSphere.transform.position.y - simpleRoot.transform.position.y), target.z);

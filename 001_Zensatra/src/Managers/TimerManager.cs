@@ -153,15 +153,15 @@ namespace Zensatra.Managers
         #region Callbacks
         private void CountdownAudio()
         {
-            AvatarBodyPart bodyPart = Avatars.TryGetLocalBodyPart(BodyPart.HEAD);
+            AvatarBodyPart bodyPart = Avatars.TryGetLocalBodyPart(BodyPart.Head);
             // Falls back to this manager's object when no local head exists.
             ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(countdownAudioEvent, bodyPart?.gameObject ?? gameObject);
         }
 
         private void HapticFeedback()
         {
-            AvatarBodyPart leftBodyPart = Avatars.TryGetLocalBodyPart(BodyPart.LEFT_HAND);
-		    AvatarBodyPart rightBodyPart = Avatars.TryGetLocalBodyPart(BodyPart.RIGHT_HAND);
+            AvatarBodyPart leftBodyPart = Avatars.TryGetLocalBodyPart(BodyPart.LeftHand);
+		    AvatarBodyPart rightBodyPart = Avatars.TryGetLocalBodyPart(BodyPart.RightHand);
 
 		    if (leftBodyPart)
 		    {

@@ -205,8 +205,8 @@ namespace Zensatra.Platforms
 
 		private void HideAvatarHands()
 		{
-			Avatars.Avatars.SetLocalEvent(Protocol.Proto.Avatar.EventType.Visibility, Protocol.Proto.Avatar.BodyPart.HandRight, new Protocol.Proto.Avatar.Event() { Visibility = new Protocol.Proto.Avatar.VisibilityEvent() { Visible = false } });
-			Avatars.Avatars.SetLocalEvent(Protocol.Proto.Avatar.EventType.Visibility, Protocol.Proto.Avatar.BodyPart.HandLeft, new Protocol.Proto.Avatar.Event() { Visibility = new Protocol.Proto.Avatar.VisibilityEvent() { Visible = false } });
+			Avatars.Avatars.SetLocalEvent(Protocol.Proto.Avatar.EventType.Visibility, Protocol.Proto.Avatar.BodyPart.RightHand, new Protocol.Proto.Avatar.Event() { Visibility = new Protocol.Proto.Avatar.VisibilityEvent() { Visible = false } });
+			Avatars.Avatars.SetLocalEvent(Protocol.Proto.Avatar.EventType.Visibility, Protocol.Proto.Avatar.BodyPart.LeftHand, new Protocol.Proto.Avatar.Event() { Visibility = new Protocol.Proto.Avatar.VisibilityEvent() { Visible = false } });
 		}
 
 		private System.Collections.IEnumerator InitializeAvatarVisibility()

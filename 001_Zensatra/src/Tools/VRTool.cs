@@ -59,7 +59,7 @@ namespace Zensatra.Tools
         {
             // Reset before Deactivated fires, so handlers already see the tool as inactive.
             id = -1;
-            bodyPart = BodyPart.Unknown; 
+            bodyPart = BodyPart.Undefined; 
             Manipulator = null;
             Deactivated?.Invoke();
         }
@@ -69,11 +69,11 @@ namespace Zensatra.Tools
         /// </summary>
         protected void SetAvatarHandVisibility(bool visible)
         {
-            if (BodyPart == BodyPart.LeftController)
+            if (BodyPart == BodyPart.LeftHand)
             {
                 Hand.HideLeftToggle = !visible;
             }
-            else if (BodyPart == BodyPart.RightController)
+            else if (BodyPart == BodyPart.RightHand)
             {
                 Hand.HideRightToggle = !visible;
             }

@@ -188,7 +188,7 @@ namespace Zensatra.UI
                     Nickname = nickname ?? ""
                 }
             };
-            Zensatra.Avatars.Avatars.SetLocalEvent(EventType.Update, BodyPart.Head, identityEvent, false, true);
+            Zensatra.Avatars.Avatars.SetLocalEvent(EventType.Identity, BodyPart.Head, identityEvent, false, true);
 
             PlayerPrefs.SetString(NicknameKey, nickname);
         }

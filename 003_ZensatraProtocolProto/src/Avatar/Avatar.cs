@@ -37,6 +37,14 @@ namespace Zensatra.Protocol.Proto.Avatar {
     /// Tool.
     /// </summary>
     [pbr::OriginalName("TOOL")] Tool = 5,
+    [pbr::OriginalName("STATEFUL")] Stateful = 6,
+    [pbr::OriginalName("TEMPORAL")] Temporal = 7,
+    [pbr::OriginalName("CONTINUOUS")] Continuous = 8,
+    [pbr::OriginalName("TRIGGER")] Trigger = 9,
+    [pbr::OriginalName("SELECTOR")] Selector = 10,
+    [pbr::OriginalName("CONTROLLER_EMOJI")] ControllerEmoji = 11,
+    [pbr::OriginalName("FACE_EMOJI")] FaceEmoji = 12,
+    [pbr::OriginalName("CONTROLLER_FLASHLIGHT")] ControllerFlashlight = 13,
   }
 
   /// <summary>
@@ -79,9 +87,55 @@ namespace Zensatra.Protocol.Proto.Avatar {
     [pbr::OriginalName("HEAD")] Head = 1,
     [pbr::OriginalName("LEFT_HAND")] LeftHand = 2,
     [pbr::OriginalName("RIGHT_HAND")] RightHand = 3,
+    [pbr::OriginalName("BODY_PART_TOOL")] Tool = 4,
+    [pbr::OriginalName("UNDEFINED")] Undefined = 5,
   }
 
   #endregion
+
+}
+
+#endregion Designer generated code
+
+// Reflection class that protoc writes for this schema, so that other schemas can import it.
+#region Designer generated code
+namespace Zensatra.Protocol.Proto.Avatar {
+
+  /// <summary>Holder for reflection information generated from Avatar/Avatar.proto</summary>
+  public static partial class AvatarReflection {
+
+    #region Descriptor
+    /// <summary>File descriptor for Avatar/Avatar.proto</summary>
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
+    }
+    private static pbr::FileDescriptor descriptor;
+
+    static AvatarReflection() {
+      byte[] descriptorData = global::System.Convert.FromBase64String(
+          string.Concat(
+            "ChNBdmF0YXIvQXZhdGFyLnByb3RvEhh6ZW5zYXRyYS5wcm90b2NvbC5hdmF0",
+            "YXIqKwoJTW9kZWxUeXBlEg8KC0FTU0VUQlVORExFEAASDQoJQkxVRVBSSU5U",
+            "EAEq7AEKCUV2ZW50VHlwZRINCglUUkFOU0ZPUk0QABIOCgpWSVNJQklMSVRZ",
+            "EAESDwoLQVVESU9QQUNLRVQQAhIPCgtIQU5ER0VTVFVSRRADEgwKCElERU5U",
+            "SVRZEAQSCAoEVE9PTBAFEgwKCFNUQVRFRlVMEAYSDAoIVEVNUE9SQUwQBxIO",
+            "CgpDT05USU5VT1VTEAgSCwoHVFJJR0dFUhAJEgwKCFNFTEVDVE9SEAoSFAoQ",
+            "Q09OVFJPTExFUl9FTU9KSRALEg4KCkZBQ0VfRU1PSkkQDBIZChVDT05UUk9M",
+            "TEVSX0ZMQVNITElHSFQQDSopChFNb2RlbE11dGF0aW9uVHlwZRIJCgVDT0xP",
+            "UhAAEgkKBUFTU0VUEAEqUQoIVG9vbFR5cGUSCAoETk9ORRAAEggKBERSQVcQ",
+            "ARIMCghURUxFUE9SVBACEgoKBkNBTUVSQRADEgoKBkRSQVcyRBAEEgsKB1BP",
+            "SU5URVIQBSovCg1Ub29sRXZlbnRUeXBlEggKBFNIT1cQABIICgRISURFEAES",
+            "CgoGVVBEQVRFEAIqYAoIQm9keVBhcnQSCAoEUk9PVBAAEggKBEhFQUQQARIN",
+            "CglMRUZUX0hBTkQQAhIOCgpSSUdIVF9IQU5EEAMSEgoOQk9EWV9QQVJUX1RP",
+            "T0wQBBINCglVTkRFRklORUQQBUIhqgIeWmVuc2F0cmEuUHJvdG9jb2wuUHJv",
+            "dG8uQXZhdGFyYgZwcm90bzM="));
+      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+          new pbr::FileDescriptor[] { },
+          new pbr::GeneratedClrTypeInfo(new[] {typeof(global::Zensatra.Protocol.Proto.Avatar.ModelType), typeof(global::Zensatra.Protocol.Proto.Avatar.EventType), typeof(global::Zensatra.Protocol.Proto.Avatar.ModelMutationType), typeof(global::Zensatra.Protocol.Proto.Avatar.ToolType), typeof(global::Zensatra.Protocol.Proto.Avatar.ToolEventType), typeof(global::Zensatra.Protocol.Proto.Avatar.BodyPart), }, null, null));
+    }
+    #endregion
+
+  }
 
 }
 

@@ -15,7 +15,7 @@ namespace Zensatra.Avatars.Events
         {
             { EventType.Transform, new TransformEventHandler() },
             { EventType.Visibility, new VisibilityEventHandler() },
-            { EventType.HandGesture, new HandGestureEventHandler() },
+            { EventType.Handgesture, new HandGestureEventHandler() },
             { EventType.Identity, new IdentityEventHandler() },
             { EventType.Tool, new ToolEventHandler() }
         };

@@ -42,12 +42,12 @@ namespace Zensatra.Avatars.Tools
 
         private void OnLeftToolStateChange()
         {
-            UpdateTool(Protocol.Proto.Avatar.BodyPart.LeftHand, Protocol.Proto.Avatar.ToolEventType.State, leftTool);
+            UpdateTool(Protocol.Proto.Avatar.BodyPart.LeftHand, Protocol.Proto.Avatar.ToolEventType.Update, leftTool);
         }
 
         private void OnRightToolStateChange()
         {
-            UpdateTool(Protocol.Proto.Avatar.BodyPart.RightHand, Protocol.Proto.Avatar.ToolEventType.State, rightTool);
+            UpdateTool(Protocol.Proto.Avatar.BodyPart.RightHand, Protocol.Proto.Avatar.ToolEventType.Update, rightTool);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Zensatra.Avatars.Tools
 
         private void ToolChanged(Protocol.Proto.Avatar.BodyPart bodyPart, VRTool tool)
         {
-            UpdateTool(bodyPart, Protocol.Proto.Avatar.ToolEventType.ToolChange, tool);
+            UpdateTool(bodyPart, Protocol.Proto.Avatar.ToolEventType.Show, tool);
         }
 
         private void UpdateTool(Protocol.Proto.Avatar.BodyPart bodyPart, Protocol.Proto.Avatar.ToolEventType type, VRTool tool)

@@ -15,7 +15,7 @@ namespace Zensatra.Avatars.Tools
         public List<GameObject> markerModels = new List<GameObject>();
         private int size;
 
-        public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Tooldrawing2D; } }
+        public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Draw2D; } }
 
         public override void Show()
         {

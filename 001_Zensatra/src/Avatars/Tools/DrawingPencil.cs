@@ -11,7 +11,7 @@ namespace Zensatra.Avatars.Tools
 		Renderer renderer;
 		Material material;
 
-		public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Tool3di; } }
+		public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Draw; } }
 
 		public override void Show()
 		{

@@ -14,7 +14,7 @@ namespace Zensatra.Avatars.Tools
         public Transform LaserBaseTransform;
         private float beamLength;
 
-        public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Toolpointing; } }
+        public override Protocol.Proto.Avatar.ToolType Type { get { return Protocol.Proto.Avatar.ToolType.Pointer; } }
 
         public override void Show()
         {

@@ -38,7 +38,7 @@ namespace Zensatra.JalnoRel.Components {
                 }
 
                 if (string.IsNullOrEmpty(config) &&
-                    Avatars.Avatars.Local && Avatars.Avatars.Local.ModelType == Protocol.Proto.Avatar.ModelType.ConfigV1 &&
+                    Avatars.Avatars.Local && Avatars.Avatars.Local.ModelType == Protocol.Proto.Avatar.ModelType.Blueprint &&
                     Avatars.Avatars.Local.ModelData != null) {
                     config = Avatars.Avatars.Local.ModelData[0];
                     PlayerPrefs.SetString(avatarConfigKey, config);
@@ -90,7 +90,7 @@ namespace Zensatra.JalnoRel.Components {
             // conversion below throws.
             Config = data;
             AvatarFactory.Blueprint blueprint = ConvertToBlueprint(data);
-            Avatars.Avatars.Local.SetModel(Protocol.Proto.Avatar.ModelType.ConfigV1, new() {
+            Avatars.Avatars.Local.SetModel(Protocol.Proto.Avatar.ModelType.Blueprint, new() {
                 JsonConvert.SerializeObject(blueprint)
             });
         }

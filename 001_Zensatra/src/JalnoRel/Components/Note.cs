@@ -167,16 +167,16 @@ namespace Zensatra.JalnoRel.Components
          switch (noteData.font)
          {
             case "Source Sans Pro":
-               noteAssetdata.font = Protocol.Proto.NoteFont.SourceSansPro;
+               noteAssetdata.font = Protocol.Proto.NoteFont.NfSansserif;
                break;
             case "Source Serif Pro":
-               noteAssetdata.font = Protocol.Proto.NoteFont.SourceSerifPro;
+               noteAssetdata.font = Protocol.Proto.NoteFont.NfSerif;
                break;
             case "Sriracha":
-               noteAssetdata.font = Protocol.Proto.NoteFont.Sriracha;
+               noteAssetdata.font = Protocol.Proto.NoteFont.NfHandwritten;
                break;
             default:
-               noteAssetdata.font = Protocol.Proto.NoteFont.SourceSansPro;
+               noteAssetdata.font = Protocol.Proto.NoteFont.NfSansserif;
                break;
          }
          noteAssetdata.fontSize = noteData.fontSize;
@@ -190,42 +190,42 @@ namespace Zensatra.JalnoRel.Components
          switch (noteData.alignment)
          {
             case "TopLeft":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.TopLeft;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaTopleft;
                break;
 
             case "Top":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.Top;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaTop;
                break;
 
             case "TopRight":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.TopRight;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaTopright;
                break;
 
             case "Left":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.Left;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaLeft;
                break;
 
             case "Center":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.Center;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaCenter;
                break;
 
             case "Right":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.Right;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaRight;
                break;
 
             case "BottomLeft":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.BottomLeft;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaBottomleft;
                break;
 
             case "Bottom":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.Bottom;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaBottom;
                break;
 
             case "BottomRight":
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.BottomRight;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaBottomright;
                break;
             default:
-               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.TopLeft;
+               noteAssetdata.alignment = Protocol.Proto.NoteAlignment.NaTopleft;
                break;
          }
          noteAssetdata.content = noteText;

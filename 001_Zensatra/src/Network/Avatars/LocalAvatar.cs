@@ -349,12 +349,12 @@ namespace Zensatra.Network.Avatars
             switch (@event.Tool.EventType)
             {
                 // Off/On tool events should be sent reliably to all clients
-                case Avatar.ToolEventType.Off:
-                case Avatar.ToolEventType.On:
+                case Avatar.ToolEventType.Hide:
+                case Avatar.ToolEventType.Show:
                     SendEventReliable(type, bodyPart, @event);
                     break;
                 // Stay tool events are temporal and should be sent unreliably
-                case Avatar.ToolEventType.Stay:
+                case Avatar.ToolEventType.Update:
                     SendEventUnreliable(type, bodyPart, @event);
                     break;
                 default:

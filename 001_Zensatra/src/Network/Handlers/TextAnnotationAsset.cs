@@ -210,9 +210,9 @@ namespace Zensatra.Network.Handlers
 
         public void SetText(NoteAssetData noteData) {
             switch (noteData.font) {
-                case NoteFont.Sans: Label.font = sansFontAsset; break;
-                case NoteFont.Serif: Label.font = serifFontAsset; break;
-                case NoteFont.Handwritten: Label.font = handwrittenFontAsset; break;
+                case NoteFont.NfSansserif: Label.font = sansFontAsset; break;
+                case NoteFont.NfSerif: Label.font = serifFontAsset; break;
+                case NoteFont.NfHandwritten: Label.font = handwrittenFontAsset; break;
                 default:  Label.font = sansFontAsset; break;
             }
 
@@ -280,32 +280,32 @@ namespace Zensatra.Network.Handlers
 
         private TextAlignmentOptions ParseAlignmentFromProto(NoteAlignment alignment) {
             switch (alignment) {
-                case NoteAlignment.TopLeft: return TextAlignmentOptions.TopLeft;
-                case NoteAlignment.TopCenter: return TextAlignmentOptions.Top;
-                case NoteAlignment.TopRight: return TextAlignmentOptions.TopRight;
-                case NoteAlignment.CenterLeft: return TextAlignmentOptions.Left;
-                case NoteAlignment.CenterCenter: return TextAlignmentOptions.Center;
-                case NoteAlignment.CenterRight: return TextAlignmentOptions.Right;
-                case NoteAlignment.BottomLeft: return TextAlignmentOptions.BottomLeft;
-                case NoteAlignment.BottomCenter: return TextAlignmentOptions.Bottom;
-                case NoteAlignment.BottomRight: return TextAlignmentOptions.BottomRight;
+                case NoteAlignment.NaTopleft: return TextAlignmentOptions.TopLeft;
+                case NoteAlignment.NaTop: return TextAlignmentOptions.Top;
+                case NoteAlignment.NaTopright: return TextAlignmentOptions.TopRight;
+                case NoteAlignment.NaLeft: return TextAlignmentOptions.Left;
+                case NoteAlignment.NaCenter: return TextAlignmentOptions.Center;
+                case NoteAlignment.NaRight: return TextAlignmentOptions.Right;
+                case NoteAlignment.NaBottomleft: return TextAlignmentOptions.BottomLeft;
+                case NoteAlignment.NaBottom: return TextAlignmentOptions.Bottom;
+                case NoteAlignment.NaBottomright: return TextAlignmentOptions.BottomRight;
             }
             // Unmapped values fall back to top-left in both directions.
             return TextAlignmentOptions.TopLeft;
         }
         private NoteAlignment ParseAlignmentToProto() {
             switch (Label.alignment) {
-                case TextAlignmentOptions.TopLeft: return NoteAlignment.TopLeft;
-                case TextAlignmentOptions.Top: return NoteAlignment.TopCenter;
-                case TextAlignmentOptions.TopRight: return NoteAlignment.TopRight;
-                case TextAlignmentOptions.Left: return NoteAlignment.CenterLeft;
-                case TextAlignmentOptions.Center: return NoteAlignment.CenterCenter;
-                case TextAlignmentOptions.Right: return NoteAlignment.CenterRight;
-                case TextAlignmentOptions.BottomLeft: return NoteAlignment.BottomLeft;
-                case TextAlignmentOptions.Bottom: return NoteAlignment.BottomCenter;
-                case TextAlignmentOptions.BottomRight: return NoteAlignment.BottomRight;
+                case TextAlignmentOptions.TopLeft: return NoteAlignment.NaTopleft;
+                case TextAlignmentOptions.Top: return NoteAlignment.NaTop;
+                case TextAlignmentOptions.TopRight: return NoteAlignment.NaTopright;
+                case TextAlignmentOptions.Left: return NoteAlignment.NaLeft;
+                case TextAlignmentOptions.Center: return NoteAlignment.NaCenter;
+                case TextAlignmentOptions.Right: return NoteAlignment.NaRight;
+                case TextAlignmentOptions.BottomLeft: return NoteAlignment.NaBottomleft;
+                case TextAlignmentOptions.Bottom: return NoteAlignment.NaBottom;
+                case TextAlignmentOptions.BottomRight: return NoteAlignment.NaBottomright;
             }
-            return NoteAlignment.TopLeft;
+            return NoteAlignment.NaTopleft;
         }
 
         //We can't use built-in filename-based font dictionary because it doesn't work on builds. So we're doing this hackery instead :D
@@ -320,11 +320,11 @@ namespace Zensatra.Network.Handlers
             // The indexer throws KeyNotFoundException when the label uses a font not in the
             // dictionary.
             switch (fontDictionary[Label.font]) {
-                case SansFontString: return NoteFont.Sans;
-                case SerifFontString: return NoteFont.Serif;
-                case HandWrittenFontString: return NoteFont.Handwritten;
+                case SansFontString: return NoteFont.NfSansserif;
+                case SerifFontString: return NoteFont.NfSerif;
+                case HandWrittenFontString: return NoteFont.NfHandwritten;
             }
-            return NoteFont.Sans;
+            return NoteFont.NfSansserif;
         }
     }
 }

@@ -173,7 +173,7 @@ namespace Zensatra.Tools.VR
         private void Awake()
         {
             // Store controller instances
-            if (bodyPart == BodyPart.LeftWrist)
+            if (bodyPart == BodyPart.LeftHand)
             {
                 instances[LEFT_CONTROLLER_ID] = this;
             }
@@ -306,7 +306,7 @@ namespace Zensatra.Tools.VR
             {
                 // Making a fist cancels the beam; otherwise the hand is held in the pointing
                 // gesture for as long as the beam stays up.
-                if (HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftWrist))
+                if (HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftHand))
                 {
                     DeactivateTeleportBeam();
                 }
@@ -353,7 +353,7 @@ namespace Zensatra.Tools.VR
         private void UpdateTabletNavigation()
         {
             // Ensure we're hovering a tablet and not a 3D object
-            if (!tabletNavigationEnabled || HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftWrist))
+            if (!tabletNavigationEnabled || HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftHand))
             {
                 return;
             }
@@ -394,7 +394,7 @@ namespace Zensatra.Tools.VR
             {
                 OnScroll?.Invoke(
                     axisValue * axisMultiplier * TabletScrollFactor * Time.deltaTime,
-                    bodyPart == BodyPart.LeftWrist
+                    bodyPart == BodyPart.LeftHand
                 );
             }
         }
@@ -409,7 +409,7 @@ namespace Zensatra.Tools.VR
                 {
                     SnapTurn(events.Horizontal > 0);
                 }
-                else if (HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftWrist) == false)
+                else if (HeuristicUtils.IsVRControllerInFist(bodyPart == BodyPart.LeftHand) == false)
                 {
                     ActivateTeleportBeam();
                 }

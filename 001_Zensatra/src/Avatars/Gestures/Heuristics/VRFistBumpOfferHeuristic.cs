@@ -81,7 +81,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
 
             // Every call is gated by the pre-offer test; without a visible hand in a fist the
             // heuristic stops instead of continuing.
-            if (VRFistBumpPreOfferHeuristic.Execute(handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft) == false)
+            if (VRFistBumpPreOfferHeuristic.Execute(handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand) == false)
                 return HeuristicResult.Stop();
 
             if (responses != null)
@@ -92,7 +92,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
                         // The remote gesture name's suffix picks the hand to bump: a name ending
                         // in "R" means the remote right hand, and anything else means the left.
                         var remoteBodyPart =
-                            remoteGesture.EndsWith("R") ? Zensatra.Protocol.Proto.Avatar.BodyPart.HandRight : Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft;
+                            remoteGesture.EndsWith("R") ? Zensatra.Protocol.Proto.Avatar.BodyPart.RightHand : Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand;
 
                         if (ZensatraManager<RemoteClients>.Instance.Clients.TryGetValue(clientId, out var target))
                         {

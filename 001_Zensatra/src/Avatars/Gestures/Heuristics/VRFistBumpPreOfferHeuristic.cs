@@ -15,7 +15,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
 
         public override HeuristicResult Execute()
         {
-            if (Execute(handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft))
+            if (Execute(handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand))
             {
                 return HeuristicResult.Play(offerGestureName);
             }

@@ -29,7 +29,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
             
             // Reads the stored palm position for the configured hand, to compare with the point
             // where the handshake started.
-            var localPalm = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft
+            var localPalm = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand
                 ? AvatarLODSystem.LocalLeftPalmPosition
                 : AvatarLODSystem.LocalRightPalmPosition;
 

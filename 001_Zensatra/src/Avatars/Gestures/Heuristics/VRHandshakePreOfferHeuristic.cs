@@ -48,7 +48,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
             // was not found.
             VRHandshakeHeuristicData.LocalPalm = palm;
 
-            bool isUsingLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft;
+            bool isUsingLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand;
             // Palm facing test: the dot of the palm forward with up must lie in (lower, upper]. At
             // the defaults that is roughly between 143 and 53 degrees from up.
             if (Execute(isUsingLeftHand, VRHandshakeHeuristicData.LocalPalm.forward, lowerPalmThreshold, upperPalmThreshold) == false)

@@ -40,7 +40,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
         
         public override HeuristicResult Execute()
         {
-            var isLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft;
+            var isLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand;
             
             if (avatar != Avatars.Local)
             {

@@ -37,7 +37,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
                 UpdateHand(avatar, handedness, ref palm);
             }
 
-            bool isLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.HandLeft;
+            bool isLeftHand = handedness == Zensatra.Protocol.Proto.Avatar.BodyPart.LeftHand;
             if (Execute(isLeftHand, palm.forward, palm.up, palm.right, maxTiltDeviation, maxRollDeviation))
             {
                 return HeuristicResult.Play(offerGestureName);

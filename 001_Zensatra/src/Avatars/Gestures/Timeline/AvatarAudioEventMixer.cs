@@ -43,7 +43,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                 // Body parts outside these four cases leave the result null.
                 switch (BodyPart)
                 {
-                    case Protocol.Proto.Avatar.BodyPart.AvatarRoot:
+                    case Protocol.Proto.Avatar.BodyPart.Root:
                         value = rig.Root.gameObject;
                         break;
                     case Protocol.Proto.Avatar.BodyPart.Head:

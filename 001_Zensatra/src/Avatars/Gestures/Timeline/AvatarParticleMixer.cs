@@ -41,7 +41,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
 
                 switch (BodyPart)
                 {
-                    case Protocol.Proto.Avatar.BodyPart.AvatarRoot:
+                    case Protocol.Proto.Avatar.BodyPart.Root:
                         value = rig.Root.gameObject;
                         break;
                     case Protocol.Proto.Avatar.BodyPart.Head:

@@ -45,7 +45,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
 
                 switch (bodyPart)
                 {
-                    case Proto.Avatar.BodyPart.AvatarRoot:
+                    case Proto.Avatar.BodyPart.Root:
                         value = input.Root;
                         break;
                     case Proto.Avatar.BodyPart.Head:
@@ -91,7 +91,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
 
             bodyPartTransform = GetBodyPartTransform(BodyPart);
             head = GetBodyPartTransform(Proto.Avatar.BodyPart.Head);
-            root = GetBodyPartTransform(Proto.Avatar.BodyPart.AvatarRoot);
+            root = GetBodyPartTransform(Proto.Avatar.BodyPart.Root);
             // The parent is cached so constraint targets can be turned into the body part's local
             // space.
             parent = bodyPartTransform != null ? bodyPartTransform.parent : null;

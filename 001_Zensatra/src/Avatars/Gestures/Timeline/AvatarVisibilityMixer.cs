@@ -63,7 +63,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
             // clip at visibility 1 and weight 0.4 over a hidden start gives 0.4, so the part stays
             // hidden.
             targetAvatar?.SetEvent(
-                Proto.Avatar.EventType.Visilibity,
+                Proto.Avatar.EventType.Visibility,
                 BodyPart,
                 new Proto.Avatar.Event
                 {

@@ -63,7 +63,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
             if (!targetIsLocal)
             {
                 targetAvatar?.SetEvent(
-                    Protocol.Proto.Avatar.EventType.HandGesture,
+                    Protocol.Proto.Avatar.EventType.Handgesture,
                     bodyPart,
                     new Protocol.Proto.Avatar.Event
                     {

@@ -87,7 +87,6 @@ namespace Zensatra.Systems
         {
             SessionClient.Instance.OnReady(() =>
             {
-                SessionClient.Instance.ListenUnreliable(Protocol.Message.Avatar.IKPacket, inboundRawMessages.Add);
             }, true);
         }
 

@@ -1,5 +1,6 @@
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

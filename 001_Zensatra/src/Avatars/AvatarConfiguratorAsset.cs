@@ -1,6 +1,7 @@
 using System;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Material = UnityEngine.Material;
 
 namespace Zensatra.Avatars
 {

@@ -4,6 +4,8 @@ using Zensatra.Audio;
 using Zensatra.Avatars.Behaviours;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars
 {

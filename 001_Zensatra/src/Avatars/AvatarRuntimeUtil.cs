@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

@@ -5,6 +5,7 @@ using Zensatra.Avatars.Behaviours;
 using Zensatra.Protocol.Proto;
 using Newtonsoft.Json;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

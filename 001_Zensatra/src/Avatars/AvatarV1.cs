@@ -4,6 +4,7 @@ using Zensatra.Protocol.Proto;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Serialization;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

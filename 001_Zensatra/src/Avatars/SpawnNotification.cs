@@ -4,6 +4,7 @@ using Zensatra.Network.Handlers;
 using Zensatra.Managers;
 using Zensatra.Audio.Events;
 using Zensatra.Protocol.Proto;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars
 {

@@ -6,6 +6,8 @@ using Zensatra.Systems;
 using Zensatra.Utils;
 using UnityEngine;
 using Avatar = Zensatra.Protocol.Proto.Avatar;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Input
 {

@@ -4,6 +4,7 @@ using Zensatra.Utils;
 using Zensatra.Platforms;
 using Zensatra.JalnoRel.UI;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Input
 {

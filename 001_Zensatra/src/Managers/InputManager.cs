@@ -2,6 +2,8 @@ using Zensatra.Avatars;
 using Zensatra.Input;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Managers
 {

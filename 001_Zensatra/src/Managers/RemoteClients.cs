@@ -19,6 +19,7 @@ using Avatar = Zensatra.Avatars.Avatar;
 using ProtoAvatar = Zensatra.Protocol.Proto.Avatar;
 using AvatarMessage = Zensatra.Protocol.Message.Avatar;
 using InputMessage = Zensatra.Protocol.Message.Input;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Managers
 {

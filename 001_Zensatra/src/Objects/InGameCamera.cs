@@ -7,6 +7,7 @@ using TMPro;
 using Zensatra.Avatars;
 using Zensatra.Protocol.Proto;
 using Avatar = Zensatra.Protocol.Proto.Avatar;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Objects
 {

@@ -17,6 +17,7 @@ using Zensatra.Managers;
 using System.Collections;
 using Zensatra.JalnoRel.Components;
 using UnityEngine.Profiling;
+using Camera = UnityEngine.Camera;
 
 namespace Zensatra.Objects
 {

@@ -14,6 +14,8 @@ using UnityEngine;
 using Avatar = Zensatra.Avatars.Avatar;
 using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
 using Debug = UnityEngine.Debug;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Systems {
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Zensatra.Cameras;
 using Zensatra.Protocol.Proto;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Avatars.Utils
 {

@@ -6,6 +6,7 @@ using Zensatra.Objects;
 using Zensatra.Platforms;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 
 namespace Zensatra.JalnoRel.Components

@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
 using Vuplex.WebView;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.JalnoRel.Components
 {

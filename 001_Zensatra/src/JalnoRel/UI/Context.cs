@@ -13,6 +13,9 @@ using Zensatra.Protocol.Proto;
 using Zensatra.Utils;
 using Zensatra.JalnoRel.Components;
 using Zensatra.Protocol.Proto.JalnoRel;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
+using WebView = Zensatra.Media.Objects.WebView;
 
 namespace Zensatra.JalnoRel.UI
 {

@@ -19,6 +19,9 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;
 using Vuplex.WebView;
+using Material = UnityEngine.Material;
+using Transform = UnityEngine.Transform;
+using WebView = Zensatra.Media.Objects.WebView;
 
 namespace Zensatra.JalnoRel.UI
 {

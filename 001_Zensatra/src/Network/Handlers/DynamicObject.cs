@@ -12,6 +12,7 @@ using Zensatra.Logging;
 using Zensatra.Objects;
 using Zensatra.JalnoRel.Components;
 using Zensatra.JalnoRel.ContextMenu;
+using Transform = UnityEngine.Transform;
 
 #nullable enable
 namespace Zensatra.Network.Handlers

@@ -5,6 +5,7 @@ using Zensatra.Protocol;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using Transform = UnityEngine.Transform;
 
 namespace Zensatra.Network.Handlers
 {

@@ -10,6 +10,7 @@ using Zensatra.UI;
 using Zensatra.Utils;
 using TMPro;
 using UnityEngine;
+using Material = UnityEngine.Material;
 
 namespace Zensatra.Network.Handlers
 {

@@ -16,6 +16,7 @@ using UnityEngine;
 using UnityEngine.Jobs;
 using Proto = Zensatra.Protocol.Proto;
 using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Network.Managers {
 	/// <summary>

@@ -8,6 +8,8 @@ using UnityEngine;
 using System.Linq;
 using Avatar = Zensatra.Avatars.Avatar;
 using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Systems.IK
 {

@@ -9,6 +9,8 @@ using Zensatra.Protocol.Proto;
 using UnityEngine;
 using Avatar = Zensatra.Avatars.Avatar;
 using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Systems.Utils
 {

@@ -3,6 +3,8 @@ using Zensatra.Managers;
 using Zensatra.Protocol.Proto;
 using Zensatra.Systems.Avatar;
 using UnityEngine;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars.Gestures.Heuristics
 {

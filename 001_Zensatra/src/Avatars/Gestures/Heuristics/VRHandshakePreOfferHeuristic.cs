@@ -4,6 +4,8 @@ using Zensatra.Managers;
 using Zensatra.Protocol.Proto;
 using Zensatra.Systems;
 using Zensatra.Systems.Avatar;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars.Gestures.Heuristics
 {

@@ -6,6 +6,8 @@ using UnityEngine;
 using UnityInput = UnityEngine.Input;
 using UnityEngine.Serialization;
 using UnityEngine.XR.Interaction.Toolkit;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars.Gestures.Heuristics
 {

@@ -7,6 +7,8 @@ using Zensatra.Systems.Avatar;
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.XR.Interaction.Toolkit;
+using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars.Gestures.Heuristics
 {

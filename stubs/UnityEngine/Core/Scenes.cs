@@ -1,0 +1,120 @@
+// Stand-in for the Unity engine's scene management: a scene is a name (EngineLoop.BuildScenes gives build indices,
+// EngineLoop.SceneBuilders creates a scene's objects). Written from this program's calls only.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public struct Scene : IEquatable<Scene>
+    {
+        readonly int h;
+        internal Scene(int handle) => h = handle;
+        SceneManager.Info I => SceneManager.scenes.TryGetValue(h, out var i) ? i : null;
+        public int handle => h;
+        public string name => I?.name;
+        public string path => I == null ? "" : "Assets/Scenes/" + I.name + ".unity";
+        public int buildIndex => I?.buildIndex ?? -1;
+        public bool isLoaded => I?.loaded ?? false;
+        public bool IsValid() => I != null;
+        public int rootCount => Roots().Count();
+        IEnumerable<GameObject> Roots() { var me = h; return EngineLoop.objects.Where(g => !g.destroyed && g.transform.parentTr == null && g.sceneHandle == me); }
+        public GameObject[] GetRootGameObjects() => Roots().ToArray();
+        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(Roots()); }
+        public static bool operator ==(Scene a, Scene b) => a.h == b.h;
+        public static bool operator !=(Scene a, Scene b) => a.h != b.h;
+        public bool Equals(Scene o) => h == o.h;
+        public override bool Equals(object o) => o is Scene s && s.h == h;
+        public override int GetHashCode() => h;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class Info { public string name; public int buildIndex; public bool loaded; }
+        internal static readonly Dictionary<int, Info> scenes = new Dictionary<int, Info> { [DontDestroyHandle] = new Info { name = "DontDestroyOnLoad", buildIndex = -1, loaded = true } };
+        internal const int DontDestroyHandle = -1;
+        static int nextHandle = 1, activeHandle, loadingHandle;
+        internal static int ActiveHandle => loadingHandle != 0 ? loadingHandle : activeHandle;
+        static readonly List<(string name, LoadSceneMode mode, AsyncOperation op)> pending = new List<(string, LoadSceneMode, AsyncOperation)>();
+
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+        public static int sceneCount => scenes.Count(s => s.Key != DontDestroyHandle && s.Value.loaded);
+        public static int sceneCountInBuildSettings => EngineLoop.BuildScenes.Count;
+        public static Scene GetActiveScene() => new Scene(activeHandle);
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.isLoaded || scene.handle == DontDestroyHandle) return false;
+            var old = GetActiveScene(); activeHandle = scene.handle; if (old != scene) activeSceneChanged?.Invoke(old, scene); return true;
+        }
+        public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => s.Key != DontDestroyHandle && s.Value.loaded).Select(s => s.Key).ElementAtOrDefault(index));
+        public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.Value.loaded && s.Value.name == name).Key);
+        public static Scene GetSceneByBuildIndex(int index) => new Scene(scenes.FirstOrDefault(s => s.Value.loaded && s.Value.buildIndex == index).Key);
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null && scene.isLoaded) go.sceneHandle = scene.handle; }
+        public static Scene CreateScene(string sceneName)
+        {
+            var h = nextHandle++; scenes[h] = new Info { name = sceneName, buildIndex = -1, loaded = true }; return new Scene(h);
+        }
+
+        static string Resolve(string name)
+        {
+            if (name == null) return null;
+            var n = name.Contains('/') ? name.Substring(name.LastIndexOf('/') + 1) : name;
+            if (n.EndsWith(".unity")) n = n.Substring(0, n.Length - 6);
+            return EngineLoop.BuildScenes.Contains(n) || EngineLoop.SceneBuilders.ContainsKey(n) ? n : null;
+        }
+        static string ByIndex(int i) => i >= 0 && i < EngineLoop.BuildScenes.Count ? EngineLoop.BuildScenes[i] : null;
+        static AsyncOperation Queue(string name, string asked, LoadSceneMode mode)
+        {
+            if (name == null) { Debug.LogError($"Scene '{asked}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded."); return null; }
+            var op = new AsyncOperation(); pending.Add((name, mode, op)); return op;
+        }
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(Resolve(sceneName), sceneName, mode);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(ByIndex(sceneBuildIndex), "#" + sceneBuildIndex, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(Resolve(sceneName), sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(ByIndex(sceneBuildIndex), "#" + sceneBuildIndex, mode);
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            if (!scene.isLoaded || sceneCount <= 1) { Debug.LogWarning("Unloading the last loaded scene or an invalid scene is not supported."); return null; }
+            Unload(scene.handle); var op = new AsyncOperation(); op.Complete(); return op;
+        }
+
+        static void Unload(int h)
+        {
+            foreach (var g in EngineLoop.objects.Where(g => g.transform.parentTr == null && g.sceneHandle == h).ToArray()) if (!g.destroyed) EngineLoop.DestroyNow(g);
+            scenes[h].loaded = false; var s = new Scene(h);
+            sceneUnloaded?.Invoke(s); scenes.Remove(h);
+            if (activeHandle == h) { activeHandle = scenes.Keys.FirstOrDefault(k => k != DontDestroyHandle); }
+        }
+        internal static void ProcessPending()
+        {
+            foreach (var p in pending.ToArray())
+            {
+                if (p.op.progressValue < 0.9f) { p.op.progressValue = 0.9f; continue; }
+                if (!p.op.allowSceneActivation) continue;
+                pending.Remove(p); LoadNow(p.name, p.mode); p.op.Complete();
+            }
+        }
+        internal static Scene LoadNow(string name, LoadSceneMode mode)
+        {
+            var old = GetActiveScene();
+            if (mode == LoadSceneMode.Single) foreach (var h in scenes.Keys.Where(k => k != DontDestroyHandle).ToArray()) Unload(h);
+            var nh = nextHandle++; scenes[nh] = new Info { name = name, buildIndex = EngineLoop.BuildScenes.IndexOf(name), loaded = true };
+            var scene = new Scene(nh);
+            if (mode == LoadSceneMode.Single || activeHandle == 0) activeHandle = nh;
+            Time.levelLoadTime = Time.time;
+            loadingHandle = nh;
+            try { if (EngineLoop.SceneBuilders.TryGetValue(name, out var build)) build(scene); }
+            catch (Exception e) { Debug.LogException(e); }
+            finally { loadingHandle = 0; }
+            sceneLoaded?.Invoke(scene, mode);
+            if (activeHandle == nh && old != scene) activeSceneChanged?.Invoke(old, scene);
+            return scene;
+        }
+    }
+}

@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 
 namespace Zensatra.Network
 {
-    public class WebSocketServer
+    public partial class WebSocketServer
     {
         public readonly List<WebSocketSession> Clients = new List<WebSocketSession>();
 

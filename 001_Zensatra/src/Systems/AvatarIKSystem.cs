@@ -87,6 +87,7 @@ namespace Zensatra.Systems
         {
             SessionClient.Instance.OnReady(() =>
             {
+                SessionClient.Instance.ListenUnreliable(Protocol.Message.Avatar.IKPacket, message => inboundRawMessages.Add(message));
             }, true);
         }
 

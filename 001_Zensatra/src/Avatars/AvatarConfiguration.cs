@@ -1,6 +1,5 @@
 using System;
 using Zensatra;
-using Zensatra.Avatars.Locomotion;
 using UnityEngine;
 
 namespace Zensatra.Avatars

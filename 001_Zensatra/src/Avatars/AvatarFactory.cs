@@ -6,7 +6,6 @@ using System.Linq;
 using Zensatra.Avatars.Behaviours;
 using Zensatra.Managers;
 using Zensatra.Protocol.Proto;
-using Zensatra.Utility;
 using HighlightPlus;
 using Newtonsoft.Json;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Zensatra.Avatars;
-using Zensatra.Components;
 using Zensatra.Managers;
 using Zensatra.Protocol.Proto;
 using Zensatra.Utils;

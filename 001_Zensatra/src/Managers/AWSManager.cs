@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using Zensatra.RTC.Unity;
 using MimeTypes;
 using UnityEngine;
 using UnityEngine.Networking;

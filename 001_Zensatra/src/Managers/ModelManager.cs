@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Zensatra.Audio.Events;
-using Zensatra.Framework.Interface.Unified;
 using Zensatra.Objects;
 using Zensatra.Tools;
 using Zensatra.UI;

@@ -1,7 +1,6 @@
 namespace Zensatra.Managers
 {
     using Zensatra.Collections;
-    using Zensatra.Managers.Session;
     using Zensatra.Protocol.Proto;
     using System.Security.Cryptography;
     using UnityEngine;

@@ -1,10 +1,8 @@
 namespace Zensatra.Managers
 {
     using System;
-    using Zensatra.Managers.Session;
     using Newtonsoft.Json;
     using LightBuzz.BackgroundProcessing;
-    using Zensatra.Parsing;
     
     // struct that contains a path and data, smae as in proto
     public struct StoreBufferElement

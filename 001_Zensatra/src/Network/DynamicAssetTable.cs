@@ -1,4 +1,3 @@
-using Zensatra.Model;
 using Zensatra.Network.Handlers;
 using Zensatra.Utils;
 using System.Collections.Generic;

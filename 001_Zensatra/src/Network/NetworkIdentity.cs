@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Zensatra.Protocol.Proto;
 using Zensatra.Protocol;
-using Zensatra.Logging;
 using AOT;
 using System;
 

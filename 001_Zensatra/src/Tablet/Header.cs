@@ -1,4 +1,3 @@
-using Zensatra.Extensions;
 using Zensatra.Interfaces;
 
 using TMPro;

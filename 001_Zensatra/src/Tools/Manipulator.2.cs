@@ -1,7 +1,6 @@
 namespace Zensatra.Tools
 {
     using Zensatra.Input;
-    using Zensatra.Input.Extensions;
     using Zensatra.Managers;
     using Zensatra.Tools.VR;
     using UnityEngine;

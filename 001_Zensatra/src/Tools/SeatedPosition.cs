@@ -7,7 +7,6 @@ using Zensatra.Interfaces;
 using Zensatra.Managers;
 using Zensatra.Network;
 using Zensatra.Protocol;
-using Zensatra.Tools.Animation;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -1,7 +1,5 @@
-using Zensatra.Extensions;
 using Zensatra.Network;
 using Zensatra.Protocol.Proto;
-using Zensatra.Unsafe;
 using RenderHeads.Media.AVProVideo;
 using System;
 using System.Collections;

@@ -4,7 +4,6 @@ using Zensatra.JalnoRel.UI;
 using Zensatra.Managers;
 using Zensatra.Network.Handlers;
 using Zensatra.Network.Managers;
-using Zensatra.Network.Networking;
 using Zensatra.Utils;
 using UnityEngine;
 

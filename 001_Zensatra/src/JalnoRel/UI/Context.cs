@@ -12,7 +12,6 @@ using Zensatra.Platforms;
 using Zensatra.Protocol.Proto;
 using Zensatra.Utils;
 using Zensatra.JalnoRel.Components;
-using Zensatra.Protocol.Proto.JalnoRel;
 
 namespace Zensatra.JalnoRel.UI
 {

@@ -4,7 +4,6 @@ using Vuplex.WebView;
 
 using Zensatra.Browser;
 using Zensatra.Managers;
-using Zensatra.JalnoRel.User;
 using Zensatra.Tools;
 using Zensatra.Network;
 using Zensatra.Network.Handlers;

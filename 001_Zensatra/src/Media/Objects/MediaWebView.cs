@@ -1,11 +1,9 @@
 using Zensatra.Audio;
 using Zensatra.Interfaces;
 using Zensatra.Managers;
-using Zensatra.Network.Extensions;
 using Zensatra.Network.Handlers;
 using Zensatra.Protocol;
 using Zensatra.Protocol.Proto;
-using Zensatra.Proto;
 using SFB;
 using Zensatra.MessageQueue.Proto;
 using Vuplex.WebView;

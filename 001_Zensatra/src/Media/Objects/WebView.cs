@@ -10,7 +10,6 @@ using Zensatra.Systems.Browser;
 using Zensatra.Tools.VR;
 using Zensatra.Utils;
 using Vuplex.WebView;
-using Logger = Zensatra.Utils.Logger;
 
 namespace Zensatra.Media.Objects
 {

@@ -7,10 +7,8 @@ using System.Linq;
 using System.Text;
 using Zensatra.Network.Managers;
 using Zensatra.Interfaces;
-using Zensatra.Logging;
 using Zensatra.Objects;
 using Zensatra.JalnoRel.Components;
-using Zensatra.JalnoRel.ContextMenu;
 
 #nullable enable
 namespace Zensatra.Network.Handlers

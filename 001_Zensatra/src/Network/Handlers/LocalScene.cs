@@ -7,7 +7,6 @@ using Zensatra.Protocol;
 using Zensatra.Protocol.Proto;
 using Zensatra.UI;
 using UnityEngine;
-using Logger = Zensatra.Logging.Logger;
 
 namespace Zensatra.Network.Handlers
 {

@@ -10,7 +10,6 @@ using Zensatra.Managers;
 using Zensatra.MessageQueue;
 using Zensatra.Network;
 using Zensatra.Protocol.Proto.Avatar;
-using Zensatra.Serialization;
 using Google.Protobuf;
 using SpeechGraphics;
 using Unity.Burst;

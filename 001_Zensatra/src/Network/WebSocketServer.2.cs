@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Zensatra.Network
 {
     public partial class WebSocketServer
@@ -16,7 +18,7 @@ namespace Zensatra.Network
             this.userName = userName;
             this.password = password;
             acceptOnce = !continuousAccept;
-            Listen(null, null, true, true);
+            Listen((MemoryStream)null, null, true, true);
         }
     }
 }

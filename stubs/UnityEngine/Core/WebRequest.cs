@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UnityEngine.Networking (UnityWebRequest, download and upload handlers) over HttpClient,
+// Stand-in for the Unity engine's UnityEngine.Networking (UnityWebRequest, download and upload handlers) and WWW over HttpClient,
 // written from this program's calls only.
 using System;
 using System.Collections.Generic;
@@ -84,10 +84,10 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
         public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
         public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
-        public static UnityWebRequest PostWwwForm(string uri, string form)
+        public static UnityWebRequest PostWwwForm(string url, string postData)
         {
-            var esc = string.Join("&", (form ?? "").Split('&').Select(p => string.Join("=", p.Split('=').Select(Uri.EscapeDataString))));
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(esc)) { contentType = "application/x-www-form-urlencoded" });
+            var esc = string.Join("&", (postData ?? "").Split('&').Select(p => string.Join("=", p.Split('=').Select(Uri.EscapeDataString))));
+            return new UnityWebRequest(url, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(esc)) { contentType = "application/x-www-form-urlencoded" });
         }
         public static UnityWebRequest Post(string uri, string postData, string contentType) =>
             new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
@@ -116,6 +116,13 @@ namespace UnityEngine.Networking
         {
             try
             {
+                if (url != null && (url.StartsWith("file://") || Path.IsPathRooted(url)))
+                {
+                    var p = url.StartsWith("file://") ? new Uri(url).LocalPath : url;
+                    if (!File.Exists(p)) { res = Result.ConnectionError; error = "Cannot connect to destination host"; return; }
+                    var fb = await File.ReadAllBytesAsync(p, cts.Token); responseCode = 200; downloadedBytes = (ulong)fb.Length;
+                    downloadHandler?.Receive(fb); res = Result.Success; return;
+                }
                 var req = new HttpRequestMessage(new HttpMethod(method), url);
                 var body = uploadHandler is UploadHandlerFile uf ? await File.ReadAllBytesAsync(uf.path) : uploadHandler?.payload;
                 if (uploadHandler != null)
@@ -149,5 +156,18 @@ namespace UnityEngine.Networking
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
             if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
         }
+    }
+}
+namespace UnityEngine
+{
+    public class WWW : IDisposable
+    {
+        readonly Networking.UnityWebRequest request;
+        public WWW(string url) { request = Networking.UnityWebRequest.Get(url); request.SendWebRequest(); }
+        public bool isDone => request.isDone;
+        public string error => request.isDone ? request.error : null;
+        public byte[] bytes => request.downloadHandler.data;
+        public string text => request.downloadHandler.text;
+        public void Dispose() => request.Dispose();
     }
 }

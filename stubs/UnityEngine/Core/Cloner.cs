@@ -27,7 +27,7 @@ namespace UnityEngine
             foreach (var kv in map) if (kv.Key is Component sc && sc is not Transform) CopyFields(sc, (Component)kv.Value, map);
             var t = root.transform; var st = srcGo.transform;
             if (pos.HasValue) { t.SetParent(parent, false); t.position = pos.Value; t.rotation = rot.Value; }
-            else if (parent != null && worldSpace) { t.SetParent(parent, false); t.position = st.position; t.rotation = st.rotation; }
+            else if (parent == null || worldSpace) { t.SetParent(parent, false); t.position = st.position; t.rotation = st.rotation; }
             else t.SetParent(parent, false);
             EngineLoop.ActivationChanged(new List<GameObject>(), EngineLoop.ActiveSet(root));
             return original is GameObject ? root : map[original];
@@ -63,7 +63,7 @@ namespace UnityEngine
                     else if (Serialized(f) && TryCopy(f.GetValue(src), f.FieldType, map, 0, out var v)) f.SetValue(dst, v);
                 }
         }
-        internal static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true));
+        internal static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true));
         static bool TryCopy(object v, Type type, Dictionary<Object, Object> map, int depth, out object r)
         {
             r = v;
@@ -83,7 +83,7 @@ namespace UnityEngine
                 foreach (var x in (IList)v) if (TryCopy(x, et, map, depth + 1, out var e)) n.Add(e); else return false;
                 r = n; return true;
             }
-            if (!type.IsSerializable || type.IsInterface || typeof(Delegate).IsAssignableFrom(type)) return false;
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || type.IsInterface || typeof(Delegate).IsAssignableFrom(type)) return false;
             if (type.IsValueType && EngineType(type)) return true;
             var c = RuntimeHelpers.GetUninitializedObject(v.GetType());
             v.GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(c, null);

@@ -209,7 +209,8 @@ namespace UnityEngine
         }
         internal static void ParentChanged(Transform t)
         {
-            foreach (var c in t.go.components.ToArray()) if (c.awoken) Message(c, "OnTransformParentChanged");
+            foreach (var c in t.go.components.ToArray()) if (c.awoken && !c.destroyed) Message(c, "OnTransformParentChanged");
+            foreach (var ch in t.children.ToArray()) ParentChanged(ch);
         }
         internal static int RootIndex(Transform t) => objects.Where(g => g.transform.parentTr == null && g.sceneHandle == t.go.sceneHandle).ToList().IndexOf(t.go);
 

@@ -62,7 +62,7 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && Supported(t.GetElementType()) && !t.GetElementType().IsArray;
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) { var e = t.GetGenericArguments()[0]; return Supported(e) && !e.IsArray; }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>)) return false;
-            return !t.IsAbstract && !t.IsInterface && !typeof(Delegate).IsAssignableFrom(t) && t.IsSerializable && !typeof(IDictionary).IsAssignableFrom(t);
+            return !t.IsAbstract && !t.IsInterface && !typeof(Delegate).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(IDictionary).IsAssignableFrom(t);
         }
 
         static void WriteObject(StringBuilder sb, object o, Type t, int depth)

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine's scene management: a scene is a name (EngineLoop.BuildScenes gives build indices,
-// EngineLoop.SceneBuilders creates a scene's objects). Written from this program's calls only.
+// Stand-in for the Unity engine's scene management: a scene is a name (any name loads, blank unless EngineLoop.SceneBuilders
+// creates its objects; EngineLoop.BuildScenes gives build indices). Written from this program's calls only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,7 +62,7 @@ namespace UnityEngine.SceneManagement
             if (name == null) return null;
             var n = name.Contains('/') ? name.Substring(name.LastIndexOf('/') + 1) : name;
             if (n.EndsWith(".unity")) n = n.Substring(0, n.Length - 6);
-            return EngineLoop.BuildScenes.Contains(n) || EngineLoop.SceneBuilders.ContainsKey(n) ? n : null;
+            return n.Length > 0 ? n : null;
         }
         static string ByIndex(int i) => i >= 0 && i < EngineLoop.BuildScenes.Count ? EngineLoop.BuildScenes[i] : null;
         static AsyncOperation Queue(string name, string asked, LoadSceneMode mode)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UnityEngine.Networking (UnityWebRequest, download and upload handlers) and WWW over HttpClient,
+// Stand-in for the Unity engine's UnityEngine.Networking (UnityWebRequest, download and upload handlers) over HttpClient,
 // written from this program's calls only.
 using System;
 using System.Collections.Generic;
@@ -156,18 +156,5 @@ namespace UnityEngine.Networking
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
             if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
         }
-    }
-}
-namespace UnityEngine
-{
-    public class WWW : IDisposable
-    {
-        readonly Networking.UnityWebRequest request;
-        public WWW(string url) { request = Networking.UnityWebRequest.Get(url); request.SendWebRequest(); }
-        public bool isDone => request.isDone;
-        public string error => request.isDone ? request.error : null;
-        public byte[] bytes => request.downloadHandler.data;
-        public string text => request.downloadHandler.text;
-        public void Dispose() => request.Dispose();
     }
 }

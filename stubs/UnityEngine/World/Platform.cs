@@ -1,0 +1,152 @@
+// Stand-in for the Unity engine's device and platform services (old Input, KeyCode, Screen,
+// Display, Cursor, QualitySettings, SystemInfo, GUIUtility, Gizmos, AssetBundle, WWW,
+// CrashReportHandler), written from this program's calls only. Devices are plain stand-ins:
+// no key, button or axis is pressed; the screen is a 1920x1080 window.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+namespace UnityEngine
+{
+    public enum CursorLockMode { None, Locked, Confined }
+    public enum BatteryStatus { Unknown, Charging, Discharging, NotCharging, Full }
+    public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum KeyCode
+    {
+        None = 0, Tab = 9, Escape = 27, Space = 32, Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, BackQuote = 96,
+        A = 97, C = 99, E = 101, I = 105, O = 111, P, R = 114, T = 116, U, V, X = 120, Y, Delete = 127,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F12 = 293, RightControl = 305, LeftControl
+    }
+    public static class Input
+    {
+        public static Vector3 mousePosition { get; internal set; }
+        public static string inputString { get; internal set; } = "";
+        public static bool GetKey(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => false;
+        public static float GetAxis(string axisName) => 0f;
+        public static bool GetButtonDown(string buttonName) => false;
+        public static bool GetButtonUp(string buttonName) => false;
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
+    }
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int refreshRate { get; set; }
+    }
+    public static class Screen
+    {
+        static Resolution current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        public static int width => current.width;
+        public static int height => current.height;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static Resolution currentResolution => current;
+        public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1920, height = 1080, refreshRate = 60 } };
+        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
+        {
+            current = new Resolution { width = width, height = height, refreshRate = preferredRefreshRate > 0 ? preferredRefreshRate : current.refreshRate };
+            fullScreen = fullscreen;
+        }
+    }
+    public class Display
+    {
+        // Multi-display mouse mapping is not supported here; zero says so, as on such platforms.
+        public static Vector3 RelativeMouseAt(Vector3 inputMouseCoordinates) => Vector3.zero;
+    }
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+    public static class QualitySettings
+    {
+        static int level = 2;
+        public static string[] names { get; } = { "Low", "Medium", "High" };
+        public static int vSyncCount { get; set; } = 1;
+        public static int GetQualityLevel() => level;
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { if (index >= 0 && index < names.Length) level = index; }
+    }
+    public static class SystemInfo
+    {
+        public static float batteryLevel => -1f;
+        public static BatteryStatus batteryStatus => BatteryStatus.Unknown;
+        public static string deviceModel => RuntimeInformation.OSDescription;
+        public static int maxTextureSize => 16384;
+    }
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+    public static class Gizmos
+    {
+        public static void DrawIcon(Vector3 center, string name) { }
+    }
+
+    // Asset bundles hold scenes and prefabs, none of which exist here: a bundle is a named file
+    // or byte block and gives no assets, so the callers' own fallbacks run.
+    public class AssetBundle : Object
+    {
+        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle { name = "memory" };
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path)
+        {
+            var r = new AssetBundleCreateRequest { assetBundle = File.Exists(path) ? new AssetBundle { name = Path.GetFileName(path) } : null };
+            if (r.assetBundle == null) Debug.LogError($"Unable to open archive file: {path}");
+            r.Complete(); return r;
+        }
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object { var r = new AssetBundleRequest(); r.Complete(); return r; }
+        public string[] GetAllScenePaths() => new string[0];
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+    public class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle { get; internal set; } }
+    public class AssetBundleRequest : ResourceRequest { }
+
+    // The old download class: local paths and file:// read from disk, http(s) through HttpClient.
+    public class WWW : IDisposable
+    {
+        public WWW(string url)
+        {
+            try
+            {
+                if (url.StartsWith("http://") || url.StartsWith("https://")) using (var c = new HttpClient()) bytes = c.GetByteArrayAsync(url).GetAwaiter().GetResult();
+                else bytes = File.ReadAllBytes(url.StartsWith("file://") ? new Uri(url).LocalPath : url);
+            }
+            catch (Exception e) { error = e.Message; bytes = new byte[0]; }
+        }
+        public bool isDone => true;
+        public string error { get; }
+        public byte[] bytes { get; }
+        public string text => System.Text.Encoding.UTF8.GetString(bytes);
+        public void Dispose() { }
+    }
+}
+namespace UnityEngine.CrashReportHandler
+{
+    public static class CrashReportHandler
+    {
+        static readonly Dictionary<string, string> metadata = new Dictionary<string, string>();
+        public static void SetUserMetadata(string key, string value) { lock (metadata) metadata[key] = value; }
+        public static string GetUserMetadata(string key) { lock (metadata) return metadata.TryGetValue(key, out var v) ? v : null; }
+    }
+}
+namespace UnityEngine.Profiling { }
+namespace UnityEngine.Animations { }
+namespace UnityEngine.Rendering
+{
+    // GPU readback completes at once (there is no GPU here).
+    public struct AsyncGPUReadbackRequest
+    {
+        public bool done { get; internal set; }
+        public bool hasError { get; internal set; }
+    }
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest RequestIntoNativeArray<T>(ref Unity.Collections.NativeArray<T> output, Texture src) where T : struct
+            => new AsyncGPUReadbackRequest { done = true, hasError = src == null };
+    }
+}

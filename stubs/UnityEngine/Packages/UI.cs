@@ -1,30 +1,127 @@
-// Stand-in for Unity's UGUI package (UnityEngine.UI) and the Canvas module, from this program's calls only.
+// Stand-in for Unity's UGUI package (UnityEngine.UI) and the Canvas module, written from this program's calls only.
+// Nothing is drawn or laid out: visual members hold their values; clicks, toggles and edits run their events.
 using System;
+using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public class Canvas : Behaviour { }
-    public class CanvasGroup : Behaviour { }
-    public class CanvasRenderer : Component { }
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
+        public float planeDistance { get; set; } = 100f;
+    }
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+    }
+    public class CanvasRenderer : Component
+    {
+        public bool cull { get; set; }
+    }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : UIBehaviour { }
+    public class Graphic : UIBehaviour
+    {
+        public virtual Color color { get; set; } = Color.white;
+        public virtual Material material { get; set; }
+        public RectTransform rectTransform => transform as RectTransform;
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
+    }
     public class MaskableGraphic : Graphic { }
-    public class Image : MaskableGraphic { }
-    public class RawImage : MaskableGraphic { }
-    public class Text : MaskableGraphic { }
-    public class Selectable : UIBehaviour { }
-    public class Button : Selectable { }
-    public class Toggle : Selectable { }
-    public class Slider : Selectable { }
-    public class Scrollbar : Selectable { public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom } }
-    public class InputField : Selectable { }
-    public class ScrollRect : UIBehaviour { }
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
+        float fill = 1f;
+    }
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+    public class Text : MaskableGraphic
+    {
+        public virtual string text { get; set; } = "";
+    }
+    public class Mask : UIBehaviour
+    {
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public bool IsInteractable() => interactable && isActiveAndEnabled;
+    }
+    public class Button : Selectable, IPointerClickHandler
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) onClick.Invoke();
+        }
+    }
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        public ToggleEvent onValueChanged = new ToggleEvent();
+        bool on;
+        public bool isOn { get => on; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+        void Set(bool value, bool notify)
+        {
+            if (on == value) return;
+            on = value;
+            if (notify) onValueChanged.Invoke(on);
+        }
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) isOn = !isOn;
+        }
+    }
+    public class Slider : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public Direction direction { get; set; }
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        float v;
+        public float value { get => v; set => v = Mathf.Clamp(value, minValue, maxValue); }
+    }
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public Direction direction { get; set; }
+        public float size { get => s; set => s = Mathf.Clamp01(value); }
+        float s = 0.2f;
+    }
+    public class InputField : Selectable
+    {
+        public string text { get; set; } = "";
+    }
+    public class ScrollRect : UIBehaviour
+    {
+        public class ScrollRectEvent : UnityEvent<Vector2> { }
+        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        Vector2 position;
+        public Vector2 normalizedPosition
+        {
+            get => position;
+            set { if (value == position) return; position = value; onValueChanged.Invoke(position); }
+        }
+        public float horizontalNormalizedPosition { get => position.x; set => normalizedPosition = new Vector2(value, position.y); }
+        public float verticalNormalizedPosition { get => position.y; set => normalizedPosition = new Vector2(position.x, value); }
+    }
     public class CanvasScaler : UIBehaviour { }
-    public class GraphicRaycaster : BaseRaycaster { }
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        // No layout is computed, so no graphic is ever under the pointer.
+        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+    }
 }

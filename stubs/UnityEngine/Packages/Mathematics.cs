@@ -32,6 +32,8 @@ namespace Unity.Mathematics
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
+        // Resolves float3 - Vector3, which both types' operators would otherwise accept (FaceFirstPersonAvatarSystem).
+        public static float3 operator -(float3 a, Vector3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
         public static float3 operator *(float b, float3 a) => new float3(a.x * b, a.y * b, a.z * b);
         public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);

@@ -18,6 +18,21 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
     }
+    public static class RectTransformUtility
+    {
+        /// <summary>Casts the screen point onto the rect's plane (through the camera, or straight along +z for an
+        /// overlay canvas when cam is null) and gives the hit in the rect's local space.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            var plane = new Plane(rect.rotation * Vector3.back, rect.position);
+            var ray = cam != null ? cam.ScreenPointToRay(screenPoint) : new Ray(new Vector3(screenPoint.x, screenPoint.y, rect.position.z - 1f), Vector3.forward);
+            if (Mathf.Approximately(Vector3.Dot(ray.direction, plane.normal), 0f)) return false;
+            if (!plane.Raycast(ray, out var enter) && cam != null) return false;
+            localPoint = rect.InverseTransformPoint(ray.GetPoint(enter));
+            return true;
+        }
+    }
     public class CanvasRenderer : Component
     {
         public bool cull { get; set; }

@@ -74,6 +74,7 @@ namespace Vuplex.WebView
     public class CanvasKeyboard : MonoBehaviour
     {
         public event EventHandler<EventArgs<string>> InputReceived;
+        public event Action Terminated;
     }
 }
 

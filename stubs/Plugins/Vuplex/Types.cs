@@ -49,9 +49,10 @@ namespace Vuplex.WebView
         public readonly float Progress;
         public readonly string Url;
         public readonly string FilePath;
-        public DownloadChangedEventArgs(ProgressChangeType type, float progress, string url, string filePath)
+        public readonly string ContentType;
+        public DownloadChangedEventArgs(ProgressChangeType type, float progress, string url, string filePath, string contentType)
         {
-            Type = type; Progress = progress; Url = url; FilePath = filePath;
+            Type = type; Progress = progress; Url = url; FilePath = filePath; ContentType = contentType;
         }
     }
 
@@ -59,7 +60,12 @@ namespace Vuplex.WebView
     {
         public readonly Action<string[]> Continue;
         public readonly Action Cancel;
-        public FileSelectionEventArgs(Action<string[]> onContinue, Action onCancel) { Continue = onContinue; Cancel = onCancel; }
+        public readonly bool MultipleAllowed;
+        public readonly string[] AcceptFilters;
+        public FileSelectionEventArgs(string[] acceptFilters, bool multipleAllowed, Action<string[]> onContinue, Action onCancel)
+        {
+            AcceptFilters = acceptFilters; MultipleAllowed = multipleAllowed; Continue = onContinue; Cancel = onCancel;
+        }
     }
 
     public enum MouseButton { Left, Middle }

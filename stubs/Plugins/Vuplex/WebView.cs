@@ -16,6 +16,7 @@ namespace Vuplex.WebView
         bool IsDisposed { get; }
         string Url { get; }
         Vector2Int Size { get; }
+        Texture2D Texture { get; }
         event EventHandler<TerminatedEventArgs> Terminated;
         event EventHandler Resized;
         event EventHandler<UrlChangedEventArgs> UrlChanged;
@@ -83,6 +84,10 @@ namespace Vuplex.WebView
         public string Url { get; private set; }
         public Vector2Int Size { get; private set; }
 
+        // A blank texture of the view's size: nothing is drawn into it.
+        Texture2D texture;
+        public Texture2D Texture => texture ??= new Texture2D(Size.x, Size.y);
+
         public event EventHandler<TerminatedEventArgs> Terminated;
         public event EventHandler Resized;
         public event EventHandler<UrlChangedEventArgs> UrlChanged;
@@ -132,6 +137,7 @@ namespace Vuplex.WebView
         public void Resize(int width, int height)
         {
             Size = new Vector2Int(width, height);
+            texture = null;
             Resized?.Invoke(this, EventArgs.Empty);
         }
 

@@ -68,7 +68,17 @@ namespace Vuplex.WebView
 
     public class CanvasWebViewPrefab : BaseWebViewPrefab
     {
-        protected override Vector2Int InitialSize() => new Vector2Int(1280, 720);
+        // The view follows the size of its RectTransform, one pixel per canvas unit.
+        Vector2Int RectSize() => transform is RectTransform r
+            ? new Vector2Int(Mathf.RoundToInt(r.rect.width), Mathf.RoundToInt(r.rect.height)) : new Vector2Int(1280, 720);
+
+        protected override Vector2Int InitialSize() => RectSize();
+
+        protected void Update()
+        {
+            var size = RectSize();
+            if (WebView is StandaloneWebView view && size != view.Size) view.Resize(size.x, size.y);
+        }
     }
 
     public class CanvasKeyboard : MonoBehaviour

@@ -23,7 +23,7 @@ namespace Zensatra
             {
                 destination = new byte[source.Length];
             }
-            source.CopyTo(destination);
+            NativeArray<byte>.Copy(source, destination, source.Length);
         }
     }
 }

@@ -56,8 +56,8 @@ namespace Zensatra.Utils
             return new Proto.Drawing2DStroke
             {
                 Radius = s.Radius,
-                StartPosition = new Proto.Vector2 { X = s.StartPosition.x, Y = s.StartPosition.y },
-                EndPosition = new Proto.Vector2 { X = s.EndPosition.x, Y = s.EndPosition.y },
+                StartPosition = new Proto.Vector3 { X = s.StartPosition.x, Y = s.StartPosition.y },
+                EndPosition = new Proto.Vector3 { X = s.EndPosition.x, Y = s.EndPosition.y },
                 Rotation = s.Rotation,
                 StartStrength = s.StartStrength,
                 EndStrength = s.EndStrength,

@@ -1,6 +1,6 @@
 // Stand-in for the native hardware H.264 encoder (Zensatra.MediaLibrary.Video), which cannot be
 // had here: it encodes nothing. At the target frame rate it raises EncodedFrame with the source
-// texture's raw bytes (a Texture2D's data; blank bytes for other textures), and its Header
+// texture's RGBA bytes (a Texture2D's pixels; blank for other textures), and its Header
 // names only the size and rate.
 using System;
 using System.IO;
@@ -67,9 +67,19 @@ namespace Zensatra.MediaLibrary.Video
                 return;
             }
             nextFrameTime = Time.time + interval;
-            byte[] frame = source is Texture2D texture ? texture.GetRawTextureData() : new byte[width * height * 4];
-            NativeArray<byte> data = new NativeArray<byte>(frame.Length, Allocator.Temp);
-            data.CopyFrom(frame);
+            byte[] frame = new byte[width * height * 4];
+            if (source is Texture2D texture)
+            {
+                Color32[] pixels = texture.GetPixels32();
+                for (int i = 0; i < pixels.Length && i * 4 + 3 < frame.Length; i++)
+                {
+                    frame[i * 4] = pixels[i].r;
+                    frame[i * 4 + 1] = pixels[i].g;
+                    frame[i * 4 + 2] = pixels[i].b;
+                    frame[i * 4 + 3] = pixels[i].a;
+                }
+            }
+            NativeArray<byte> data = new NativeArray<byte>(frame, Allocator.Temp);
             EncodedFrame?.Invoke(data);
             data.Dispose();
         }

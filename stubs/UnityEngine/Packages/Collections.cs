@@ -40,6 +40,16 @@ namespace Unity.Collections
             if ((uint)index >= (uint)length) throw new IndexOutOfRangeException($"Index {index} is out of range of '{length}' Length.");
         }
         public void Dispose() { buffer = null; length = 0; }
+        public void CopyFrom(T[] array)
+        {
+            if (array.Length != length) throw new ArgumentException("source and destination length must be the same");
+            Array.Copy(array, buffer, length);
+        }
+        public void CopyTo(T[] array)
+        {
+            if (array.Length != length) throw new ArgumentException("source and destination length must be the same");
+            Array.Copy(buffer, array, length);
+        }
         public T[] ToArray() { var a = new T[length]; Array.Copy(buffer, a, length); return a; }
         public static void Copy(NativeArray<T> src, T[] dst, int length) => Array.Copy(src.buffer, dst, length);
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < length; i++) yield return buffer[i]; }

@@ -9,7 +9,13 @@ namespace UnityEngine.EventSystems
         protected virtual void OnEnable() { }
         protected virtual void OnDisable() { }
     }
-    public class BaseRaycaster : UIBehaviour { }
+    public abstract class BaseRaycaster : UIBehaviour
+    {
+        internal static readonly List<BaseRaycaster> active = new List<BaseRaycaster>();
+        public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
+        protected override void OnEnable() { if (!active.Contains(this)) active.Add(this); }
+        protected override void OnDisable() => active.Remove(this);
+    }
 
     public class EventSystem : UIBehaviour
     {
@@ -22,6 +28,15 @@ namespace UnityEngine.EventSystems
         }
         protected override void OnEnable() { if (current == null) current = this; }
         protected override void OnDisable() { if (current == this) current = null; }
+        /// <summary>Each frame the first enabled input module on this object processes its pointers.</summary>
+        protected virtual void Update() { if (current == this) currentInputModule?.Process(); }
+        /// <summary>Asks every enabled raycaster; nearest hit first.</summary>
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            foreach (var r in BaseRaycaster.active.ToArray()) if (r.isActiveAndEnabled) r.Raycast(eventData, raycastResults);
+            raycastResults.Sort((a, b) => a.distance.CompareTo(b.distance));
+        }
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, null);
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
         {
@@ -60,7 +75,16 @@ namespace UnityEngine.EventSystems
         public Vector2 scrollDelta { get; set; }
         public int clickCount { get; set; }
         public InputButton button { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public bool eligibleForClick { get; set; }
+        public bool dragging { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
+        public RaycastResult pointerPressRaycast { get; set; }
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
+        public GameObject rawPointerPress { get; set; }
+        public GameObject pointerDrag { get; set; }
     }
     public struct RaycastResult
     {
@@ -71,16 +95,80 @@ namespace UnityEngine.EventSystems
         public Vector2 screenPosition;
     }
 
-    public abstract class BaseInputModule : UIBehaviour { }
+    public abstract class BaseInputModule : UIBehaviour
+    {
+        protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
+        protected EventSystem eventSystem => GetComponent<EventSystem>();
+        public abstract void Process();
+        protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
+        {
+            foreach (var c in candidates) if (c.gameObject != null) return c;
+            return default;
+        }
+        /// <summary>Sends exit to the old target's ancestors and enter to the new one's, except the ancestors both share.</summary>
+        protected void HandlePointerExitAndEnter(PointerEventData currentPointerData, GameObject newEnterTarget)
+        {
+            var old = currentPointerData.pointerEnter;
+            if (old == newEnterTarget) return;
+            var shared = new HashSet<Transform>();
+            for (var t = newEnterTarget != null ? newEnterTarget.transform : null; t != null; t = t.parent) shared.Add(t);
+            for (var t = old != null ? old.transform : null; t != null && !shared.Contains(t); t = t.parent) ExecuteEvents.Execute(t.gameObject, currentPointerData, ExecuteEvents.pointerExitHandler);
+            shared.Clear();
+            for (var t = old != null ? old.transform : null; t != null; t = t.parent) shared.Add(t);
+            currentPointerData.pointerEnter = newEnterTarget;
+            for (var t = newEnterTarget != null ? newEnterTarget.transform : null; t != null && !shared.Contains(t); t = t.parent) ExecuteEvents.Execute(t.gameObject, currentPointerData, ExecuteEvents.pointerEnterHandler);
+        }
+    }
     public abstract class PointerInputModule : BaseInputModule
     {
+        public const int kMouseLeftId = -1;
         readonly Dictionary<int, PointerEventData> pointerData = new Dictionary<int, PointerEventData>();
-        public bool GetPointerData(int id, out PointerEventData data, bool create)
+        protected bool GetPointerData(int id, out PointerEventData data, bool create)
         {
             if (pointerData.TryGetValue(id, out data) || !create) return false;
-            data = new PointerEventData(EventSystem.current) { pointerId = id };
+            data = new PointerEventData(eventSystem) { pointerId = id };
             pointerData.Add(id, data);
             return true;
+        }
+    }
+
+    /// <summary>Sends an event to the handlers on a GameObject (enabled behaviours only).</summary>
+    public static class ExecuteEvents
+    {
+        public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter((PointerEventData)e);
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit((PointerEventData)e);
+        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown((PointerEventData)e);
+        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, e) => h.OnPointerUp((PointerEventData)e);
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, e) => h.OnPointerClick((PointerEventData)e);
+        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, e) => h.OnBeginDrag((PointerEventData)e);
+        public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
+        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
+
+        static List<T> Handlers<T>(GameObject go)
+        {
+            var r = new List<T>();
+            if (go == null || !go.activeInHierarchy) return r;
+            foreach (var c in go.GetComponents<T>()) if (c is not Behaviour b || b.isActiveAndEnabled) r.Add(c);
+            return r;
+        }
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            var hs = Handlers<T>(target);
+            foreach (var h in hs)
+                try { functor(h, eventData); } catch (System.Exception e) { Debug.LogException(e); }
+            return hs.Count > 0;
+        }
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (var t = root != null ? root.transform : null; t != null; t = t.parent) if (Handlers<T>(t.gameObject).Count > 0) return t.gameObject;
+            return null;
+        }
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        {
+            var target = GetEventHandler<T>(root);
+            if (target != null) Execute(target, eventData, callbackFunction);
+            return target;
         }
     }
 

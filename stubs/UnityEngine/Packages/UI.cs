@@ -137,6 +137,6 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : BaseRaycaster
     {
         // No layout is computed, so no graphic is ever under the pointer.
-        public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
 }

@@ -109,6 +109,8 @@ namespace UnityEngine.XR.Interaction.Toolkit.UI
     public class XRUIInputModule : BaseInputModule
     {
         readonly Dictionary<int, PointerEventData> trackedDeviceEvents = new Dictionary<int, PointerEventData>();
+        // No tracked device or XR controller is connected, so there is no pointer to move.
+        public override void Process() { }
         public PointerEventData GetOrCreateCachedTrackedDeviceEvent(int pointerId)
         {
             if (!trackedDeviceEvents.TryGetValue(pointerId, out var data))

@@ -8,10 +8,8 @@ using System.Linq;
 using System.Text;
 using Zensatra.Network.Managers;
 using Zensatra.Interfaces;
-using Zensatra.Logging;
 using Zensatra.Objects;
 using Zensatra.JalnoRel.Components;
-using Zensatra.JalnoRel.ContextMenu;
 using Transform = UnityEngine.Transform;
 
 #nullable enable

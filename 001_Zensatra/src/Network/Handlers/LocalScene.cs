@@ -8,7 +8,6 @@ using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.UI;
 using UnityEngine;
-using Logger = Zensatra.Logging.Logger;
 
 namespace Zensatra.Network.Handlers
 {

@@ -6,7 +6,6 @@ using Zensatra.Interfaces;
 using Zensatra.Network;
 using Zensatra.Network.Managers;
 using Zensatra.Platforms;
-using SALSA;
 
 using UnityEngine;
 using UnityEngine.EventSystems;

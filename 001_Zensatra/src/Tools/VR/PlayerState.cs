@@ -1,5 +1,4 @@
 using System;
-using Applications;
 using Zensatra.Tools.VR;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -6,6 +6,7 @@ using Zensatra.Protocol.Proto;
 using Newtonsoft.Json;
 using UnityEngine;
 using Transform = UnityEngine.Transform;
+using Material = UnityEngine.Material;
 
 namespace Zensatra.Avatars
 {

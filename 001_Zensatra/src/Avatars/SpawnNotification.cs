@@ -5,6 +5,7 @@ using Zensatra.Managers;
 using Zensatra.Audio.Events;
 using Zensatra.Protocol.Proto;
 using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars
 {

@@ -184,7 +184,7 @@ namespace Zensatra.JalnoRel
             Send(JsonConvert.SerializeObject(message));
         }
 
-        public static void Send<T>(Message<T> message)
+        public static void Send<T>(in Message<T> message)
         {
             Send(JsonConvert.SerializeObject(message));
         }

@@ -13,6 +13,7 @@ using Zensatra.Tools;
 using Zensatra.UI;
 using Newtonsoft.Json;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Managers
 {

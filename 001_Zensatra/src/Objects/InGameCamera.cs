@@ -8,6 +8,7 @@ using Zensatra.Avatars;
 using Zensatra.Protocol.Proto;
 using Avatar = Zensatra.Protocol.Proto.Avatar;
 using Transform = UnityEngine.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Objects
 {

@@ -4,6 +4,7 @@ using System;
 using UnityEngine;
 using Event = Zensatra.Protocol.Proto.Avatar.Event;
 using EventType = Zensatra.Protocol.Proto.Avatar.EventType;
+using VisibilityEvent = Zensatra.Protocol.Proto.Avatar.VisibilityEvent;
 
 namespace Zensatra.Tools
 {

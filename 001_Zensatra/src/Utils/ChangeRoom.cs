@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Zensatra.JalnoRel.Components;
 using Zensatra.Managers;
 using UnityEngine;
+using Space = Zensatra.JalnoRel.Components.Space;
 
 namespace Zensatra.Utils
 {

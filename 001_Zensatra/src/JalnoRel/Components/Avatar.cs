@@ -90,7 +90,7 @@ namespace Zensatra.JalnoRel.Components {
             // conversion below throws.
             Config = data;
             AvatarFactory.Blueprint blueprint = ConvertToBlueprint(data);
-            Avatars.Avatars.Local.SetModel(Protocol.Proto.Avatar.ModelType.Blueprint, new() {
+            Avatars.Avatars.Local.SetModel(Protocol.Proto.Avatar.ModelType.Blueprint, new System.Collections.Generic.List<string>() {
                 JsonConvert.SerializeObject(blueprint)
             });
         }

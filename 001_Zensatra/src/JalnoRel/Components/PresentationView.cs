@@ -7,6 +7,7 @@ using Zensatra.Platforms;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
+using Transform = UnityEngine.Transform;
 
 
 namespace Zensatra.JalnoRel.Components

@@ -8,6 +8,7 @@ using Zensatra.Protocol.Proto;
 using Zensatra.MediaLibrary.Video;
 
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 
 namespace Zensatra.JalnoRel.Components

@@ -20,6 +20,7 @@ using Vuplex.WebView;
 using Material = UnityEngine.Material;
 using Transform = UnityEngine.Transform;
 using WebView = Zensatra.Media.Objects.WebView;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.JalnoRel.UI
 {

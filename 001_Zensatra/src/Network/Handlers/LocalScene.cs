@@ -8,6 +8,7 @@ using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using Zensatra.UI;
 using UnityEngine;
+using Space = Zensatra.JalnoRel.Components.Space;
 
 namespace Zensatra.Network.Handlers
 {

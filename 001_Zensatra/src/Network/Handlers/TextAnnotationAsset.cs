@@ -11,6 +11,9 @@ using Zensatra.Utils;
 using TMPro;
 using UnityEngine;
 using Material = UnityEngine.Material;
+using Space = UnityEngine.Space;
+using Vector4 = UnityEngine.Vector4;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Network.Handlers
 {

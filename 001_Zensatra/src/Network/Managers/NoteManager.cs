@@ -9,6 +9,7 @@ using Message = Zensatra.Protocol.Message;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
 using Transform = Zensatra.Protocol.Proto.Transform;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Network.Managers
 {

@@ -5,6 +5,7 @@ using Zensatra.Protocol.Proto;
 using UnityEngine;
 using UnityEngine.XR.Interaction.Toolkit;
 using UnityEngine.Serialization;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Zensatra.Avatars.Gestures.Heuristics
 {

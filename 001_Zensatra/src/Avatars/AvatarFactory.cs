@@ -372,7 +372,7 @@ namespace Zensatra.Avatars
         }
 
         public static void InstantiateDefault(Transform parent, Action<Avatar> onSuccess,
-            Action<string> onError) {
+            Action<string> onError = null) {
             Instance?.InstantiateDefaultBlueprint(parent, onSuccess, onError);
         }
 

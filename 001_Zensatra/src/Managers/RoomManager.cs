@@ -180,8 +180,8 @@ namespace Zensatra.Managers
             Current = room;
             BeforeRoomChange?.Invoke(room);
 
-            VRTools.SetDefaultTool(RayType.Floor);
-            VRTools.SetDefaultTool(RayType.KBAMFloor);
+            VRTools.SetDefaultTool(VRTools.LEFT_CONTROLLER_ID);
+            VRTools.SetDefaultTool(VRTools.RIGHT_CONTROLLER_ID);
 
             // Gives other objects one frame to finish their logic before the session is dropped
             // and the loading scene loads.
@@ -404,8 +404,8 @@ namespace Zensatra.Managers
 
         private static IEnumerator ExitRoomEnumerator()
         {
-            VRTools.SetDefaultTool(RayType.Floor);
-            VRTools.SetDefaultTool(RayType.KBAMFloor);
+            VRTools.SetDefaultTool(VRTools.LEFT_CONTROLLER_ID);
+            VRTools.SetDefaultTool(VRTools.RIGHT_CONTROLLER_ID);
 
             // Wait for the end of frame before fully loading exiting/entering room
             // This gives other objects one frame to finish any remaining

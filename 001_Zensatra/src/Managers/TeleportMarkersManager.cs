@@ -164,7 +164,7 @@ namespace Zensatra.Managers
                 // Regular single-pointer teleportation
                 Transform markerTransform = marker.GetTransform();
 
-                Vector3 pos = marker.Offset == AvatarMarkerOffset.Ground
+                Vector3 pos = marker.Offset == TeleportMarker.TeleportOffset.Root
                     ? markerTransform.position
                     : GetHeadOffset(markerTransform.position, Avatars.Local);
                 ZensatraManager<InputManager>.Instance.SetPosition(pos, markerTransform);
@@ -186,7 +186,7 @@ namespace Zensatra.Managers
                 Transform[] markerTransforms = marker.GetTransforms(remoteUserIds.Length + 1);
 
                 // Position local avatar
-                Vector3 pos = marker.Offset == AvatarMarkerOffset.Ground
+                Vector3 pos = marker.Offset == TeleportMarker.TeleportOffset.Root
                     ? markerTransforms[0].position
                     : GetHeadOffset(markerTransforms[0].position, Avatars.Local);
                 Vector3 rotation = marker.RotateOnTeleport
@@ -202,7 +202,7 @@ namespace Zensatra.Managers
                 {
                     for (int i = 0; i < remoteUserIds.Length; i++)
                     {
-                        pos = marker.Offset == AvatarMarkerOffset.Ground
+                        pos = marker.Offset == TeleportMarker.TeleportOffset.Root
                             ? markerTransforms[i + 1].position
                             : GetHeadOffset(markerTransforms[i + 1].position, avatars[i]);
                         rotation = marker.RotateOnTeleport

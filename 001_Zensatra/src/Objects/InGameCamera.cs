@@ -35,12 +35,12 @@ namespace Zensatra.Objects
             yield return null;
             // The local head and torso are hidden so the user's own avatar does not block the
             // in-world camera's view.
-            Avatars.Avatars.Local.SetEvent(Avatar.EventType.Visibility, Avatar.BodyPart.Head, new Avatar.Event() {
+            Avatars.Avatars.SetLocalEvent(Avatar.EventType.Visibility, Avatar.BodyPart.Head, new Avatar.Event() {
                 Visibility = new Avatar.VisibilityEvent() {
                     Visible = false
                 }
             });
-            Avatars.Avatars.Local.SetEvent(Avatar.EventType.Visibility, Avatar.BodyPart.Root, new Avatar.Event() {
+            Avatars.Avatars.SetLocalEvent(Avatar.EventType.Visibility, Avatar.BodyPart.Root, new Avatar.Event() {
                 Visibility = new Avatar.VisibilityEvent() {
                     Visible = false
                 }

@@ -318,7 +318,7 @@ namespace Zensatra.Platforms
 						networkIdentity.GetAuthority();
 					}
 				}
-				grabbableObject.TryGrab(grabbableHelper);
+				grabbableObject.TryGrab(grabbableHelper, null);
 			}
 		}
 

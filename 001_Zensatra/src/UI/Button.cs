@@ -117,7 +117,7 @@ namespace Zensatra.UI
                 SetMaterial(HighlightMaterial);
 
             // Short hover pulse on the focusing hand: amplitude 40 for 0.01 s.
-            VRTools.SendHapticImpulse(manipulator.HandIndex, amplitude: 40, duration: 0.01f);
+            VRTools.SendHapticImpulse(manipulator.HandIndex, channel: 0, amplitude: 40, duration: 0.01f);
         }
 
         public virtual void ManipulatorFocusLost(Manipulator manipulator)

@@ -29,7 +29,7 @@ namespace Zensatra.UI
                 VRTools.SetActiveTool(manipulator.gameObject, tool);
             } else
             {
-                Debug.LogError($"{nameof(GrabbableVRTool)}::{nameof(Grab)}: Manipulator not found!");
+                Debug.LogError($"{nameof(GrabbableVRTool)}::{nameof(TryGrab)}: Manipulator not found!");
             }
 
             return true;

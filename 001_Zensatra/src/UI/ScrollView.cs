@@ -26,9 +26,9 @@ namespace Zensatra.UI
         public ScrollRect scrollView;
 
         [SerializeField]
-        private Button nextButton;
+        private UnityEngine.UI.Button nextButton;
         [SerializeField]
-        private Button prevButton;
+        private UnityEngine.UI.Button prevButton;
 
         [SerializeField]
         private Color currentPageIndicatorColor = Color.white;

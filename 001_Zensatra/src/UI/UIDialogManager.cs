@@ -291,8 +291,8 @@ namespace Zensatra.UI
         /// <param name="confirmAction">An operation to be performed upon pressing the confirmation button.</param>
         /// <param name="dismissAction">An operation to be performed upon pressing the negative button. Defaults to confirmAction.</param>
         /// <param name="dismissButtonText">Instructive text on the negative button. Defaults to empty string.</param>
-        public static void ShowErrorDialog(string headerText, string breadText, string confirmButtonText,
-            Action confirmAction, Action dismissAction = null, string dismissButtonText = "", int identifier = 0)
+        public static void ShowErrorDialog(string headerText, string breadText, string confirmButtonText = "Ok",
+            Action confirmAction = null, Action dismissAction = null, string dismissButtonText = "", int identifier = 0)
         {
             _ = JalnoRel.UI.Tablet.Instance;
             if(Thread.CurrentThread.ManagedThreadId != mainThreadId)

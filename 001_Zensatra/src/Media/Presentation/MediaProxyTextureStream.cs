@@ -210,7 +210,7 @@ namespace Zensatra.Media.Presentation
                 
                 ConnectToDailyMessage connectDailyMsg = new ConnectToDailyMessage()
                 {
-                    type = MessageType.Connect,
+                    type = (int)MessageType.MeetingJoin,
                     room = dailyRoomName,
                     token = RoomManager.Current.dailyMeetingToken,
                     chunkBufferSize = JalnoRel.Components.Streaming.GetEncoderSettings().TargetFramerate // FPS
@@ -231,7 +231,7 @@ namespace Zensatra.Media.Presentation
             
             ToRemoteMessage message = new ToRemoteMessage()
             {
-                type = MessageType.Share
+                type = (int)MessageType.ShareStart
             };
 
             dataClient.SendData(Channel.ordered, JsonConvert.SerializeObject(message));

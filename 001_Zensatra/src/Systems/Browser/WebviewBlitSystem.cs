@@ -73,9 +73,9 @@ namespace Zensatra.Systems.Browser
             var go = new GameObject("Blit surface for " + ((MonoBehaviour)webView).gameObject.name);
             var blitSurface = go.AddComponent<WebViewBlitSurface>();
 
-            // The canvas flag picks UI over World, and only World surfaces are culled by
+            // The canvas flag picks Canvas over World, and only World surfaces are culled by
             // visibility.
-            blitSurface.Initialize(webView, canvas ? WebViewBlitSurface.SurfaceType.UI : WebViewBlitSurface.SurfaceType.World, gameObject);
+            blitSurface.Initialize(webView, canvas ? WebViewBlitSurface.SurfaceType.Canvas : WebViewBlitSurface.SurfaceType.World, gameObject);
 
             blitSurfaces.Add(webView, blitSurface);
 

@@ -87,7 +87,7 @@ namespace Zensatra.Managers
 
         private void Start()
         {
-            SessionClient.Instance.OnReady(Initialize, persist: false);
+            SessionClient.Instance.OnReady(Initialize, persist: true);
             SessionClient.Instance.SessionDisconnect += OnDisconnected;
             LocalScene.AfterSceneLoaded += OnAfterSceneLoaded;
         }

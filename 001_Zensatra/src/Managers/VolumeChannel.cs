@@ -4,7 +4,6 @@ namespace Zensatra.Managers
     using Zensatra.Protocol.Proto;
     using System.Security.Cryptography;
     using UnityEngine;
-    using UnityEngine.InputSystem;
     using UnityEngine.Events;
     using UnityEngine.SceneManagement;
     using UniTask = Cysharp.Threading.Tasks.UniTask;

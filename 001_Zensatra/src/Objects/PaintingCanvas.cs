@@ -16,7 +16,6 @@ using UnityEngine.Rendering;
 using Zensatra.Managers;
 using System.Collections;
 using Zensatra.JalnoRel.Components;
-using UnityEngine.Profiling;
 using Camera = UnityEngine.Camera;
 
 namespace Zensatra.Objects

@@ -1,8 +1,6 @@
 using System;
 using Zensatra.Tools.VR;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.XR;
 using Object = UnityEngine.Object;
 
 namespace Zensatra.Tools.VR

@@ -1,7 +1,6 @@
 using System;
 using Zensatra.Protocol.Proto;
 using UnityEngine;
-using UnityEngine.Animations;
 using UnityEngine.Playables;
 using UnityEngine.Timeline;
 using Transform = UnityEngine.Transform;

@@ -63,7 +63,7 @@ namespace UnityEngine
                     else if (Serialized(f) && TryCopy(f.GetValue(src), f.FieldType, map, 0, out var v)) f.SetValue(dst, v);
                 }
         }
-        internal static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true));
+        internal static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
         static bool TryCopy(object v, Type type, Dictionary<Object, Object> map, int depth, out object r)
         {
             r = v;

@@ -26,7 +26,6 @@ namespace UnityEngine
     {
         double until = -1;
         public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) => waitTime = time;
         public override bool keepWaiting
         {
             get { if (until < 0) until = Time.Realtime + waitTime; if (Time.Realtime < until) return true; until = -1; return false; }
@@ -42,7 +41,6 @@ namespace UnityEngine
     public sealed class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
         public override bool keepWaiting => predicate();
     }
 
@@ -53,7 +51,6 @@ namespace UnityEngine
         public bool isDone => done;
         public float progress => done ? 1f : progressValue;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed
         {
             add { if (done) value(this); else onCompleted += value; }

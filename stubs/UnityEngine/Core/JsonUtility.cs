@@ -32,11 +32,6 @@ namespace UnityEngine
             var root = Parse(json);
             var o = New(type); Populate(ref o, type, root, 0); return o;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            var root = Parse(json); Populate(ref objectToOverwrite, objectToOverwrite.GetType(), root, 0);
-        }
         static JsonElement Parse(string json)
         {
             if (string.IsNullOrWhiteSpace(json)) throw new ArgumentException("JSON parse error: The document is empty.");

@@ -8,14 +8,9 @@ using System.Reflection;
 using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public class UnityException : Exception { public UnityException() { } public UnityException(string m) : base(m) { } }
+    public class UnityException : Exception { public UnityException(string m) : base(m) { } }
     public class MissingReferenceException : Exception { public MissingReferenceException(string m) : base(m) { } }
-    public class MissingComponentException : Exception { public MissingComponentException(string m) : base(m) { } }
 
     public class Object
     {
@@ -25,7 +20,6 @@ namespace UnityEngine
         internal bool destroyed, destroyPending;
         string objName = "";
         public virtual string name { get => objName; set => objName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         internal static bool Alive(Object o) => o is not null && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -64,18 +58,8 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive) => EngineLoop.Find(type, includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.Find(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => EngineLoop.Find(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => EngineLoop.Find(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => EngineLoop.Find(type, includeInactive).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
     }
 
     public sealed class GameObject : Object, IEnumerable
@@ -102,7 +86,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
-        public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy { get { for (var t = tr; t != null; t = t.parentTr) if (!t.go.activeSelfFlag) return false; return true; } }
         public void SetActive(bool value)
@@ -116,38 +99,25 @@ namespace UnityEngine
         public Component AddComponent(Type type) => EngineLoop.AddComponent(this, type, true);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) { foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in components) if (!c.destroyed && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (component is not Object o || o); }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => ComponentsInChildren(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => ComponentsInChildren(type, includeInactive).ToArray();
         IEnumerable<Component> ComponentsInChildren(Type type, bool inc)
         {
             if (!inc && !activeInHierarchy) yield break;
             foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) yield return c;
             foreach (var ch in tr.children.ToArray()) if (inc || ch.go.activeSelfFlag) foreach (var c in ch.go.ComponentsInChildren(type, inc)) yield return c;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)ComponentsInParent(typeof(T), includeInactive).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => ComponentsInParent(type, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => ComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
         IEnumerable<Component> ComponentsInParent(Type type, bool inc)
         {
             for (var t = tr; t != null; t = t.parentTr)
                 if (inc || t.go.activeInHierarchy) foreach (var c in t.go.components) if (!c.destroyed && type.IsInstanceOfType(c)) yield return c;
         }
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             bool any = false;
@@ -160,7 +130,6 @@ namespace UnityEngine
             SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
             foreach (var ch in tr.children.ToArray()) ch.go.BroadcastMessage(methodName, parameter, options);
         }
-        public void BroadcastMessage(string methodName, SendMessageOptions options) => BroadcastMessage(methodName, null, options);
         public static GameObject Find(string name)
         {
             if (name != null && name.Contains('/'))
@@ -171,8 +140,6 @@ namespace UnityEngine
             }
             return EngineLoop.objects.FirstOrDefault(g => !g.destroyed && g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => EngineLoop.objects.FirstOrDefault(g => !g.destroyed && g.tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.objects.Where(g => !g.destroyed && g.tag == tag && g.activeInHierarchy).ToArray();
         IEnumerator IEnumerable.GetEnumerator() => tr.GetEnumerator();
     }
@@ -184,33 +151,14 @@ namespace UnityEngine
         public GameObject gameObject => destroyed ? throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.") : go;
         public Transform transform => gameObject?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public Component GetComponent(string type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => gameObject.SendMessage(methodName, value, options);
-        public void SendMessage(string methodName, SendMessageOptions options) => gameObject.SendMessage(methodName, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Behaviour : Component
@@ -231,7 +179,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
         public static void print(object message) => Debug.Log(message);
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine, null);
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
@@ -241,7 +188,6 @@ namespace UnityEngine
             if (m == null) { Debug.LogError($"Coroutine '{methodName}' couldn't be started!"); return null; }
             return EngineLoop.StartCoroutine(this, (IEnumerator)m.Invoke(this, value == null ? null : new[] { value }), methodName);
         }
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, c => routine != null && c.root == routine);
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, c => c == routine);
         public void StopCoroutine(string methodName) => EngineLoop.StopCoroutines(this, c => c.methodName == methodName);
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
@@ -249,8 +195,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.invokes.RemoveAll(i => i.target == this);
         public void CancelInvoke(string methodName) => EngineLoop.invokes.RemoveAll(i => i.target == this && i.method == methodName);
-        public bool IsInvoking() => EngineLoop.invokes.Any(i => i.target == this);
-        public bool IsInvoking(string methodName) => EngineLoop.invokes.Any(i => i.target == this && i.method == methodName);
     }
 
     public class ScriptableObject : Object
@@ -261,12 +205,6 @@ namespace UnityEngine
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             EngineLoop.Message(so, "Awake"); EngineLoop.Message(so, "OnEnable");
             return so;
-        }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className)).FirstOrDefault(x => x != null)
-                ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } }).FirstOrDefault(x => x.Name == className && typeof(ScriptableObject).IsAssignableFrom(x));
-            return t == null ? null : CreateInstance(t);
         }
     }
 }

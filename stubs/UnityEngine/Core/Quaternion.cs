@@ -9,8 +9,6 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-        public float this[int i] { get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException() }; set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); } }
-        public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y, a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x, a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
@@ -25,8 +23,6 @@ namespace UnityEngine
         public static float Angle(Quaternion a, Quaternion b) { var d = MathF.Min(MathF.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0 : MathF.Acos(d) * 2f * Mathf.Rad2Deg; }
         public static Quaternion Inverse(Quaternion q) { var n = Dot(q, q); return n == 0 ? q : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
         public static Quaternion Normalize(Quaternion q) { var m = MathF.Sqrt(Dot(q, q)); return m < 1e-5f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
-        public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             if (axis.sqrMagnitude < 1e-12f) return identity;
@@ -62,8 +58,6 @@ namespace UnityEngine
             r = r.normalized; var u = Vector3.Cross(f, r);
             return FromMatrix(r.x, u.x, f.x, r.y, u.y, f.y, r.z, u.z, f.z);
         }
-        public void SetLookRotation(Vector3 view, Vector3 up) => this = LookRotation(view, up);
-        public void SetLookRotation(Vector3 view) => this = LookRotation(view);
         internal static Quaternion FromMatrix(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
         {
             float t = m00 + m11 + m22; Quaternion q;
@@ -80,7 +74,6 @@ namespace UnityEngine
             if (d < -0.999999f) { var ax = Vector3.Cross(Vector3.right, a); if (ax.sqrMagnitude < 1e-6f) ax = Vector3.Cross(Vector3.up, a); return AngleAxis(180, ax); }
             var c = Vector3.Cross(a, b); return Normalize(new Quaternion(c.x, c.y, c.z, 1 + d));
         }
-        public void SetFromToRotation(Vector3 from, Vector3 to) => this = FromToRotation(from, to);
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
@@ -95,7 +88,6 @@ namespace UnityEngine
             if (Dot(a, b) < 0) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
             return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         }
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDeg) { var a = Angle(from, to); return a == 0 ? to : SlerpUnclamped(from, to, MathF.Min(1f, maxDeg / a)); }
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -106,11 +98,6 @@ namespace UnityEngine
     public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
-        {
-            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w; m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w; m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-        }
         public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
         public float this[int i]
         {
@@ -129,14 +116,8 @@ namespace UnityEngine
         }
         public static Matrix4x4 zero => default;
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public bool isIdentity => this == identity;
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
         public Vector4 GetRow(int r) => new Vector4(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-        public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
-        public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-        public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
-        public Quaternion rotation { get { var s = lossyScale; return Quaternion.FromMatrix(m00 / s.x, m01 / s.y, m02 / s.z, m10 / s.x, m11 / s.y, m12 / s.z, m20 / s.x, m21 / s.y, m22 / s.z); } }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
@@ -148,7 +129,6 @@ namespace UnityEngine
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w, m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false; return true; }
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
-        public Vector3 MultiplyPoint(Vector3 p) { var v = this * new Vector4(p.x, p.y, p.z, 1); return new Vector3(v.x, v.y, v.z) / v.w; }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
         public Vector3 MultiplyVector(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
@@ -160,9 +140,6 @@ namespace UnityEngine
         }
         public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s) => Translate(t) * Rotate(r) * Scale(s);
         public void SetTRS(Vector3 t, Quaternion r, Vector3 s) => this = TRS(t, r, s);
-        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public float determinant { get { Invert(out var d); return d; } }
         public Matrix4x4 inverse => Invert(out var d);
         Matrix4x4 Invert(out float det)
         {
@@ -179,13 +156,6 @@ namespace UnityEngine
             }
             var m = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) m[i, j] = (float)a[i, 4 + j]; return m;
         }
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            var f = 1f / MathF.Tan(fov * Mathf.Deg2Rad / 2);
-            return new Matrix4x4 { m00 = f / aspect, m11 = f, m22 = (zFar + zNear) / (zNear - zFar), m23 = 2 * zFar * zNear / (zNear - zFar), m32 = -1 };
-        }
-        public static Matrix4x4 Ortho(float l, float r, float b, float t, float n, float f) => new Matrix4x4
-        { m00 = 2 / (r - l), m11 = 2 / (t - b), m22 = -2 / (f - n), m03 = -(r + l) / (r - l), m13 = -(t + b) / (t - b), m23 = -(f + n) / (f - n), m33 = 1 };
         public bool Equals(Matrix4x4 o) => this == o;
         public override bool Equals(object o) => o is Matrix4x4 m && this == m;
         public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
@@ -194,35 +164,26 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI, Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
+        public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
-        public static float Asin(float f) => MathF.Asin(f);
         public static float Acos(float f) => MathF.Acos(f);
         public static float Atan(float f) => MathF.Atan(f);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Min(params float[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
         public static int Min(int a, int b) => a < b ? a : b;
-        public static int Min(params int[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
         public static int Max(int a, int b) => a > b ? a : b;
-        public static int Max(params int[] v) { if (v.Length == 0) return 0; var m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
         public static float Pow(float f, float p) => MathF.Pow(f, p);
-        public static float Exp(float p) => MathF.Exp(p);
         public static float Log(float f, float p) => MathF.Log(f, p);
         public static float Log(float f) => MathF.Log(f);
         public static float Log10(float f) => MathF.Log10(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Floor(float f) => MathF.Floor(f);
         public static float Round(float f) => MathF.Round(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Sign(float f) => f >= 0 ? 1f : -1f;
@@ -233,36 +194,10 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float LerpAngle(float a, float b, float t) { var d = Repeat(b - a, 360); if (d > 180) d -= 360; return a + d * Clamp01(t); }
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
-        public static float MoveTowards(float c, float t, float d) => Abs(t - c) <= d ? t : c + Sign(t - c) * d;
-        public static float MoveTowardsAngle(float c, float t, float d) { var da = DeltaAngle(c, t); if (-d < da && da < d) return t; return MoveTowards(c, c + da, d); }
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static float SmoothDamp(float c, float target, ref float v, float smoothTime, float maxSpeed = Infinity) => SmoothDamp(c, target, ref v, smoothTime, maxSpeed, Time.deltaTime);
-        public static float SmoothDamp(float c, float target, ref float v, float smoothTime, float maxSpeed, float dt)
-        {
-            smoothTime = Max(0.0001f, smoothTime); var omega = 2f / smoothTime; var x = omega * dt;
-            var exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x); var change = c - target; var orig = target;
-            var maxChange = maxSpeed * smoothTime; change = Clamp(change, -maxChange, maxChange); target = c - change;
-            var temp = (v + omega * change) * dt; v = (v - omega * temp) * exp; var o = target + (change + temp) * exp;
-            if (orig - c > 0f == o > orig) { o = orig; v = (o - orig) / dt; }
-            return o;
-        }
         public static float Repeat(float t, float len) => Clamp(t - Floor(t / len) * len, 0, len);
-        public static float PingPong(float t, float len) { t = Repeat(t, len * 2f); return len - Abs(t - len); }
-        public static float DeltaAngle(float c, float t) { var d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
         public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
         public static int NextPowerOfTwo(int v) { if (v <= 0) return 0; v--; v |= v >> 1; v |= v >> 2; v |= v >> 4; v |= v >> 8; v |= v >> 16; return v + 1; }
-        public static int ClosestPowerOfTwo(int v) { var n = NextPowerOfTwo(v); var p = n >> 1; return n - v <= v - p ? n : p; }
         public static float GammaToLinearSpace(float c) => c <= 0.04045f ? c / 12.92f : Pow((c + 0.055f) / 1.055f, 2.4f);
         public static float LinearToGammaSpace(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * Pow(c, 1f / 2.4f) - 0.055f;
-        public static float PerlinNoise(float x, float y)
-        {
-            int xi = FloorToInt(x), yi = FloorToInt(y); float xf = x - xi, yf = y - yi;
-            static float G(int ix, int iy, float dx, float dy) { var h = (uint)(ix * 374761393 + iy * 668265263); h = (h ^ (h >> 13)) * 1274126177; var a = (h & 0xffff) / 65535f * 2 * MathF.PI; return MathF.Cos(a) * dx + MathF.Sin(a) * dy; }
-            static float F(float t) => t * t * t * (t * (t * 6 - 15) + 10);
-            float u = F(xf), v = F(yf);
-            var n = LerpUnclamped(LerpUnclamped(G(xi, yi, xf, yf), G(xi + 1, yi, xf - 1, yf), u), LerpUnclamped(G(xi, yi + 1, xf, yf - 1), G(xi + 1, yi + 1, xf - 1, yf - 1), u), v);
-            return Clamp01(n * 0.7071f + 0.5f);
-        }
     }
 }

@@ -11,16 +11,11 @@ namespace UnityEngine.SceneManagement
         readonly int h;
         internal Scene(int handle) => h = handle;
         SceneManager.Info I => SceneManager.scenes.TryGetValue(h, out var i) ? i : null;
-        public int handle => h;
         public string name => I?.name;
-        public string path => I == null ? "" : "Assets/Scenes/" + I.name + ".unity";
         public int buildIndex => I?.buildIndex ?? -1;
         public bool isLoaded => I?.loaded ?? false;
-        public bool IsValid() => I != null;
-        public int rootCount => Roots().Count();
         IEnumerable<GameObject> Roots() { var me = h; return EngineLoop.objects.Where(g => !g.destroyed && g.transform.parentTr == null && g.sceneHandle == me); }
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(Roots()); }
         public static bool operator ==(Scene a, Scene b) => a.h == b.h;
         public static bool operator !=(Scene a, Scene b) => a.h != b.h;
         public bool Equals(Scene o) => h == o.h;
@@ -40,22 +35,7 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount => scenes.Count(s => s.Key != DontDestroyHandle && s.Value.loaded);
-        public static int sceneCountInBuildSettings => EngineLoop.BuildScenes.Count;
         public static Scene GetActiveScene() => new Scene(activeHandle);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene.handle == DontDestroyHandle) return false;
-            var old = GetActiveScene(); activeHandle = scene.handle; if (old != scene) activeSceneChanged?.Invoke(old, scene); return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => s.Key != DontDestroyHandle && s.Value.loaded).Select(s => s.Key).ElementAtOrDefault(index));
-        public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.Value.loaded && s.Value.name == name).Key);
-        public static Scene GetSceneByBuildIndex(int index) => new Scene(scenes.FirstOrDefault(s => s.Value.loaded && s.Value.buildIndex == index).Key);
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go.transform.parent == null && scene.isLoaded) go.sceneHandle = scene.handle; }
-        public static Scene CreateScene(string sceneName)
-        {
-            var h = nextHandle++; scenes[h] = new Info { name = sceneName, buildIndex = -1, loaded = true }; return new Scene(h);
-        }
 
         static string Resolve(string name)
         {
@@ -70,19 +50,8 @@ namespace UnityEngine.SceneManagement
             if (name == null) { Debug.LogError($"Scene '{asked}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded."); return null; }
             var op = new AsyncOperation(); pending.Add((name, mode, op)); return op;
         }
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(Resolve(sceneName), sceneName, mode);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(ByIndex(sceneBuildIndex), "#" + sceneBuildIndex, mode);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(Resolve(sceneName), sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(ByIndex(sceneBuildIndex), "#" + sceneBuildIndex, mode);
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            if (!scene.isLoaded || sceneCount <= 1) { Debug.LogWarning("Unloading the last loaded scene or an invalid scene is not supported."); return null; }
-            Unload(scene.handle); var op = new AsyncOperation(); op.Complete(); return op;
-        }
 
         static void Unload(int h)
         {

@@ -12,15 +12,12 @@ namespace UnityEngine
         internal static double Realtime => clock.Elapsed.TotalSeconds;
         static float savedDelta;
         public static float time { get; private set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float smoothDeltaTime { get; private set; }
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
         public static float realtimeSinceStartup => (float)Realtime;
-        public static double realtimeSinceStartupAsDouble => Realtime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -37,53 +34,29 @@ namespace UnityEngine
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public interface ILogHandler
-    {
-        void LogFormat(LogType logType, Object context, string format, params object[] args);
-        void LogException(Exception exception, Object context);
-    }
-    public interface ILogger : ILogHandler
-    {
-        bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
-        void Log(LogType logType, object message);
-    }
-    public class Logger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public LogType filterLogType { get; set; } = LogType.Log;
-        public bool IsLogTypeAllowed(LogType t) => logEnabled && (t == LogType.Exception || filterLogType == LogType.Exception || t <= filterLogType);
-        public void Log(LogType logType, object message) { if (IsLogTypeAllowed(logType)) Debug.Write(logType, message is null ? "Null" : message.ToString(), null); }
-        public void LogFormat(LogType logType, Object context, string format, params object[] args) { if (IsLogTypeAllowed(logType)) Debug.Write(logType, string.Format(format, args), null); }
-        public void LogException(Exception e, Object context) { if (logEnabled && e != null) Debug.Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.ToString()); }
-    }
+    public interface ILogger { bool logEnabled { get; set; } }
+    sealed class Logger : ILogger { public bool logEnabled { get; set; } = true; }
 
     public static class Debug
     {
         public static ILogger unityLogger { get; } = new Logger();
         public static bool isDebugBuild => false;
         static readonly object gate = new object();
+        static void Write(LogType type, object message) { if (unityLogger.logEnabled) Write(type, message is null ? "Null" : message.ToString(), null); }
         internal static void Write(LogType type, string message, string stack)
         {
             if (stack == null && type is LogType.Error or LogType.Assert) stack = new StackTrace(3, true).ToString();
             lock (gate) Console.WriteLine(type == LogType.Log ? message : $"[{type}] {message}" + (type == LogType.Exception ? "\n" + stack : ""));
             Application.RaiseLog(message, stack ?? "", type);
         }
-        public static void Log(object message) => unityLogger.Log(LogType.Log, message);
-        public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Log, null, format, args);
-        public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => unityLogger.Log(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Warning, null, format, args);
-        public static void LogError(object message) => unityLogger.Log(LogType.Error, message);
-        public static void LogError(object message, Object context) => unityLogger.Log(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Error, null, format, args);
-        public static void LogException(Exception exception) => unityLogger.LogException(exception, null);
-        public static void LogException(Exception exception, Object context) => unityLogger.LogException(exception, context);
-        public static void Assert(bool condition) { if (!condition) unityLogger.Log(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0, bool depthTest = true) { }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void Log(object message, Object context) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogException(Exception exception) => LogException(exception, null);
+        public static void LogException(Exception e, Object context) { if (unityLogger.logEnabled && e != null) Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.ToString()); }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17 }
@@ -96,8 +69,6 @@ namespace UnityEngine
         public static event LowMemoryCallback lowMemory;
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
-        public static event Action<string> deepLinkActivated;
         internal static bool quitting_;
         internal static int exitCode;
         internal static void RaiseLog(string message, string stack, LogType type)
@@ -111,17 +82,11 @@ namespace UnityEngine
         }
         internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isMobilePlatform => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
         public static string version => EngineLoop.Version;
         public static string productName => EngineLoop.ProductName;
         public static string companyName => EngineLoop.CompanyName;
-        public static string identifier => $"com.{companyName}.{productName}";
-        public static string unityVersion => "stand-in";
         public static string persistentDataPath => Dir(EngineLoop.DataRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", companyName, productName));
         public static string temporaryCachePath => Dir(Path.Combine(Path.GetTempPath(), companyName, productName));
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data");
@@ -159,7 +124,6 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue = "") { lock (typeof(PlayerPrefs)) return P.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue; }
         public static bool HasKey(string key) { lock (typeof(PlayerPrefs)) return P.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (typeof(PlayerPrefs)) { if (P.Remove(key)) Save(); } }
-        public static void DeleteAll() { lock (typeof(PlayerPrefs)) { P.Clear(); Save(); } }
         public static void Save()
         {
             lock (typeof(PlayerPrefs)) { if (prefs == null) return; try { File.WriteAllText(FilePath, JsonSerializer.Serialize(prefs)); } catch (Exception e) { Debug.LogWarning("PlayerPrefs: cannot save: " + e.Message); } }
@@ -172,9 +136,6 @@ namespace UnityEngine
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance) { var o = EngineLoop.LoadResource?.Invoke(path, systemTypeInstance); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest { asset = Load<T>(path) }; r.Complete(); return r; }
-        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
         public static AsyncOperation UnloadUnusedAssets() { var r = new AsyncOperation(); r.Complete(); return r; }
-        public static void UnloadAsset(Object asset) { }
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine.Networking
         public byte[] data => GetData();
         public string text => GetText();
         public bool isDone { get; internal set; }
-        public string error { get; internal set; }
         protected virtual byte[] GetData() => bytes;
         protected virtual string GetText() => bytes == null ? null : Encoding.UTF8.GetString(bytes);
         internal virtual void Receive(byte[] b) { bytes = b; isDone = true; }
@@ -27,9 +26,7 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerFile : DownloadHandler
     {
         readonly string path;
-        public bool removeFileOnAbort { get; set; }
         public DownloadHandlerFile(string path) => this.path = path;
-        public DownloadHandlerFile(string path, bool append) => this.path = path;
         protected override byte[] GetData() => null;
         protected override string GetText() => null;
         internal override void Receive(byte[] b) { Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))); File.WriteAllBytes(path, b); isDone = true; }
@@ -37,7 +34,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable
     {
         internal byte[] payload;
-        public byte[] data => payload;
         public string contentType { get; set; }
         public float progress { get; internal set; }
         public virtual void Dispose() { }
@@ -50,48 +46,32 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
         static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = true, MaxAutomaticRedirections = 32 }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> responseHeaders;
         Task task; CancellationTokenSource cts; volatile bool done; Result res = Result.InProgress;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) => this.url = url;
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
-        public string method { get; set; } = kHttpVerbGET;
+        public string method { get; set; } = "GET";
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public bool isDone => done;
         public Result result => done ? res : Result.InProgress;
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => done ? 1f : 0f;
-        public float uploadProgress => done ? 1f : 0f;
         public ulong downloadedBytes { get; private set; }
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
         public static UnityWebRequest PostWwwForm(string url, string postData)
         {
             var esc = string.Join("&", (postData ?? "").Split('&').Select(p => string.Join("=", p.Split('=').Select(Uri.EscapeDataString))));
-            return new UnityWebRequest(url, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(esc)) { contentType = "application/x-www-form-urlencoded" });
+            return new UnityWebRequest(url, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(esc)) { contentType = "application/x-www-form-urlencoded" });
         }
-        public static UnityWebRequest Post(string uri, string postData, string contentType) =>
-            new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static string EscapeURL(string s) => s == null ? null : WebUtility.UrlEncode(s);
         public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
 
         public void SetRequestHeader(string name, string value)
@@ -100,9 +80,6 @@ namespace UnityEngine.Networking
             if (value == null) throw new ArgumentException("Cannot set a Request header with a null");
             requestHeaders[name] = value;
         }
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : "";
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -150,7 +127,6 @@ namespace UnityEngine.Networking
             finally { done = true; }
         }
         bool aborted;
-        public void Abort() { aborted = true; cts?.Cancel(); }
         public void Dispose()
         {
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();

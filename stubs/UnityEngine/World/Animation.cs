@@ -8,27 +8,20 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
     }
-    public struct AnimatorClipInfo { public AnimationClip clip { get; internal set; } public float weight { get; internal set; } }
+    public struct AnimatorClipInfo { public AnimationClip clip { get; internal set; } }
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
         static int Id(string name) => Shader.PropertyToID(name);
-        public static int StringToHash(string name) => Id(name);
-        public Avatar avatar { get; set; }
-        public float speed { get; set; } = 1f;
         public void SetBool(string name, bool value) => parameters[Id(name)] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(Id(name), out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => parameters[Id(name)] = value;
         public void SetFloat(int id, float value) => parameters[id] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(Id(name), out var v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => parameters[Id(name)] = value;
         public void SetInteger(int id, int value) => parameters[id] = value;
         public int GetInteger(string name) => GetInteger(Id(name));
         public int GetInteger(int id) => parameters.TryGetValue(id, out var v) && v is int i ? i : 0;
         public void SetTrigger(string name) => parameters[Id(name)] = true;
-        public void ResetTrigger(string name) => parameters.Remove(Id(name));
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         // No controller runs here, so no clip is playing.
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
@@ -38,8 +31,6 @@ namespace UnityEngine
     {
         readonly Dictionary<(string, Type, string), AnimationCurve> curves = new Dictionary<(string, Type, string), AnimationCurve>();
         public float length { get; private set; }
-        public bool legacy { get; set; }
-        public float frameRate { get; set; } = 60f;
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
             curves[(relativePath, type, propertyName)] = curve;
@@ -60,13 +51,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])(keys ?? new Keyframe[0]).Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
         public int length => keys.Length;
         public Keyframe this[int index] => keys[index];
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float t = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, t), new Keyframe(timeEnd, valueEnd, t, 0));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         // Cubic Hermite between neighbouring keys with their tangents; clamped outside the keys.
         public float Evaluate(float time)
         {
@@ -80,5 +64,5 @@ namespace UnityEngine
             return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
         }
     }
-    public class Avatar : Object { public bool isHuman { get; internal set; } public bool isValid { get; internal set; } }
+    public class Avatar : Object { }
 }

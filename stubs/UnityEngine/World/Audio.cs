@@ -46,13 +46,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float spatialBlend { get; set; }
         public bool isPlaying => playing && !paused;
         public float time { get => clip == null ? 0 : (float)(position / clip.frequency); set => position = clip == null ? 0 : value * clip.frequency; }
-        public int timeSamples { get => (int)position; set => position = value; }
         public void Play() { if (clip == null) return; if (!paused) position = 0; playing = true; paused = false; }
         public void Pause() => paused = playing;
-        public void UnPause() => paused = false;
         public void Stop() { playing = paused = false; position = 0; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) oneShots.Add((clip, 0, volumeScale)); }
@@ -117,7 +114,6 @@ namespace UnityEngine
         static readonly float[][] history = { new float[Keep], new float[Keep] };
         static int head;
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
         // The last samples.Length samples of the mixed output of one channel.
         public static void GetOutputData(float[] samples, int channel)
         {
@@ -140,7 +136,6 @@ namespace UnityEngine
         public delegate void AudioConfigurationChangeHandler(bool deviceWasChanged);
         public static event AudioConfigurationChangeHandler OnAudioConfigurationChanged;
         public static int outputSampleRate => config.sampleRate;
-        public static double dspTime => AudioEngine.frames / (double)config.sampleRate;
         public static AudioConfiguration GetConfiguration() => config;
         public static bool Reset(AudioConfiguration c)
         {
@@ -153,7 +148,6 @@ namespace UnityEngine
     // The audio thread's part, run once per frame by the engine loop.
     internal static class AudioEngine
     {
-        internal static long frames;
         static double pending;
         [ModuleInitializer] internal static void Attach() => EngineLoop.Systems += Tick;
         static void Tick()
@@ -179,10 +173,9 @@ namespace UnityEngine
             }
             var listener = UnityEngine.Object.FindObjectOfType<AudioListener>();
             if (listener != null && listener.isActiveAndEnabled) Filter(listener.gameObject, mix, ch);
-            float lv = AudioListener.pause ? 0f : AudioListener.volume;
+            float lv = AudioListener.volume;
             for (int i = 0; i < mix.Length; i++) mix[i] *= lv;
             AudioListener.Record(mix, ch);
-            frames += block;
         }
         static void Filter(GameObject go, float[] buf, int ch)
         {
@@ -212,7 +205,6 @@ namespace UnityEngine
             return clip;
         }
         public static void End(string deviceName) { if (Known(deviceName)) recording = false; }
-        public static bool IsRecording(string deviceName) => Known(deviceName) && recording;
         public static int GetPosition(string deviceName) => Known(deviceName) && recording ? (int)head : 0;
         // 0 and 0: the device takes any rate.
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq) { minFreq = 0; maxFreq = 0; }
@@ -268,12 +260,10 @@ namespace UnityEngine.Audio
     {
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
         public bool SetFloat(string name, float value) { values[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
     }
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; internal set; } }
+    public class AudioMixerGroup : Object { }
     public class AudioMixerSnapshot : Object
     {
-        public AudioMixer audioMixer { get; internal set; }
         public void TransitionTo(float timeToReach) { }
     }
 }

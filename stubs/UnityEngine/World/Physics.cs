@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
     public class BoxCollider : Collider
@@ -15,9 +14,9 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
-    public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; }
-    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; }
-    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
+    public class SphereCollider : Collider { }
+    public class CapsuleCollider : Collider { }
+    public class MeshCollider : Collider { public bool convex { get; set; } }
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }

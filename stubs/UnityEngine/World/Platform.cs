@@ -24,7 +24,6 @@ namespace UnityEngine
         public static string inputString { get; internal set; } = "";
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
         public static float GetAxis(string axisName) => 0f;
         public static bool GetButtonDown(string buttonName) => false;
         public static bool GetButtonUp(string buttonName) => false;
@@ -43,7 +42,6 @@ namespace UnityEngine
         static Resolution current = new Resolution { width = 1920, height = 1080, refreshRate = 60 };
         public static int width => current.width;
         public static int height => current.height;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static Resolution currentResolution => current;
@@ -67,7 +65,7 @@ namespace UnityEngine
     public static class QualitySettings
     {
         static int level = 2;
-        public static string[] names { get; } = { "Low", "Medium", "High" };
+        static readonly string[] names = { "Low", "Medium", "High" };
         public static int vSyncCount { get; set; } = 1;
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) { if (index >= 0 && index < names.Length) level = index; }
@@ -100,7 +98,6 @@ namespace UnityEngine
             r.Complete(); return r;
         }
         public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object { var r = new AssetBundleRequest(); r.Complete(); return r; }
-        public string[] GetAllScenePaths() => new string[0];
         public void Unload(bool unloadAllLoadedObjects) { }
     }
     public class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle { get; internal set; } }
@@ -121,7 +118,6 @@ namespace UnityEngine
         public bool isDone => true;
         public string error { get; }
         public byte[] bytes { get; }
-        public string text => System.Text.Encoding.UTF8.GetString(bytes);
         public void Dispose() { }
     }
 }
@@ -131,7 +127,6 @@ namespace UnityEngine.CrashReportHandler
     {
         static readonly Dictionary<string, string> metadata = new Dictionary<string, string>();
         public static void SetUserMetadata(string key, string value) { lock (metadata) metadata[key] = value; }
-        public static string GetUserMetadata(string key) { lock (metadata) return metadata.TryGetValue(key, out var v) ? v : null; }
     }
 }
 namespace UnityEngine.Profiling { }

@@ -15,10 +15,9 @@ namespace UnityEngine
         public Bounds bounds { get => new Bounds(transform.position, localBounds.size); set => localBounds = value; }
         public Bounds localBounds { get; set; }
         public int sortingOrder { get; set; }
-        public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { sharedMaterials = new[] { value }; } }
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = (Material[])(value ?? new Material[0]).Clone(); instanced = false; } }
         // The first read of material(s) gives this renderer its own copies, as the engine does.
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
+        public Material material { get => materials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         public Material[] materials
         {
             get { if (!instanced) { shared = shared.Select(m => m == null ? null : new Material(m)).ToArray(); instanced = true; } return (Material[])shared.Clone(); }
@@ -62,7 +61,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; } }
-        public static Shader Find(string name) => new Shader { name = name };
     }
 
     // Values by property id; names go through Shader.PropertyToID so both forms meet.
@@ -75,7 +73,7 @@ namespace UnityEngine
     {
         readonly PropertyStore store = new PropertyStore();
         readonly HashSet<string> keywords = new HashSet<string>();
-        public Shader shader { get; set; }
+        readonly Shader shader;
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source)
         {
@@ -90,29 +88,22 @@ namespace UnityEngine
         public Color GetColor(int id) => store.Get(id, default(Color));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => store.values[id] = value;
-        public float GetFloat(string name) => store.Get(Shader.PropertyToID(name), 0f);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => store.values[id] = value;
-        public Vector4 GetVector(string name) => store.Get(Shader.PropertyToID(name), default(Vector4));
         public void SetMatrix(int id, Matrix4x4 value) => store.values[id] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => store.values[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => store.Get<Texture>(id, null);
-        public bool HasProperty(string name) => store.values.ContainsKey(Shader.PropertyToID(name));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
     public sealed class MaterialPropertyBlock
     {
         Dictionary<int, object> values = new Dictionary<int, object>();
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? (Color)v : default;
         public void Clear() => values.Clear();
-        public bool isEmpty => values.Count == 0;
         internal MaterialPropertyBlock Copy() => new MaterialPropertyBlock { values = new Dictionary<int, object>(values) };
         internal void CopyFrom(MaterialPropertyBlock b) { foreach (var kv in b.values) values[kv.Key] = kv.Value; }
     }
@@ -120,7 +111,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
+        Vector3[] normals = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
         // Meshes with blend shapes come from model assets, which are not shipped here.
@@ -154,8 +145,6 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         LOD[] lods = new LOD[0];
-        public int lodCount => lods.Length;
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
         public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
         public void RecalculateBounds() { }
     }
@@ -168,12 +157,10 @@ namespace UnityEngine
         // Physical camera: focal length in mm over a 24 mm sensor height.
         public float focalLength { get => 12f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); set => fieldOfView = 2f * Mathf.Atan(12f / value) * Mathf.Rad2Deg; }
         public float aspect { get => aspectSet ?? (targetTexture != null ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height); set => aspectSet = value; }
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture?.width ?? Screen.width;
-        public int pixelHeight => targetTexture?.height ?? Screen.height;
+        int pixelWidth => targetTexture?.width ?? Screen.width;
+        int pixelHeight => targetTexture?.height ?? Screen.height;
         public void Render() { }
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -188,21 +175,14 @@ namespace UnityEngine
             return new Ray(transform.position, transform.TransformDirection(d).normalized);
         }
     }
-    public sealed class Light : Behaviour
-    {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-    }
+    public sealed class Light : Behaviour { }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public sealed class ParticleSystem : Component
     {
         bool playing;
-        public bool isPlaying => playing;
         public MainModule main => new MainModule(this);
         ParticleSystemStopAction stopAction;
         public void Play() => playing = true;
-        public void Stop() => playing = false;
         public struct MainModule
         {
             readonly ParticleSystem ps;

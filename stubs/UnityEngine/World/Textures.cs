@@ -27,13 +27,11 @@ namespace UnityEngine
         static Texture2D white;
         byte[] loaded;
         public static Texture2D whiteTexture { get { if (white == null) { white = new Texture2D(4, 4); Array.Fill(white.px, new Color32(255, 255, 255, 255)); } return white; } }
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
         public bool Reinitialize(int width, int height) { Resize(width, height); loaded = null; return true; }
         public void SetPixel(int x, int y, Color color) { px[y * w + x] = color; loaded = null; }
-        public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, px, Math.Min(colors.Length, px.Length)); loaded = null; }
         public void Apply() { }
@@ -120,12 +118,7 @@ namespace UnityEngine
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, GraphicsFormat format, int antiAliasing) => new RenderTexture(width, height, depthBuffer, format) { antiAliasing = antiAliasing };
         public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
     }
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
-    }
+    public sealed class Sprite : Object { }
     public class TextAsset : Object
     {
         public TextAsset(string text) => this.text = text;

@@ -87,7 +87,7 @@ namespace UnityEngine
         // Fills one block (interleaved) from the clip and the one-shots; advances and stops at the end.
         internal void Render(float[] buf, int ch, int outRate)
         {
-            if (isPlaying)
+            if (isPlaying && clip != null)
             {
                 double step = pitch * clip.frequency / outRate;
                 for (int i = 0; i < buf.Length / ch && playing; i++)

@@ -133,7 +133,7 @@ namespace UnityEngine.Profiling { }
 namespace UnityEngine.Animations { }
 namespace UnityEngine.Rendering
 {
-    // GPU readback completes at once (there is no GPU here).
+    // GPU readback completes at once: the texture's held RGBA pixels are copied into the array.
     public struct AsyncGPUReadbackRequest
     {
         public bool done { get; internal set; }
@@ -142,6 +142,13 @@ namespace UnityEngine.Rendering
     public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest RequestIntoNativeArray<T>(ref Unity.Collections.NativeArray<T> output, Texture src) where T : struct
-            => new AsyncGPUReadbackRequest { done = true, hasError = src == null };
+        {
+            if (src == null || !output.IsCreated) return new AsyncGPUReadbackRequest { done = true, hasError = true };
+            var from = MemoryMarshal.AsBytes(src.px.AsSpan());
+            var to = MemoryMarshal.AsBytes(output.buffer.AsSpan(0, output.Length));
+            if (to.Length < from.Length) return new AsyncGPUReadbackRequest { done = true, hasError = true };
+            from.CopyTo(to);
+            return new AsyncGPUReadbackRequest { done = true };
+        }
     }
 }

@@ -33,6 +33,7 @@ namespace UnityEngine
         public bool Reinitialize(int width, int height) { Resize(width, height); loaded = null; return true; }
         public void SetPixel(int x, int y, Color color) { px[y * w + x] = color; loaded = null; }
         public Color32[] GetPixels32() => (Color32[])px.Clone();
+        public byte[] GetRawTextureData() => System.Runtime.InteropServices.MemoryMarshal.AsBytes(px.AsSpan()).ToArray();
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, px, Math.Min(colors.Length, px.Length)); loaded = null; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }

@@ -34,7 +34,7 @@ namespace UnityEngine
         }
         static GameObject Shell(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(true) { name = src.name, tag = src.tag, layer = src.layer, isStatic = src.isStatic };
+            var g = new GameObject(true) { name = src.name, tag = src.tag, layer = src.layer };
             g.activeSelfFlag = false; g.sceneHandle = SceneManagement.SceneManager.ActiveHandle;
             if (src.transform is RectTransform) g.ReplaceTransform(new RectTransform());
             var st = src.transform; var t = g.transform;

@@ -212,7 +212,6 @@ namespace UnityEngine
             foreach (var c in t.go.components.ToArray()) if (c.awoken && !c.destroyed) Message(c, "OnTransformParentChanged");
             foreach (var ch in t.children.ToArray()) ParentChanged(ch);
         }
-        internal static int RootIndex(Transform t) => objects.Where(g => g.transform.parentTr == null && g.sceneHandle == t.go.sceneHandle).ToList().IndexOf(t.go);
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {

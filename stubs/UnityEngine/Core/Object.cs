@@ -84,7 +84,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy { get { for (var t = tr; t != null; t = t.parentTr) if (!t.go.activeSelfFlag) return false; return true; } }

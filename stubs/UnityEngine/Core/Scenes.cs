@@ -76,13 +76,12 @@ namespace UnityEngine.SceneManagement
             var nh = nextHandle++; scenes[nh] = new Info { name = name, buildIndex = EngineLoop.BuildScenes.IndexOf(name), loaded = true };
             var scene = new Scene(nh);
             if (mode == LoadSceneMode.Single || activeHandle == 0) activeHandle = nh;
-            Time.levelLoadTime = Time.time;
             loadingHandle = nh;
             try { if (EngineLoop.SceneBuilders.TryGetValue(name, out var build)) build(scene); }
             catch (Exception e) { Debug.LogException(e); }
             finally { loadingHandle = 0; }
-            sceneLoaded?.Invoke(scene, mode);
             if (activeHandle == nh && old != scene) activeSceneChanged?.Invoke(old, scene);
+            sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
     }

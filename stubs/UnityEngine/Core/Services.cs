@@ -13,24 +13,18 @@ namespace UnityEngine
         static float savedDelta;
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime { get; private set; }
-        internal static float levelLoadTime;
         public static float realtimeSinceStartup => (float)Realtime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; private set; }
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static bool inFixedTimeStep { get; private set; }
+        internal const float fixedDeltaTime = 0.02f, maximumDeltaTime = 1f / 3f;
+        internal static float fixedTime;
         internal static void BeginFrame(float dt)
         {
-            frameCount++; unscaledDeltaTime = dt; unscaledTime += dt; deltaTime = dt * timeScale; time += deltaTime;
-            smoothDeltaTime = frameCount == 1 ? deltaTime : smoothDeltaTime + (deltaTime - smoothDeltaTime) * 0.2f;
+            frameCount++; unscaledDeltaTime = dt; deltaTime = dt * timeScale; time += deltaTime;
         }
-        internal static void BeginFixed() { fixedTime += fixedDeltaTime; savedDelta = deltaTime; deltaTime = fixedDeltaTime; inFixedTimeStep = true; }
-        internal static void EndFixed() { deltaTime = savedDelta; inFixedTimeStep = false; }
+        internal static void BeginFixed() { fixedTime += fixedDeltaTime; savedDelta = deltaTime; deltaTime = fixedDeltaTime; }
+        internal static void EndFixed() { deltaTime = savedDelta; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }

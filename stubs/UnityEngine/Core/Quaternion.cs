@@ -41,10 +41,12 @@ namespace UnityEngine
         {
             get
             {
-                var q = this; float sx = 2 * (q.w * q.x - q.y * q.z); float ex, ey, ez;
-                if (MathF.Abs(sx) > 0.99999f) { ex = MathF.CopySign(MathF.PI / 2, sx); ey = MathF.Atan2(2 * (q.w * q.y - q.x * q.z), 1 - 2 * (q.y * q.y + q.z * q.z)); ez = 0; }
-                else { ex = MathF.Asin(sx); ey = MathF.Atan2(2 * (q.x * q.z + q.w * q.y), 1 - 2 * (q.x * q.x + q.y * q.y)); ez = MathF.Atan2(2 * (q.x * q.y + q.w * q.z), 1 - 2 * (q.x * q.x + q.z * q.z)); }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
+                double x = this.x, y = this.y, z = this.z, w = this.w, n = Math.Sqrt(x * x + y * y + z * z + w * w); if (n > 0) { x /= n; y /= n; z /= n; w /= n; }
+                double sx = 2 * (w * x - y * z), m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y), cx = Math.Sqrt(m02 * m02 + m22 * m22), ey, ez;
+                var ex = (float)Math.Atan2(sx, cx);
+                if (cx > 1e-7) { ey = Math.Atan2(m02, m22); ez = Math.Atan2(2 * (x * y + w * z), 1 - 2 * (x * x + z * z)); }
+                else { ey = Math.Atan2(2 * (w * y - x * z), 1 - 2 * (y * y + z * z)); ez = 0; }
+                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap((float)ey * Mathf.Rad2Deg), Wrap((float)ez * Mathf.Rad2Deg));
             }
             set => this = Euler(value);
         }

@@ -36,6 +36,8 @@ namespace UnityEngine
         public static string ProductName { get; set; } = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "Player";
         public static string CompanyName { get; set; } = "DefaultCompany";
         public static string DataRoot { get; set; } = Environment.GetEnvironmentVariable("UNITY_PLAYER_DATA_DIR");
+        /// <summary>UnityWebRequest accepts any TLS certificate from 127.0.0.1/localhost (for the local stand-in servers); default off.</summary>
+        public static bool TrustLoopbackCertificates { get; set; } = Environment.GetEnvironmentVariable("UNITY_TRUST_LOOPBACK_TLS") == "1";
         /// <summary>Resources.Load's source (path, type); unset: nothing is shipped and Load returns null.</summary>
         public static Func<string, Type, Object> LoadResource { get; set; }
 

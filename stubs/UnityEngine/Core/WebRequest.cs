@@ -46,7 +46,11 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = true, MaxAutomaticRedirections = 32 }) { Timeout = Timeout.InfiniteTimeSpan };
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler
+        {
+            UseCookies = false, AllowAutoRedirect = true, MaxAutomaticRedirections = 32,
+            ServerCertificateCustomValidationCallback = (m, c, ch, e) => e == System.Net.Security.SslPolicyErrors.None || (EngineLoop.TrustLoopbackCertificates && m.RequestUri.IsLoopback)
+        }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> responseHeaders;
         Task task; CancellationTokenSource cts; volatile bool done; Result res = Result.InProgress;

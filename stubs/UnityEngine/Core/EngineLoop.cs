@@ -229,9 +229,12 @@ namespace UnityEngine
         internal static void ScheduleDestroy(Object o, float t) { o.destroyPending = true; destroyQueue.Add((o, t > 0 ? Time.time + t : -1)); }
         static void ProcessDestroyQueue()
         {
-            var due = destroyQueue.Where(d => d.at < 0 || d.at <= Time.time).ToList();
-            destroyQueue.RemoveAll(d => due.Contains(d));
-            foreach (var d in due) if (Object.Alive(d.obj)) DestroyNow(d.obj);
+            static bool Due((Object obj, float at) d) => d.at < 0 || d.at <= Time.time;
+            for (int pass = 0; pass < 16 && destroyQueue.Any(Due); pass++)
+            {
+                var due = destroyQueue.Where(Due).ToList(); destroyQueue.RemoveAll(Due);
+                foreach (var d in due) if (Object.Alive(d.obj)) DestroyNow(d.obj);
+            }
         }
         internal static void DestroyNow(Object o)
         {
@@ -239,13 +242,13 @@ namespace UnityEngine
             {
                 case GameObject g:
                     foreach (var x in ActiveSet(g)) foreach (var c in x.components.ToArray()) if (c is Behaviour cb && cb.enabled && c.awoken && !c.destroyed) Message(c, "OnDisable");
-                    g.transform.parentTr?.children.Remove(g.transform);
+                    if (g.transform.parentTr != null) RemoveRef(g.transform.parentTr.children, g.transform);
                     Release(g);
                     break;
                 case Component c:
                     if (c is Behaviour b && b.enabled && c.awoken && c.go.activeInHierarchy) Message(c, "OnDisable");
                     if (c.awoken) Message(c, "OnDestroy");
-                    Drop(c); c.go.components.Remove(c);
+                    Drop(c); RemoveRef(c.go.components, c);
                     break;
                 case ScriptableObject so:
                     Message(so, "OnDisable"); Message(so, "OnDestroy"); so.destroyed = true;
@@ -257,12 +260,13 @@ namespace UnityEngine
         {
             foreach (var c in g.components.ToArray()) { if (c.awoken) Message(c, "OnDestroy"); Drop(c); }
             foreach (var ch in g.transform.children.ToArray()) Release(ch.go);
-            g.destroyed = true; objects.Remove(g);
+            g.destroyed = true; RemoveRef(objects, g);
         }
+        static void RemoveRef<T>(List<T> l, T x) where T : class { var i = l.FindIndex(e => ReferenceEquals(e, x)); if (i >= 0) l.RemoveAt(i); }
         static void Drop(Component c)
         {
             c.destroyed = true;
-            if (c is MonoBehaviour mb) { behaviours.Remove(mb); StopCoroutines(mb, _ => true); invokes.RemoveAll(i => i.target == mb); }
+            if (c is MonoBehaviour mb) { RemoveRef(behaviours, mb); StopCoroutines(mb, _ => true); invokes.RemoveAll(i => ReferenceEquals(i.target, mb)); }
         }
 
         // ---- coroutines ----
@@ -306,7 +310,7 @@ namespace UnityEngine
         }
         internal static void StopCoroutines(MonoBehaviour owner, Func<Coroutine, bool> which)
         {
-            foreach (var co in coroutines.Where(c => c.owner == owner && which(c)).ToArray())
+            foreach (var co in coroutines.Where(c => ReferenceEquals(c.owner, owner) && which(c)).ToArray())
             {
                 co.done = true; coroutines.Remove(co);
                 foreach (var w in co.waiters) if (!w.done && w.wait == co) { w.wait = null; w.waitFrame = Time.frameCount; }

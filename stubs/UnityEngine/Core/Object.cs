@@ -192,8 +192,8 @@ namespace UnityEngine
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.invokes.RemoveAll(i => i.target == this);
-        public void CancelInvoke(string methodName) => EngineLoop.invokes.RemoveAll(i => i.target == this && i.method == methodName);
+        public void CancelInvoke() => EngineLoop.invokes.RemoveAll(i => ReferenceEquals(i.target, this));
+        public void CancelInvoke(string methodName) => EngineLoop.invokes.RemoveAll(i => ReferenceEquals(i.target, this) && i.method == methodName);
     }
 
     public class ScriptableObject : Object

@@ -72,7 +72,7 @@ namespace UnityEngine
             for (var t = p; t != null; t = t.parentTr) if (t == this) { Debug.LogError("Cannot set a transform's parent to one of its children."); return; }
             Vector3 wp = position, wsc = lossyScale; Quaternion wr = rotation;
             var before = EngineLoop.ActiveSet(go);
-            var oldScene = root.go.sceneHandle; parentTr?.children.Remove(this);
+            var oldScene = root.go.sceneHandle; parentTr?.children.RemoveAll(c => ReferenceEquals(c, this));
             parentTr = p; if (p != null) p.children.Add(this); else go.sceneHandle = oldScene;
             if (worldPositionStays)
             {

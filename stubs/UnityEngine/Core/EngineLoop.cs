@@ -114,11 +114,12 @@ namespace UnityEngine
                 : c.wait is not (WaitForEndOfFrame or WaitForFixedUpdate or Coroutine) && Time.frameCount > c.waitFrame);
             foreach (var op in operations.ToArray()) op.Poll();
             Each("LateUpdate");
-            Systems?.Invoke();
+            if (Systems != null) foreach (Action a in Systems.GetInvocationList()) Safe(a);
             Resume(c => c.wait is WaitForEndOfFrame);
             ProcessDestroyQueue();
         }
 
+        internal static void Safe(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
         static void Each(string message)
         {
             foreach (var b in behaviours.ToArray()) if (b.started && !b.destroyed && b.isActiveAndEnabled) Message(b, message);

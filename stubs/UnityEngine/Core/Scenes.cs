@@ -57,7 +57,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var g in EngineLoop.objects.Where(g => g.transform.parentTr == null && g.sceneHandle == h).ToArray()) if (!g.destroyed) EngineLoop.DestroyNow(g);
             scenes[h].loaded = false; var s = new Scene(h);
-            sceneUnloaded?.Invoke(s); scenes.Remove(h);
+            EngineLoop.Safe(() => sceneUnloaded?.Invoke(s)); scenes.Remove(h);
             if (activeHandle == h) { activeHandle = scenes.Keys.FirstOrDefault(k => k != DontDestroyHandle); }
         }
         internal static void ProcessPending()
@@ -80,8 +80,8 @@ namespace UnityEngine.SceneManagement
             try { if (EngineLoop.SceneBuilders.TryGetValue(name, out var build)) build(scene); }
             catch (Exception e) { Debug.LogException(e); }
             finally { loadingHandle = 0; }
-            if (activeHandle == nh && old != scene) activeSceneChanged?.Invoke(old, scene);
-            sceneLoaded?.Invoke(scene, mode);
+            if (activeHandle == nh && old != scene) EngineLoop.Safe(() => activeSceneChanged?.Invoke(old, scene));
+            EngineLoop.Safe(() => sceneLoaded?.Invoke(scene, mode));
             return scene;
         }
     }

@@ -16,9 +16,9 @@ namespace UnityEngine
             if (parentTr != null) parentTr.children[parentTr.children.IndexOf(this)] = t;
             t.children.AddRange(children); foreach (var c in children) c.parentTr = t;
         }
-        public Vector3 localPosition { get => lp; set { lp = value; } }
-        public Quaternion localRotation { get => lr; set { lr = Quaternion.Normalize(value); } }
-        public Vector3 localScale { get => ls; set { ls = value; } }
+        public Vector3 localPosition { get => lp; set => lp = value; }
+        public Quaternion localRotation { get => lr; set => lr = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 localEulerAngles { get => lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Matrix4x4 localToWorldMatrix => parentTr == null ? Matrix4x4.TRS(lp, lr, ls) : parentTr.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -80,7 +80,6 @@ namespace UnityEngine
                 var ps = p == null ? Vector3.one : p.lossyScale;
                 ls = new Vector3(ps.x != 0 ? wsc.x / ps.x : wsc.x, ps.y != 0 ? wsc.y / ps.y : wsc.y, ps.z != 0 ? wsc.z / ps.z : wsc.z);
             }
-           
             EngineLoop.ActivationChanged(before, EngineLoop.ActiveSet(go));
             EngineLoop.ParentChanged(this);
         }

@@ -45,7 +45,7 @@ namespace UnityEngine
         public static bool fullScreen { get; set; }
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static Resolution currentResolution => current;
-        public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1920, height = 1080, refreshRate = 60 } };
+        public static Resolution[] resolutions => new[] { current };
         public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
         {
             current = new Resolution { width = width, height = height, refreshRate = preferredRefreshRate > 0 ? preferredRefreshRate : current.refreshRate };

@@ -88,7 +88,6 @@ namespace Unity.Collections
         Dictionary<TKey, TValue> map;
         public NativeHashMap(int capacity, Allocator allocator) { map = new Dictionary<TKey, TValue>(capacity); }
         public bool IsCreated => map != null;
-        public int Count() => map.Count;
         public void Add(TKey key, TValue item)
         {
             if (!map.TryAdd(key, item)) throw new ArgumentException($"An item with the same key has already been added: {key}");

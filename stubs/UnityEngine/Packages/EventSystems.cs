@@ -58,13 +58,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public GameObject selectedObject
-        {
-            get => m_EventSystem?.currentSelectedGameObject;
-            set => m_EventSystem?.SetSelectedGameObject(value, this);
-        }
+        public BaseEventData(EventSystem eventSystem) { }
     }
     public class PointerEventData : BaseEventData
     {
@@ -91,8 +85,6 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject { get; set; }
         public float distance;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
     }
 
     public abstract class BaseInputModule : UIBehaviour

@@ -28,7 +28,7 @@ namespace TMPro
         public TMP_LinkInfo[] linkInfo = Array.Empty<TMP_LinkInfo>();
     }
 
-    public class TMP_Text : MaskableGraphic
+    public class TMP_Text : Graphic
     {
         string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }

@@ -48,21 +48,17 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
     }
-    public class MaskableGraphic : Graphic { }
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public Sprite sprite { get; set; }
         public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
         float fill = 1f;
     }
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
     }
-    public class Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-    }
+    public class Text : Graphic { }
     public class Mask : UIBehaviour
     {
         public RectTransform rectTransform => transform as RectTransform;
@@ -116,10 +112,6 @@ namespace UnityEngine.UI
         public float size { get => s; set => s = Mathf.Clamp01(value); }
         float s = 0.2f;
     }
-    public class InputField : Selectable
-    {
-        public string text { get; set; } = "";
-    }
     public class ScrollRect : UIBehaviour
     {
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -133,7 +125,6 @@ namespace UnityEngine.UI
         public float horizontalNormalizedPosition { get => position.x; set => normalizedPosition = new Vector2(value, position.y); }
         public float verticalNormalizedPosition { get => position.y; set => normalizedPosition = new Vector2(position.x, value); }
     }
-    public class CanvasScaler : UIBehaviour { }
     public class GraphicRaycaster : BaseRaycaster
     {
         // No layout is computed, so no graphic is ever under the pointer.

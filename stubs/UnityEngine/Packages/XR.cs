@@ -30,7 +30,6 @@ namespace UnityEngine.XR
     public struct InputDevice
     {
         // Only the default (invalid) device exists: it has an empty name and no features.
-        public bool isValid => false;
         public string name => string.Empty;
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) { value = false; return false; }
         public bool TryGetHapticCapabilities(out HapticCapabilities capabilities) { capabilities = default; return false; }

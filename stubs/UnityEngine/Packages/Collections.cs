@@ -58,16 +58,33 @@ namespace Unity.Collections
 
     public struct NativeList<T> : IDisposable where T : struct
     {
-        List<T> items;
+        sealed class Data { public T[] items; public int length; }
+        Data d;
         public NativeList(Allocator allocator) : this(1, allocator) { }
-        public NativeList(int initialCapacity, Allocator allocator) { items = new List<T>(initialCapacity); }
-        public bool IsCreated => items != null;
-        public int Length => items.Count;
-        public T this[int index] { get => items[index]; set => items[index] = value; }
-        public void Add(in T value) => items.Add(value);
-        public void RemoveAtSwapBack(int index) { items[index] = items[items.Count - 1]; items.RemoveAt(items.Count - 1); }
-        public NativeArray<T> AsArray() => new NativeArray<T>(items.ToArray(), items.Count);
-        public void Dispose() => items = null;
+        public NativeList(int initialCapacity, Allocator allocator) { d = new Data { items = new T[Math.Max(1, initialCapacity)] }; }
+        public bool IsCreated => d != null;
+        public int Length => d.length;
+        public T this[int index]
+        {
+            get { Check(index); return d.items[index]; }
+            set { Check(index); d.items[index] = value; }
+        }
+        void Check(int index) { if ((uint)index >= (uint)d.length) throw new IndexOutOfRangeException($"Index {index} is out of range in NativeList of '{d.length}' Length."); }
+        public void Add(in T value)
+        {
+            if (d.length == d.items.Length) Array.Resize(ref d.items, d.length * 2);
+            d.items[d.length++] = value;
+        }
+        public void RemoveAtSwapBack(int index) { Check(index); d.items[index] = d.items[--d.length]; d.items[d.length] = default; }
+        /// <summary>A view of the list's items; it stays valid until the list grows or is disposed.</summary>
+        public NativeArray<T> AsArray() => new NativeArray<T>(d.items, d.length);
+        public void Dispose() => d = null;
+        public JobHandle Dispose(JobHandle inputDeps) { Dispose(); return default; }
+    }
+
+    public static class ListExtensions
+    {
+        public static void RemoveAtSwapBack<T>(this List<T> list, int index) { list[index] = list[list.Count - 1]; list.RemoveAt(list.Count - 1); }
     }
 
     /// <summary>The program uses it as a growable list (Add, Count, indexer, RemoveAtSwapBack).</summary>
@@ -161,6 +178,7 @@ namespace Unity.Jobs
 
 namespace UnityEngine.Jobs
 {
+    using Unity.Collections;
     public struct TransformAccess
     {
         readonly Transform t;
@@ -180,7 +198,7 @@ namespace UnityEngine.Jobs
         public int length => transforms.Count;
         public Transform this[int index] { get => transforms[index]; set => transforms[index] = value; }
         public void Add(Transform transform) => transforms.Add(transform);
-        public void RemoveAtSwapBack(int index) { transforms[index] = transforms[transforms.Count - 1]; transforms.RemoveAt(transforms.Count - 1); }
+        public void RemoveAtSwapBack(int index) => transforms.RemoveAtSwapBack(index);
         public void Dispose() => transforms = null;
     }
     public interface IJobParallelForTransform { void Execute(int index, TransformAccess transform); }

@@ -71,6 +71,7 @@ namespace TMPro
             get => m_text;
             set { m_text = value ?? ""; caret = Math.Min(caret, m_text.Length); anchor = Math.Min(anchor, m_text.Length); }
         }
+        public void SetTextWithoutNotify(string input) => text = input;
         public int caretPosition { get => caret; set { stringPositionInternal = value; anchor = caret; } }
         public void ActivateInputField() => isFocused = true;
         public virtual void OnSelect(BaseEventData eventData) => ActivateInputField();

@@ -8,7 +8,7 @@ namespace Zensatra.Utils
         /// A uniformly random point on the mesh surface in world space: triangles are picked by
         /// area, then a point inside the triangle.
         /// </summary>
-        public static Vector3 GetRandomPointOnSurface(MeshFilter meshFilter)
+        public static Vector3 GetRandomPointOnSurface(this MeshFilter meshFilter)
         {
             Mesh mesh = meshFilter.sharedMesh;
             if (mesh == null || mesh.triangles.Length < 3)

@@ -7,64 +7,67 @@ using Zensatra.Audio.Resampler;
 using Zensatra.Managers;
 using Zensatra.Utils;
 
-public class OwnTests
+namespace Zensatra.Tests
 {
-    [Fact]
-    public void WdlResamplerHalvesLengthAndKeepsToneFrom48kTo24k()
+    public class OwnTests
     {
-        // QueuedAudioSource's settings, fed 50 packets of 20 ms of a 1 kHz tone at amplitude 0.5.
-        var resampler = new WdlResampler();
-        resampler.SetMode(true, 2, false, 64, 32);
-        resampler.SetFilterParms(0.693f, 0.707f);
-        resampler.SetFeedMode(true);
-        resampler.SetRates(48000, 24000);
-        var output = new System.Collections.Generic.List<float>();
-        for (int p = 0; p < 50; p++)
+        [Fact]
+        public void WdlResamplerHalvesLengthAndKeepsToneFrom48kTo24k()
         {
-            int n = resampler.ResamplePrepare(960, 1, out float[] inbuf, out int offset);
-            for (int i = 0; i < n; i++) inbuf[offset + i] = 0.5f * (float)Math.Sin(2 * Math.PI * 1000 * (p * 960 + i) / 48000.0);
-            var outbuf = new float[n];
-            int written = resampler.ResampleOut(outbuf, 0, n, n, 1);
-            output.AddRange(new ArraySegment<float>(outbuf, 0, written));
+            // QueuedAudioSource's settings, fed 50 packets of 20 ms of a 1 kHz tone at amplitude 0.5.
+            var resampler = new WdlResampler();
+            resampler.SetMode(true, 2, false, 64, 32);
+            resampler.SetFilterParms(0.693f, 0.707f);
+            resampler.SetFeedMode(true);
+            resampler.SetRates(48000, 24000);
+            var output = new System.Collections.Generic.List<float>();
+            for (int p = 0; p < 50; p++)
+            {
+                int n = resampler.ResamplePrepare(960, 1, out float[] inbuf, out int offset);
+                for (int i = 0; i < n; i++) inbuf[offset + i] = 0.5f * (float)Math.Sin(2 * Math.PI * 1000 * (p * 960 + i) / 48000.0);
+                var outbuf = new float[n];
+                int written = resampler.ResampleOut(outbuf, 0, n, n, 1);
+                output.AddRange(new ArraySegment<float>(outbuf, 0, written));
+            }
+            Assert.InRange(output.Count, 23990, 24000);
+            double sum = 0; int crossings = 0;
+            for (int i = 12000; i < 24000 && i < output.Count; i++)
+            {
+                sum += output[i] * output[i];
+                if (output[i - 1] < 0 && output[i] >= 0) crossings++;
+            }
+            Assert.InRange(Math.Sqrt(sum / 12000), 0.34, 0.37);   // 0.5 / sqrt(2)
+            Assert.InRange(crossings, 499, 501);                    // still 1 kHz over 0.5 s
         }
-        Assert.InRange(output.Count, 23990, 24000);
-        double sum = 0; int crossings = 0;
-        for (int i = 12000; i < 24000 && i < output.Count; i++)
+
+        [Fact]
+        public void Base64UrlRoundTripsAPaddedJwtPart()
         {
-            sum += output[i] * output[i];
-            if (output[i - 1] < 0 && output[i] >= 0) crossings++;
+            string text = "{\"sub\":\"<<???>>>!\"}";   // base64url: eyJzdWIiOiI8PD8_Pz4-PiEifQ
+            string encoded = Base64.URLEncode(Encoding.UTF8.GetBytes(text));
+            Assert.DoesNotContain("=", encoded);
+            Assert.DoesNotContain("+", encoded);
+            Assert.DoesNotContain("/", encoded);
+            Assert.Contains("-", encoded);
+            Assert.Contains("_", encoded);
+            Assert.NotEqual(0, encoded.Length % 4);
+            Assert.Equal(0, Base64.Pad(encoded).Length % 4);
+            Assert.Equal(text, Base64.URLDecode(Base64.Pad(encoded)));
         }
-        Assert.InRange(Math.Sqrt(sum / 12000), 0.34, 0.37);   // 0.5 / sqrt(2)
-        Assert.InRange(crossings, 499, 501);                    // still 1 kHz over 0.5 s
-    }
 
-    [Fact]
-    public void Base64UrlRoundTripsAPaddedJwtPart()
-    {
-        string text = "{\"sub\":\"<<???>>>!\"}";   // base64url: eyJzdWIiOiI8PD8_Pz4-PiEifQ
-        string encoded = Base64.URLEncode(Encoding.UTF8.GetBytes(text));
-        Assert.DoesNotContain("=", encoded);
-        Assert.DoesNotContain("+", encoded);
-        Assert.DoesNotContain("/", encoded);
-        Assert.Contains("-", encoded);
-        Assert.Contains("_", encoded);
-        Assert.NotEqual(0, encoded.Length % 4);
-        Assert.Equal(0, Base64.Pad(encoded).Length % 4);
-        Assert.Equal(text, Base64.URLDecode(Base64.Pad(encoded)));
-    }
-
-    [Fact]
-    public void DispatcherRunsAnActionFromAnotherThreadOnTheNextFrame()
-    {
-        // The program's own start-up path creates the Dispatcher ([InstantiateOnStart]).
-        EngineLoop.RunInitializeOnLoadMethods(typeof(Dispatcher).Assembly);
-        EngineLoop.LoadFirstScene();
-        int mainThread = Thread.CurrentThread.ManagedThreadId, ranOn = 0;
-        var worker = new Thread(() => Dispatcher.RunOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId));
-        worker.Start();
-        worker.Join();
-        Assert.Equal(0, ranOn);
-        EngineLoop.Run(1);
-        Assert.Equal(mainThread, ranOn);
+        [Fact]
+        public void DispatcherRunsAnActionFromAnotherThreadOnTheNextFrame()
+        {
+            // The program's own start-up path creates the Dispatcher ([InstantiateOnStart]).
+            EngineLoop.RunInitializeOnLoadMethods(typeof(Dispatcher).Assembly);
+            EngineLoop.LoadFirstScene();
+            int mainThread = Thread.CurrentThread.ManagedThreadId, ranOn = 0;
+            var worker = new Thread(() => Dispatcher.RunOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId));
+            worker.Start();
+            worker.Join();
+            Assert.Equal(0, ranOn);
+            EngineLoop.Frame(0.1f);
+            Assert.Equal(mainThread, ranOn);
+        }
     }
 }

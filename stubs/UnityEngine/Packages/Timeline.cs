@@ -124,8 +124,9 @@ namespace UnityEngine.Playables
         public void Evaluate()
         {
             if (outputs == null) return;
-            foreach (var (track, mixer, clips) in outputs)
+            foreach (var (track, mixer, clips) in outputs.ToArray())
             {
+                if (outputs == null) return; // a behaviour stopped the director
                 var binding = GetGenericBinding(track);
                 for (int i = 0; i < mixer.inputs.Length; i++)
                 {

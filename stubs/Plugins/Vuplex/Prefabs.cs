@@ -4,7 +4,6 @@
 // prefab makes its StandaloneWebView in Start and raises Initialized; it draws nothing.
 using System;
 using UnityEngine;
-using Vuplex.WebView.Internal;
 
 namespace Vuplex.WebView
 {

@@ -132,8 +132,7 @@ namespace Zensatra.StandInServer
                 return (400, new JsonObject { ["errorCode"] = "5", ["errorDescription"] = "No space with this server key", ["errorDetails"] = Str(req, "serverKey") });
             return (200, new JsonObject
             {
-                ["sessionServicesPort"] = s.Port, ["sessionId"] = s.Session.SessionId, ["sessionServicesUrl"] = "127.0.0.1",
-                ["webrtcSignalingToken"] = s.Session.SessionId
+                ["sessionServicesPort"] = s.Port, ["sessionId"] = s.Session.SessionId, ["sessionServicesUrl"] = "127.0.0.1"
             });
         }
 

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zensatra.MessageQueue;
+using Zensatra.Protocol.Proto;
+using Zensatra.StandInServer;
+using M = Zensatra.Protocol.Message;
+
+namespace Zensatra.Tests
+{
+    public class ServerTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static Servers StartServers(out int http, out int session)
+        {
+            http = FreePort();
+            session = FreePort();
+            var files = Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N"));
+            return new Servers(new[] { "--http", http.ToString(), "--session", session.ToString(), "--key", "test-key", "--space", "room1,Room One,Lobby", "--files", files });
+        }
+
+        static (StreamTransport tcp, UdpTransport udp) Join(int port)
+        {
+            var tcp = new StreamTransport();
+            var udp = new UdpTransport(tcp);
+            var up = new ManualResetEventSlim();
+            tcp.Connected += (_, ep) => { udp.Connect(ep); up.Set(); };
+            tcp.Connect("127.0.0.1", (ushort)port, "", "test-key");
+            Assert.True(up.Wait(5000), "handshake");
+            return (tcp, udp);
+        }
+
+        static Message WaitFor<T>(StreamTransport t, MessageName<T> name, Func<T, bool> match) where T : Google.Protobuf.IMessage<T>, new() =>
+            WaitFor(t.ReceiveAll, name, match);
+
+        static Message WaitFor<T>(Func<IEnumerable<Message>> receive, MessageName<T> name, Func<T, bool> match) where T : Google.Protobuf.IMessage<T>, new()
+        {
+            for (int i = 0; i < 500; i++)
+            {
+                foreach (var m in receive())
+                {
+                    if (m.Type == name.Hash && match(m.Unwrap<T>())) return m;
+                }
+                Thread.Sleep(10);
+            }
+            throw new TimeoutException("no " + name);
+        }
+
+        [Fact]
+        public void SecondClientSeesFirstJoinAndItsRelayedTraffic()
+        {
+            using var servers = StartServers(out _, out int port);
+            var (bTcp, bUdp) = Join(port);
+            var (aTcp, aUdp) = Join(port);
+            using (bTcp) using (bUdp) using (aTcp) using (aUdp)
+            {
+                uint a = aTcp.Identity.ValueOr(0), b = bTcp.Identity.ValueOr(0);
+                Assert.NotEqual(a, b);
+                bTcp.Send(Message.FromObject(M.Client.AddRequest, new ClientAddRequest { Hash = "hb", UserId = "b@local" }));
+                WaitFor(bTcp, M.Client.AddResponse, r => r.Hash == "hb" && r.ClientId == b);
+                aTcp.Send(Message.FromObject(M.Client.AddRequest, new ClientAddRequest { Hash = "ha", UserId = "a@local" }));
+                WaitFor(bTcp, M.Client.AddResponse, r => r.Hash == "ha" && r.ClientId == a);
+
+                aTcp.Send(Message.FromObject(M.Trigger.Invoke, new Trigger { Name = "door", SourceId = a }));
+                Assert.Equal(a, WaitFor(bTcp, M.Trigger.Invoke, t => t.Name == "door").Raw.From);
+                WaitFor(aTcp, M.Trigger.Invoke, t => t.Name == "door");
+
+                // Unreliable traffic goes over UDP to the others, once each client's first datagram bound it.
+                aUdp.Send(Message.FromObject(M.Avatar.IKPacket, new Protocol.Proto.Avatar.IKPacket { ClientId = a }));
+                WaitFor(bUdp.ReceiveAll, M.Avatar.IKPacket, k => k.ClientId == a);
+
+                // A later Trigger.Request is answered from the relayed state, to the requester only.
+                bTcp.Send(Message.FromObject(M.Trigger.Request, new Trigger { Name = "door", SourceId = b }));
+                WaitFor(bTcp, M.Trigger.Invoke, t => t.Name == "door" && t.SourceId == a);
+            }
+        }
+
+        [Fact]
+        public void StartSessionNeedsTheIssuedTokenAndPointsAtTheSessionServer()
+        {
+            using var servers = StartServers(out int http, out int session);
+            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{http}") };
+            HttpResponseMessage Post(string token, string serverKey)
+            {
+                var req = new HttpRequestMessage(HttpMethod.Post, "/api/start-session")
+                {
+                    Content = new StringContent($"{{\"serverKey\":\"{serverKey}\",\"serviceUrl\":\"x\"}}", Encoding.UTF8, "application/json")
+                };
+                if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
+                return client.Send(req);
+            }
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("not-a-token", "room1").StatusCode);
+
+            var token = (string)JsonNode.Parse(client.GetStringAsync("/sign-in?name=alice").Result)["id_token"];
+            var ok = Post(token, "room1");
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            var body = JsonNode.Parse(ok.Content.ReadAsStringAsync().Result);
+            Assert.Equal(session, (int)body["sessionServicesPort"]);
+            Assert.Equal("127.0.0.1", (string)body["sessionServicesUrl"]);
+
+            var missing = Post(token, "nope");
+            Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+            Assert.Equal("5", (string)JsonNode.Parse(missing.Content.ReadAsStringAsync().Result)["errorCode"]);
+        }
+    }
+}

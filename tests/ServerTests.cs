@@ -92,31 +92,31 @@ namespace Zensatra.Tests
         }
 
         [Fact]
-        public void StartSessionNeedsTheIssuedTokenAndPointsAtTheSessionServer()
+        public async System.Threading.Tasks.Task StartSessionNeedsTheIssuedTokenAndPointsAtTheSessionServer()
         {
             using var servers = StartServers(out int http, out int session);
             using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{http}") };
-            HttpResponseMessage Post(string token, string serverKey)
+            System.Threading.Tasks.Task<HttpResponseMessage> Post(string token, string serverKey)
             {
                 var req = new HttpRequestMessage(HttpMethod.Post, "/api/start-session")
                 {
                     Content = new StringContent($"{{\"serverKey\":\"{serverKey}\",\"serviceUrl\":\"x\"}}", Encoding.UTF8, "application/json")
                 };
                 if (token != null) req.Headers.Add("Authorization", "Bearer " + token);
-                return client.Send(req);
+                return client.SendAsync(req);
             }
-            Assert.Equal(HttpStatusCode.Unauthorized, Post("not-a-token", "room1").StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Post("not-a-token", "room1")).StatusCode);
 
-            var token = (string)JsonNode.Parse(client.GetStringAsync("/sign-in?name=alice").Result)["id_token"];
-            var ok = Post(token, "room1");
+            var token = (string)JsonNode.Parse(await client.GetStringAsync("/sign-in?name=alice"))["id_token"];
+            var ok = await Post(token, "room1");
             Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
-            var body = JsonNode.Parse(ok.Content.ReadAsStringAsync().Result);
+            var body = JsonNode.Parse(await ok.Content.ReadAsStringAsync());
             Assert.Equal(session, (int)body["sessionServicesPort"]);
             Assert.Equal("127.0.0.1", (string)body["sessionServicesUrl"]);
 
-            var missing = Post(token, "nope");
+            var missing = await Post(token, "nope");
             Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
-            Assert.Equal("5", (string)JsonNode.Parse(missing.Content.ReadAsStringAsync().Result)["errorCode"]);
+            Assert.Equal("5", (string)JsonNode.Parse(await missing.Content.ReadAsStringAsync())["errorCode"]);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Zensatra.StandInServer
     public class Options
     {
         public int Http, Https, Session;
-        public string Key = "", MinVersion, Files = "server-files", Audience = "zensatra-local";
+        public string Key = "", MinVersion, Files = Path.Combine(Path.GetTempPath(), "zensatra-server"), Audience = "zensatra-local";
         public List<Space> Spaces = new List<Space>();
 
         // --space KEY[,NAME[,SCENENAME[,SCENEURL]]]; the n-th space's session server listens on --session + n.

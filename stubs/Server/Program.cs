@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 
 namespace Zensatra.StandInServer
 {
@@ -76,9 +75,8 @@ namespace Zensatra.StandInServer
             var o = servers.Options;
             Console.WriteLine($"Server: web backend on http://127.0.0.1:{o.Http}" + (o.Https > 0 ? $" and https://127.0.0.1:{o.Https}" : ""));
             foreach (var s in o.Spaces) Console.WriteLine($"Server: space '{s.Key}' ({s.Name}) session server on 127.0.0.1:{s.Port} tcp+udp");
-            var quit = new ManualResetEventSlim();
-            Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit.Set(); };
-            quit.Wait();
+            // The web host's console lifetime turns Ctrl+C and SIGTERM into its stopping signal.
+            servers.Web.Stopping.WaitHandle.WaitOne();
             return 0;
         }
     }

@@ -50,6 +50,8 @@ namespace Zensatra.StandInServer
             app.StartAsync().GetAwaiter().GetResult();
         }
 
+        public System.Threading.CancellationToken Stopping => app.Lifetime.ApplicationStopping;
+
         public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
 
         static async Task Json(HttpContext c, int status, JsonNode body)

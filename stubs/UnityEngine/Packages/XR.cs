@@ -118,15 +118,3 @@ namespace UnityEngine.XR.Interaction.Toolkit.UI
         }
     }
 }
-
-namespace UnityEngine.InputSystem
-{
-    // The program imports this namespace but calls nothing in it.
-    public static class InputSystem { }
-}
-
-namespace UnityEngine.InputSystem.XR
-{
-    // The program imports this namespace but calls nothing in it.
-    public static class XRHMD { }
-}

@@ -129,8 +129,6 @@ namespace UnityEngine.CrashReportHandler
         public static void SetUserMetadata(string key, string value) { lock (metadata) metadata[key] = value; }
     }
 }
-namespace UnityEngine.Profiling { }
-namespace UnityEngine.Animations { }
 namespace UnityEngine.Rendering
 {
     // GPU readback completes at once: the texture's held RGBA pixels are copied into the array.

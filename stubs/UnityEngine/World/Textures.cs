@@ -123,6 +123,7 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public TextAsset(string text) => this.text = text;
+        public override string ToString() => text;
         public string text { get; }
     }
     public static class Graphics

@@ -1,0 +1,46 @@
+// The start: does the engine's part and no more. It runs the [RuntimeInitializeOnLoadMethod]s,
+// opens scene 0 "Initialization" with the program's own components, and runs the engine
+// stand-in's frame loop until Application.Quit() (or --frames N). The command line is passed on.
+using System;
+using System.IO;
+using UnityEngine;
+using Zensatra.Flow;
+using Zensatra.Platforms;
+
+namespace Player
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int frames = 0;
+            int i = Array.IndexOf(args, "--frames");
+            if (i >= 0 && i + 1 < args.Length) int.TryParse(args[i + 1], out frames);
+
+            string resources = Path.Combine(AppContext.BaseDirectory, "Resources");
+            EngineLoop.LoadResource = (path, type) => LoadResource(resources, path, type);
+            EngineLoop.BuildScenes.Add("Initialization");
+            EngineLoop.SceneBuilders["Initialization"] = scene =>
+            {
+                new GameObject("Initialization").AddComponent<Initialization>();
+                new GameObject("PlatformSetup").AddComponent<PlatformSetup>();
+            };
+
+            EngineLoop.RunInitializeOnLoadMethods(typeof(Initialization).Assembly, typeof(XRPlatform).Assembly);
+            EngineLoop.LoadFirstScene();
+            return EngineLoop.Run(frames);
+        }
+
+        // Resources.Load: the text resources shipped in 001_Zensatra/Resources (name.txt), and a
+        // blank placeholder for a manager's prefab (Managers/<type>).
+        static UnityEngine.Object LoadResource(string root, string path, Type type)
+        {
+            if (path.StartsWith("Managers/") && typeof(Initialization).Assembly.GetType(path.Substring(9)) is Type manager)
+                return Placeholders.Prefab(manager);
+            string file = Path.Combine(root, path + ".txt");
+            if (!type.IsAssignableFrom(typeof(TextAsset)) || !File.Exists(file))
+                return null;
+            return new TextAsset(File.ReadAllText(file).Trim()) { name = Path.GetFileName(path) };
+        }
+    }
+}

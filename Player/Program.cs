@@ -32,11 +32,18 @@ namespace Player
         }
 
         // Resources.Load: the text resources shipped in 001_Zensatra/Resources (name.txt), and a
-        // blank placeholder for a manager's prefab (Managers/<type>).
+        // blank placeholder for a manager's prefab (Managers/<type>) and for the avatar art.
         static UnityEngine.Object LoadResource(string root, string path, Type type)
         {
             if (path.StartsWith("Managers/") && typeof(Initialization).Assembly.GetType(path.Substring(9)) is Type manager)
-                return Placeholders.Prefab(manager);
+            {
+                var prefab = Placeholders.Prefab(manager);
+                if (prefab.GetComponent<Zensatra.Avatars.AvatarFactory>() is Zensatra.Avatars.AvatarFactory factory)
+                    AvatarPlaceholders.Fill(factory);
+                return prefab;
+            }
+            if (path == "Avatars/Configurator/DefaultAvatars")
+                return AvatarPlaceholders.Defaults();
             string file = Path.Combine(root, path + ".txt");
             if (!type.IsAssignableFrom(typeof(TextAsset)) || !File.Exists(file))
                 return null;

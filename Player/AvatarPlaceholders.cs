@@ -1,0 +1,115 @@
+// Blank placeholder for the avatar art that is not written: one avatar base (a prefab of empty
+// objects named as its paths say, with the Avatar, body part, LODGroup and hand definition
+// components and no meshes), its asset list, the v2 template holding it, and one default preset
+// of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
+// template.
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using Zensatra.Avatars;
+using Zensatra.Avatars.Gestures;
+using Avatar = Zensatra.Avatars.Avatar;
+using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
+
+namespace Player
+{
+    static class AvatarPlaceholders
+    {
+        static AvatarTemplateV2 template;
+        static DefaultAvatars defaults;
+
+        static AvatarTemplateV2 Template()
+        {
+            if (template != null) return template;
+            var root = new GameObject("AvatarPlaceholders");
+            root.SetActive(false);
+            Object.DontDestroyOnLoad(root);
+
+            var avatar = new GameObject("PlaceholderAvatarBase");
+            avatar.transform.SetParent(root.transform, false);
+            avatar.AddComponent<Avatar>();
+            avatar.AddComponent<AvatarBodyPart>().Type = BodyPart.Root;
+            var lods = new LODGroup[System.Enum.GetValues(typeof(BodyPart)).Length];
+            lods[(int)BodyPart.Root] = avatar.AddComponent<LODGroup>();
+            new GameObject("Hips").transform.SetParent(avatar.transform, false);
+            foreach (var part in new[] { BodyPart.Head, BodyPart.LeftHand, BodyPart.RightHand, BodyPart.Tool, BodyPart.Undefined })
+            {
+                var go = new GameObject(part.ToString());
+                go.transform.SetParent(avatar.transform, false);
+                if (part != BodyPart.Undefined) go.AddComponent<AvatarBodyPart>().Type = part;
+                lods[(int)part] = go.AddComponent<LODGroup>();
+                if (part == BodyPart.LeftHand || part == BodyPart.RightHand) Hand(go);
+            }
+            // The base carries its runtime data with a LODGroup for every body part.
+            avatar.AddComponent<AvatarRuntimeUtil>().LODGroups = lods;
+
+            var baseAsset = ScriptableObject.CreateInstance<AvatarConfiguratorBase>();
+            baseAsset.name = "PlaceholderBase";
+            baseAsset.DisplayName = "Placeholder";
+            baseAsset.Type = "Base";
+            baseAsset.BasePrefab = avatar;
+            baseAsset.RootJoint = "Hips";
+            baseAsset.Head = "Head";
+            baseAsset.LeftHand = "LeftHand";
+            baseAsset.RightHand = "RightHand";
+            baseAsset.ColorOptions = new AvatarConfiguratorAsset.AvatarAssetColorOption[0];
+            baseAsset.BaseMaterials = new AvatarConfiguratorAsset.AvatarAssetBaseMaterial[0];
+            baseAsset.Renderers = new AvatarConfiguratorAsset.AvatarAssetRendererInfo[0];
+            baseAsset.Variants = new AvatarConfiguratorAsset.AvatarAssetVariant[0];
+            baseAsset.Valid = true;
+
+            var list = ScriptableObject.CreateInstance<AvatarAssetList>();
+            list.name = "PlaceholderAssetList";
+            list.Bases = new[] { baseAsset };
+            list.Categories = new AvatarAssetList.AvatarAssetListCategory[0];
+
+            template = ScriptableObject.CreateInstance<AvatarTemplateV2>();
+            template.name = "PlaceholderTemplateV2";
+            template.AssetList = list;
+            return template;
+        }
+
+        // A hand's definition names its palm and knuckle (empty children).
+        static void Hand(GameObject hand)
+        {
+            var field = typeof(AvatarHandDefinition).GetField("definitions", BindingFlags.Instance | BindingFlags.NonPublic);
+            var definitions = (IList)field.GetValue(hand.AddComponent<AvatarHandDefinition>());
+            var entry = field.FieldType.GetGenericArguments()[0];
+            foreach (var part in new[] { AvatarHandDefinition.HandPart.Palm, AvatarHandDefinition.HandPart.Knuckle })
+            {
+                var t = new GameObject(part.ToString()).transform;
+                t.SetParent(hand.transform, false);
+                var d = System.Activator.CreateInstance(entry);
+                entry.GetField("part").SetValue(d, part);
+                entry.GetField("transform").SetValue(d, t);
+                definitions.Add(d);
+            }
+        }
+
+        public static void Fill(AvatarFactory factory) =>
+            typeof(AvatarFactory).GetField("templates", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(factory,
+                new List<AvatarFactory.BlueprintTemplate> { new AvatarFactory.BlueprintTemplate { Type = AvatarFactory.BlueprintType.v2, Template = Template() } });
+
+        public static DefaultAvatars Defaults()
+        {
+            if (defaults != null) return defaults;
+            var preset = ScriptableObject.CreateInstance<AvatarConfiguratorPreset>();
+            preset.name = "PlaceholderPreset";
+            preset.Configuration = new AvatarConfiguration
+            {
+                PresetName = "Placeholder",
+                ConfigVersion = 2,
+                Base = new AvatarConfiguration.AvatarConfigAsset { Type = "Base", AssetName = Template().AssetList.Bases[0].name },
+                Assets = new AvatarConfiguration.AvatarConfigAsset[0],
+                Colors = new AvatarConfiguration.AvatarConfigColor[0],
+                ShapeJoints = new AvatarConfiguration.AvatarConfigShapeJoint[0],
+                BlendShapes = new AvatarConfiguration.AvatarConfigBlendShape[0]
+            };
+            defaults = ScriptableObject.CreateInstance<DefaultAvatars>();
+            defaults.name = "DefaultAvatars";
+            defaults.DefaultPresets = new[] { preset };
+            return defaults;
+        }
+    }
+}

@@ -1,7 +1,8 @@
 // Blank placeholders for the prefabs that are not written (Resources/Managers/<type>): a prefab is an
 // object in no active hierarchy (under one inactive root), holding its component; the component's
 // serialized references to engine objects point at blank placeholder objects of their types, as the
-// prefab's data would. Instantiate then copies it into the scene like any prefab.
+// prefab's data would (a blank asset likewise: its serialized arrays and lists empty). Instantiate
+// then copies it into the scene like any prefab.
 using System;
 using System.Collections;
 using System.Linq;
@@ -23,7 +24,7 @@ namespace Player
             return go;
         }
 
-        static void Fill(Component component, int depth)
+        static void Fill(UnityEngine.Object component, int depth)
         {
             for (var t = component.GetType(); t != null && t.Assembly != typeof(MonoBehaviour).Assembly; t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -50,7 +51,12 @@ namespace Player
                 Fill(c, depth + 1);
                 return c;
             }
-            if (typeof(ScriptableObject).IsAssignableFrom(type)) return ScriptableObject.CreateInstance(type);
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                var asset = ScriptableObject.CreateInstance(type);
+                Fill(asset, depth + 1);
+                return asset;
+            }
             return type.GetConstructor(Type.EmptyTypes)?.Invoke(null);
         }
     }

@@ -28,7 +28,9 @@ namespace Player
 
             EngineLoop.RunInitializeOnLoadMethods(typeof(Initialization).Assembly, typeof(XRPlatform).Assembly);
             EngineLoop.LoadFirstScene();
-            return EngineLoop.Run(frames);
+            // Quitting ends the process, as the engine does, whatever threads the program left running.
+            Environment.Exit(EngineLoop.Run(frames));
+            return 0;
         }
 
         // Resources.Load: the text resources shipped in 001_Zensatra/Resources (name.txt), and a

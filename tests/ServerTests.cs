@@ -18,7 +18,7 @@ namespace Zensatra.Tests
 {
     public class ServerTests
     {
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

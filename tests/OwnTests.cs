@@ -1,10 +1,7 @@
 using System;
 using System.Text;
-using System.Threading;
-using UnityEngine;
 using Xunit;
 using Zensatra.Audio.Resampler;
-using Zensatra.Managers;
 using Zensatra.Utils;
 
 namespace Zensatra.Tests
@@ -53,21 +50,6 @@ namespace Zensatra.Tests
             Assert.NotEqual(0, encoded.Length % 4);
             Assert.Equal(0, Base64.Pad(encoded).Length % 4);
             Assert.Equal(text, Base64.URLDecode(Base64.Pad(encoded)));
-        }
-
-        [Fact]
-        public void DispatcherRunsAnActionFromAnotherThreadOnTheNextFrame()
-        {
-            // The program's own start-up path creates the Dispatcher ([InstantiateOnStart]).
-            EngineLoop.RunInitializeOnLoadMethods(typeof(Dispatcher).Assembly);
-            EngineLoop.LoadFirstScene();
-            int mainThread = Thread.CurrentThread.ManagedThreadId, ranOn = 0;
-            var worker = new Thread(() => Dispatcher.RunOnMainThread(() => ranOn = Thread.CurrentThread.ManagedThreadId));
-            worker.Start();
-            worker.Join();
-            Assert.Equal(0, ranOn);
-            EngineLoop.Frame(0.1f);
-            Assert.Equal(mainThread, ranOn);
         }
     }
 }

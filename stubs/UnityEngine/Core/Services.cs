@@ -97,30 +97,46 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        static Dictionary<string, JsonElement> prefs;
+        // Kept as {"key": {"i": 1} | {"f": 1.5} | {"s": "text"}} so each value keeps its type, as Unity's store does.
+        static Dictionary<string, object> prefs;
+        static readonly object gate = new object();
         static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
-        static Dictionary<string, JsonElement> P
+        static Dictionary<string, object> P
         {
             get
             {
                 if (prefs != null) return prefs;
-                try { prefs = File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath)) : null; }
+                prefs = new Dictionary<string, object>();
+                try
+                {
+                    if (File.Exists(FilePath))
+                        foreach (var e in JsonDocument.Parse(File.ReadAllText(FilePath)).RootElement.EnumerateObject())
+                            foreach (var v in e.Value.EnumerateObject())
+                                prefs[e.Name] = v.Name == "i" ? v.Value.GetInt32() : v.Name == "f" ? (float)v.Value.GetDouble() : v.Value.GetString();
+                }
                 catch (Exception e) { Debug.LogWarning("PlayerPrefs: unreadable file, starting empty: " + e.Message); }
-                return prefs ??= new Dictionary<string, JsonElement>();
+                return prefs;
             }
         }
-        static void Set(string key, object v) { lock (typeof(PlayerPrefs)) { P[key] = JsonSerializer.SerializeToElement(v); Save(); } }
+        static void Set(string key, object v) { lock (gate) { P[key] = v; Save(); } }
+        static T Get<T>(string key, T defaultValue) { lock (gate) return P.TryGetValue(key, out var v) && v is T t ? t : defaultValue; }
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, (double)value);
+        public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value ?? "");
-        public static int GetInt(string key, int defaultValue = 0) { lock (typeof(PlayerPrefs)) return P.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var i) ? i : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0) { lock (typeof(PlayerPrefs)) return P.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.Number && !e.TryGetInt32(out _) ? (float)e.GetDouble() : defaultValue; }
-        public static string GetString(string key, string defaultValue = "") { lock (typeof(PlayerPrefs)) return P.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue; }
-        public static bool HasKey(string key) { lock (typeof(PlayerPrefs)) return P.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (typeof(PlayerPrefs)) { if (P.Remove(key)) Save(); } }
+        public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
+        public static float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
+        public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
+        public static bool HasKey(string key) { lock (gate) return P.ContainsKey(key); }
+        public static void DeleteKey(string key) { lock (gate) { if (P.Remove(key)) Save(); } }
         public static void Save()
         {
-            lock (typeof(PlayerPrefs)) { if (prefs == null) return; try { File.WriteAllText(FilePath, JsonSerializer.Serialize(prefs)); } catch (Exception e) { Debug.LogWarning("PlayerPrefs: cannot save: " + e.Message); } }
+            lock (gate)
+            {
+                if (prefs == null) return;
+                var doc = new Dictionary<string, Dictionary<string, object>>();
+                foreach (var kv in prefs) doc[kv.Key] = new Dictionary<string, object> { [kv.Value is int ? "i" : kv.Value is float ? "f" : "s"] = kv.Value };
+                try { File.WriteAllText(FilePath, JsonSerializer.Serialize(doc)); } catch (Exception e) { Debug.LogWarning("PlayerPrefs: cannot save: " + e.Message); }
+            }
         }
     }
 

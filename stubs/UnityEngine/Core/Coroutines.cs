@@ -56,12 +56,12 @@ namespace UnityEngine
             add { if (done) value(this); else onCompleted += value; }
             remove => onCompleted -= value;
         }
-        internal void Track() => EngineLoop.operations.Add(this);
+        internal void Track() { lock (EngineLoop.operations) EngineLoop.operations.Add(this); }
         internal virtual void Poll() { if (!done && poll != null && poll()) Complete(); }
         internal void Complete()
         {
             if (done) return;
-            done = true; EngineLoop.operations.Remove(this);
+            done = true; lock (EngineLoop.operations) EngineLoop.operations.Remove(this);
             try { onCompleted?.Invoke(this); } catch (Exception e) { Debug.LogException(e); }
         }
     }

@@ -112,7 +112,8 @@ namespace UnityEngine
             Resume(c => c.wait is WaitForSeconds w ? Time.time >= c.waitUntil && Time.frameCount > c.waitFrame
                 : c.wait is AsyncOperation op ? op.isDone
                 : c.wait is not (WaitForEndOfFrame or WaitForFixedUpdate or Coroutine) && Time.frameCount > c.waitFrame);
-            foreach (var op in operations.ToArray()) op.Poll();
+            AsyncOperation[] ops; lock (operations) ops = operations.ToArray();
+            foreach (var op in ops) op.Poll();
             Each("LateUpdate");
             if (Systems != null) foreach (Action a in Systems.GetInvocationList()) Safe(a);
             Resume(c => c.wait is WaitForEndOfFrame);

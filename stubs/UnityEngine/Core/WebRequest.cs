@@ -123,14 +123,13 @@ namespace UnityEngine.Networking
                 if (responseCode >= 400) { res = Result.ProtocolError; error = $"HTTP/1.1 {responseCode} {resp.ReasonPhrase}"; }
                 else res = Result.Success;
             }
-            catch (OperationCanceledException) { res = Result.ConnectionError; error = aborted ? "Request aborted" : "Request timeout"; }
+            catch (OperationCanceledException) { res = Result.ConnectionError; error = "Request timeout"; }
             catch (Exception e) when (e is HttpRequestException or IOException or UriFormatException or InvalidOperationException)
             {
                 res = Result.ConnectionError; error = e is HttpRequestException { InnerException: System.Net.Sockets.SocketException } ? "Cannot connect to destination host" : e.Message;
             }
             finally { done = true; }
         }
-        bool aborted;
         public void Dispose()
         {
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();

@@ -132,6 +132,7 @@ namespace UnityEngine.Networking
         }
         public void Dispose()
         {
+            if (!done) cts?.Cancel();
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
             if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
         }

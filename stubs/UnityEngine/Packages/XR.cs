@@ -30,7 +30,6 @@ namespace UnityEngine.XR
     public struct InputDevice
     {
         // Only the default (invalid) device exists: it has an empty name and no features.
-        public bool isValid => false;
         public string name => string.Empty;
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) { value = false; return false; }
         public bool TryGetHapticCapabilities(out HapticCapabilities capabilities) { capabilities = default; return false; }
@@ -109,6 +108,8 @@ namespace UnityEngine.XR.Interaction.Toolkit.UI
     public class XRUIInputModule : BaseInputModule
     {
         readonly Dictionary<int, PointerEventData> trackedDeviceEvents = new Dictionary<int, PointerEventData>();
+        // No tracked device or XR controller is connected, so there is no pointer to move.
+        public override void Process() { }
         public PointerEventData GetOrCreateCachedTrackedDeviceEvent(int pointerId)
         {
             if (!trackedDeviceEvents.TryGetValue(pointerId, out var data))

@@ -154,6 +154,7 @@ namespace UnityEngine
         float? aspectSet;
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
         public float fieldOfView { get; set; } = 60f;
+        public float orthographicSize { get; set; } = 5f;
         // Physical camera: focal length in mm over a 24 mm sensor height.
         public float focalLength { get => 12f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); set => fieldOfView = 2f * Mathf.Atan(12f / value) * Mathf.Rad2Deg; }
         public float aspect { get => aspectSet ?? (targetTexture != null ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height); set => aspectSet = value; }

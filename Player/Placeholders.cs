@@ -3,8 +3,6 @@
 // serialized references to engine objects point at blank placeholder objects of their types, as the
 // prefab's data would. Instantiate then copies it into the scene like any prefab.
 using System;
-using System.Collections;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -33,8 +31,6 @@ namespace Player
 
         static object Blank(Type type, string name, int depth)
         {
-            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
-            if (typeof(IList).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface) return Activator.CreateInstance(type);
             if (!typeof(UnityEngine.Object).IsAssignableFrom(type) || type.IsAbstract || depth > 2) return null;
             if (type == typeof(GameObject) || type == typeof(Transform))
             {

@@ -63,6 +63,21 @@ namespace UnityEngine
                     else if (Serialized(f) && TryCopy(f.GetValue(src), f.FieldType, map, 0, out var v)) f.SetValue(dst, v);
                 }
         }
+        /// <summary>The serializer's defaults: a serialized field left null holds an empty array or list, an empty string or a new serializable object.</summary>
+        internal static void InitSerialized(object o, int depth)
+        {
+            for (var t = o.GetType(); t != null && !EngineType(t) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!Serialized(f) || f.GetValue(o) != null) continue;
+                    var ft = f.FieldType;
+                    if (ft == typeof(string)) f.SetValue(o, "");
+                    else if (ft.IsArray && ft.GetArrayRank() == 1) f.SetValue(o, Array.CreateInstance(ft.GetElementType(), 0));
+                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(ft));
+                    else if (depth < 7 && ft.IsClass && !ft.IsAbstract && ft.IsDefined(typeof(SerializableAttribute), false) && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) is { } ctor)
+                    { var v = ctor.Invoke(null); InitSerialized(v, depth + 1); f.SetValue(o, v); }
+                }
+        }
         internal static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
         static bool TryCopy(object v, Type type, Dictionary<Object, Object> map, int depth, out object r)
         {

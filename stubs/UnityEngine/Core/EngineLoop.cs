@@ -183,6 +183,7 @@ namespace UnityEngine
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (t != null && go.GetComponent(t) == null) AddComponent(go, t, lifecycle);
             var c = (Component)Activator.CreateInstance(type, true);
+            Cloner.InitSerialized(c, 0);
             c.go = go; go.components.Add(c);
             if (c is MonoBehaviour mb) behaviours.Add(mb);
             if (lifecycle && go.activeInHierarchy) Awaken(c);

@@ -202,6 +202,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Cloner.InitSerialized(so, 0);
             EngineLoop.Message(so, "Awake"); EngineLoop.Message(so, "OnEnable");
             return so;
         }

@@ -1,7 +1,8 @@
-// Blank placeholders for the prefabs that are not written (Resources/Managers/<type>): a prefab is an
-// object in no active hierarchy (under one inactive root), holding its component; the component's
-// serialized references to engine objects point at blank placeholder objects of their types, as the
-// prefab's data would. Instantiate then copies it into the scene like any prefab.
+// Blank placeholders for the prefabs, scenes and art that are not written: a prefab
+// (Resources/Managers/<type>) is an object in no active hierarchy (under one inactive root)
+// holding its component; a scene object holds the program's components. Their serialized
+// references to engine objects point at blank placeholder objects of their types, as the
+// prefab's or scene's data would. Instantiate then copies a prefab into the scene like any other.
 using System;
 using System.Reflection;
 using UnityEngine;
@@ -12,12 +13,29 @@ namespace Player
     {
         static GameObject root;
 
+        static Transform Root
+        {
+            get
+            {
+                if (root == null) { root = new GameObject("Placeholders"); root.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(root); }
+                return root.transform;
+            }
+        }
+
         public static GameObject Prefab(Type component)
         {
-            if (root == null) { root = new GameObject("Placeholders"); root.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(root); }
             var go = new GameObject(component.FullName);
-            go.transform.SetParent(root.transform, false);
+            go.transform.SetParent(Root, false);
             Fill(go.AddComponent(component), 0);
+            return go;
+        }
+
+        public static GameObject SceneObject(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            foreach (var type in components) Fill(go.AddComponent(type), 0);
+            go.SetActive(true);
             return go;
         }
 
@@ -32,21 +50,24 @@ namespace Player
         static object Blank(Type type, string name, int depth)
         {
             if (!typeof(UnityEngine.Object).IsAssignableFrom(type) || type.IsAbstract || depth > 2) return null;
-            if (type == typeof(GameObject) || type == typeof(Transform))
+            if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 var go = new GameObject(name);
-                go.transform.SetParent(root.transform, false);
-                return type == typeof(GameObject) ? go : go.transform;
-            }
-            if (typeof(Component).IsAssignableFrom(type))
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(root.transform, false);
+                go.transform.SetParent(Root, false);
+                if (type == typeof(GameObject)) return go;
                 var c = go.GetComponent(type) ?? go.AddComponent(type);
+                if (c is Renderer renderer) renderer.sharedMaterials = new[] { new Material((Shader)null) };
                 Fill(c, depth + 1);
                 return c;
             }
-            if (typeof(ScriptableObject).IsAssignableFrom(type)) return ScriptableObject.CreateInstance(type);
+            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            {
+                // An asset's texts are one blank text each.
+                var asset = ScriptableObject.CreateInstance(type);
+                foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+                    if (f.GetValue(asset) is System.Collections.Generic.List<string> texts && texts.Count == 0) texts.Add("");
+                return asset;
+            }
             return type.GetConstructor(Type.EmptyTypes)?.Invoke(null);
         }
     }

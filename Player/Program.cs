@@ -5,7 +5,9 @@ using System;
 using System.IO;
 using UnityEngine;
 using Zensatra.Flow;
+using Zensatra.Network.Handlers;
 using Zensatra.Platforms;
+using Zensatra.UI;
 
 namespace Player
 {
@@ -22,9 +24,13 @@ namespace Player
             EngineLoop.BuildScenes.Add("Initialization");
             EngineLoop.SceneBuilders["Initialization"] = scene =>
             {
-                new GameObject("Initialization").AddComponent<Initialization>();
-                new GameObject("PlatformSetup").AddComponent<PlatformSetup>();
+                Placeholders.SceneObject("Initialization", typeof(Initialization));
+                Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup));
             };
+            // The loading scene, where a space's session starts: LocalScene asks for the space's
+            // scene, and LoadingSceneBehaviour lets it activate once loaded.
+            EngineLoop.SceneBuilders["Loading"] = scene =>
+                Placeholders.SceneObject("Loading", typeof(LocalScene), typeof(LoadingSceneBehaviour));
 
             EngineLoop.RunInitializeOnLoadMethods(typeof(Initialization).Assembly, typeof(XRPlatform).Assembly);
             EngineLoop.LoadFirstScene();

@@ -43,7 +43,11 @@ namespace Zensatra.StandInServer
             }
             if (o.Http == 0) throw new ArgumentException("--http PORT is required");
             for (int i = 0; i < o.Spaces.Count; i++)
+            {
                 o.Spaces[i].Port = (ushort)(o.Session + i);
+                // A space without a scene URL gets the blank scene bundle this server serves.
+                o.Spaces[i].SceneUrl ??= $"http://127.0.0.1:{o.Http}/scenes/{o.Spaces[i].Key}";
+            }
             return o;
         }
     }

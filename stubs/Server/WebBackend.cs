@@ -47,12 +47,24 @@ namespace Zensatra.StandInServer
             app.MapPost("/api/start-session", c => Handle(c, true, StartSession));
             app.MapPost("/api/upload-file", c => Handle(c, false, UploadFile));
             app.MapMethods("/files/{**path}", new[] { "GET", "PUT" }, Store);
+            app.MapGet("/scenes/{name}", SceneBundle);
             app.StartAsync().GetAwaiter().GetResult();
         }
 
         public System.Threading.CancellationToken Stopping => app.Lifetime.ApplicationStopping;
 
         public void Dispose() => app.StopAsync().GetAwaiter().GetResult();
+
+        // Scenes are art that is not written: a space's scene bundle is a blank placeholder (its
+        // name), and NAME.hash.txt is the SHA-256 (lowercase hex) that the client checks it by.
+        static async Task SceneBundle(HttpContext c)
+        {
+            string name = (string)c.Request.RouteValues["name"];
+            bool hash = name.EndsWith(".hash.txt");
+            byte[] bundle = System.Text.Encoding.UTF8.GetBytes("blank scene bundle " + (hash ? name[..^9] : name));
+            if (hash) await c.Response.WriteAsync(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bundle)).ToLowerInvariant());
+            else await c.Response.Body.WriteAsync(bundle);
+        }
 
         static async Task Json(HttpContext c, int status, JsonNode body)
         {

@@ -53,16 +53,11 @@ namespace Player
             baseAsset.Head = "Head";
             baseAsset.LeftHand = "LeftHand";
             baseAsset.RightHand = "RightHand";
-            baseAsset.ColorOptions = new AvatarConfiguratorAsset.AvatarAssetColorOption[0];
-            baseAsset.BaseMaterials = new AvatarConfiguratorAsset.AvatarAssetBaseMaterial[0];
-            baseAsset.Renderers = new AvatarConfiguratorAsset.AvatarAssetRendererInfo[0];
-            baseAsset.Variants = new AvatarConfiguratorAsset.AvatarAssetVariant[0];
             baseAsset.Valid = true;
 
             var list = ScriptableObject.CreateInstance<AvatarAssetList>();
             list.name = "PlaceholderAssetList";
             list.Bases = new[] { baseAsset };
-            list.Categories = new AvatarAssetList.AvatarAssetListCategory[0];
 
             template = ScriptableObject.CreateInstance<AvatarTemplateV2>();
             template.name = "PlaceholderTemplateV2";

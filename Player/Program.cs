@@ -5,7 +5,9 @@ using System;
 using System.IO;
 using UnityEngine;
 using Zensatra.Flow;
+using Zensatra.Network.Handlers;
 using Zensatra.Platforms;
+using Zensatra.UI;
 
 namespace Player
 {
@@ -22,13 +24,19 @@ namespace Player
             EngineLoop.BuildScenes.Add("Initialization");
             EngineLoop.SceneBuilders["Initialization"] = scene =>
             {
-                new GameObject("Initialization").AddComponent<Initialization>();
-                new GameObject("PlatformSetup").AddComponent<PlatformSetup>();
+                Placeholders.SceneObject("Initialization", typeof(Initialization));
+                Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup));
             };
+            // The loading scene, where a space's session starts: LocalScene asks for the space's
+            // scene, and LoadingSceneBehaviour lets it activate once loaded.
+            EngineLoop.SceneBuilders["Loading"] = scene =>
+                Placeholders.SceneObject("Loading", typeof(LocalScene), typeof(LoadingSceneBehaviour));
 
             EngineLoop.RunInitializeOnLoadMethods(typeof(Initialization).Assembly, typeof(XRPlatform).Assembly);
             EngineLoop.LoadFirstScene();
-            return EngineLoop.Run(frames);
+            // Quitting ends the process, as the engine does, whatever threads the program left running.
+            Environment.Exit(EngineLoop.Run(frames));
+            return 0;
         }
 
         // Resources.Load: the text resources shipped in 001_Zensatra/Resources (name.txt), and a
@@ -40,6 +48,9 @@ namespace Player
                 var prefab = Placeholders.Prefab(manager);
                 if (prefab.GetComponent<Zensatra.Avatars.AvatarFactory>() is Zensatra.Avatars.AvatarFactory factory)
                     AvatarPlaceholders.Fill(factory);
+                // The session client's prefab also holds the local avatar's sender (AvatarSpawner reads it there).
+                if (manager == typeof(Zensatra.Network.SessionClient))
+                    prefab.AddComponent<Zensatra.Network.Avatars.LocalAvatar>();
                 return prefab;
             }
             if (path == "Avatars/Configurator/DefaultAvatars")

@@ -112,7 +112,8 @@ namespace UnityEngine
             Resume(c => c.wait is WaitForSeconds w ? Time.time >= c.waitUntil && Time.frameCount > c.waitFrame
                 : c.wait is AsyncOperation op ? op.isDone
                 : c.wait is not (WaitForEndOfFrame or WaitForFixedUpdate or Coroutine) && Time.frameCount > c.waitFrame);
-            foreach (var op in operations.ToArray()) op.Poll();
+            AsyncOperation[] ops; lock (operations) ops = operations.ToArray();
+            foreach (var op in ops) op.Poll();
             Each("LateUpdate");
             if (Systems != null) foreach (Action a in Systems.GetInvocationList()) Safe(a);
             Resume(c => c.wait is WaitForEndOfFrame);
@@ -182,6 +183,7 @@ namespace UnityEngine
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (t != null && go.GetComponent(t) == null) AddComponent(go, t, lifecycle);
             var c = (Component)Activator.CreateInstance(type, true);
+            Cloner.InitSerialized(c, 0);
             c.go = go; go.components.Add(c);
             if (c is MonoBehaviour mb) behaviours.Add(mb);
             if (lifecycle && go.activeInHierarchy) Awaken(c);

@@ -1,6 +1,6 @@
 // Blank placeholder for the avatar art that is not written: one avatar base (a prefab of empty
-// objects named as its paths say, with the Avatar, body part, LODGroup and hand definition
-// components and no meshes), its asset list, the v2 template holding it, and one default preset
+// objects named as its paths say, with the Avatar, body part, LODGroup, hand definition, VRIK and
+// transform behaviour components and no meshes), its asset list, the v2 template holding it, and one default preset
 // of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
 // template.
 using System.Collections;
@@ -30,6 +30,8 @@ namespace Player
             avatar.transform.SetParent(root.transform, false);
             avatar.AddComponent<Avatar>();
             avatar.AddComponent<AvatarBodyPart>().Type = BodyPart.Root;
+            avatar.AddComponent<Zensatra.Avatars.Behaviours.TransformBehaviour>();
+            avatar.AddComponent<RootMotion.FinalIK.VRIK>();
             var lods = new LODGroup[System.Enum.GetValues(typeof(BodyPart)).Length];
             lods[(int)BodyPart.Root] = avatar.AddComponent<LODGroup>();
             new GameObject("Hips").transform.SetParent(avatar.transform, false);
@@ -37,7 +39,8 @@ namespace Player
             {
                 var go = new GameObject(part.ToString());
                 go.transform.SetParent(avatar.transform, false);
-                if (part != BodyPart.Undefined) go.AddComponent<AvatarBodyPart>().Type = part;
+                go.AddComponent<AvatarBodyPart>().Type = part;
+                go.AddComponent<Zensatra.Avatars.Behaviours.TransformBehaviour>();
                 lods[(int)part] = go.AddComponent<LODGroup>();
                 if (part == BodyPart.LeftHand || part == BodyPart.RightHand) Hand(go);
             }

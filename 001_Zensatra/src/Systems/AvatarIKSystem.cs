@@ -329,6 +329,8 @@ namespace Zensatra.Systems
             // ONLY send if I'm the producer
             if (producer && SessionClient.Instance.IsConnected)
             {
+                // Receivers find the consumer by the packet's client id.
+                outboundMessage.ClientId = SessionClient.Instance.ClientId;
                 // Copy transforms to outbound message
                 for (int i = 0; i < producerTransforms.Length; i++)
                 {

@@ -149,7 +149,9 @@ namespace UnityEngine
     internal static class AudioEngine
     {
         static double pending;
+#pragma warning disable CA2255 // the engine assembly hooks its audio thread into the frame loop when it loads
         [ModuleInitializer] internal static void Attach() => EngineLoop.Systems += Tick;
+#pragma warning restore CA2255
         static void Tick()
         {
             float dt = Time.unscaledDeltaTime;

@@ -1,6 +1,6 @@
 // Blank placeholder for the avatar art that is not written: one avatar base (a prefab of empty
-// objects named as its paths say, with the Avatar, body part, LODGroup, hand definition, VRIK and
-// transform behaviour components and no meshes), its asset list, the v2 template holding it, and one default preset
+// objects named as its paths say, with the Avatar, body part, LODGroup, hand definition, VRIK,
+// transform behaviour and voice source components and no meshes), its asset list, the v2 template holding it, and one default preset
 // of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
 // template.
 using System.Collections;
@@ -9,6 +9,7 @@ using System.Reflection;
 using UnityEngine;
 using Zensatra.Avatars;
 using Zensatra.Avatars.Gestures;
+using Zensatra.Audio;
 using Avatar = Zensatra.Avatars.Avatar;
 using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
 
@@ -43,6 +44,7 @@ namespace Player
                 go.AddComponent<Zensatra.Avatars.Behaviours.TransformBehaviour>();
                 lods[(int)part] = go.AddComponent<LODGroup>();
                 if (part == BodyPart.LeftHand || part == BodyPart.RightHand) Hand(go);
+                if (part == BodyPart.Head) go.AddComponent<QueuedAudioSource>();
             }
             // The base carries its runtime data with a LODGroup for every body part.
             avatar.AddComponent<AvatarRuntimeUtil>().LODGroups = lods;

@@ -43,8 +43,13 @@ namespace Player
         {
             for (var t = component.GetType(); t != null && t.Assembly != typeof(MonoBehaviour).Assembly; t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && f.GetValue(component) == null)
-                        f.SetValue(component, Blank(f.FieldType, f.Name, depth));
+                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly)
+                    {
+                        var value = f.GetValue(component);
+                        if (value == null) f.SetValue(component, Blank(f.FieldType, f.Name, depth));
+                        // An enum setting holds one of its type's values (the first where unset).
+                        else if (f.FieldType.IsEnum && !f.FieldType.IsDefined(typeof(FlagsAttribute), false) && !Enum.IsDefined(f.FieldType, value)) f.SetValue(component, Enum.GetValues(f.FieldType).GetValue(0));
+                    }
         }
 
         static object Blank(Type type, string name, int depth)

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using Zensatra.Audio;
 using Zensatra.Flow;
 using Zensatra.Network.Handlers;
 using Zensatra.Platforms;
@@ -26,11 +27,11 @@ namespace Player
             {
                 Placeholders.SceneObject("Initialization", typeof(Initialization));
                 Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup));
+                // The listener whose output the microphone's echo canceller reads.
+                Placeholders.SceneObject("Listener", typeof(AudioListener), typeof(EchoAudioListener));
             };
-            // The loading scene, where a space's session starts: LocalScene asks for the space's
-            // scene, and LoadingSceneBehaviour lets it activate once loaded.
-            EngineLoop.SceneBuilders["Loading"] = scene =>
-                Placeholders.SceneObject("Loading", typeof(LocalScene), typeof(LoadingSceneBehaviour));
+            // The loading scene: LoadingSceneBehaviour lets the space's scene activate once loaded.
+            EngineLoop.SceneBuilders["Loading"] = scene => Placeholders.SceneObject("Loading", typeof(LoadingSceneBehaviour));
 
             EngineLoop.RunInitializeOnLoadMethods(typeof(Initialization).Assembly, typeof(XRPlatform).Assembly);
             EngineLoop.LoadFirstScene();
@@ -48,9 +49,13 @@ namespace Player
                 var prefab = Placeholders.Prefab(manager);
                 if (prefab.GetComponent<Zensatra.Avatars.AvatarFactory>() is Zensatra.Avatars.AvatarFactory factory)
                     AvatarPlaceholders.Fill(factory);
-                // The session client's prefab also holds the local avatar's sender (AvatarSpawner reads it there).
+                // The session client's prefab also holds the session's handlers: the local avatar's
+                // sender (AvatarSpawner reads it there) and LocalScene, which loads the space's scene.
                 if (manager == typeof(Zensatra.Network.SessionClient))
+                {
                     prefab.AddComponent<Zensatra.Network.Avatars.LocalAvatar>();
+                    prefab.AddComponent<LocalScene>();
+                }
                 return prefab;
             }
             if (path == "Avatars/Configurator/DefaultAvatars")

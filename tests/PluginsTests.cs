@@ -13,9 +13,9 @@ namespace Zensatra.Tests
         [Fact]
         public void OpusSineFrameSurvivesEncodeAndDecode()
         {
-            using var encoder = new OpusEncoder(SamplingRate.Sampling48000, Channels.OneChannel, 128000, OpusApplicationType.Voip, Delay.Delay20ms);
+            using var encoder = new OpusEncoder(SamplingRate.Sampling48000, Channels.Mono, 128000, OpusApplicationType.Voip, Delay.Delay20ms);
             using var decoder = new OpusDecoder(SamplingRate.Sampling48000, Channels.Mono);
-            int n = encoder.FrameSizePerChannel * (int)Channels.OneChannel;
+            int n = encoder.FrameSizePerChannel * (int)Channels.Mono;
             Assert.Equal(960, n);
 
             float[] decoded = null, previous = null;

@@ -19,6 +19,7 @@ namespace Zensatra.Audio
     /// speaking, and hands frames to a background thread for resampling, DSP and Opus encoding.
     /// </summary>
     [AllowImplicitInstantiation]
+    [InstantiateOnStart]
     [RequireComponent(typeof(AudioSource))]
     public class Microphone : ZensatraManager<Microphone>
     {

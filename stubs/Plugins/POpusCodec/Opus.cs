@@ -11,7 +11,7 @@ namespace POpusCodec.Enums
 {
     public enum SamplingRate { Sampling08000 = 8000, Sampling12000 = 12000, Sampling16000 = 16000, Sampling24000 = 24000, Sampling48000 = 48000 }
 
-    public enum Channels { Mono = 1, OneChannel = 1 }
+    public enum Channels { Mono = 1 }
 
     public enum OpusApplicationType { Voip, Audio, RestrictedLowDelay }
 

@@ -12,40 +12,67 @@ namespace Zensatra.Tests
 {
     public class PlayerTests
     {
-        // Starts the program as Player/ does (its own process, its command line) against the
-        // stand-in servers, and waits until the session server has given it a client id.
+        // Starts the program twice as Player/ does (own processes, own command lines) against the
+        // stand-in servers: each joins the space its URL names and sees the other join.
         [Fact]
-        public void PlayerJoinsTheSpaceNamedByItsUrl()
+        public void TwoPlayersJoinTheSpaceAndMeet()
         {
             int http = ServerTests.FreePort(), https = ServerTests.FreePort(), session = ServerTests.FreePort();
             string dir = Path.Combine(Path.GetTempPath(), "player-test-" + Guid.NewGuid().ToString("N"));
             using var servers = new Servers(new[] { "--http", $"{http}", "--https", $"{https}", "--session", $"{session}",
                 "--key", File.ReadAllText(Path.Combine(PlayerDir, "Resources", "MQKey.txt")).Trim(),
                 "--space", "room1,Room One,Lobby", "--files", Path.Combine(dir, "server") });
-            using var client = new HttpClient();
-            string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name=alice").Result)["id_token"];
-
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = PlayerDir };
-            foreach (var a in new[] { Path.Combine(PlayerDir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
-                "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:room1/?token={token}" })
-                start.ArgumentList.Add(a);
-            start.Environment["UNITY_PLAYER_DATA_DIR"] = Path.Combine(dir, "player");
-            start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
-            var log = new StringBuilder();
-            var joined = new ManualResetEventSlim();
-            using var player = Process.Start(start);
-            player.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); if (e.Data?.StartsWith("SessionClient::SetClientId: New clientId") == true) joined.Set(); };
-            player.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-            player.BeginOutputReadLine();
-            player.BeginErrorReadLine();
+            var alice = new Player(http, https, dir, "alice");
+            var bob = new Player(http, https, dir, "bob");
             try
             {
-                Assert.True(joined.Wait(TimeSpan.FromSeconds(90)), log.ToString());
-                lock (log) Assert.Contains("Fetching space by server key room1 succeeded", log.ToString());
+                Assert.True(alice.Joined.Wait(TimeSpan.FromSeconds(90)), alice.Log);
+                Assert.True(bob.Joined.Wait(TimeSpan.FromSeconds(90)), bob.Log);
+                Assert.Contains("Fetching space by server key room1 succeeded", alice.Log);
+                Assert.True(alice.Met.Wait(TimeSpan.FromSeconds(30)), alice.Log);
+                Assert.True(bob.Met.Wait(TimeSpan.FromSeconds(30)), bob.Log);
             }
             finally
             {
-                if (!player.HasExited) player.Kill(true);
+                alice.Dispose();
+                bob.Dispose();
+            }
+        }
+
+        sealed class Player : IDisposable
+        {
+            readonly Process process;
+            readonly StringBuilder log = new StringBuilder();
+            public readonly ManualResetEventSlim Joined = new ManualResetEventSlim(), Met = new ManualResetEventSlim();
+
+            public Player(int http, int https, string dir, string name)
+            {
+                using var client = new HttpClient();
+                string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name={name}").GetAwaiter().GetResult())["id_token"];
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = PlayerDir };
+                foreach (var a in new[] { Path.Combine(PlayerDir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
+                    "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:room1/?token={token}" })
+                    start.ArgumentList.Add(a);
+                start.Environment["UNITY_PLAYER_DATA_DIR"] = Path.Combine(dir, name);
+                start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
+                process = Process.Start(start);
+                process.OutputDataReceived += (_, e) =>
+                {
+                    lock (log) log.AppendLine(e.Data);
+                    if (e.Data?.StartsWith("SessionClient::SetClientId: New clientId") == true) Joined.Set();
+                    if (e.Data?.StartsWith("RemoteClientList: New remote client") == true) Met.Set();
+                };
+                process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public string Log { get { lock (log) return log.ToString(); } }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) process.Kill(true);
+                process.Dispose();
             }
         }
 

@@ -15,7 +15,7 @@ namespace POpusCodec.Enums
 
     public enum OpusApplicationType { Voip, Audio, RestrictedLowDelay }
 
-    // The frame length, in tenths of a millisecond; the default (0) means 20 ms.
+    // The frame length, in tenths of a millisecond.
     public enum Delay { Delay2dot5ms = 25, Delay5ms = 50, Delay10ms = 100, Delay20ms = 200, Delay40ms = 400, Delay60ms = 600 }
 }
 
@@ -38,7 +38,7 @@ namespace POpusCodec
                 : OpusApplication.OPUS_APPLICATION_VOIP;
             encoder = OpusCodecFactory.CreateEncoder((int)rate, this.channels, app);
             encoder.Bitrate = bitrate;
-            FrameSizePerChannel = (int)rate * (delay == 0 ? 200 : (int)delay) / 10000;
+            FrameSizePerChannel = (int)rate * (int)delay / 10000;
         }
 
         // One frame of FrameSizePerChannel samples per channel in, one Opus packet out.

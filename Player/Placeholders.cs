@@ -2,10 +2,17 @@
 // (Resources/Managers/<type>) is an object in no active hierarchy (under one inactive root)
 // holding its component; a scene object holds the program's components. Their serialized
 // references to engine objects point at blank placeholder objects of their types, as the
-// prefab's or scene's data would. Instantiate then copies a prefab into the scene like any other.
+// prefab's or scene's data would: a component the object holds itself, else a part of the
+// prefab's own (a child), or, for a reference to another prefab that the code instantiates (a
+// field named for a prefab), a template under the inactive root. Instantiate then copies a
+// prefab with its parts into the scene like any other.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
+using Zensatra.Input;
+using Zensatra.Media.Objects;
+using Zensatra.Platforms;
 
 namespace Player
 {
@@ -26,7 +33,7 @@ namespace Player
         {
             var go = new GameObject(component.FullName);
             go.transform.SetParent(Root, false);
-            Fill(go.AddComponent(component), 0);
+            Fill(Add(go, component), 0);
             return go;
         }
 
@@ -39,6 +46,49 @@ namespace Player
             return go;
         }
 
+        // A part of a prefab of its own: a child holding the component.
+        public static Component Child(GameObject parent, Type component, string name = null)
+        {
+            var go = new GameObject(name ?? component.Name);
+            go.transform.SetParent(parent.transform, false);
+            var c = Add(go, component);
+            Fill(c, 1);
+            return c;
+        }
+
+        // Resources/ZensatraPlatformSettings: the desktop platform, a template whose KBAM and VR
+        // sub-platforms, UI input modules, event system and local input listener are its own parts.
+        public static PlatformSettings PlatformSettings()
+        {
+            var go = new GameObject("DesktopPlatform");
+            go.transform.SetParent(Root, false);
+            var kbamModule = go.AddComponent<KBAMInputModule>();
+            var vrModule = go.AddComponent<UnityEngine.XR.Interaction.Toolkit.UI.XRUIInputModule>();
+            go.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var desktop = go.AddComponent<DesktopPlatform>();
+            desktop.KBAM = (AbstractPlatform)Child(go, typeof(KBAMPlatform), "KBAM");
+            desktop.VR = (AbstractPlatform)Child(go, typeof(XRPlatform), "VR");
+            desktop.KBAMInputModule = kbamModule;
+            desktop.VRInputModule = vrModule;
+            Child(go, typeof(LocalInput));
+            var settings = ScriptableObject.CreateInstance<PlatformSettings>();
+            typeof(PlatformSettings).GetField("platformPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, desktop);
+            return settings;
+        }
+
+        // What the code looks up on a prefab's object beside its component.
+        static readonly Dictionary<Type, Type[]> Beside = new Dictionary<Type, Type[]>
+        {
+            // The web view's canvas: the blit surface reads its rect and renderer and draws under its canvas.
+            [typeof(WebViewCanvasPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
+        };
+
+        static Component Add(GameObject go, Type component)
+        {
+            if (Beside.TryGetValue(component, out var beside)) foreach (var type in beside) go.AddComponent(type);
+            return go.AddComponent(component);
+        }
+
         static void Fill(Component component, int depth)
         {
             for (var t = component.GetType(); t != null && t.Assembly != typeof(MonoBehaviour).Assembly; t = t.BaseType)
@@ -46,21 +96,24 @@ namespace Player
                     if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly)
                     {
                         var value = f.GetValue(component);
-                        if (value == null) f.SetValue(component, Blank(f.FieldType, f.Name, depth));
+                        if (value == null) f.SetValue(component, Blank(f.FieldType, f.Name, depth, component.transform));
                         // An enum setting holds one of its type's values (the first where unset).
                         else if (f.FieldType.IsEnum && !f.FieldType.IsDefined(typeof(FlagsAttribute), false) && !Enum.IsDefined(f.FieldType, value)) f.SetValue(component, Enum.GetValues(f.FieldType).GetValue(0));
                     }
         }
 
-        static object Blank(Type type, string name, int depth)
+        static object Blank(Type type, string name, int depth, Transform owner)
         {
             if (!typeof(UnityEngine.Object).IsAssignableFrom(type) || type.IsAbstract || depth > 2) return null;
+            if (type == typeof(Material)) return new Material((Shader)null);
+            bool template = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 && !name.Equals(type.Name, StringComparison.OrdinalIgnoreCase);
+            if (!template && type != typeof(Transform) && typeof(Component).IsAssignableFrom(type) && owner.gameObject.GetComponent(type) is Component own) return own;
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 var go = new GameObject(name);
-                go.transform.SetParent(Root, false);
+                go.transform.SetParent(template ? Root : owner, false);
                 if (type == typeof(GameObject)) return go;
-                var c = go.GetComponent(type) ?? go.AddComponent(type);
+                var c = go.GetComponent(type) ?? Add(go, type);
                 if (c is Renderer renderer) renderer.sharedMaterials = new[] { new Material((Shader)null) };
                 Fill(c, depth + 1);
                 return c;

@@ -20,13 +20,21 @@ namespace Player
             int i = Array.IndexOf(args, "--frames");
             if (i >= 0 && i + 1 < args.Length) int.TryParse(args[i + 1], out frames);
 
+            // The Windows profile folder that the program's file paths start from (Windows names
+            // are case-insensitive; the program reads "userprofile"): the home folder.
+            if (Environment.GetEnvironmentVariable("userprofile") == null)
+                Environment.SetEnvironmentVariable("userprofile", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
             string resources = Path.Combine(AppContext.BaseDirectory, "Resources");
             EngineLoop.LoadResource = (path, type) => LoadResource(resources, path, type);
             EngineLoop.BuildScenes.Add("Initialization");
             EngineLoop.SceneBuilders["Initialization"] = scene =>
             {
                 Placeholders.SceneObject("Initialization", typeof(Initialization));
-                Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup));
+                // The platform made under it is the program's rig for the whole run.
+                UnityEngine.Object.DontDestroyOnLoad(Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup)));
+                // Managers that keep themselves across scenes in their own Awake.
+                Placeholders.SceneObject("AudioEventManager", typeof(Zensatra.Audio.Events.AudioEventManager));
+                Placeholders.SceneObject("UIDialogManager", typeof(UIDialogManager));
                 // The listener whose output the microphone's echo canceller reads.
                 Placeholders.SceneObject("Listener", typeof(AudioListener), typeof(EchoAudioListener));
             };
@@ -56,8 +64,26 @@ namespace Player
                     prefab.AddComponent<Zensatra.Network.Avatars.LocalAvatar>();
                     prefab.AddComponent<LocalScene>();
                 }
+                // The page's handlers: one child per component of Zensatra.JalnoRel.Components.
+                if (manager == typeof(Zensatra.JalnoRel.Components.Components))
+                    foreach (var t in manager.Assembly.GetTypes())
+                        if (t.Namespace == manager.Namespace && t != manager && !t.IsAbstract && !t.IsNested && typeof(MonoBehaviour).IsAssignableFrom(t))
+                            Placeholders.Child(prefab, t);
+                // The tablet's dialog panel, each button's label on its button.
+                if (manager == typeof(Zensatra.JalnoRel.UI.Tablet))
+                {
+                    var error = Placeholders.Child(prefab, typeof(Zensatra.JalnoRel.UI.TabletError));
+                    foreach (var label in new[] { "confirmButtonText", "cancelButtonText" })
+                    {
+                        var button = new GameObject(label.Replace("Text", ""));
+                        button.transform.SetParent(error.transform, false);
+                        ((Component)typeof(Zensatra.JalnoRel.UI.TabletError).GetField(label, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(error)).transform.SetParent(button.transform, false);
+                    }
+                }
                 return prefab;
             }
+            if (path == "ZensatraPlatformSettings")
+                return Placeholders.PlatformSettings();
             if (path == "Avatars/Configurator/DefaultAvatars")
                 return AvatarPlaceholders.Defaults();
             string file = Path.Combine(root, path + ".txt");

@@ -25,7 +25,7 @@ namespace Vuplex.WebView
         protected void Start()
         {
             if (WebView != null) return;
-            WebView = new StandaloneWebView(InitialSize(), options);
+            WebView = StandaloneWebView.Create(gameObject, InitialSize(), options);
             Initialized?.Invoke(this, EventArgs.Empty);
         }
 

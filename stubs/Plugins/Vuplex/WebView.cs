@@ -1,5 +1,6 @@
 // Stand-in for Vuplex 3D WebView's web view (Vuplex.WebView: IWebView, the feature interfaces,
-// StandaloneWebView, Web), written from this program's calls only. It draws nothing: it keeps the
+// StandaloneWebView, Web), written from this program's calls only. Like the plug-in's, a view is a
+// component on its prefab's object. It draws nothing: it keeps the
 // URL or HTML it was given, reports each load as finished on the next frame, records what the
 // program posts to the page (PostedMessages, ExecutedScripts) and lets a caller play the page's
 // part with EmitMessage, which raises MessageEmitted.
@@ -61,23 +62,26 @@ namespace Vuplex.WebView
         void SetUserAgent(bool mobile);
     }
 
-    public class StandaloneWebView : IWebView, IWithDownloads, IWithFileSelection, IWithSettableUserAgent
+    public class StandaloneWebView : MonoBehaviour, IWebView, IWithDownloads, IWithFileSelection, IWithSettableUserAgent
     {
         // Every web view made so far, so that a caller playing the pages can find them.
         public static readonly List<StandaloneWebView> Instances = new List<StandaloneWebView>();
         public readonly List<string> PostedMessages = new List<string>();
         public readonly List<string> ExecutedScripts = new List<string>();
-        public WebViewOptions Options { get; }
+        public WebViewOptions Options { get; private set; }
         public string Html { get; private set; }
 
         readonly List<string> history = new List<string>();
         int historyIndex = -1;
 
-        public StandaloneWebView(Vector2Int size, WebViewOptions options = null)
+        // Made on the prefab's object, as the plug-in's views are.
+        public static StandaloneWebView Create(GameObject gameObject, Vector2Int size, WebViewOptions options = null)
         {
-            Size = size;
-            Options = options;
-            Instances.Add(this);
+            var view = gameObject.AddComponent<StandaloneWebView>();
+            view.Size = size;
+            view.Options = options;
+            Instances.Add(view);
+            return view;
         }
 
         public bool IsDisposed { get; private set; }

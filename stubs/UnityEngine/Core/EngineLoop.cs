@@ -261,7 +261,10 @@ namespace UnityEngine
         }
         static void Release(GameObject g)
         {
-            foreach (var c in g.components.ToArray()) { if (c.awoken) Message(c, "OnDestroy"); Drop(c); }
+            // Each OnDestroy still finds its siblings: they are dropped once all have run.
+            var components = g.components.ToArray();
+            foreach (var c in components) if (c.awoken) Message(c, "OnDestroy");
+            foreach (var c in components) Drop(c);
             foreach (var ch in g.transform.children.ToArray()) Release(ch.go);
             g.destroyed = true; RemoveRef(objects, g);
         }

@@ -38,6 +38,7 @@ namespace UnityEngine
         }
         public void EnsureQuaternionContinuity() { }
     }
+    [Serializable]
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -12,16 +13,61 @@ namespace Zensatra.Tests
 {
     public class PlayerTests
     {
+        // The stand-in servers on free loopback ports, with the program's key and space room1.
+        internal static Servers StartServers(out int http, out int https, out string dir, params string[] more)
+        {
+            http = ServerTests.FreePort(); https = ServerTests.FreePort();
+            dir = Path.Combine(Path.GetTempPath(), "player-test-" + Guid.NewGuid().ToString("N"));
+            return new Servers(new[] { "--http", $"{http}", "--https", $"{https}", "--session", $"{ServerTests.FreePort()}",
+                "--key", File.ReadAllText(Path.Combine(Player.Dir, "Resources", "MQKey.txt")).Trim(),
+                "--space", "room1,Room One,Lobby", "--files", Path.Combine(dir, "server") }.Concat(more).ToArray());
+        }
+
+        // The page's loadingCompleted gets the program's init data, with the desktop platform in
+        // keyboard-and-mouse mode once the space has loaded.
+        [Fact]
+        public void TabletPageGetsInitData()
+        {
+            using var servers = StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            Assert.NotNull(alice.Next(l => l.StartsWith("Tablet::OnTabletInitialized"), 90));
+            Assert.NotNull(alice.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 90));
+            alice.Emit("{\"eventType\":\"loadingCompleted\"}");
+            Assert.StartsWith("eyJ", (string)alice.Posted("Authentication")?["token"]);
+            Assert.Equal("0.0.0", (string)alice.Posted("Client version")?["value"]);
+            Assert.Equal("KBAM", (string)alice.Posted("Client platform")?["PlatformType"]);
+            Assert.Equal("room1", (string)alice.Posted("Force current space")?["room"]?["serverKey"]);
+            Assert.DoesNotContain("[Exception]", alice.Log);
+        }
+
+        // Quit from the page ends the program; Log out also clears the stored token.
+        [Fact]
+        public void TabletPageQuitsAndLogsOut()
+        {
+            using var servers = StartServers(out int http, out int https, out string dir);
+            foreach (var name in new[] { "alice", "bob" })
+            {
+                Directory.CreateDirectory(Path.Combine(dir, name));
+                File.WriteAllText(Path.Combine(dir, name, "PlayerPrefs.json"), "{\"AUTH0_LastUsedToken\":{\"s\":\"stored\"}}");
+            }
+            using var alice = new Player(http, https, dir, "alice");
+            using var bob = new Player(http, https, dir, "bob");
+            Assert.True(alice.Joined.Wait(TimeSpan.FromSeconds(90)), alice.Log);
+            Assert.True(bob.Joined.Wait(TimeSpan.FromSeconds(90)), bob.Log);
+            alice.Send("Quit");
+            bob.Send("Log out");
+            Assert.True(alice.Process.WaitForExit(30000), alice.Log);
+            Assert.True(bob.Process.WaitForExit(30000), bob.Log);
+            Assert.Contains("AUTH0_LastUsedToken", File.ReadAllText(Path.Combine(alice.DataDir, "PlayerPrefs.json")));
+            Assert.DoesNotContain("AUTH0_LastUsedToken", File.ReadAllText(Path.Combine(bob.DataDir, "PlayerPrefs.json")));
+        }
+
         // Starts the program twice as Player/ does (own processes, own command lines) against the
         // stand-in servers: each joins the space its URL names and sees the other join.
         [Fact]
         public void TwoPlayersJoinTheSpaceAndMeet()
         {
-            int http = ServerTests.FreePort(), https = ServerTests.FreePort(), session = ServerTests.FreePort();
-            string dir = Path.Combine(Path.GetTempPath(), "player-test-" + Guid.NewGuid().ToString("N"));
-            using var servers = new Servers(new[] { "--http", $"{http}", "--https", $"{https}", "--session", $"{session}",
-                "--key", File.ReadAllText(Path.Combine(PlayerDir, "Resources", "MQKey.txt")).Trim(),
-                "--space", "room1,Room One,Lobby", "--files", Path.Combine(dir, "server") });
+            using var servers = StartServers(out int http, out int https, out string dir);
             var alice = new Player(http, https, dir, "alice");
             var bob = new Player(http, https, dir, "bob");
             try
@@ -38,46 +84,5 @@ namespace Zensatra.Tests
                 bob.Dispose();
             }
         }
-
-        sealed class Player : IDisposable
-        {
-            readonly Process process;
-            readonly StringBuilder log = new StringBuilder();
-            public readonly ManualResetEventSlim Joined = new ManualResetEventSlim(), Met = new ManualResetEventSlim();
-
-            public Player(int http, int https, string dir, string name)
-            {
-                using var client = new HttpClient();
-                string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name={name}").GetAwaiter().GetResult())["id_token"];
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = PlayerDir };
-                foreach (var a in new[] { Path.Combine(PlayerDir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
-                    "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:room1/?token={token}" })
-                    start.ArgumentList.Add(a);
-                start.Environment["UNITY_PLAYER_DATA_DIR"] = Path.Combine(dir, name);
-                start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
-                process = Process.Start(start);
-                process.OutputDataReceived += (_, e) =>
-                {
-                    lock (log) log.AppendLine(e.Data);
-                    if (e.Data?.StartsWith("SessionClient::SetClientId: New clientId") == true) Joined.Set();
-                    if (e.Data?.StartsWith("RemoteClientList: New remote client") == true) Met.Set();
-                };
-                process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-            }
-
-            public string Log { get { lock (log) return log.ToString(); } }
-
-            public void Dispose()
-            {
-                if (!process.HasExited) process.Kill(true);
-                process.Dispose();
-            }
-        }
-
-        // Player/bin/<configuration>/net10.0, beside this test's own output folder.
-        static string PlayerDir => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "Player", "bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
     }
 }

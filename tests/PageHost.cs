@@ -1,0 +1,122 @@
+// The tests' host for Players: starts the program as Player/ starts it, in its own process against
+// the stand-in servers, and plays the tablet page's part. The page's part runs inside the Player
+// through the runtime's startup hook (DOTNET_STARTUP_HOOKS names this assembly): each line
+// "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
+// (StandaloneWebView.EmitMessage), and each message the program posts to that view
+// (PostedMessages) is written out as "page< <json>".
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using UnityEngine;
+using Vuplex.WebView;
+using Zensatra.Managers;
+
+public static class StartupHook
+{
+    public static void Initialize()
+    {
+        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); }) { IsBackground = true }.Start();
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) =>
+        {
+            if (GameObject.Find("PageHost") != null) return;
+            var go = new GameObject("PageHost");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            go.AddComponent<Zensatra.Tests.PageHost>();
+        };
+    }
+}
+
+namespace Zensatra.Tests
+{
+    public class PageHost : MonoBehaviour
+    {
+        internal static readonly ConcurrentQueue<string> Inbox = new ConcurrentQueue<string>();
+        StandaloneWebView view;
+        int posted;
+
+        void Update()
+        {
+            var tablet = ZensatraManager<JalnoRel.UI.Tablet>.WeakInstance;
+            var media = tablet == null ? null : (Media.Objects.WebView)typeof(JalnoRel.UI.Tablet).GetField("tablet", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tablet);
+            if (media == null || media.GetIWebView() is not StandaloneWebView current) return;
+            if (current != view) { view = current; posted = 0; }
+            while (posted < view.PostedMessages.Count) Console.WriteLine("page< " + view.PostedMessages[posted++]);
+            while (Inbox.TryDequeue(out var message)) view.EmitMessage(message);
+        }
+    }
+
+    // A Player process with its log, what the program posted to the page, and the page's input.
+    sealed class Player : IDisposable
+    {
+        readonly Process process;
+        readonly StringBuilder log = new StringBuilder();
+        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        public readonly ManualResetEventSlim Joined = new ManualResetEventSlim(), Met = new ManualResetEventSlim();
+
+        public Player(int http, int https, string dir, string name, string space = "room1")
+        {
+            using var client = new HttpClient();
+            string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name={name}").GetAwaiter().GetResult())["id_token"];
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Dir };
+            foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
+                "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:{space}/?token={token}" })
+                start.ArgumentList.Add(a);
+            start.Environment["UNITY_PLAYER_DATA_DIR"] = DataDir = Path.Combine(dir, name);
+            start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
+            start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(PageHost).Assembly.Location;
+            process = Process.Start(start);
+            process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (log) log.AppendLine(e.Data);
+                lines.Add(e.Data);
+                if (e.Data.StartsWith("SessionClient::SetClientId: New clientId")) Joined.Set();
+                if (e.Data.StartsWith("RemoteClientList: New remote client")) Met.Set();
+            };
+            process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string DataDir { get; }
+        public string Log { get { lock (log) return log.ToString(); } }
+        public Process Process => process;
+
+        // The page's part: a message posted on the tablet's web view.
+        public void Emit(string json) { process.StandardInput.WriteLine("emit " + json); process.StandardInput.Flush(); }
+        public void Send(string topic, string args = "{}") => Emit(new JsonObject { ["topic"] = topic, ["args"] = args }.ToJsonString());
+
+        // The next output line (from now on) that matches, or null when none comes in time.
+        public string Next(Func<string, bool> match, int seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (lines.TryTake(out var line, until - DateTime.UtcNow is var left && left > TimeSpan.Zero ? left : TimeSpan.Zero))
+                if (match(line)) return line;
+            return null;
+        }
+
+        // The args of the next message the program posts to the page under the topic.
+        public JsonNode Posted(string topic, int seconds = 60)
+        {
+            var line = Next(l => l.StartsWith("page< ") && (string)JsonNode.Parse(l.Substring(6))?["topic"] == topic, seconds);
+            return line == null ? null : JsonNode.Parse(line.Substring(6))["args"] ?? new JsonObject();
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill(true);
+            process.Dispose();
+        }
+
+        // Player/bin/<configuration>/net10.0, beside this test's own output folder.
+        public static string Dir => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "Player", "bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0"));
+    }
+}

@@ -56,6 +56,9 @@ namespace Player
                     prefab.AddComponent<Zensatra.Network.Avatars.LocalAvatar>();
                     prefab.AddComponent<LocalScene>();
                 }
+                // The RTC pipe manager's prefab holds the pipe page's web view as its child, so the copy starts it.
+                if (prefab.GetComponent<Zensatra.Network.RTCPipeManager>() is Zensatra.Network.RTCPipeManager pipe)
+                    pipe.webViewPrefab.transform.SetParent(prefab.transform, false);
                 return prefab;
             }
             if (path == "Avatars/Configurator/DefaultAvatars")

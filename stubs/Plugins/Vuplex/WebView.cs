@@ -2,7 +2,7 @@
 // StandaloneWebView, Web), written from this program's calls only. It draws nothing: it keeps the
 // URL or HTML it was given, reports each load as finished on the next frame, records what the
 // program posts to the page (PostedMessages, ExecutedScripts) and lets a caller play the page's
-// part with EmitMessage, which raises MessageEmitted.
+// part with EmitMessage, which raises MessageEmitted. The RTC pipe page plays its own part (RtcPipePage).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -105,6 +105,7 @@ namespace Vuplex.WebView
             history.Add(url);
             historyIndex = history.Count - 1;
             Navigate(url);
+            RtcPipePage.Load(this, url, EmitMessage);
         }
 
         public void LoadHtml(string html)
@@ -141,7 +142,7 @@ namespace Vuplex.WebView
             Resized?.Invoke(this, EventArgs.Empty);
         }
 
-        public void PostMessage(string data) => PostedMessages.Add(data);
+        public void PostMessage(string data) { PostedMessages.Add(data); RtcPipePage.Post(this, data); }
         public void ExecuteJavaScript(string javaScript) => ExecutedScripts.Add(javaScript);
 
         // The page's part: a message the page sends to the program.

@@ -146,7 +146,9 @@ namespace Zensatra.StandInServer
                 return (400, new JsonObject { ["errorCode"] = "5", ["errorDescription"] = "No space with this server key", ["errorDetails"] = Str(req, "serverKey") });
             return (200, new JsonObject
             {
-                ["sessionServicesPort"] = s.Port, ["sessionId"] = s.Session.SessionId, ["sessionServicesUrl"] = "127.0.0.1"
+                ["sessionServicesPort"] = s.Port, ["sessionId"] = s.Session.SessionId, ["sessionServicesUrl"] = "127.0.0.1",
+                // The tunnel's signalling token: here the session server's endpoint, which the RTC pipe page stand-in connects to.
+                ["webrtcSignalingToken"] = $"127.0.0.1:{s.Port}"
             });
         }
 

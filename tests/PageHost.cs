@@ -60,7 +60,7 @@ namespace Zensatra.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly ManualResetEventSlim Joined = new ManualResetEventSlim(), Met = new ManualResetEventSlim();
 
-        public Player(int http, int https, string dir, string name, string space = "room1")
+        public Player(int http, int https, string dir, string name, string space = "room1", params string[] extra)
         {
             using var client = new HttpClient();
             string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name={name}").GetAwaiter().GetResult())["id_token"];
@@ -68,6 +68,7 @@ namespace Zensatra.Tests
             foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
                 "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:{space}/?token={token}" })
                 start.ArgumentList.Add(a);
+            foreach (var a in extra) start.ArgumentList.Add(a);
             start.Environment["UNITY_PLAYER_DATA_DIR"] = DataDir = Path.Combine(dir, name);
             start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
             start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(PageHost).Assembly.Location;

@@ -3,7 +3,7 @@
 // component on its prefab's object. It draws nothing: it keeps the
 // URL or HTML it was given, reports each load as finished on the next frame, records what the
 // program posts to the page (PostedMessages, ExecutedScripts) and lets a caller play the page's
-// part with EmitMessage, which raises MessageEmitted.
+// part with EmitMessage, which raises MessageEmitted. The RTC pipe page plays its own part (RtcPipePage).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -109,6 +109,7 @@ namespace Vuplex.WebView
             history.Add(url);
             historyIndex = history.Count - 1;
             Navigate(url);
+            RtcPipePage.Load(this, url, EmitMessage);
         }
 
         public void LoadHtml(string html)
@@ -145,7 +146,7 @@ namespace Vuplex.WebView
             Resized?.Invoke(this, EventArgs.Empty);
         }
 
-        public void PostMessage(string data) => PostedMessages.Add(data);
+        public void PostMessage(string data) { PostedMessages.Add(data); RtcPipePage.Post(this, data); }
         public void ExecuteJavaScript(string javaScript) => ExecutedScripts.Add(javaScript);
 
         // The page's part: a message the page sends to the program.

@@ -213,7 +213,7 @@ namespace Zensatra.Managers
             {
                 info.Directory.Create();
             }
-            else if (FileLocked(info))
+            else if (info.Exists && FileLocked(info))
             {
                 failedCallback?.Invoke("File " + info.FullName + " locked.");
                 yield break;

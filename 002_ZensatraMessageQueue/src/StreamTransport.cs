@@ -154,9 +154,13 @@ namespace Zensatra.MessageQueue
                     receiveQueue.Enqueue(Message.FromFrame(MessageFrame.Parser.ParseFrom(ReadExactly(length))));
                 }
             }
-            catch (EndOfStreamException)
+            catch (EndOfStreamException e)
             {
                 Log.Debug("TCP: remote closed the connection");
+                if (!isDisposing)
+                {
+                    Error?.Invoke(this, new StreamTransportError(StreamTransportError.ErrorCode.DataReceiveError, e));
+                }
             }
             catch (Exception e)
             {

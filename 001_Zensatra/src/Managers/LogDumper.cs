@@ -145,7 +145,7 @@ namespace Zensatra.Managers
                         {
                             Debug.LogError("Log dumping failed: Network error");
                         }
-                        else if (request.result != UnityWebRequest.Result.ProtocolError)
+                        else if (request.result == UnityWebRequest.Result.ProtocolError)
                         {
                             Debug.LogError($"Log dumping failed: HTTP error: {request.responseCode}");
                         }

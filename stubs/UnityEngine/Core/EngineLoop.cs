@@ -38,6 +38,8 @@ namespace UnityEngine
         public static string DataRoot { get; set; } = Environment.GetEnvironmentVariable("UNITY_PLAYER_DATA_DIR");
         /// <summary>UnityWebRequest accepts any TLS certificate from 127.0.0.1/localhost (for the local stand-in servers); default off.</summary>
         public static bool TrustLoopbackCertificates { get; set; } = Environment.GetEnvironmentVariable("UNITY_TRUST_LOOPBACK_TLS") == "1";
+        /// <summary>Debug.isDebugBuild: runs as a development build when UNITY_DEBUG_BUILD is 1; default off.</summary>
+        public static bool DebugBuild { get; set; } = Environment.GetEnvironmentVariable("UNITY_DEBUG_BUILD") == "1";
         /// <summary>Resources.Load's source (path, type); unset: nothing is shipped and Load returns null.</summary>
         public static Func<string, Type, Object> LoadResource { get; set; }
 

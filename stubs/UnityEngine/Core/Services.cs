@@ -34,7 +34,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static ILogger unityLogger { get; } = new Logger();
-        public static bool isDebugBuild => false;
+        public static bool isDebugBuild => EngineLoop.DebugBuild;
         static readonly object gate = new object();
         static void Write(LogType type, object message) { if (unityLogger.logEnabled) Write(type, message is null ? "Null" : message.ToString(), null); }
         internal static void Write(LogType type, string message, string stack)

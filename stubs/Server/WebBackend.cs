@@ -21,7 +21,7 @@ namespace Zensatra.StandInServer
         readonly Options o;
         readonly WebApplication app;
         readonly RSA signKey = RSA.Create(2048);
-        readonly string kid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+        readonly string kid;
         readonly byte[] urlSecret = RandomNumberGenerator.GetBytes(32);
         readonly ConcurrentDictionary<string, string> contentTypes = new ConcurrentDictionary<string, string>();
         readonly string objects;
@@ -32,6 +32,11 @@ namespace Zensatra.StandInServer
         {
             o = options;
             objects = Path.GetFullPath(Path.Combine(o.Files, "objects"));
+            // The signing key is kept in the files folder, so a restarted server accepts the tokens it issued.
+            string keyFile = Path.Combine(o.Files, "signing-key.pem");
+            if (File.Exists(keyFile)) signKey.ImportFromPem(File.ReadAllText(keyFile));
+            else File.WriteAllText(keyFile, signKey.ExportRSAPrivateKeyPem());
+            kid = Convert.ToHexString(SHA256.HashData(signKey.ExportRSAPublicKey()), 0, 8);
             var b = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             b.Logging.SetMinimumLevel(LogLevel.Warning);
             b.WebHost.ConfigureKestrel(k =>

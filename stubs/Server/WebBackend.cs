@@ -86,7 +86,10 @@ namespace Zensatra.StandInServer
                 return;
             }
             JsonNode body;
-            try { body = JsonNode.Parse(await new StreamReader(c.Request.Body).ReadToEndAsync()); }
+            string text = await new StreamReader(c.Request.Body).ReadToEndAsync();
+            // PostWwwForm callers (the log dump) send their JSON form-encoded.
+            if (c.Request.ContentType?.StartsWith("application/x-www-form-urlencoded") == true) text = WebUtility.UrlDecode(text);
+            try { body = JsonNode.Parse(text); }
             catch (Exception) { body = null; }
             if (body == null) { await Json(c, 400, new JsonObject { ["error"] = "request body is not JSON" }); return; }
             var (status, reply) = handler(body);
@@ -122,6 +125,17 @@ namespace Zensatra.StandInServer
                     ["serverKey"] = s.Key, ["thumbnailUrl"] = null, ["team"] = new JsonObject { ["teamId"] = "local" }
                 };
                 return (200, new JsonObject { ["data"] = new JsonObject { ["spaceByServerKey"] = room } });
+            }
+            if (query.Contains("putLogEntry"))
+            {
+                // The log dump's batch: its entries' text, UTF-8 in Base64; stored under DIR/logs.
+                string log;
+                try { log = Encoding.UTF8.GetString(Convert.FromBase64String(Str(vars, "log") ?? "")); }
+                catch (FormatException) { return (200, Error("log is not Base64")); }
+                string file = Path.Combine(Directory.CreateDirectory(Path.Combine(o.Files, "logs")).FullName, $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fffffff}.log");
+                File.WriteAllText(file, log);
+                Console.WriteLine($"Server: log batch of {log.Split("[LOGENTRY]").Length - 1} entries stored in {file}");
+                return (200, new JsonObject { ["data"] = new JsonObject { ["putLogEntry"] = true } });
             }
             if (query.Contains("firebaseInfo"))
             {

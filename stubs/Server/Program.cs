@@ -14,7 +14,7 @@ namespace Zensatra.StandInServer
 
     public class Options
     {
-        public int Http, Https, Session;
+        public int Http, Https, Session, SessionLength;
         public string Key = "", MinVersion, Files = Path.Combine(Path.GetTempPath(), "zensatra-server"), Audience = "zensatra-local";
         public List<Space> Spaces = new List<Space>();
 
@@ -34,6 +34,7 @@ namespace Zensatra.StandInServer
                     case "--min-version": o.MinVersion = v; break;
                     case "--files": o.Files = v; break;
                     case "--audience": o.Audience = v; break;
+                    case "--session-length": o.SessionLength = int.Parse(v); break;
                     case "--space":
                         var p = v.Split(',', 4);
                         o.Spaces.Add(new Space { Key = p[0], Name = p.Length > 1 ? p[1] : p[0], SceneName = p.Length > 2 ? p[2] : null, SceneUrl = p.Length > 3 ? p[3] : null });
@@ -63,7 +64,7 @@ namespace Zensatra.StandInServer
             Directory.CreateDirectory(Options.Files);
             if (Options.Spaces.Count > 0 && Options.Session == 0) throw new ArgumentException("--session PORT is required with --space");
             foreach (var s in Options.Spaces)
-                s.Session = new SessionServer(s, Options.Key);
+                s.Session = new SessionServer(s, Options.Key, Options.SessionLength);
             Web = new WebBackend(Options);
         }
 

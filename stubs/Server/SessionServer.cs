@@ -32,12 +32,15 @@ namespace Zensatra.StandInServer
             public DateTime LastHeard = DateTime.UtcNow;
         }
 
-        const int PingMs = 2000, SilenceLimitS = 20;
+        const int PingMs = 2000, SilenceLimitS = 20, RemainingTimeMs = 10000;
         static readonly TypeHash UdpHello = new TypeHash("Client.Ping", typeof(Empty));
 
         public readonly string SessionId = Guid.NewGuid().ToString();
         readonly Space space;
         readonly string key;
+        readonly int sessionLength;
+        DateTime? sessionEnd;
+        DateTime nextRemainingTime;
         readonly TcpListener listener;
         readonly UdpClient udp;
         readonly Dictionary<uint, Peer> peers = new Dictionary<uint, Peer>();
@@ -50,10 +53,11 @@ namespace Zensatra.StandInServer
         bool currentUdp;
         uint nextClientId = 1;
 
-        public SessionServer(Space space, string key)
+        public SessionServer(Space space, string key, int sessionLength = 0)
         {
             this.space = space;
             this.key = key;
+            this.sessionLength = sessionLength;
             listener = new TcpListener(IPAddress.Loopback, space.Port);
             listener.Start();
             udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, space.Port));
@@ -149,9 +153,23 @@ namespace Zensatra.StandInServer
                         SendTcp(p, Message.Empty(M.Server.PingTCP.Name));
                         SendUdp(p, Message.Empty(M.Server.PingUDP.Name));
                     }
+                    if (sessionLength > 0) SendRemainingTime(now);
                 }
                 Thread.Sleep(2);
             }
+        }
+
+        // With a session length, a session starts with its first member and ends for everyone at 0:
+        // the members get the time left (milliseconds) every RemainingTimeMs, and 0 once it has run out.
+        void SendRemainingTime(DateTime now)
+        {
+            if (!Members.Any()) { sessionEnd = null; return; }
+            // The first time goes out a ping later, when the first member is ready for it.
+            if (sessionEnd == null) { sessionEnd = now.AddSeconds(sessionLength); nextRemainingTime = now.AddMilliseconds(PingMs); }
+            long left = Math.Max(0, (long)(sessionEnd.Value - now).TotalMilliseconds);
+            if (left > 0 && now < nextRemainingTime) return;
+            nextRemainingTime = now.AddMilliseconds(RemainingTimeMs);
+            ToAll(M.Session.RemainingTime, new SessionRemainingTime { TimeRemaining = left });
         }
 
         void Handle(Peer peer, Message msg, bool overUdp)

@@ -94,6 +94,19 @@ namespace Zensatra.Tests
         }
 
         [Fact]
+        public void StreamTransportRaisesErrorWhenTheRemoteCloses()
+        {
+            var (server, client, _) = Pair();
+            var failed = new ManualResetEventSlim();
+            client.Error += (_, e) => { if (e.errorCode == StreamTransportError.ErrorCode.DataReceiveError) failed.Set(); };
+            using (client)
+            {
+                server.Dispose();
+                Assert.True(failed.Wait(5000));
+            }
+        }
+
+        [Fact]
         public void UdpTransportSendsNumberedFramesAndDropsOutOfOrder()
         {
             var (server, client, port) = Pair();

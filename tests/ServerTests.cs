@@ -117,6 +117,42 @@ namespace Zensatra.Tests
             var missing = await Post(token, "nope");
             Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
             Assert.Equal("5", (string)JsonNode.Parse(await missing.Content.ReadAsStringAsync())["errorCode"]);
+
+            // A restarted server (same files folder) accepts the tokens it issued.
+            servers.Dispose();
+            using var restarted = new Servers(new[] { "--http", $"{http}", "--session", $"{FreePort()}", "--files", servers.Options.Files, "--space", "room1" });
+            Assert.Equal(HttpStatusCode.OK, (await Post(token, "room1")).StatusCode);
+        }
+
+        [Fact]
+        public void MembersGetTheRemainingSessionTimeAndZeroAtItsEnd()
+        {
+            int session = FreePort();
+            var files = Path.Combine(Path.GetTempPath(), "server-test-" + Guid.NewGuid().ToString("N"));
+            using var servers = new Servers(new[] { "--http", $"{FreePort()}", "--session", $"{session}", "--key", "test-key", "--space", "room1", "--files", files, "--session-length", "3" });
+            var (tcp, udp) = Join(session);
+            using (tcp) using (udp)
+            {
+                tcp.Send(Message.FromObject(M.Client.AddRequest, new ClientAddRequest { Hash = "h" }));
+                WaitFor(tcp, M.Session.RemainingTime, r => r.TimeRemaining > 0 && r.TimeRemaining <= 3000);
+                WaitFor(tcp, M.Session.RemainingTime, r => r.TimeRemaining == 0);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LogDumpBatchSentFormEncodedIsStored()
+        {
+            using var servers = StartServers(out int http, out _);
+            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{http}") };
+            var token = (string)JsonNode.Parse(await client.GetStringAsync("/sign-in?name=alice"))["id_token"];
+            // As LogDumper sends it through PostWwwForm: the GraphQL JSON, form-encoded.
+            string json = new JsonObject { ["query"] = "mutation PutLogEntry($log: String) { putLogEntry(log: $log) }",
+                ["variables"] = new JsonObject { ["log"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("[LOGENTRY]a+b\n")) } }.ToJsonString();
+            var req = new HttpRequestMessage(HttpMethod.Post, "/api/graphql") { Content = new StringContent(Uri.EscapeDataString(json), Encoding.UTF8, "application/x-www-form-urlencoded") };
+            req.Headers.Add("Authorization", "Bearer " + token);
+            var reply = JsonNode.Parse(await (await client.SendAsync(req)).Content.ReadAsStringAsync());
+            Assert.True((bool)reply["data"]["putLogEntry"]);
+            Assert.Equal("[LOGENTRY]a+b\n", File.ReadAllText(Directory.GetFiles(Path.Combine(servers.Options.Files, "logs")).Single()));
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Zensatra.StandInServer
         readonly Options o;
         readonly WebApplication app;
         readonly RSA signKey = RSA.Create(2048);
-        readonly string kid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+        readonly string kid;
         readonly byte[] urlSecret = RandomNumberGenerator.GetBytes(32);
         readonly ConcurrentDictionary<string, string> contentTypes = new ConcurrentDictionary<string, string>();
         readonly string objects;
@@ -32,6 +32,11 @@ namespace Zensatra.StandInServer
         {
             o = options;
             objects = Path.GetFullPath(Path.Combine(o.Files, "objects"));
+            // The signing key is kept in the files folder, so a restarted server accepts the tokens it issued.
+            string keyFile = Path.Combine(o.Files, "signing-key.pem");
+            if (File.Exists(keyFile)) signKey.ImportFromPem(File.ReadAllText(keyFile));
+            else File.WriteAllText(keyFile, signKey.ExportRSAPrivateKeyPem());
+            kid = Convert.ToHexString(SHA256.HashData(signKey.ExportRSAPublicKey()), 0, 8);
             var b = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             b.Logging.SetMinimumLevel(LogLevel.Warning);
             b.WebHost.ConfigureKestrel(k =>
@@ -81,7 +86,10 @@ namespace Zensatra.StandInServer
                 return;
             }
             JsonNode body;
-            try { body = JsonNode.Parse(await new StreamReader(c.Request.Body).ReadToEndAsync()); }
+            string text = await new StreamReader(c.Request.Body).ReadToEndAsync();
+            // PostWwwForm callers (the log dump) send their JSON form-encoded.
+            if (c.Request.ContentType?.StartsWith("application/x-www-form-urlencoded") == true) text = WebUtility.UrlDecode(text);
+            try { body = JsonNode.Parse(text); }
             catch (Exception) { body = null; }
             if (body == null) { await Json(c, 400, new JsonObject { ["error"] = "request body is not JSON" }); return; }
             var (status, reply) = handler(body);
@@ -117,6 +125,17 @@ namespace Zensatra.StandInServer
                     ["serverKey"] = s.Key, ["thumbnailUrl"] = null, ["team"] = new JsonObject { ["teamId"] = "local" }
                 };
                 return (200, new JsonObject { ["data"] = new JsonObject { ["spaceByServerKey"] = room } });
+            }
+            if (query.Contains("putLogEntry"))
+            {
+                // The log dump's batch: its entries' text, UTF-8 in Base64; stored under DIR/logs.
+                string log;
+                try { log = Encoding.UTF8.GetString(Convert.FromBase64String(Str(vars, "log") ?? "")); }
+                catch (FormatException) { return (200, Error("log is not Base64")); }
+                string file = Path.Combine(Directory.CreateDirectory(Path.Combine(o.Files, "logs")).FullName, $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fffffff}.log");
+                File.WriteAllText(file, log);
+                Console.WriteLine($"Server: log batch of {log.Split("[LOGENTRY]").Length - 1} entries stored in {file}");
+                return (200, new JsonObject { ["data"] = new JsonObject { ["putLogEntry"] = true } });
             }
             if (query.Contains("firebaseInfo"))
             {

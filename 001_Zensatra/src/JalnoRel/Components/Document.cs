@@ -271,7 +271,7 @@ namespace Zensatra.JalnoRel.Components
             {
                 if (data.active)
                 {
-                    MediaManager.StartPresentation(document.ContentId, Protocol.Proto.Presentation.Start.Types.Type.Content);
+                    MediaManager.StartPresentation(document.ContentId, Protocol.Proto.Presentation.Start.Types.Type.WebView);
                     return;
                 }
                 

@@ -201,7 +201,7 @@ namespace Zensatra.JalnoRel.UI
             if ((e.Type == ProgressChangeType.Finished) && presentAfterInit)
             {
                 Debug.Log($"Document::OnContentWebViewInitialized: instanceId {gameObject.GetInstanceID()} starting presentation");
-                MediaManager.StartPresentation(content.Id, Start.Types.Type.Document);
+                MediaManager.StartPresentation(content.Id, Start.Types.Type.WebView);
                 presentAfterInit = false;
             }
         }

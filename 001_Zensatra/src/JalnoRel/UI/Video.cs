@@ -84,7 +84,7 @@ namespace Zensatra.JalnoRel.UI {
                 Debug.Log($"Video::AttachToVideoPlayer: Starting presentation for {videoPlayerId}");
                 // Presentation starts before the subscription and before the control web view
                 // exists.
-                MediaManager.StartPresentation(videoPlayerId, Start.Types.Type.Registry);
+                MediaManager.StartPresentation(videoPlayerId, Start.Types.Type.Video);
             }
             MediaManager.Subscribe(videoPlayerId, videoConsumer, this);
             // The control web view is only requested here, once a player is attached, so control

@@ -631,7 +631,7 @@ namespace Zensatra.JalnoRel.UI
 
 		private static Protocol.Proto.Presentation.Start.Types.Type GetPresentationType()
 		{
-			return Protocol.Proto.Presentation.Start.Types.Type.ScreenOverlay;
+			return Protocol.Proto.Presentation.Start.Types.Type.WebView;
 		}
 
 		[Serializable]

@@ -54,6 +54,7 @@ namespace Zensatra.Media.Presentation
             // Saved so that StopPresentation can put back the presenter's own rendering setting.
             origSourceBlitState = source.AlwaysEnabled;
             source.SetAlwaysEnabled(true);
+            source.UrlChanged += OnSourceUrlChanged;
 
             state = new MediaObjectState()
             {
@@ -73,7 +74,13 @@ namespace Zensatra.Media.Presentation
 
         protected override void StopPresentation()
         {
+            source.UrlChanged -= OnSourceUrlChanged;
             source.SetAlwaysEnabled(origSourceBlitState);
+        }
+
+        private void OnSourceUrlChanged(object sender, Vuplex.WebView.UrlChangedEventArgs e)
+        {
+            UpdatePresentationInternal(new MediaObjectState() { Web = new WebState() { Url = e.Url } });
         }
     }
 }

@@ -96,7 +96,7 @@ namespace RenderHeads.Media.AVProVideo
         public static float NominalFrameRate = 30;
         public static double NominalDuration = 3600;
 
-        public MediaPath MediaPath { get; private set; }
+        public MediaPath MediaPath { get; private set; } = new MediaPath("", MediaPathType.AbsolutePathOrURL);
         public IMediaControl Control => this;
         public IMediaInfo Info => this;
         public MediaPlayerEvent Events { get; } = new MediaPlayerEvent();

@@ -308,7 +308,9 @@ namespace Zensatra.Media.Objects {
             }
 
             // Cleared before the event so a handler may queue another state that Update can start
-            // on the next frame.
+            // on the next frame; a frame passes first, so the field is cleared only after Update
+            // has stored this coroutine in it, even when nothing above waited.
+            yield return null;
             processStateCoroutine = null;
             StateChange?.Invoke(Id, localEvent);
         }
@@ -322,6 +324,7 @@ namespace Zensatra.Media.Objects {
                 yield return Seek(next.Time);
             }
 
+            yield return null;
             processStateCoroutine = null;
         }
 

@@ -229,7 +229,7 @@ namespace Zensatra.JalnoRel.Components
             }
 
             // if we are presenting a refreshed document as content, update the WebView
-            if (MediaManager.GetCurrentPresentationType() == Protocol.Proto.Presentation.Start.Types.Type.Content)
+            if (MediaManager.GetCurrentPresentationType() == Protocol.Proto.Presentation.Start.Types.Type.WebView)
             {
                 var presentationId = MediaManager.GetCurrentPresentationId();
                 var sourceId = MediaManager.GetPresentationSourceId(presentationId);

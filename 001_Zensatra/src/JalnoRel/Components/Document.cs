@@ -229,7 +229,7 @@ namespace Zensatra.JalnoRel.Components
             }
 
             // if we are presenting a refreshed document as content, update the WebView
-            if (MediaManager.GetCurrentPresentationType() == Protocol.Proto.Presentation.Start.Types.Type.Content)
+            if (MediaManager.GetCurrentPresentationType() == Protocol.Proto.Presentation.Start.Types.Type.WebView)
             {
                 var presentationId = MediaManager.GetCurrentPresentationId();
                 var sourceId = MediaManager.GetPresentationSourceId(presentationId);
@@ -271,7 +271,7 @@ namespace Zensatra.JalnoRel.Components
             {
                 if (data.active)
                 {
-                    MediaManager.StartPresentation(document.ContentId, Protocol.Proto.Presentation.Start.Types.Type.Content);
+                    MediaManager.StartPresentation(document.ContentId, Protocol.Proto.Presentation.Start.Types.Type.WebView);
                     return;
                 }
                 

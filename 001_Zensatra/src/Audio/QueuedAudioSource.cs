@@ -135,7 +135,7 @@ namespace Zensatra.Audio
                     // averaged.
                     if (CurrentPackageTimer > PackageTimerStep)
                     {
-                        Amplitude = sample;
+                        Amplitude = Mathf.Abs(sample);
                         CurrentPackageTimer = 0f;
                     }
                 }

@@ -32,7 +32,8 @@ namespace Zensatra.StandInServer
             public DateTime LastHeard = DateTime.UtcNow;
         }
 
-        const int PingMs = 2000, SilenceLimitS = 20;
+        // A client pings after 3 s without sending (SessionClient.PingSendLowWatermark); longer silence is reported as its lag.
+        const int PingMs = 2000, SilenceLimitS = 20, LagLimitS = 4;
         static readonly TypeHash UdpHello = new TypeHash("Client.Ping", typeof(Empty));
 
         public readonly string SessionId = Guid.NewGuid().ToString();
@@ -145,7 +146,9 @@ namespace Zensatra.StandInServer
                     nextPing = now.AddMilliseconds(PingMs);
                     foreach (var p in peers.Values.ToArray())
                     {
-                        if ((now - p.LastHeard).TotalSeconds > SilenceLimitS) { p.Tcp.Dispose(); Leave(p, "silent"); continue; }
+                        double silent = (now - p.LastHeard).TotalSeconds;
+                        if (silent > SilenceLimitS) { p.Tcp.Dispose(); Leave(p, "silent"); continue; }
+                        if (p.Added && silent > LagLimitS) ToAll(M.Client.Lag, new ClientLag { ClientId = p.Id, Lag = (float)silent });
                         SendTcp(p, Message.Empty(M.Server.PingTCP.Name));
                         SendUdp(p, Message.Empty(M.Server.PingUDP.Name));
                     }

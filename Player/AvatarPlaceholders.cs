@@ -1,6 +1,7 @@
 // Blank placeholder for the avatar art that is not written: one avatar base (a prefab of empty
 // objects named as its paths say, with the Avatar, body part, LODGroup, hand definition, VRIK,
-// transform behaviour and voice source components and no meshes), its asset list, the v2 template holding it, and one default preset
+// transform and visibility behaviour components, an Animator, on the head the voice, SALSA lip
+// sync, identity, name tag and eye components, on each hand a laser pointer, and no meshes), its asset list, the v2 template holding it, and one default preset
 // of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
 // template.
 using System.Collections;
@@ -10,6 +11,7 @@ using UnityEngine;
 using Zensatra.Avatars;
 using Zensatra.Avatars.Gestures;
 using Zensatra.Audio;
+using Zensatra.Avatars.Behaviours;
 using Avatar = Zensatra.Avatars.Avatar;
 using BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart;
 
@@ -32,7 +34,9 @@ namespace Player
             avatar.AddComponent<Avatar>();
             avatar.AddComponent<AvatarBodyPart>().Type = BodyPart.Root;
             avatar.AddComponent<Zensatra.Avatars.Behaviours.TransformBehaviour>();
+            avatar.AddComponent<VisilibityBehaviour>();
             avatar.AddComponent<RootMotion.FinalIK.VRIK>();
+            var animator = avatar.AddComponent<Animator>();
             var lods = new LODGroup[System.Enum.GetValues(typeof(BodyPart)).Length];
             lods[(int)BodyPart.Root] = avatar.AddComponent<LODGroup>();
             new GameObject("Hips").transform.SetParent(avatar.transform, false);
@@ -42,9 +46,10 @@ namespace Player
                 go.transform.SetParent(avatar.transform, false);
                 go.AddComponent<AvatarBodyPart>().Type = part;
                 go.AddComponent<Zensatra.Avatars.Behaviours.TransformBehaviour>();
+                go.AddComponent<VisilibityBehaviour>();
                 lods[(int)part] = go.AddComponent<LODGroup>();
                 if (part == BodyPart.LeftHand || part == BodyPart.RightHand) Hand(go);
-                if (part == BodyPart.Head) go.AddComponent<QueuedAudioSource>();
+                if (part == BodyPart.Head) Head(go, animator);
             }
             // The base carries its runtime data with a LODGroup for every body part.
             avatar.AddComponent<AvatarRuntimeUtil>().LODGroups = lods;
@@ -70,7 +75,40 @@ namespace Player
             return template;
         }
 
-        // A hand's definition names its palm and knuckle (empty children).
+        // The head plays the voice and drives the SALSA mouth by it, holds the nickname, the name
+        // tag (its lag tag hidden) and the eyes, which steer two Animator floats.
+        static void Head(GameObject head, Animator animator)
+        {
+            var voice = head.AddComponent<VoiceBehaviour>();
+            voice.AudioSource = head.AddComponent<QueuedAudioSource>();
+            var lipSync = head.AddComponent<SalsaLipSync>();
+            lipSync.Voice = voice;
+            lipSync.Salsa = head.AddComponent<CrazyMinnow.SALSA.Salsa3D>();
+            var tag = Child(head, "NameTag").AddComponent<NameTagBehaviour>();
+            tag.NormalNametag = Child(tag.gameObject, "Normal");
+            tag.LagNametag = Child(tag.gameObject, "Lag");
+            tag.LagNametag.SetActive(false);
+            var field = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(NameTagBehaviour).GetField("nametagImages", field).SetValue(tag, new[] { tag.NormalNametag.AddComponent<UnityEngine.UI.Image>() });
+            typeof(NameTagBehaviour).GetField("normalColor", field).SetValue(tag, Color.white);
+            typeof(NameTagBehaviour).GetField("speakingColor", field).SetValue(tag, Color.green);
+            head.AddComponent<IdentityBehaviour>().NicknameLabel = Child(tag.NormalNametag, "Nickname").AddComponent<TMPro.TextMeshProUGUI>();
+            var eyes = head.AddComponent<AnimatorEyeMovement>();
+            eyes.Head = head.GetComponent<AvatarBodyPart>();
+            eyes.Animator = animator;
+            eyes.HorizontalFloat = "EyesHorizontal";
+            eyes.VerticalFloat = "EyesVertical";
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        // A hand's definition names its palm and knuckle (empty children); the hand holds a hidden
+        // laser pointer (its own renderer, and the beam's renderer under the base it stretches).
         static void Hand(GameObject hand)
         {
             var field = typeof(AvatarHandDefinition).GetField("definitions", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -85,6 +123,11 @@ namespace Player
                 entry.GetField("transform").SetValue(d, t);
                 definitions.Add(d);
             }
+            var pointer = Child(hand, "LaserPointer").AddComponent<Zensatra.Avatars.Tools.LaserPointing>();
+            pointer.ToolRenderer = pointer.gameObject.AddComponent<MeshRenderer>();
+            pointer.LaserBaseTransform = Child(pointer.gameObject, "LaserBase").transform;
+            pointer.LaserRenderer = Child(pointer.LaserBaseTransform.gameObject, "Laser").AddComponent<MeshRenderer>();
+            pointer.gameObject.SetActive(false);
         }
 
         public static void Fill(AvatarFactory factory) =>

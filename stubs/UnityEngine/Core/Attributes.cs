@@ -28,6 +28,7 @@ namespace UnityEngine
     {
         public RuntimeInitializeLoadType loadType { get; set; }
         public RuntimeInitializeOnLoadMethodAttribute() => loadType = RuntimeInitializeLoadType.AfterSceneLoad;
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
     }
 }
 namespace UnityEngine.Serialization

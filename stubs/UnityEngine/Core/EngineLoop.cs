@@ -44,7 +44,7 @@ namespace UnityEngine
         /// <summary>Runs the SubsystemRegistration, AfterAssembliesLoaded, BeforeSplashScreen and BeforeSceneLoad methods.</summary>
         public static void RunInitializeOnLoadMethods(params Assembly[] assemblies)
         {
-            Attach(); initAssemblies = assemblies ?? Array.Empty<Assembly>();
+            Attach(); initAssemblies = ScriptAssemblies(assemblies ?? Array.Empty<Assembly>());
             foreach (var t in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad }) RunInit(t);
         }
         /// <summary>Loads BuildScenes[0] (its Awake/OnEnable run), raises sceneLoaded, then runs the AfterSceneLoad methods.</summary>
@@ -52,6 +52,22 @@ namespace UnityEngine
         {
             Attach(); SceneManager.LoadNow(BuildScenes.Count > 0 ? BuildScenes[0] : "", LoadSceneMode.Single);
             RunInit(RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+        // The given assemblies and those they reference that are built against the engine: the engine runs the
+        // methods of every script and plug-in assembly of the build.
+        static Assembly[] ScriptAssemblies(Assembly[] roots)
+        {
+            var found = new List<Assembly>(); var queue = new Queue<Assembly>(roots);
+            string engine = typeof(Object).Assembly.GetName().Name;
+            while (queue.Count > 0)
+            {
+                var a = queue.Dequeue();
+                if (found.Contains(a)) continue;
+                found.Add(a);
+                foreach (var name in a.GetReferencedAssemblies())
+                    if (name.Name != engine && Assembly.Load(name) is var r && r.GetReferencedAssemblies().Any(n => n.Name == engine)) queue.Enqueue(r);
+            }
+            return found.ToArray();
         }
         static void RunInit(RuntimeInitializeLoadType type)
         {

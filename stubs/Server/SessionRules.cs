@@ -113,8 +113,11 @@ namespace Zensatra.StandInServer
             {
                 var o = r.Clone();
                 o.ClientId = p.Id;
+                // The client adds every object as Owner and shares it with all (its strokes' and notes' updates go to
+                // everyone; nothing calls SetPublic): an added object is everyone's until a VisibilityRequest (SetPrivate) hides it.
+                o.Visibility = DynamicObjectVisibility.Visible;
                 dynamicObjects[o.InstanceId] = o;
-                if (o.Visibility == DynamicObjectVisibility.Visible) AnnounceObject(o);
+                AnnounceObject(o);
             });
             On(M.DynamicObject.RemoveRequest, (p, r, _) =>
             {

@@ -64,6 +64,13 @@ namespace Player
                     prefab.AddComponent<Zensatra.Network.Avatars.LocalAvatar>();
                     prefab.AddComponent<LocalScene>();
                 }
+                // The microphone's Opus settings: 48 kHz voice in 20 ms frames, as the decoder expects.
+                if (prefab.GetComponent<Zensatra.Audio.Microphone>() is Zensatra.Audio.Microphone microphone)
+                {
+                    microphone.opusSamplingRate = POpusCodec.Enums.SamplingRate.Sampling48000;
+                    microphone.opusEncodingDelay = POpusCodec.Enums.Delay.Delay20ms;
+                    microphone.opusApplicationType = POpusCodec.Enums.OpusApplicationType.Voip;
+                }
                 // The page's handlers: one child per component of Zensatra.JalnoRel.Components.
                 if (manager == typeof(Zensatra.JalnoRel.Components.Components))
                     foreach (var t in manager.Assembly.GetTypes())

@@ -87,10 +87,14 @@ namespace Player
                         ((Component)typeof(Zensatra.JalnoRel.UI.TabletError).GetField(label, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(error)).transform.SetParent(button.transform, false);
                     }
                 }
+                // The shared objects' data: asset table, spawn list, note/model/image templates, tools.
+                ObjectPlaceholders.Fill(prefab);
                 return prefab;
             }
             if (path == "ZensatraPlatformSettings")
                 return Placeholders.PlatformSettings();
+            if (ObjectPlaceholders.Resource(path) is GameObject placeholder)
+                return placeholder;
             if (path == "Avatars/Configurator/DefaultAvatars")
                 return AvatarPlaceholders.Defaults();
             string file = Path.Combine(root, path + ".txt");

@@ -3,7 +3,11 @@
 // through the runtime's startup hook (DOTNET_STARTUP_HOOKS names this assembly): each line
 // "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
 // (StandaloneWebView.EmitMessage), and each message the program posts to that view
-// (PostedMessages) is written out as "page< <json>".
+// (PostedMessages) is written out as "page< <json>". A line "do <command>" plays what is not the
+// page's part: "scene <Type> <name> [field=value]..." puts a scene's object holding the program's
+// component under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
+// user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
+// object's value as "show <Type> <object name> <value>".
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -22,7 +26,7 @@ public static class StartupHook
 {
     public static void Initialize()
     {
-        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); }) { IsBackground = true }.Start();
+        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); else if (line.StartsWith("do ")) Zensatra.Tests.PageHost.Commands.Enqueue(line.Substring(3).Split(' ')); }) { IsBackground = true }.Start();
         UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) =>
         {
             if (GameObject.Find("PageHost") != null) return;
@@ -38,11 +42,39 @@ namespace Zensatra.Tests
     public class PageHost : MonoBehaviour
     {
         internal static readonly ConcurrentQueue<string> Inbox = new ConcurrentQueue<string>();
+        internal static readonly ConcurrentQueue<string[]> Commands = new ConcurrentQueue<string[]>();
         StandaloneWebView view;
         int posted;
 
         void Update()
         {
+            while (Commands.TryDequeue(out var c))
+            {
+                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(c[1], false)).FirstOrDefault(t => t != null);
+                if (c[0] == "scene")
+                {
+                    var go = new GameObject(c[2]);
+                    go.SetActive(false);
+                    var component = go.AddComponent(type);
+                    foreach (var pair in c.Skip(3).Select(p => p.Split('=')))
+                    {
+                        var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        f.SetValue(component, Convert.ChangeType(pair[1], f.FieldType));
+                    }
+                    go.SetActive(true);
+                }
+                var found = (UnityEngine.Object[])typeof(UnityEngine.Object).GetMethod("FindObjectsOfType", Type.EmptyTypes).MakeGenericMethod(type).Invoke(null, null);
+                if (c[0] == "call" && found.Length > 0)
+                {
+                    var path = c[2].Split('.');
+                    object target = path.SkipLast(1).Aggregate((object)found[0], (v, m) => v.GetType().GetProperty(m).GetValue(v));
+                    var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name == path[^1] && m.GetParameters().Length == c.Length - 3);
+                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? c[i + 3].Split(',').Select(float.Parse).ToArray() is var v ? new Vector3(v[0], v[1], v[2]) : null : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
+                }
+                if (c[0] == "show")
+                    foreach (Component o in found)
+                        Console.WriteLine($"show {c[1]} {o.name} {c[2].Split('.').Aggregate((object)o, (v, m) => v?.GetType().GetProperty(m)?.GetValue(v) ?? v?.GetType().GetField(m, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(v))}");
+            }
             var tablet = ZensatraManager<JalnoRel.UI.Tablet>.WeakInstance;
             var media = tablet == null ? null : (Media.Objects.WebView)typeof(JalnoRel.UI.Tablet).GetField("tablet", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tablet);
             if (media == null || media.GetIWebView() is not StandaloneWebView current) return;
@@ -92,6 +124,7 @@ namespace Zensatra.Tests
 
         // The page's part: a message posted on the tablet's web view.
         public void Emit(string json) { process.StandardInput.WriteLine("emit " + json); process.StandardInput.Flush(); }
+        public void Do(string command) { process.StandardInput.WriteLine("do " + command); process.StandardInput.Flush(); }
         public void Send(string topic, string args = "{}") => Emit(new JsonObject { ["topic"] = topic, ["args"] = args }.ToJsonString());
 
         // The next output line (from now on) that matches, or null when none comes in time.

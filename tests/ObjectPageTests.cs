@@ -14,10 +14,11 @@ namespace Zensatra.Tests
         readonly Servers servers;
         readonly Player alice, bob;
         readonly int http;
+        readonly string dir;
 
         public ObjectPageTests()
         {
-            servers = PlayerTests.StartServers(out http, out int https, out string dir);
+            servers = PlayerTests.StartServers(out http, out int https, out dir);
             alice = new Player(http, https, dir, "alice");
             bob = new Player(http, https, dir, "bob");
             foreach (var p in new[] { alice, bob })
@@ -72,6 +73,74 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.UI.ClockDisplay", "name", null));
         }
 
+        const string NoteArgs = "{{\"content\":\"{0}\",\"fontStyle\":\"\",\"width\":0.15,\"height\":0.15,\"bgColor\":\"#FFFF00\",\"fontColor\":\"#000000\",\"fontSize\":1}}";
+
+        // A note reaches bob; while alice edits it (her page gets Edit note) it is locked for bob,
+        // whose context menu stays shut, and its new text arrives on release.
+        [Fact]
+        public void NoteIsSharedLockedWhileEditedAndUpdatedOnRelease()
+        {
+            const string note = "Zensatra.Network.Handlers.TextAnnotationAsset";
+            alice.Send("Place note", string.Format(NoteArgs, "hello"));
+            Assert.NotNull(Poll(bob, note, "Text", "hello"));
+            Context("Zensatra.UI.ObjectContext", "Edit");
+            var edit = alice.Posted("Edit note", 20);
+            Assert.Equal("hello", (string)edit?["content"]);
+            Assert.NotNull(Poll(bob, note, "lockIndicator.activeSelf", "True"));
+            bob.Do("call Zensatra.UI.ObjectContext ShowContext");
+            Assert.NotNull(bob.Next(l => l.Contains("No available actions for note"), 10));
+            alice.Send("Place note", string.Format(NoteArgs, "bye"));
+            alice.Send("Release note", $"{{\"instanceId\":{edit["instanceId"]}}}");
+            Assert.NotNull(Poll(bob, note, "Text", "bye"));
+            Assert.NotNull(Poll(bob, note, "lockIndicator.activeSelf", "False"));
+        }
+
+        // The 3D marker from the tablet draws a line that reaches bob; an unknown tool is reported.
+        [Fact]
+        public void StrokeReachesTheOther()
+        {
+            alice.Send("Change tool", "{\"name\":\"Laser\",\"state\":1,\"args\":{\"value\":\"\"}}");
+            Assert.NotNull(alice.Next(l => l.Contains("Prefab for tool Laser not found!"), 20));
+            alice.Send("Change tool", "{\"name\":\"3DMarker\",\"state\":1,\"args\":{\"value\":\"\"}}");
+            Assert.NotNull(Poll(alice, "Zensatra.Tools.Drawing", "Name", "3DMarker"));
+            alice.Do("call Zensatra.Tools.Drawing StartDrawing pen");
+            foreach (var y in new[] { 2, 4 })
+            {
+                alice.Do($"call Zensatra.Tools.Drawing transform.Translate 0,{y},0");
+                System.Threading.Thread.Sleep(500);
+            }
+            alice.Do("call Zensatra.Tools.Drawing StopDrawing");
+            Assert.NotNull(Poll(bob, "Zensatra.Tools.DrawingLine", "points.Count", "2"));
+        }
+
+        // An imported image and model reach bob; the image goes when deleted, the model when
+        // hidden. A missing image is reported.
+        [Fact]
+        public void ImportedImageAndModelAreSharedDeletedAndHidden()
+        {
+            alice.Send("Import image", $"{{\"teamId\":\"team1\",\"fileUrl\":\"http://127.0.0.1:{http}/files/up/none.png\"}}");
+            Assert.NotNull(alice.Next(l => l.Contains("Failed to download"), 20));
+            var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+            alice.Send("Import image", $"{{\"teamId\":\"team1\",\"fileUrl\":\"{Upload("up/pic.png", png)}\"}}");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.ImageAsset", "name", "image(Clone)"));
+            Context("Zensatra.UI.ObjectContext", "Delete");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.ImageAsset", "name", null));
+            alice.Send("Import model", $"{{\"teamId\":\"team1\",\"fileUrl\":\"{Upload("up/box.obj", new byte[] { 118, 32, 48 })}\"}}");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", "model(Clone)"));
+            alice.Do("call Zensatra.Network.Handlers.DynamicObject SetPrivate");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", null));
+        }
+
+        // Take photo stores a JPEG in the team's files on the server and tells the page.
+        [Fact]
+        public void TakePhotoUploadsAJpegToTeamFiles()
+        {
+            alice.Send("Take photo", "{\"value\":\"team1\"}");
+            Assert.NotNull(alice.Next(l => l.StartsWith("page< ") && l.Contains("File upload status") && l.Contains("complete"), 30));
+            var photo = Directory.GetFiles(Path.Combine(dir, "server"), "*.jpg", SearchOption.AllDirectories).Single();
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
+        }
+
         // Asks until bob's value is the one expected (null: no such object left).
         static string Poll(Player p, string type, string member, string value, int seconds = 20)
         {
@@ -81,34 +150,6 @@ namespace Zensatra.Tests
                 if (value == null ? line == null : line?.EndsWith(" " + value) == true) return line ?? "none";
             }
             return null;
-        }
-
-        [Fact]
-        public void Explore()
-        {
-            using var client = new System.Net.Http.HttpClient();
-            var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-            var pic = Upload("up/pic.png", png);
-            var box = Upload("up/box.obj", System.Text.Encoding.ASCII.GetBytes("v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n"));
-            alice.Send("Spawn object", "{\"id\":\"clock\"}");
-            alice.Send("Place note", "{\"content\":\"hello\",\"fontStyle\":\"\",\"width\":0.15,\"height\":0.15,\"bgColor\":\"#FFFF00\",\"fontColor\":\"#000000\",\"fontSize\":1}");
-            alice.Send("Change tool", "{\"name\":\"3DMarker\",\"state\":1,\"args\":{\"value\":\"\"}}");
-            alice.Send("Import image", $"{{\"teamId\":\"team1\",\"fileUrl\":\"{pic}\"}}");
-            alice.Send("Import model", $"{{\"teamId\":\"team1\",\"fileUrl\":\"{box}\"}}");
-            alice.Send("Take photo", "{\"value\":\"team1\"}");
-            alice.Send("Spawn object", "{\"id\":\"whiteboard\"}");
-            System.Threading.Thread.Sleep(5000);
-            alice.Do("call Zensatra.Tools.Drawing StartDrawing x");
-            alice.Do("call Zensatra.Tools.Drawing transform.Translate 0,2,0");
-            System.Threading.Thread.Sleep(500);
-            alice.Do("call Zensatra.Tools.Drawing transform.Translate 0,2,0");
-            System.Threading.Thread.Sleep(500);
-            alice.Do("call Zensatra.Tools.Drawing StopDrawing");
-            System.Threading.Thread.Sleep(5000);
-            foreach (var t in new[] { "Zensatra.UI.ClockDisplay", "Zensatra.Network.Handlers.TextAnnotationAsset", "Zensatra.Tools.DrawingLine", "Zensatra.Objects.ImageAsset", "Zensatra.Objects.ModelAsset", "Zensatra.Objects.PaintingCanvas" })
-                Console.WriteLine(Show(bob, t, "transform.position"));
-            File.WriteAllText("/tmp/h17b-alice.log", alice.Log);
-            File.WriteAllText("/tmp/h17b-bob.log", bob.Log);
         }
     }
 }

@@ -60,8 +60,8 @@ namespace UnityEngine
             return true;
         }
         public byte[] EncodeToPNG() => loaded != null && IsPng(loaded) ? (byte[])loaded.Clone() : Png();
-        // No JPEG codec here: kept JPEG bytes come back as they were, else the pixels as PNG.
-        public byte[] EncodeToJPG(int quality) => loaded != null && !IsPng(loaded) ? (byte[])loaded.Clone() : Png();
+        // Kept JPEG bytes come back as they were, else the pixels as a JPEG (StbImageWriteSharp).
+        public byte[] EncodeToJPG(int quality) => loaded != null && !IsPng(loaded) ? (byte[])loaded.Clone() : Jpg(quality);
 
         static bool IsPng(byte[] d) => d.Length > 24 && d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G';
         static bool ImageSize(byte[] d, out int iw, out int ih)
@@ -89,6 +89,14 @@ namespace UnityEngine
             o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
             var ihdr = new byte[13]; Be(ihdr, 0, (uint)w); Be(ihdr, 4, (uint)h); ihdr[8] = 8; ihdr[9] = 6;
             Chunk(o, "IHDR", ihdr); Chunk(o, "IDAT", z.ToArray()); Chunk(o, "IEND", new byte[0]);
+            return o.ToArray();
+        }
+        byte[] Jpg(int quality)
+        {
+            var rgba = new byte[w * h * 4];
+            for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) { var c = px[(h - 1 - y) * w + x]; int i = (y * w + x) * 4; rgba[i] = c.r; rgba[i + 1] = c.g; rgba[i + 2] = c.b; rgba[i + 3] = c.a; }
+            var o = new MemoryStream();
+            new StbImageWriteSharp.ImageWriter().WriteJpg(rgba, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, o, quality);
             return o.ToArray();
         }
         static void Be(byte[] b, int i, uint v) { b[i] = (byte)(v >> 24); b[i + 1] = (byte)(v >> 16); b[i + 2] = (byte)(v >> 8); b[i + 3] = (byte)v; }

@@ -141,13 +141,31 @@ namespace Zensatra.Tests
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
         }
 
+        // Alice goes alone to a marker of the space's scene; Regroup brings bob round her; a group
+        // teleport to another marker moves both.
+        [Fact]
+        public void GoToLocationAndRegroupMoveBoth()
+        {
+            const string root = "Zensatra.Managers.InputManager";
+            alice.Do("scene Zensatra.Objects.TeleportMarker Desk name=desk position=10,0,0");
+            alice.Do("scene Zensatra.Objects.TeleportMarker Hall name=hall position=-10,0,0");
+            alice.Send("Go to location", "{\"name\":\"desk\",\"group\":false}");
+            Assert.NotNull(Poll(alice, root, "CurrentRoot.position.x", "10"));
+            Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", "0"));
+            alice.Send("Regroup");
+            Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", null, 20, x => float.Parse(x) > 5));
+            alice.Send("Go to location", "{\"name\":\"hall\",\"group\":true}");
+            Assert.NotNull(Poll(alice, root, "CurrentRoot.position.x", "-10"));
+            Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", null, 20, x => float.Parse(x) < -5));
+        }
+
         // Asks until bob's value is the one expected (null: no such object left).
-        static string Poll(Player p, string type, string member, string value, int seconds = 20)
+        static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
         {
             for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; System.Threading.Thread.Sleep(300))
             {
                 var line = Show(p, type, member);
-                if (value == null ? line == null : line?.EndsWith(" " + value) == true) return line ?? "none";
+                if (test != null ? line != null && test(line.Split(' ')[^1]) : value == null ? line == null : line?.EndsWith(" " + value) == true) return line ?? "none";
             }
             return null;
         }

@@ -4,7 +4,7 @@
 // "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
 // (StandaloneWebView.EmitMessage), and each message the program posts to that view
 // (PostedMessages) is written out as "page< <json>". A line "do <command>" plays what is not the
-// page's part: "scene <Type> <name> [field=value]..." puts a scene's object holding the program's
+// page's part: "scene <Type> <name> [field=value|position=x,y,z]..." puts a scene's object holding the program's
 // component under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
 // user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
 // object's value as "show <Type> <object name> <value>".
@@ -46,6 +46,8 @@ namespace Zensatra.Tests
         StandaloneWebView view;
         int posted;
 
+        static object Vector(string xyz) => xyz.Split(',').Select(float.Parse).ToArray() is var v ? new Vector3(v[0], v[1], v[2]) : null;
+
         void Update()
         {
             while (Commands.TryDequeue(out var c))
@@ -58,6 +60,7 @@ namespace Zensatra.Tests
                     var component = go.AddComponent(type);
                     foreach (var pair in c.Skip(3).Select(p => p.Split('=')))
                     {
+                        if (pair[0] == "position") { go.transform.position = (Vector3)Vector(pair[1]); continue; }
                         var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         f.SetValue(component, Convert.ChangeType(pair[1], f.FieldType));
                     }
@@ -69,7 +72,7 @@ namespace Zensatra.Tests
                     var path = c[2].Split('.');
                     object target = path.SkipLast(1).Aggregate((object)found[0], (v, m) => v.GetType().GetProperty(m).GetValue(v));
                     var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name == path[^1] && m.GetParameters().Length == c.Length - 3);
-                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? c[i + 3].Split(',').Select(float.Parse).ToArray() is var v ? new Vector3(v[0], v[1], v[2]) : null : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
+                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
                 }
                 if (c[0] == "show")
                     foreach (Component o in found)

@@ -81,6 +81,8 @@ namespace Player
         {
             // The web view's canvas: the blit surface reads its rect and renderer and draws under its canvas.
             [typeof(WebViewCanvasPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
+            // A panel's picture: the texture consumer sets the RawImage it sits on.
+            [typeof(RawImageMaterialConsumer)] = new[] { typeof(UnityEngine.UI.RawImage) },
         };
 
         static Component Add(GameObject go, Type component)
@@ -104,10 +106,12 @@ namespace Player
 
         static object Blank(Type type, string name, int depth, Transform owner)
         {
-            if (!typeof(UnityEngine.Object).IsAssignableFrom(type) || type.IsAbstract || depth > 2) return null;
+            if (!typeof(UnityEngine.Object).IsAssignableFrom(type) || type.IsAbstract) return null;
             if (type == typeof(Material)) return new Material((Shader)null);
             bool template = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 && !name.Equals(type.Name, StringComparison.OrdinalIgnoreCase);
             if (!template && type != typeof(Transform) && typeof(Component).IsAssignableFrom(type) && owner.gameObject.GetComponent(type) is Component own) return own;
+            // Deeper down only an object's own components are set (no new parts).
+            if (depth > 2) return null;
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
                 var go = new GameObject(name);

@@ -3,7 +3,8 @@
 // through the runtime's startup hook (DOTNET_STARTUP_HOOKS names this assembly): each line
 // "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
 // (StandaloneWebView.EmitMessage), and each message the program posts to that view
-// (PostedMessages) is written out as "page< <json>".
+// (PostedMessages) is written out as "page< <json>"; a line "urls" writes the URLs of all the
+// Player's web views as "urls< <url> <url> ...".
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -22,7 +23,7 @@ public static class StartupHook
 {
     public static void Initialize()
     {
-        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); }) { IsBackground = true }.Start();
+        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ") || line == "urls") Zensatra.Tests.PageHost.Inbox.Enqueue(line); }) { IsBackground = true }.Start();
         UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) =>
         {
             if (GameObject.Find("PageHost") != null) return;
@@ -48,7 +49,9 @@ namespace Zensatra.Tests
             if (media == null || media.GetIWebView() is not StandaloneWebView current) return;
             if (current != view) { view = current; posted = 0; }
             while (posted < view.PostedMessages.Count) Console.WriteLine("page< " + view.PostedMessages[posted++]);
-            while (Inbox.TryDequeue(out var message)) view.EmitMessage(message);
+            while (Inbox.TryDequeue(out var line))
+                if (line == "urls") Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url)));
+                else view.EmitMessage(line.Substring(5));
         }
     }
 
@@ -93,6 +96,9 @@ namespace Zensatra.Tests
         // The page's part: a message posted on the tablet's web view.
         public void Emit(string json) { process.StandardInput.WriteLine("emit " + json); process.StandardInput.Flush(); }
         public void Send(string topic, string args = "{}") => Emit(new JsonObject { ["topic"] = topic, ["args"] = args }.ToJsonString());
+
+        // The URLs of all the Player's web views, space-separated.
+        public string Urls() { process.StandardInput.WriteLine("urls"); process.StandardInput.Flush(); return Next(l => l.StartsWith("urls< "))?.Substring(6); }
 
         // The next output line (from now on) that matches, or null when none comes in time.
         public string Next(Func<string, bool> match, int seconds = 60)

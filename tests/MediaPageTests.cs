@@ -1,0 +1,69 @@
+using System;
+using System.Text.Json;
+using System.Threading;
+using Xunit;
+
+namespace Zensatra.Tests
+{
+    // Shared media driven from the tablet page, with two Players.
+    public class MediaPageTests
+    {
+        static string Json(object args) => JsonSerializer.Serialize(args);
+
+        // Both Players in room1 with their tablets up; the id of Alice's tablet view (her tablet
+        // page's own web panel, whose content WebControl.* addresses).
+        static string Meet(Player alice, Player bob)
+        {
+            var tablet = alice.Next(l => l.StartsWith("Tablet::OnTabletInitialized: "), 90)?.Substring(29);
+            Assert.True(alice.Met.Wait(TimeSpan.FromSeconds(90)), alice.Log);
+            Assert.True(bob.Met.Wait(TimeSpan.FromSeconds(90)), bob.Log);
+            return tablet;
+        }
+
+        // A page opened and presented by Alice is shown at the same URL by Bob, and her next page
+        // follows; presenting an unknown panel is refused.
+        [Fact]
+        public void PresentedPageIsShownAndFollowed()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            using var bob = new Player(http, https, dir, "bob");
+            var id = Meet(alice, bob);
+            alice.Send("WebControl.SetPresentationActive", Json(new { instanceId = "999", active = true }));
+            Assert.NotNull(alice.Next(l => l.Contains("Uknown instanceId 999")));
+            string one = $"http://127.0.0.1:{http}/one.html", two = $"http://127.0.0.1:{http}/two.html";
+            alice.Send("WebControl.OpenUrl", Json(new { instanceId = id, url = one }));
+            Assert.Equal(one, (string)alice.Posted("WebControl.SetState")?["state"]?["url"]);
+            alice.Send("WebControl.SetPresentationActive", Json(new { instanceId = id, active = true }));
+            Assert.NotNull(bob.Next(l => l.StartsWith("WebView::JoinPresentation") && l.Contains(one)));
+            alice.Send("WebControl.OpenUrl", Json(new { instanceId = id, url = two }));
+            Assert.NotNull(alice.Posted("WebControl.SetState"));
+            Assert.True(SpinWait.SpinUntil(() => bob.Urls()?.Contains(two) == true, 30000), bob.Log);
+        }
+
+        // A video opened and presented by Alice plays for Bob; her pause and seek reach both; a
+        // request for an unknown player is refused.
+        [Fact]
+        public void PresentedVideoPlaysPausesAndSeeksForBoth()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            using var bob = new Player(http, https, dir, "bob");
+            Meet(alice, bob);
+            string url = $"http://127.0.0.1:{http}/film.mp4";
+            alice.Send("VideoPlayer.OpenView", Json(new { url, inventoryItemId = "film1", playing = true, volume = 1, playbackRate = 1, presenting = true }));
+            var id = (string)alice.Posted("VideoPlayer.SetState")?["instanceId"];
+            Assert.NotNull(bob.Next(l => l.StartsWith("VideoPlayer::Open: " + url + ",")));
+            Assert.NotNull(bob.Next(l => l.StartsWith("VideoPlayer::Open: CanPlay")));
+            Assert.NotNull(bob.Next(l => l == "VideoPlayer::Play"));
+            alice.Send("VideoPlayer.MetadataRequest", Json(new { instanceId = "999" }));
+            Assert.NotNull(alice.Next(l => l.Contains("Video::MetadataRequest: Video 999 not found!")));
+            alice.Send("VideoPlayer.Pause", Json(new { instanceId = id }));
+            Assert.NotNull(alice.Next(l => l == "VideoPlayer::Pause"));
+            Assert.NotNull(bob.Next(l => l == "VideoPlayer::Pause"));
+            alice.Send("VideoPlayer.Seek", Json(new { instanceId = id, time = 30.0, commit = true }));
+            Assert.NotNull(alice.Next(l => l == "VideoPlayer::Seek: Time 30"));
+            Assert.NotNull(bob.Next(l => l == "VideoPlayer::Seek: Time 30"));
+        }
+    }
+}

@@ -954,8 +954,8 @@ namespace Zensatra.Auth
                 RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider();
                 RSAParameters rsaKeyInfo = new RSAParameters
                 {
-                    Exponent = new BigInteger(Base64UrlDecode(AUTH0_JWKSkeys.keys[keyIdx].e)).ToByteArray(),
-                    Modulus = new BigInteger(Base64UrlDecode(AUTH0_JWKSkeys.keys[keyIdx].n)).ToByteArray()
+                    Exponent = Base64UrlDecode(AUTH0_JWKSkeys.keys[keyIdx].e),
+                    Modulus = Base64UrlDecode(AUTH0_JWKSkeys.keys[keyIdx].n)
                 };
 
                 rsaCryptoServiceProvider.ImportParameters(rsaKeyInfo);

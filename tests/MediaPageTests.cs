@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Net.Http;
+using System.Text.Json.Nodes;
 using System.Text.Json;
 using System.Threading;
 using Xunit;
@@ -64,6 +67,33 @@ namespace Zensatra.Tests
             alice.Send("VideoPlayer.Seek", Json(new { instanceId = id, time = 30.0, commit = true }));
             Assert.NotNull(alice.Next(l => l == "VideoPlayer::Seek: Time 30"));
             Assert.NotNull(bob.Next(l => l == "VideoPlayer::Seek: Time 30"));
+        }
+
+        // A document opened and presented by Alice is shown by Bob; importing into an unknown
+        // document is refused.
+        [Fact]
+        public void PresentedDocumentIsShown()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            using var bob = new Player(http, https, dir, "bob");
+            Meet(alice, bob);
+            alice.Send("Document.OpenView", Json(new { inventoryItemId = "item1", objectId = "object1", sessionId = "session1", documentType = 1, sharing = false }));
+            var id = alice.Next(l => l.StartsWith("Document::OnControlWebViewInitialized:"))?.Split("controlId ")[1];
+            alice.Send("Document.Import", Json(new { instanceId = "999", teamId = "team1", url = $"http://127.0.0.1:{http}/a.png" }));
+            Assert.NotNull(alice.Next(l => l.Contains("Document::Import: Instance 999 not found!")));
+            alice.Send("Document.SetPresentationActive", Json(new { instanceId = id, active = true }));
+            Assert.Equal(true, (bool?)alice.Posted("Document.SetState")?["sharing"]);
+            Assert.NotNull(bob.Next(l => l.StartsWith("WebView::JoinPresentation") && l.Contains("objectId=object1")));
+            // An image imported from the document lands in the team's stored files.
+            var objects = Directory.CreateDirectory(Path.Combine(dir, "server", "objects")).FullName;
+            File.WriteAllBytes(Path.Combine(objects, "a.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            using var client = new HttpClient();
+            var url = JsonNode.Parse(client.PostAsync($"http://127.0.0.1:{http}/api/upload-file", new StringContent(Json(new { sessionStatePath = "a.png", urlType = "getObject" })))
+                .Result.Content.ReadAsStringAsync().Result)["fileUrl"];
+            alice.Send("Document.Import", Json(new { instanceId = id, teamId = "team1", url = (string)url }));
+            Assert.NotNull(alice.Posted("Document.ImportComplete"));
+            Assert.Single(Directory.GetFiles(Path.Combine(objects, "team1"), "*.png", SearchOption.AllDirectories));
         }
     }
 }

@@ -95,5 +95,28 @@ namespace Zensatra.Tests
             Assert.NotNull(alice.Posted("Document.ImportComplete"));
             Assert.Single(Directory.GetFiles(Path.Combine(objects, "team1"), "*.png", SearchOption.AllDirectories));
         }
+
+        // A downloaded file imported into the team's files lands in the stand-in server's team
+        // files, its progress posted to the page; an empty team id is refused.
+        [Fact]
+        public void ImportedFileLandsInTeamFiles()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            using var bob = new Player(http, https, dir, "bob");
+            var id = Meet(alice, bob);
+            var file = Path.Combine(dir, "notes.txt");
+            File.WriteAllText(file, "hello");
+            alice.Send("WebControl.ImportDownloadedFile", Json(new { instanceId = id, fileUrl = file, importToFiles = true, teamId = "", serverKey = "" }));
+            Assert.Equal("Missing team ID", (string)alice.Posted("WebControl.SetImportState")?["state"]?["error"]);
+            alice.Send("WebControl.ImportDownloadedFile", Json(new { instanceId = id, fileUrl = file, importToFiles = true, teamId = "team1", serverKey = "" }));
+            // ImportingToFiles (1) with its progress, then Finished (2).
+            var progress = new System.Collections.Generic.List<int>();
+            JsonNode state;
+            while ((state = alice.Posted("WebControl.SetImportState")?["state"]) != null && (int)state["status"] == 1) progress.Add((int)state["filesImportProgress"]);
+            Assert.Equal(2, (int?)state?["status"]);
+            Assert.Contains(100, progress);
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "server", "objects", "teams", "team1", "notes.txt")));
+        }
     }
 }

@@ -81,6 +81,8 @@ namespace Player
         {
             // The web view's canvas: the blit surface reads its rect and renderer and draws under its canvas.
             [typeof(WebViewCanvasPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
+            // The plug-in's canvas web view (the desktop view's part): a canvas UI object.
+            [typeof(Vuplex.WebView.CanvasWebViewPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
             // A panel's picture: the texture consumer sets the RawImage it sits on.
             [typeof(RawImageMaterialConsumer)] = new[] { typeof(UnityEngine.UI.RawImage) },
         };

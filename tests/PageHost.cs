@@ -7,7 +7,8 @@
 // page's part: "scene <Type> <name> [field=value|position=x,y,z]..." puts a scene's object holding the program's
 // component under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
 // user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
-// object's value as "show <Type> <object name> <value>".
+// object's value as "show <Type> <object name> <value>"; "do urls" writes the URLs of all the Player's
+// web views as "urls< <url> <url> ...".
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -52,6 +53,7 @@ namespace Zensatra.Tests
         {
             while (Commands.TryDequeue(out var c))
             {
+                if (c[0] == "urls") { Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url))); continue; }
                 var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(c[1], false)).FirstOrDefault(t => t != null);
                 if (c[0] == "scene")
                 {
@@ -100,7 +102,7 @@ namespace Zensatra.Tests
             using var client = new HttpClient();
             string token = (string)JsonNode.Parse(client.GetStringAsync($"http://127.0.0.1:{http}/sign-in?name={name}").GetAwaiter().GetResult())["id_token"];
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = Dir };
-            foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
+            foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "12000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
                 "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:{space}/?token={token}" })
                 start.ArgumentList.Add(a);
             foreach (var a in extra) start.ArgumentList.Add(a);
@@ -129,6 +131,9 @@ namespace Zensatra.Tests
         public void Emit(string json) { process.StandardInput.WriteLine("emit " + json); process.StandardInput.Flush(); }
         public void Do(string command) { process.StandardInput.WriteLine("do " + command); process.StandardInput.Flush(); }
         public void Send(string topic, string args = "{}") => Emit(new JsonObject { ["topic"] = topic, ["args"] = args }.ToJsonString());
+
+        // The URLs of all the Player's web views, space-separated.
+        public string Urls() { process.StandardInput.WriteLine("do urls"); process.StandardInput.Flush(); return Next(l => l.StartsWith("urls< "))?.Substring(6); }
 
         // The next output line (from now on) that matches, or null when none comes in time.
         public string Next(Func<string, bool> match, int seconds = 60)

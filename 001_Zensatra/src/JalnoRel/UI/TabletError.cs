@@ -100,7 +100,7 @@ namespace Zensatra.JalnoRel.UI
 
 		public void ShowAutoconfirmDialog(string topic, string breadText, string confirmText, string cancelText, string autoConfText, float autoConfirmDelay, System.Action confirmAction, System.Action dismissAction, int identifier = 0)
 		{
-			Messaging.Send(MainMenuTopic);
+			Messaging.Send(MainMenuTopic, (string)null);
 			Tablet.Show();
 			ClearFields();
 			
@@ -128,7 +128,7 @@ namespace Zensatra.JalnoRel.UI
 
 		public void ShowNormalDialog(string topic, string breadText, System.Action confirmAction, System.Action dismissAction = null, string confirmText = "", string cancelText = "", int identifier = 0)
 		{
-			Messaging.Send(MainMenuTopic);
+			Messaging.Send(MainMenuTopic, (string)null);
 			Tablet.Show();
 			ClearFields();
 

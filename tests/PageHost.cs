@@ -68,7 +68,8 @@ namespace Zensatra.Tests
             foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
                 "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:{space}/?token={token}" })
                 start.ArgumentList.Add(a);
-            foreach (var a in extra) start.ArgumentList.Add(a);
+            // An extra "UNITY_NAME=VALUE" is a setting in the Player's environment, the rest are arguments.
+            foreach (var a in extra) if (a.StartsWith("UNITY_")) start.Environment[a.Split('=')[0]] = a.Split('=', 2)[1]; else start.ArgumentList.Add(a);
             start.Environment["UNITY_PLAYER_DATA_DIR"] = DataDir = Path.Combine(dir, name);
             start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
             start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(PageHost).Assembly.Location;

@@ -152,6 +152,8 @@ namespace Zensatra.StandInServer
             On(M.Trigger.Invoke, (p, t, m) => { triggers[t.Name] = t.Clone(); Pass(p, m, true); });
             On(M.Trigger.Request, (p, r, _) => { if (triggers.TryGetValue(r.Name, out var t)) To(p, M.Trigger.Invoke, t); });
 
+            // The sender of Avatar.SetModel gets its model echoed too (LocalAvatar.SetModel compares the echo with its avatar's).
+            On(M.Avatar.SetModel, (p, _, m) => Pass(p, m, true));
             Addressed(M.Avatar.GetModel);
             Addressed(M.Input.SetPosition);
             Addressed(M.Input.SetRotation);

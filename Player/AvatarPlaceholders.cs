@@ -3,9 +3,11 @@
 // transform and visibility behaviour components, an Animator, on the head the voice, SALSA lip
 // sync, identity, name tag and eye components, on each hand a laser pointer, and no meshes), its asset list, the v2 template holding it, and one default preset
 // of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
-// template.
+// template; AvatarGestureSystem's prefab gets a gesture list with a director template per gesture,
+// the avatars' manager its personal space bubble's settings.
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Zensatra.Avatars;
@@ -128,6 +130,42 @@ namespace Player
             pointer.LaserBaseTransform = Child(pointer.gameObject, "LaserBase").transform;
             pointer.LaserRenderer = Child(pointer.LaserBaseTransform.gameObject, "Laser").AddComponent<MeshRenderer>();
             pointer.gameObject.SetActive(false);
+        }
+
+        // The gestures the code names (the KBAM hotkeys), each a cancelable gesture whose director
+        // plays a two-second timeline (one hand gesture clip, unbound: the art is blank) and ends.
+        public static void Fill(Zensatra.Systems.Avatar.AvatarGestureSystem system)
+        {
+            var root = Template().AssetList.Bases[0].BasePrefab.transform.parent.gameObject;
+            var field = BindingFlags.Instance | BindingFlags.NonPublic;
+            var list = ScriptableObject.CreateInstance<AvatarGestureList>();
+            list.GestureAssets = new[] { "OfferHandshakeR", "OfferHighFiveR", "OfferFistBumpR", "Applause", "OkSign", "ThumbUp" }.Select(name =>
+            {
+                var go = Child(root, name + "Director");
+                var playable = go.AddComponent<UnityEngine.Playables.PlayableDirector>();
+                var timeline = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
+                timeline.CreateTrack<Zensatra.Avatars.Gestures.Timeline.HandGestureTrack>().CreateClip<Zensatra.Avatars.Gestures.Timeline.HandGestureClip>().duration = 2;
+                playable.playableAsset = timeline;
+                playable.extrapolationMode = UnityEngine.Playables.DirectorWrapMode.None;
+                var director = go.AddComponent<AvatarGestureDirector>();
+                typeof(AvatarGestureDirector).GetField("director", field).SetValue(director, playable);
+                typeof(AvatarGestureDirector).GetField("bindings", field).SetValue(director, new AvatarGestureDirector.PrefabBinding[0]);
+                var asset = ScriptableObject.CreateInstance<AvatarGestureAsset>();
+                asset.name = name;
+                typeof(AvatarGestureAsset).GetField("directorPrefab", field).SetValue(asset, director);
+                typeof(AvatarGestureAsset).GetField("flags", field).SetValue(asset, AvatarGestureFlags.Cancelable);
+                return asset;
+            }).ToArray();
+            typeof(Zensatra.Systems.Avatar.AvatarGestureSystem).GetField("gestureList", field).SetValue(system, list);
+        }
+
+        // The personal space bubble on the avatars' manager (its ring looks it up there): off until
+        // turned on, its radii for small, medium and large, and its ring's template.
+        public static void Fill(PersonalSpaceProtection bubble)
+        {
+            bubble.enabled = false;
+            bubble.SizeOptions = new[] { 1f, 1.5f, 2f };
+            bubble.PsPVisualsPrefab = Placeholders.Prefab(typeof(PersonalSpaceVisualisation));
         }
 
         public static void Fill(AvatarFactory factory) =>

@@ -81,6 +81,8 @@ namespace Player
         {
             // The web view's canvas: the blit surface reads its rect and renderer and draws under its canvas.
             [typeof(WebViewCanvasPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
+            // The avatars' manager: the personal space switch and bubble.
+            [typeof(Zensatra.Avatars.Avatars)] = new[] { typeof(Zensatra.Avatars.PersonalSpaceHandler), typeof(Zensatra.Avatars.PersonalSpaceProtection) },
         };
 
         static Component Add(GameObject go, Type component)

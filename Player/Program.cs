@@ -32,9 +32,11 @@ namespace Player
                 Placeholders.SceneObject("Initialization", typeof(Initialization));
                 // The platform made under it is the program's rig for the whole run.
                 UnityEngine.Object.DontDestroyOnLoad(Placeholders.SceneObject("PlatformSetup", typeof(PlatformSetup)));
-                // Managers that keep themselves across scenes in their own Awake.
-                Placeholders.SceneObject("AudioEventManager", typeof(Zensatra.Audio.Events.AudioEventManager));
+                // Managers that keep themselves across scenes in their own Awake (the audio event manager
+                // holds the UI sounds; the Speech Graphics manager asks for its licence at start).
+                AudioPlaceholders.Fill(Placeholders.SceneObject("AudioEventManager", typeof(Zensatra.Audio.Events.AudioEventManager)));
                 Placeholders.SceneObject("UIDialogManager", typeof(UIDialogManager));
+                Placeholders.SceneObject("SGManager", typeof(Zensatra.Systems.SpeechGraphics.SGManager));
                 // The listener whose output the microphone's echo canceller reads.
                 Placeholders.SceneObject("Listener", typeof(AudioListener), typeof(EchoAudioListener));
             };
@@ -57,6 +59,12 @@ namespace Player
                 var prefab = Placeholders.Prefab(manager);
                 if (prefab.GetComponent<Zensatra.Avatars.AvatarFactory>() is Zensatra.Avatars.AvatarFactory factory)
                     AvatarPlaceholders.Fill(factory);
+                if (prefab.GetComponent<Zensatra.Systems.Avatar.AvatarGestureSystem>() is Zensatra.Systems.Avatar.AvatarGestureSystem gestures)
+                    AvatarPlaceholders.Fill(gestures);
+                if (prefab.GetComponent<Zensatra.Managers.UserVolumeMixerManager>() is Zensatra.Managers.UserVolumeMixerManager volumes)
+                    AudioPlaceholders.Fill(volumes);
+                if (prefab.GetComponent<Zensatra.Avatars.PersonalSpaceProtection>() is Zensatra.Avatars.PersonalSpaceProtection bubble)
+                    AvatarPlaceholders.Fill(bubble);
                 // The session client's prefab also holds the session's handlers: the local avatar's
                 // sender (AvatarSpawner reads it there) and LocalScene, which loads the space's scene.
                 if (manager == typeof(Zensatra.Network.SessionClient))
@@ -79,6 +87,8 @@ namespace Player
                 // The tablet's dialog panel, each button's label on its button.
                 if (manager == typeof(Zensatra.JalnoRel.UI.Tablet))
                 {
+                    // The nickname field, which sends the stored nickname whenever the local avatar is set.
+                    Placeholders.Child(prefab, typeof(AvatarIdentityUI));
                     var error = Placeholders.Child(prefab, typeof(Zensatra.JalnoRel.UI.TabletError));
                     foreach (var label in new[] { "confirmButtonText", "cancelButtonText" })
                     {

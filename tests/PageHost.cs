@@ -3,7 +3,8 @@
 // through the runtime's startup hook (DOTNET_STARTUP_HOOKS names this assembly): each line
 // "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
 // (StandaloneWebView.EmitMessage), and each message the program posts to that view
-// (PostedMessages) is written out as "page< <json>".
+// (PostedMessages) is written out as "page< <json>"; a line "dump" writes "dump< <json>", the
+// avatars' and sounds' state as the program's own lookups find it (PageHost.Dump).
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -22,7 +23,7 @@ public static class StartupHook
 {
     public static void Initialize()
     {
-        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); }) { IsBackground = true }.Start();
+        new Thread(() => { for (string line; (line = Console.In.ReadLine()) != null;) if (line.StartsWith("emit ")) Zensatra.Tests.PageHost.Inbox.Enqueue(line.Substring(5)); else if (line == "dump") Zensatra.Tests.PageHost.Inbox.Enqueue(null); }) { IsBackground = true }.Start();
         UnityEngine.SceneManagement.SceneManager.sceneLoaded += (_, _) =>
         {
             if (GameObject.Find("PageHost") != null) return;
@@ -48,7 +49,38 @@ namespace Zensatra.Tests
             if (media == null || media.GetIWebView() is not StandaloneWebView current) return;
             if (current != view) { view = current; posted = 0; }
             while (posted < view.PostedMessages.Count) Console.WriteLine("page< " + view.PostedMessages[posted++]);
-            while (Inbox.TryDequeue(out var message)) view.EmitMessage(message);
+            while (Inbox.TryDequeue(out var message)) if (message == null) Console.WriteLine("dump< " + Dump().ToJsonString()); else view.EmitMessage(message);
+        }
+
+        // "dump": the avatars' and sounds' state as the program's own lookups find it.
+        static JsonObject Dump()
+        {
+            var remotes = new JsonObject();
+            foreach (var (id, avatar) in RemoteClients.Instance.Clients)
+            {
+                var head = avatar?.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Head);
+                if (head == null) continue;
+                remotes[$"{id}"] = new JsonObject
+                {
+                    ["nick"] = head.GetComponent<Avatars.Behaviours.IdentityBehaviour>().NicknameLabel.text,
+                    ["tag"] = head.GetComponentInChildren<Avatars.NameTagBehaviour>().NormalNametag.activeSelf,
+                    ["speaking"] = Systems.AvatarLODSystem.Speaking.Contains(id),
+                    ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
+                    ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
+                    ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
+                };
+            }
+            var output = new float[4800];
+            AudioListener.GetOutputData(output, 0);
+            var voiced = output.Where(x => x != 0).ToArray();
+            return new JsonObject
+            {
+                ["remotes"] = remotes,
+                ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(Network.SessionClient.Instance.ClientId, out var local, out _) ? local : null,
+                ["animator"] = Platforms.KBAMPlatform.Animator?.enabled,
+                ["pitch"] = voiced.Skip(1).Where((x, i) => (x >= 0) != (voiced[i] >= 0)).Count() * 24000f / Math.Max(1, voiced.Length),
+                ["sounds"] = new JsonArray(UnityEngine.Object.FindObjectsOfType<Audio.Events.AudioEvents>().Where(e => e.GetComponent<AudioSource>().isPlaying).Select(e => (JsonNode)e.name).ToArray()),
+            };
         }
     }
 
@@ -68,7 +100,10 @@ namespace Zensatra.Tests
             foreach (var a in new[] { Path.Combine(Dir, "Player.dll"), "--frames", "3000", "-ZensatraBaseUrl", $"http://127.0.0.1:{http}",
                 "-AUTH0_Namespace", $"127.0.0.1:{https}", "-AUTH0_AppClientId", "zensatra-local", "--url", $"zensatra://session:{space}/?token={token}" })
                 start.ArgumentList.Add(a);
-            foreach (var a in extra) start.ArgumentList.Add(a);
+            // An extra NAME=value sets the Player's environment variable; any other is an argument.
+            foreach (var a in extra)
+                if (a.Split('=')[0] is var key && key.Length < a.Length && key.All(c => char.IsUpper(c) || c == '_')) start.Environment[key] = a.Substring(key.Length + 1);
+                else start.ArgumentList.Add(a);
             start.Environment["UNITY_PLAYER_DATA_DIR"] = DataDir = Path.Combine(dir, name);
             start.Environment["UNITY_TRUST_LOOPBACK_TLS"] = "1";
             start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(PageHost).Assembly.Location;
@@ -102,6 +137,9 @@ namespace Zensatra.Tests
                 if (match(line)) return line;
             return null;
         }
+
+        // The program's state as PageHost.Dump finds it.
+        public JsonNode Dump() { process.StandardInput.WriteLine("dump"); process.StandardInput.Flush(); return JsonNode.Parse(Next(l => l.StartsWith("dump< "), 30)?.Substring(6) ?? "null"); }
 
         // The args of the next message the program posts to the page under the topic.
         public JsonNode Posted(string topic, int seconds = 60)

@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Zensatra.StandInServer;
+
+namespace Zensatra.Tests
+{
+    // The avatars, voice, gestures, personal space and sounds, driven from the tablet page of
+    // Players joined to room1; what each sees is read through the test host's "dump".
+    public class AvatarPageTests
+    {
+        static Servers Start(out Player alice, out Player bob, params string[] aliceExtra)
+        {
+            var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            alice = new Player(http, https, dir, "alice", "room1", aliceExtra);
+            bob = new Player(http, https, dir, "bob");
+            Assert.True(alice.Met.Wait(TimeSpan.FromSeconds(120)) && bob.Met.Wait(TimeSpan.FromSeconds(60)), alice.Log + bob.Log);
+            return servers;
+        }
+
+        // The first dump of what the player sees of the other that satisfies the condition.
+        static JsonNode Sees(Player player, Func<JsonNode, bool> match, int seconds = 60)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(250))
+                if (player.Dump() is JsonNode d && d["remotes"].AsObject().FirstOrDefault().Value is JsonNode other && match(other)) return other;
+            return null;
+        }
+
+        static JsonNode Until(Player player, Func<JsonNode, bool> match, int seconds = 30)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(250))
+                if (player.Dump() is JsonNode d && match(d)) return d;
+            return null;
+        }
+
+        // Bob joins after Alice has set her nickname on the page; each sees the other's on the name tag.
+        [Fact]
+        public void NicknamesShowOnTheOthersNameTagsAlsoForALateJoiner()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            Assert.NotNull(alice.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 120));
+            alice.Send("Set nickname", "{\"value\":\"Alice A\"}");
+            Thread.Sleep(1000);
+            using var bob = new Player(http, https, dir, "bob");
+            Assert.True(bob.Met.Wait(TimeSpan.FromSeconds(120)), bob.Log);
+            Assert.NotNull(Sees(bob, o => (string)o["nick"] == "Alice A" && (bool)o["tag"]));
+            bob.Send("Set nickname", "{\"value\":\"Bob B\"}");
+            Assert.NotNull(Sees(alice, o => (string)o["nick"] == "Bob B" && (bool)o["tag"]));
+        }
+
+        // Alice speaks a 440 Hz tone: Bob's avatar of her is marked speaking, its mouth moves and
+        // Bob hears the tone; when she mutes from the page her avatar's mouth rests.
+        [Fact]
+        public void SpeakersAvatarIsMarkedSpeakingMovesItsMouthAndRestsWhenMuted()
+        {
+            string wav = Path.Combine(Path.GetTempPath(), "tone-" + Guid.NewGuid().ToString("N") + ".wav");
+            var data = Enumerable.Range(0, 48000).SelectMany(i => BitConverter.GetBytes((short)(16000 * Math.Sin(2 * Math.PI * 440 * i / 48000)))).ToArray();
+            using (var w = new BinaryWriter(File.Create(wav)))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + data.Length); w.Write("WAVEfmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8.ToArray()); w.Write(data.Length); w.Write(data);
+            }
+            using var servers = Start(out var alice, out var bob, "UNITY_MICROPHONE_WAV=" + wav);
+            using (alice) using (bob)
+            {
+                Assert.NotNull(Sees(bob, o => (bool)o["speaking"] && (float)o["mouth"] > 0));
+                Assert.NotNull(Until(bob, d => (float)d["pitch"] is > 420 and < 460));
+                alice.Send("Toggle microphone");
+                Assert.NotNull(Sees(bob, o => !(bool)o["speaking"] && (float)o["mouth"] == 0, 10));
+            }
+        }
+
+        // With the gesture menu on, Alice's Applause plays on her avatar (her animator off) and on
+        // Bob's avatar of her, and ends on both.
+        [Fact]
+        public void GesturePlaysOnTheSenderAndTheOtherSeesIt()
+        {
+            using var servers = Start(out var alice, out var bob);
+            using (alice) using (bob)
+            {
+                Thread.Sleep(3000);
+                alice.Send("Set Gesture mode", "{\"value\":true}");
+                alice.Send("Activate gesture", "{\"value\":\"Applause\"}");
+                Assert.NotNull(Until(alice, d => (string)d["gesture"] == "Applause" && (bool)d["animator"] == false, 10));
+                Assert.NotNull(Sees(bob, o => (string)o["gesture"] == "Applause", 10));
+                Assert.NotNull(Until(alice, d => d["gesture"] == null && (bool)d["animator"], 10));
+                Assert.NotNull(Sees(bob, o => o["gesture"] == null, 10));
+            }
+        }
+
+        // Both stand at the origin: Bob's personal space hides Alice; regrouped around Bob, she is
+        // far enough to be shown.
+        [Fact]
+        public void PersonalSpaceHidesANearAvatarAndShowsAFarOne()
+        {
+            using var servers = Start(out var alice, out var bob);
+            using (alice) using (bob)
+            {
+                Assert.NotNull(Sees(bob, o => (bool)o["visible"]));
+                bob.Send("Set personal space", "{\"value\":true}");
+                Assert.NotNull(Sees(bob, o => !(bool)o["visible"], 10));
+                bob.Send("Regroup");
+                Assert.NotNull(Sees(bob, o => (bool)o["visible"], 10));
+            }
+        }
+
+        // The page's volume levels are answered, changed (also in voice-only mode) and kept.
+        [Fact]
+        public void VolumesAnswerChangeAndPersist()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            Assert.NotNull(alice.Next(l => l.StartsWith("Tablet::OnTabletInitialized"), 90));
+            alice.Send("Get all volumes");
+            Assert.Equal(1f, (float)alice.Posted("Tool volume changed")["value"]);
+            alice.Send("Set voice comm", "{\"value\":true}");
+            alice.Send("Change volume level", "{\"name\":\"ToolVolume\",\"level\":0.25}");
+            Assert.Equal(0.25f, (float)alice.Posted("Tool volume changed")["value"]);
+            alice.Send("Quit");
+            Assert.True(alice.Process.WaitForExit(30000), alice.Log);
+            Assert.DoesNotContain("[Exception]", alice.Log);
+            var prefs = JsonNode.Parse(File.ReadAllText(Path.Combine(alice.DataDir, "PlayerPrefs.json")));
+            Assert.Equal(0.25f, (float)prefs["Volume.UI"]["f"]);
+            Assert.Equal(0, (int)prefs["Volume.VoipOnlyOn"]["i"]);
+        }
+
+        [Fact]
+        public void TriggerAudioPlaysItsSound()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            Assert.NotNull(alice.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 120));
+            alice.Send("Trigger audio", "{\"UIAudioMessage\":\"Tools/Help/Press\"}");
+            Assert.NotNull(Until(alice, d => d["sounds"].AsArray().Any(s => (string)s == "Tools/Help/Press(Clone)"), 10));
+        }
+
+        // The licence query is refused by the server: Speech Graphics stays off, cleanly.
+        [Fact]
+        public void SpeechGraphicsStaysOffWhenTheLicenceIsRefused()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice");
+            Assert.NotNull(alice.Next(l => l.Contains("SGManager::Start: License string fetch error: No licence is issued"), 90));
+            Assert.NotNull(alice.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 120));
+            Assert.DoesNotContain("SGManager::Start: Trying to initialize", alice.Log);
+            Assert.DoesNotContain("[Exception]", alice.Log);
+        }
+    }
+}

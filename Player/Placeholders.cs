@@ -85,6 +85,8 @@ namespace Player
             [typeof(Vuplex.WebView.CanvasWebViewPrefab)] = new[] { typeof(RectTransform), typeof(CanvasRenderer), typeof(Canvas) },
             // A panel's picture: the texture consumer sets the RawImage it sits on.
             [typeof(RawImageMaterialConsumer)] = new[] { typeof(UnityEngine.UI.RawImage) },
+            // The avatars' manager: the personal space switch and bubble.
+            [typeof(Zensatra.Avatars.Avatars)] = new[] { typeof(Zensatra.Avatars.PersonalSpaceHandler), typeof(Zensatra.Avatars.PersonalSpaceProtection) },
         };
 
         static Component Add(GameObject go, Type component)

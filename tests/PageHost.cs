@@ -8,7 +8,8 @@
 // component under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
 // user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
 // object's value as "show <Type> <object name> <value>"; "do urls" writes the URLs of all the Player's
-// web views as "urls< <url> <url> ...".
+// web views as "urls< <url> <url> ..."; "dump" writes "dump< <json>", the avatars' and sounds'
+// state as the program's own lookups find it (PageHost.Dump).
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -54,6 +55,7 @@ namespace Zensatra.Tests
             while (Commands.TryDequeue(out var c))
             {
                 if (c[0] == "urls") { Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url))); continue; }
+                if (c[0] == "dump") { Console.WriteLine("dump< " + Dump().ToJsonString()); continue; }
                 var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(c[1], false)).FirstOrDefault(t => t != null);
                 if (c[0] == "scene")
                 {
@@ -86,6 +88,37 @@ namespace Zensatra.Tests
             if (current != view) { view = current; posted = 0; }
             while (posted < view.PostedMessages.Count) Console.WriteLine("page< " + view.PostedMessages[posted++]);
             while (Inbox.TryDequeue(out var message)) view.EmitMessage(message);
+        }
+
+        // "dump": the avatars' and sounds' state as the program's own lookups find it.
+        static JsonObject Dump()
+        {
+            var remotes = new JsonObject();
+            foreach (var (id, avatar) in RemoteClients.Instance.Clients)
+            {
+                var head = avatar?.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Head);
+                if (head == null) continue;
+                remotes[$"{id}"] = new JsonObject
+                {
+                    ["nick"] = head.GetComponent<Avatars.Behaviours.IdentityBehaviour>().NicknameLabel.text,
+                    ["tag"] = head.GetComponentInChildren<Avatars.NameTagBehaviour>().NormalNametag.activeSelf,
+                    ["speaking"] = Systems.AvatarLODSystem.Speaking.Contains(id),
+                    ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
+                    ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
+                    ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
+                };
+            }
+            var output = new float[4800];
+            AudioListener.GetOutputData(output, 0);
+            var voiced = output.Where(x => x != 0).ToArray();
+            return new JsonObject
+            {
+                ["remotes"] = remotes,
+                ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(Network.SessionClient.Instance.ClientId, out var local, out _) ? local : null,
+                ["animator"] = Platforms.KBAMPlatform.Animator?.enabled,
+                ["pitch"] = voiced.Skip(1).Where((x, i) => (x >= 0) != (voiced[i] >= 0)).Count() * 24000f / Math.Max(1, voiced.Length),
+                ["sounds"] = new JsonArray(UnityEngine.Object.FindObjectsOfType<Audio.Events.AudioEvents>().Where(e => e.GetComponent<AudioSource>().isPlaying).Select(e => (JsonNode)e.name).ToArray()),
+            };
         }
     }
 
@@ -144,6 +177,9 @@ namespace Zensatra.Tests
                 if (match(line)) return line;
             return null;
         }
+
+        // The program's state as PageHost.Dump finds it.
+        public JsonNode Dump() { process.StandardInput.WriteLine("do dump"); process.StandardInput.Flush(); return JsonNode.Parse(Next(l => l.StartsWith("dump< "), 30)?.Substring(6) ?? "null"); }
 
         // The args of the next message the program posts to the page under the topic.
         public JsonNode Posted(string topic, int seconds = 60)

@@ -55,6 +55,15 @@ namespace Player
                 Set(board, "unifiedMesh", Drawn(surface, "whiteboardSurface"));
                 board.StickSurface.gameObject.AddComponent<BoxCollider>();
                 board.Toolbar.gameObject.AddComponent<RectTransform>();
+                // The snapshot's notice, shown once it is stored.
+                ((GameObject)Get(board, "screenshotModal")).SetActive(false);
+                // The desktop tools: a brush painting the pointer's drags on its input rect.
+                var input = new GameObject("DesktopInput", typeof(RectTransform));
+                input.transform.SetParent(((GameObject)Get(board, "desktopTools")).transform, false);
+                var brush = input.AddComponent<WhiteboardDesktopBrush>();
+                Set(brush, "inputDetector", input.AddComponent<Zensatra.CustomCanvasPointerInputDetector>());
+                Set(brush, "canvas", board);
+                Set(brush, "markerRadii", new[] { 0.002f, 0.004f, 0.008f, 0.016f });
             }
             return go;
         }

@@ -159,6 +159,24 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", null, 20, x => float.Parse(x) < -5));
         }
 
+        // A whiteboard's 2D stroke, painted by alice's desktop brush, reaches bob's board; its
+        // snapshot is stored as a PNG in the team's files (its notice shown on the board).
+        [Fact]
+        public void WhiteboardStrokeReachesTheOtherAndSnapshotIsStored()
+        {
+            alice.Send("Spawn object", "{\"id\":\"whiteboard\"}");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.PaintingCanvas", "name", "whiteboard(Clone)"));
+            Assert.NotNull(Poll(alice, "Zensatra.Objects.WhiteboardDesktopBrush", "name", "DesktopInput"));
+            foreach (var x in new[] { "0.25", "0.75" }) alice.Do($"call Zensatra.Objects.WhiteboardDesktopBrush PaintPosition {x},0.5");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.PaintingCanvas", "_cachedBrushParameters.m02", "0.75"));
+            alice.Do("call Zensatra.Objects.PaintingCanvas WhiteboardScreenshot");
+            var request = alice.Posted("Request team ID", 20);
+            alice.Send("Team ID response", $"{{\"requestId\":\"{request?["value"]}\",\"teamId\":\"team1\"}}");
+            Assert.NotNull(Poll(alice, "Zensatra.Objects.PaintingCanvas", "screenshotModal.activeSelf", "True"));
+            var png = Directory.GetFiles(Path.Combine(dir, "server"), "Whiteboard_*.png", SearchOption.AllDirectories).Single();
+            Assert.Equal(new byte[] { 0x89, 0x50 }, File.ReadAllBytes(png).Take(2));
+        }
+
         // Asks until bob's value is the one expected (null: no such object left).
         static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
         {

@@ -72,7 +72,7 @@ namespace Zensatra.Tests
                     var path = c[2].Split('.');
                     object target = path.SkipLast(1).Aggregate((object)found[0], (v, m) => v.GetType().GetProperty(m).GetValue(v));
                     var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name == path[^1] && m.GetParameters().Length == c.Length - 3);
-                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
+                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : p.ParameterType == typeof(Unity.Mathematics.float2) && Vector(c[i + 3] + ",0") is Vector3 f ? new Unity.Mathematics.float2(f.x, f.y) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
                 }
                 if (c[0] == "show")
                     foreach (Component o in found)

@@ -446,7 +446,6 @@ namespace Zensatra.Tools
 			}		
 			
 			// Temporarily move renderers out to avoid jitter
-			MeshRenderer[] renderers = GetComponentsInChildren<MeshRenderer>();
 			foreach (MeshRenderer renderer in renderers)
 			{
 				// Unparenting keeps the world pose of the meshes while the root moves; they are

@@ -131,22 +131,27 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", null));
         }
 
-        // Take photo stores a JPEG in the team's files on the server and tells the page.
+        // Take photo stores a JPEG in the team's files on the server and tells the page; taken
+        // with no team, the page is told it failed.
         [Fact]
         public void TakePhotoUploadsAJpegToTeamFiles()
         {
+            alice.Send("Take photo", "{\"value\":\"\"}");
+            Assert.NotNull(alice.Next(l => l.StartsWith("page< ") && l.Contains("File upload status") && l.Contains("failed"), 30));
             alice.Send("Take photo", "{\"value\":\"team1\"}");
             Assert.NotNull(alice.Next(l => l.StartsWith("page< ") && l.Contains("File upload status") && l.Contains("complete"), 30));
             var photo = Directory.GetFiles(Path.Combine(dir, "server"), "*.jpg", SearchOption.AllDirectories).Single();
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
         }
 
-        // Alice goes alone to a marker of the space's scene; Regroup brings bob round her; a group
-        // teleport to another marker moves both.
+        // Going to a location in a space with no markers does nothing; alice goes alone to a marker
+        // of the space's scene; Regroup brings bob round her; a group teleport to another marker moves both.
         [Fact]
         public void GoToLocationAndRegroupMoveBoth()
         {
             const string root = "Zensatra.Managers.InputManager";
+            alice.Send("Go to location", "{\"name\":\"desk\",\"group\":false}");
+            Assert.Null(alice.Next(l => l.Contains("Exception"), 3));
             alice.Do("scene Zensatra.Objects.TeleportMarker Desk name=desk position=10,0,0");
             alice.Do("scene Zensatra.Objects.TeleportMarker Hall name=hall position=-10,0,0");
             alice.Send("Go to location", "{\"name\":\"desk\",\"group\":false}");

@@ -144,6 +144,8 @@ namespace Zensatra.StandInServer
             }
             if (query.Contains("createTeamFileDeferred"))
             {
+                // A team file belongs to a team: without one the backend refuses, as the real one does.
+                if (string.IsNullOrEmpty(Str(vars, "teamId"))) return (200, Error("Team not found"));
                 var p = vars?["creationParams"];
                 string name = Str(p, "name") ?? "file";
                 if (p?["generateFilePostfix"]?.GetValue<bool>() == true)

@@ -164,6 +164,23 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", null, 20, x => float.Parse(x) < -5));
         }
 
+        // A scene's trigger and material colour, set by alice, reach bob: the trigger hides the
+        // switch, the lamp takes the colour.
+        [Fact]
+        public void SceneTriggerAndMaterialColourReachTheOther()
+        {
+            foreach (var p in new[] { alice, bob })
+            {
+                p.Do("scene Zensatra.Network.Handlers.NetworkTriggerBool Switch Name=Lamp.On OnBoolTrigger=SetActive");
+                p.Do("scene Zensatra.Network.NetworkIdentity+UnityEngine.MeshRenderer+Zensatra.Network.Handlers.NetworkMaterialColor Lamp SceneId=7");
+            }
+            foreach (var p in new[] { alice, bob }) Assert.NotNull(Poll(p, "Zensatra.Network.NetworkIdentity", "IsReady", "True"));
+            alice.Do("call Zensatra.Network.Handlers.NetworkTriggerBool TriggerBool False");
+            Assert.NotNull(Poll(bob, "Zensatra.Network.Handlers.NetworkTriggerBool", "name", null));
+            alice.Do("call Zensatra.Tools.MaterialColor SetColor 0,0.5,0 True");
+            Assert.NotNull(Poll(bob, "Zensatra.Tools.MaterialColor", "Color.g", "0.5"));
+        }
+
         // A whiteboard's 2D stroke, painted by alice's desktop brush, reaches bob's board; its
         // snapshot is stored as a PNG in the team's files (its notice shown on the board).
         [Fact]

@@ -4,8 +4,8 @@
 // "emit <json>" on the Player's standard input is posted on the web view that the Tablet registered
 // (StandaloneWebView.EmitMessage), and each message the program posts to that view
 // (PostedMessages) is written out as "page< <json>". A line "do <command>" plays what is not the
-// page's part: "scene <Type> <name> [field=value|position=x,y,z]..." puts a scene's object holding the program's
-// component under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
+// page's part: "scene <Type>[+<Type>]... <name> [field=value|position=x,y,z]..." puts a scene's object holding the program's
+// components under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
 // user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
 // object's value as "show <Type> <object name> <value>".
 using System;
@@ -52,17 +52,28 @@ namespace Zensatra.Tests
         {
             while (Commands.TryDequeue(out var c))
             {
-                var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(c[1], false)).FirstOrDefault(t => t != null);
+                var types = c[1].Split('+').Select(n => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(n, false)).FirstOrDefault(t => t != null)).ToArray();
+                var type = types[0];
                 if (c[0] == "scene")
                 {
+                    const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
                     var go = new GameObject(c[2]);
                     go.SetActive(false);
-                    var component = go.AddComponent(type);
+                    foreach (var t in types) if (!go.GetComponent(t)) go.AddComponent(t);
+                    var components = go.GetComponents<Component>();
+                    // Its renderer draws with a material; its references to components point at its
+                    // own; an event set to SetActive shows or hides it.
+                    if (go.GetComponent<Renderer>() is Renderer drawn) drawn.sharedMaterials = new[] { new Material((Shader)null) };
+                    foreach (var component in components.Where(x => x.GetType().Assembly != typeof(GameObject).Assembly))
+                        foreach (var f in component.GetType().GetFields(all))
+                            if (typeof(Component).IsAssignableFrom(f.FieldType) && f.GetValue(component) == null && go.GetComponent(f.FieldType) is Component own) f.SetValue(component, own);
                     foreach (var pair in c.Skip(3).Select(p => p.Split('=')))
                     {
                         if (pair[0] == "position") { go.transform.position = (Vector3)Vector(pair[1]); continue; }
-                        var f = type.GetField(pair[0], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        f.SetValue(component, Convert.ChangeType(pair[1], f.FieldType));
+                        var component = components.First(x => x.GetType().GetField(pair[0], all) != null);
+                        var f = component.GetType().GetField(pair[0], all);
+                        if (pair[1] == "SetActive" && (f.GetValue(component) ?? Activator.CreateInstance(f.FieldType)) is UnityEngine.Events.UnityEvent<bool> e) { e.AddListener(go.SetActive); f.SetValue(component, e); }
+                        else f.SetValue(component, Convert.ChangeType(pair[1], f.FieldType));
                     }
                     go.SetActive(true);
                 }
@@ -72,7 +83,7 @@ namespace Zensatra.Tests
                     var path = c[2].Split('.');
                     object target = path.SkipLast(1).Aggregate((object)found[0], (v, m) => v.GetType().GetProperty(m).GetValue(v));
                     var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name == path[^1] && m.GetParameters().Length == c.Length - 3);
-                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : p.ParameterType == typeof(Unity.Mathematics.float2) && Vector(c[i + 3] + ",0") is Vector3 f ? new Unity.Mathematics.float2(f.x, f.y) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
+                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : p.ParameterType == typeof(Color) && Vector(c[i + 3]) is Vector3 rgb ? new Color(rgb.x, rgb.y, rgb.z) : p.ParameterType == typeof(Unity.Mathematics.float2) && Vector(c[i + 3] + ",0") is Vector3 f ? new Unity.Mathematics.float2(f.x, f.y) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
                 }
                 if (c[0] == "show")
                     foreach (Component o in found)

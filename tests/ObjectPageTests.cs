@@ -131,22 +131,27 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", null));
         }
 
-        // Take photo stores a JPEG in the team's files on the server and tells the page.
+        // Take photo stores a JPEG in the team's files on the server and tells the page; taken
+        // with no team, the page is told it failed.
         [Fact]
         public void TakePhotoUploadsAJpegToTeamFiles()
         {
+            alice.Send("Take photo", "{\"value\":\"\"}");
+            Assert.NotNull(alice.Next(l => l.StartsWith("page< ") && l.Contains("File upload status") && l.Contains("failed"), 30));
             alice.Send("Take photo", "{\"value\":\"team1\"}");
             Assert.NotNull(alice.Next(l => l.StartsWith("page< ") && l.Contains("File upload status") && l.Contains("complete"), 30));
             var photo = Directory.GetFiles(Path.Combine(dir, "server"), "*.jpg", SearchOption.AllDirectories).Single();
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
         }
 
-        // Alice goes alone to a marker of the space's scene; Regroup brings bob round her; a group
-        // teleport to another marker moves both.
+        // Going to a location in a space with no markers does nothing; alice goes alone to a marker
+        // of the space's scene; Regroup brings bob round her; a group teleport to another marker moves both.
         [Fact]
         public void GoToLocationAndRegroupMoveBoth()
         {
             const string root = "Zensatra.Managers.InputManager";
+            alice.Send("Go to location", "{\"name\":\"desk\",\"group\":false}");
+            Assert.Null(alice.Next(l => l.Contains("Exception"), 3));
             alice.Do("scene Zensatra.Objects.TeleportMarker Desk name=desk position=10,0,0");
             alice.Do("scene Zensatra.Objects.TeleportMarker Hall name=hall position=-10,0,0");
             alice.Send("Go to location", "{\"name\":\"desk\",\"group\":false}");
@@ -157,6 +162,41 @@ namespace Zensatra.Tests
             alice.Send("Go to location", "{\"name\":\"hall\",\"group\":true}");
             Assert.NotNull(Poll(alice, root, "CurrentRoot.position.x", "-10"));
             Assert.NotNull(Poll(bob, root, "CurrentRoot.position.x", null, 20, x => float.Parse(x) < -5));
+        }
+
+        // A scene's trigger and material colour, set by alice, reach bob: the trigger hides the
+        // switch, the lamp takes the colour.
+        [Fact]
+        public void SceneTriggerAndMaterialColourReachTheOther()
+        {
+            foreach (var p in new[] { alice, bob })
+            {
+                p.Do("scene Zensatra.Network.Handlers.NetworkTriggerBool Switch Name=Lamp.On OnBoolTrigger=SetActive");
+                p.Do("scene Zensatra.Network.NetworkIdentity+UnityEngine.MeshRenderer+Zensatra.Network.Handlers.NetworkMaterialColor Lamp SceneId=7");
+            }
+            foreach (var p in new[] { alice, bob }) Assert.NotNull(Poll(p, "Zensatra.Network.NetworkIdentity", "IsReady", "True"));
+            alice.Do("call Zensatra.Network.Handlers.NetworkTriggerBool TriggerBool False");
+            Assert.NotNull(Poll(bob, "Zensatra.Network.Handlers.NetworkTriggerBool", "name", null));
+            alice.Do("call Zensatra.Tools.MaterialColor SetColor 0,0.5,0 True");
+            Assert.NotNull(Poll(bob, "Zensatra.Tools.MaterialColor", "Color.g", "0.5"));
+        }
+
+        // A whiteboard's 2D stroke, painted by alice's desktop brush, reaches bob's board; its
+        // snapshot is stored as a PNG in the team's files (its notice shown on the board).
+        [Fact]
+        public void WhiteboardStrokeReachesTheOtherAndSnapshotIsStored()
+        {
+            alice.Send("Spawn object", "{\"id\":\"whiteboard\"}");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.PaintingCanvas", "name", "whiteboard(Clone)"));
+            Assert.NotNull(Poll(alice, "Zensatra.Objects.WhiteboardDesktopBrush", "name", "DesktopInput"));
+            foreach (var x in new[] { "0.25", "0.75" }) alice.Do($"call Zensatra.Objects.WhiteboardDesktopBrush PaintPosition {x},0.5");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.PaintingCanvas", "_cachedBrushParameters.m02", "0.75"));
+            alice.Do("call Zensatra.Objects.PaintingCanvas WhiteboardScreenshot");
+            var request = alice.Posted("Request team ID", 20);
+            alice.Send("Team ID response", $"{{\"requestId\":\"{request?["value"]}\",\"teamId\":\"team1\"}}");
+            Assert.NotNull(Poll(alice, "Zensatra.Objects.PaintingCanvas", "screenshotModal.activeSelf", "True"));
+            var png = Directory.GetFiles(Path.Combine(dir, "server"), "Whiteboard_*.png", SearchOption.AllDirectories).Single();
+            Assert.Equal(new byte[] { 0x89, 0x50 }, File.ReadAllBytes(png).Take(2));
         }
 
         // Asks until bob's value is the one expected (null: no such object left).

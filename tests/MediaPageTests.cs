@@ -13,11 +13,14 @@ namespace Zensatra.Tests
     {
         static string Json(object args) => JsonSerializer.Serialize(args);
 
-        // Both Players in room1 with their tablets up; the id of Alice's tablet view (her tablet
-        // page's own web panel, whose content WebControl.* addresses).
+        // Both Players in room1's scene with their tablets up; the id of Alice's tablet view (her
+        // tablet page's own web panel, whose content WebControl.* addresses). The space's scene
+        // loads after the join, and a scene load ends a running presentation locally.
         static string Meet(Player alice, Player bob)
         {
             var tablet = alice.Next(l => l.StartsWith("Tablet::OnTabletInitialized: "), 90)?.Substring(29);
+            foreach (var p in new[] { alice, bob })
+                Assert.NotNull(p.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 120));
             Assert.True(alice.Met.Wait(TimeSpan.FromSeconds(90)), alice.Log);
             Assert.True(bob.Met.Wait(TimeSpan.FromSeconds(90)), bob.Log);
             return tablet;
@@ -63,6 +66,9 @@ namespace Zensatra.Tests
             Assert.NotNull(alice.Next(l => l.Contains("Video::MetadataRequest: Video 999 not found!")));
             alice.Send("VideoPlayer.Pause", Json(new { instanceId = id }));
             Assert.NotNull(alice.Next(l => l == "VideoPlayer::Pause"));
+            // Bob pauses on the presenter's paused state (his own Open paused before he played).
+            Assert.NotNull(bob.Next(l => l.StartsWith("VideoPlayer::QueueExternalState:")));
+            Assert.Equal("IsPaused True", bob.Next(l => l.StartsWith("IsPaused ")));
             Assert.NotNull(bob.Next(l => l == "VideoPlayer::Pause"));
             alice.Send("VideoPlayer.Seek", Json(new { instanceId = id, time = 30.0, commit = true }));
             Assert.NotNull(alice.Next(l => l == "VideoPlayer::Seek: Time 30"));

@@ -52,7 +52,7 @@ namespace Zensatra.Tests
                 Assert.StartsWith("SceneManager", Lobby(alice));
                 alice.Joined.Reset();
                 servers.Dispose();
-                Assert.NotNull(alice.Posted("Return to main menu", 60));
+                Assert.True(alice.Posted("Return to main menu", 60) != null, alice.Log);
                 alice.Send("Join space", Join(o.Spaces[0], false));
                 Assert.NotNull(alice.Next(l => l.StartsWith("RoomManager: Already in or entering room"), 30));
                 servers = new Servers(new[] { "--http", $"{http}", "--https", $"{https}", "--session", $"{o.Session}", "--key", o.Key,

@@ -199,6 +199,19 @@ namespace Zensatra.Tests
             Assert.Equal(new byte[] { 0x89, 0x50 }, File.ReadAllBytes(png).Take(2));
         }
 
+        // The web whiteboard's drawing is the page host's: alice's page forwards to its editor URL,
+        // and bob's whiteboard view loads that same editor.
+        [Fact]
+        public void WebWhiteboardEditorReachesTheOther()
+        {
+            const string board = "Zensatra.Tools.CanvasWebViewController", editor = "https://whiteboard.internal.example/?editorId=1";
+            foreach (var p in new[] { alice, bob })
+                p.Do($"scene {board}+Vuplex.WebView.CanvasWebViewPrefab+Zensatra.Network.NetworkIdentity+Zensatra.Network.Handlers.NetworkWebView+UnityEngine.UI.Toggle+Zensatra.Tools.WebViewWhiteboard Whiteboard SceneId=8");
+            foreach (var p in new[] { alice, bob }) Assert.NotNull(Poll(p, "Zensatra.Network.NetworkIdentity", "IsReady", "True"));
+            alice.Do($"call {board} WebView.LoadUrl {editor}");
+            Assert.NotNull(Poll(bob, board, "WebView.Url", editor));
+        }
+
         // Asks until bob's value is the one expected (null: no such object left).
         static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
         {

@@ -132,8 +132,10 @@ namespace Vuplex.WebView
             FrameHook.NextFrame(() =>
             {
                 if (IsDisposed) return;
+                // UrlChanged tells of a changed URL, as the plug-in's does: a load of the shown URL raises none.
+                var changed = Url != url;
                 Url = url;
-                UrlChanged?.Invoke(this, new UrlChangedEventArgs(url));
+                if (changed) UrlChanged?.Invoke(this, new UrlChangedEventArgs(url));
                 TitleChanged?.Invoke(this, new EventArgs<string>(url));
                 LoadProgressChanged?.Invoke(this, new ProgressChangedEventArgs(ProgressChangeType.Finished, 1));
             });

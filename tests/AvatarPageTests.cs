@@ -37,6 +37,7 @@ namespace Zensatra.Tests
         }
 
         // Bob joins after Alice has set her nickname on the page; each sees the other's on the name tag.
+        // Alice's new look (Set avatar, then Respawn avatar) reaches Bob's view of her and stays, nickname and all.
         [Fact]
         public void NicknamesShowOnTheOthersNameTagsAlsoForALateJoiner()
         {
@@ -50,6 +51,12 @@ namespace Zensatra.Tests
             Assert.NotNull(Sees(bob, o => (string)o["nick"] == "Alice A" && (bool)o["tag"]));
             bob.Send("Set nickname", "{\"value\":\"Bob B\"}");
             Assert.NotNull(Sees(alice, o => (string)o["nick"] == "Bob B" && (bool)o["tag"]));
+            alice.Send("Set avatar", "{\"PresetName\":\"NewLook\",\"ConfigVersion\":2,\"Base\":{\"Type\":\"Base\",\"AssetName\":\"PlaceholderBase\"},\"Assets\":[],\"Colors\":[],\"ShapeJoints\":[],\"BlendShapes\":[]}");
+            alice.Send("Respawn avatar");
+            Func<JsonNode, bool> newLook = o => ((string)o["model"]).Contains("NewLook") && (string)o["nick"] == "Alice A" && (bool)o["tag"];
+            Assert.NotNull(Sees(bob, newLook));
+            // Bob's view of her keeps the new look and her nickname: it is not built again.
+            for (var until = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < until; Thread.Sleep(250)) Assert.True(newLook(Sees(bob, _ => true)));
         }
 
         // Alice speaks a 440 Hz tone: Bob's avatar of her is marked speaking, its mouth moves and

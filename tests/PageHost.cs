@@ -117,6 +117,7 @@ namespace Zensatra.Tests
                     ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
                     ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
                     ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
+                    ["model"] = string.Join(" ", avatar.ModelData),
                 };
             }
             var output = new float[4800];

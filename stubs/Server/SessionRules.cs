@@ -8,6 +8,7 @@ using Zensatra.MessageQueue;
 using Zensatra.Protocol.Proto;
 using M = Zensatra.Protocol.Message;
 using Pres = Zensatra.Protocol.Proto.Presentation;
+using Av = Zensatra.Protocol.Proto.Avatar;
 
 namespace Zensatra.StandInServer
 {
@@ -152,8 +153,9 @@ namespace Zensatra.StandInServer
             On(M.Trigger.Invoke, (p, t, m) => { triggers[t.Name] = t.Clone(); Pass(p, m, true); });
             On(M.Trigger.Request, (p, r, _) => { if (triggers.TryGetValue(r.Name, out var t)) To(p, M.Trigger.Invoke, t); });
 
-            // The sender of Avatar.SetModel gets its model echoed too (LocalAvatar.SetModel compares the echo with its avatar's).
-            On(M.Avatar.SetModel, (p, _, m) => Pass(p, m, true));
+            // The sender of Avatar.SetModel gets its model echoed too (LocalAvatar.SetModel compares the echo with its avatar's);
+            // then it is asked for its nickname, which the model does not carry: its answer follows the model to those who build it.
+            On(M.Avatar.SetModel, (p, _, m) => { Pass(p, m, true); To(p, M.Avatar.GetEvent, new Av.GetEvent { ClientId = p.Id, Type = Av.EventType.Identity, BodyPart = Av.BodyPart.Head }); });
             Addressed(M.Avatar.GetModel);
             Addressed(M.Input.SetPosition);
             Addressed(M.Input.SetRotation);

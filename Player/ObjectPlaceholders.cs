@@ -1,6 +1,6 @@
 // Blank placeholder data of the shared objects, which the prefabs' data would hold: the objects the
-// code spawns and hands on to the others (the clock, the whiteboard, notes, lines, models and
-// images), each a template (out of the scene) holding its component, the network components the
+// code spawns and hands on to the others (the clock, the whiteboard, the web whiteboard with its view,
+// notes, lines, models and images), each a template (out of the scene) holding its component, the network components the
 // code looks up on it (NetworkIdentity, DynamicObject with its asset id, NetworkTransform, and
 // NetworkAsset on an asset) and what makes it an object one can point at (collider, ObjectContext,
 // GrabbableObject); the asset table of DynamicObjectInstatiator naming each by its asset id; the
@@ -31,6 +31,7 @@ namespace Player
         {
             ["clock"] = Template("clock", typeof(ClockDisplay), typeof(GrabbableObject)),
             ["whiteboard"] = Template("whiteboard", typeof(PaintingCanvas), typeof(GrabbableObject)),
+            ["webwhiteboard"] = Template("webwhiteboard", typeof(WebViewWhiteboard), typeof(NetworkWebView), typeof(GrabbableObject)),
             ["note"] = Template("note", typeof(TextAnnotationAsset)),
             ["line"] = Template("line", typeof(DrawingLine), typeof(MeshFilter), typeof(MeshRenderer)),
             ["model"] = Template("model", typeof(ModelAsset), typeof(NetworkAsset), typeof(GrabbableObject)),
@@ -47,6 +48,8 @@ namespace Player
             // note's on its mesh, the whiteboard's on its one surface mesh).
             if (go.GetComponent<MeshRenderer>() is MeshRenderer line) line.sharedMaterials = new[] { new Material((Shader)null) };
             if (go.GetComponent<TextAnnotationAsset>() is TextAnnotationAsset note) Drawn(((GameObject)Get(note, "noteMesh")).transform, "");
+            // The web whiteboard's view: the plug-in's canvas web view, a part of its own.
+            if (go.GetComponent<CanvasWebViewController>() is CanvasWebViewController view) Set(view, "canvasWebView", Placeholders.Child(go, typeof(Vuplex.WebView.CanvasWebViewPrefab)));
             if (go.GetComponent<PaintingCanvas>() is PaintingCanvas board)
             {
                 Set(board, "useUnifiedMesh", true);
@@ -87,7 +90,7 @@ namespace Player
             if (prefab.GetComponentInChildren<Zensatra.JalnoRel.Components.Object>(true) is Zensatra.JalnoRel.Components.Object spawns)
             {
                 var list = (System.Collections.IList)typeof(Zensatra.JalnoRel.Components.Object).GetField("objectSpawns", Fields).GetValue(spawns);
-                foreach (var id in new[] { "clock", "whiteboard" })
+                foreach (var id in new[] { "clock", "whiteboard", "webwhiteboard" })
                 {
                     var entry = Activator.CreateInstance(list.GetType().GetGenericArguments()[0]);
                     var spawner = (SpawnObject)Placeholders.Child(spawns.gameObject, typeof(SpawnObject), id);

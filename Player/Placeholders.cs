@@ -87,6 +87,10 @@ namespace Player
             [typeof(RawImageMaterialConsumer)] = new[] { typeof(UnityEngine.UI.RawImage) },
             // The avatars' manager: the personal space switch and bubble.
             [typeof(Zensatra.Avatars.Avatars)] = new[] { typeof(Zensatra.Avatars.PersonalSpaceHandler), typeof(Zensatra.Avatars.PersonalSpaceProtection) },
+            // The gizmos' manager: the gizmo plug-in's app, above its focus camera (a part of its own).
+            [typeof(Zensatra.Managers.TransformGizmoManager)] = new[] { typeof(RTG.RTGApp) },
+            // The web whiteboard: the controller of its web view.
+            [typeof(Zensatra.Tools.WebViewWhiteboard)] = new[] { typeof(Zensatra.Tools.CanvasWebViewController) },
         };
 
         static Component Add(GameObject go, Type component)

@@ -54,8 +54,9 @@ namespace Zensatra.Tests
             return menu;
         }
 
-        // A spawned clock reaches bob; moved, it arrives at its new place; locked, bob cannot grab
-        // it; deleted, it goes. An unknown id spawns nothing.
+        // A spawned clock reaches bob; moved with alice's gizmo shown, it arrives at its new place and
+        // the editor closes without an exception; locked, bob cannot grab it; deleted, it goes. An
+        // unknown id spawns nothing.
         [Fact]
         public void SpawnedObjectIsSharedMovedLockedAndDeleted()
         {
@@ -67,6 +68,9 @@ namespace Zensatra.Tests
             string id = menu["contextList"].AsArray().Select(e => (string)e).First(e => e.StartsWith("Lock:")).Split(':')[1];
             alice.Send("Set Object position", "{\"value\":{\"x\":1,\"y\":2,\"z\":3}}");
             Assert.NotNull(Poll(bob, "Zensatra.UI.ClockDisplay", "transform.position", "(1.00, 2.00, 3.00)"));
+            alice.Send("Close Object transform edit");
+            Assert.NotNull(alice.Posted("Close Object transform edit", 20));
+            Assert.DoesNotContain("[Exception]", alice.Log);
             alice.Send("Set Object transform lock", $"{{\"instanceId\":{id},\"locked\":true}}");
             Assert.NotNull(Poll(bob, "Zensatra.Tools.GrabbableObject", "IsGrabbable", "False"));
             Context("Zensatra.UI.ObjectContext", "Delete");
@@ -181,8 +185,8 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.Tools.MaterialColor", "Color.g", "0.5"));
         }
 
-        // A whiteboard's 2D stroke, painted by alice's desktop brush, reaches bob's board; its
-        // snapshot is stored as a PNG in the team's files (its notice shown on the board).
+        // A whiteboard's 2D stroke, painted by alice's desktop brush, reaches bob's board, and bob's
+        // reaches alice's; its snapshot is stored as a PNG in the team's files (its notice shown on the board).
         [Fact]
         public void WhiteboardStrokeReachesTheOtherAndSnapshotIsStored()
         {
@@ -191,6 +195,8 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(alice, "Zensatra.Objects.WhiteboardDesktopBrush", "name", "DesktopInput"));
             foreach (var x in new[] { "0.25", "0.75" }) alice.Do($"call Zensatra.Objects.WhiteboardDesktopBrush PaintPosition {x},0.5");
             Assert.NotNull(Poll(bob, "Zensatra.Objects.PaintingCanvas", "_cachedBrushParameters.m02", "0.75"));
+            bob.Do("call Zensatra.Objects.WhiteboardDesktopBrush PaintPosition 0.5,0.5");
+            Assert.NotNull(Poll(alice, "Zensatra.Objects.PaintingCanvas", "_cachedBrushParameters.m02", "0.5"));
             alice.Do("call Zensatra.Objects.PaintingCanvas WhiteboardScreenshot");
             var request = alice.Posted("Request team ID", 20);
             alice.Send("Team ID response", $"{{\"requestId\":\"{request?["value"]}\",\"teamId\":\"team1\"}}");
@@ -199,15 +205,15 @@ namespace Zensatra.Tests
             Assert.Equal(new byte[] { 0x89, 0x50 }, File.ReadAllBytes(png).Take(2));
         }
 
-        // The web whiteboard's drawing is the page host's: alice's page forwards to its editor URL,
-        // and bob's whiteboard view loads that same editor.
+        // The web whiteboard's drawing is the page host's: alice spawns the board, whose view loads
+        // the entry point; her page forwards to its editor URL, and bob's copy loads that same editor.
         [Fact]
         public void WebWhiteboardEditorReachesTheOther()
         {
             const string board = "Zensatra.Tools.CanvasWebViewController", editor = "https://whiteboard.internal.example/?editorId=1";
-            foreach (var p in new[] { alice, bob })
-                p.Do($"scene {board}+Vuplex.WebView.CanvasWebViewPrefab+Zensatra.Network.NetworkIdentity+Zensatra.Network.Handlers.NetworkWebView+UnityEngine.UI.Toggle+Zensatra.Tools.WebViewWhiteboard Whiteboard SceneId=8");
-            foreach (var p in new[] { alice, bob }) Assert.NotNull(Poll(p, "Zensatra.Network.NetworkIdentity", "IsReady", "True"));
+            alice.Send("Spawn object", "{\"id\":\"webwhiteboard\"}");
+            Assert.NotNull(Poll(bob, "Zensatra.Tools.WebViewWhiteboard", "identity.CreationMethod", "CreatedAfterJoining"));
+            Assert.NotNull(Poll(alice, board, "WebView.Url", "https://whiteboard.internal.example"));
             alice.Do($"call {board} WebView.LoadUrl {editor}");
             Assert.NotNull(Poll(bob, board, "WebView.Url", editor));
         }

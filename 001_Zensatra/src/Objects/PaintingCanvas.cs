@@ -151,7 +151,7 @@ namespace Zensatra.Objects
         private Vector3                         previousPosition;
         private static float                    lengthCorner = 0.05f;
         private static float                    lengthCenter = 0.05f;
-        private Material[]                      materials;
+        private Material[]                      materials = new Material[0];
         /// <summary>
         /// Reused for every untextured stroke to avoid building a new matrix per stroke; cells m32
         /// and m33 are never written and stay zero.

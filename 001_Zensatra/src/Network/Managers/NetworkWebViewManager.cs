@@ -18,7 +18,9 @@ namespace Zensatra.Network.Managers {
 			responseMessageName=Message.WebView.Response;
 			updateMessageName=Message.WebView.Update;
 
-			updateProperty=(controller,update) => controller.LoadUrl(update.Url,invokeUpdate: false);
+			// An empty URL is no page: the reply to a spawner's request sent before its page loaded
+			// keeps the page it loaded meanwhile.
+			updateProperty=(controller,update) => { if(update.Url!="") controller.LoadUrl(update.Url,invokeUpdate: false); };
 			subscribeToPropertyChange=(webViewController,subscribe) => {
 				if(subscribe)
 					webViewController.StateUpdated+=OnPropertyChanged;

@@ -66,7 +66,7 @@ namespace Player
             var vrModule = go.AddComponent<UnityEngine.XR.Interaction.Toolkit.UI.XRUIInputModule>();
             go.AddComponent<UnityEngine.EventSystems.EventSystem>();
             var desktop = go.AddComponent<DesktopPlatform>();
-            desktop.KBAM = (AbstractPlatform)Child(go, typeof(KBAMPlatform), "KBAM");
+            desktop.KBAM = Rig((KBAMPlatform)Child(go, typeof(KBAMPlatform), "KBAM"));
             desktop.VR = (AbstractPlatform)Child(go, typeof(XRPlatform), "VR");
             desktop.KBAMInputModule = kbamModule;
             desktop.VRInputModule = vrModule;
@@ -74,6 +74,26 @@ namespace Player
             var settings = ScriptableObject.CreateInstance<PlatformSettings>();
             typeof(PlatformSettings).GetField("platformPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, desktop);
             return settings;
+        }
+
+        // The desktop rig: the head inside the flying root inside the root of the input, the view
+        // (event) camera and the photo camera (off until the camera opens) in the head; walking at
+        // 1.4 m/s (1 m/s sideways, twice as fast with Left Shift), mouse look at 2 degrees a unit,
+        // pitch within 80 degrees, F toggles flying.
+        static KBAMPlatform Rig(KBAMPlatform kbam)
+        {
+            const BindingFlags fields = BindingFlags.Instance | BindingFlags.NonPublic;
+            var input = (KBAMInput)typeof(KBAMPlatform).GetField("input", fields).GetValue(kbam);
+            var photo = (Camera)typeof(KBAMPlatform).GetField("camera", fields).GetValue(kbam);
+            Transform Part(string field) => ((Component)typeof(KBAMInput).GetField(field, fields).GetValue(input)).transform;
+            Part("flyingRoot").SetParent(Part("root"), false);
+            Part("head").SetParent(Part("flyingRoot"), false);
+            Part("eventCamera").SetParent(Part("head"), false);
+            photo.transform.SetParent(Part("head"), false);
+            photo.gameObject.SetActive(false);
+            (input.MaxForwardSpeed, input.MaxSidewaysSpeed, input.SprintSpeedMultiplier, input.SprintKey) = (1.4f, 1f, 2f, KeyCode.LeftShift);
+            (input.MouseSensitivity, input.PitchLimit, input.ConstraintTogglerKey) = (2f, 80f, KeyCode.F);
+            return kbam;
         }
 
         // What the code looks up on a prefab's object beside its component.

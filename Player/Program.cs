@@ -96,6 +96,8 @@ namespace Player
                         button.transform.SetParent(error.transform, false);
                         ((Component)typeof(Zensatra.JalnoRel.UI.TabletError).GetField(label, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(error)).transform.SetParent(button.transform, false);
                     }
+                    // The camera's viewfinder, shown only while the camera is open.
+                    ((Component)typeof(Zensatra.JalnoRel.UI.Tablet).GetField("cameraImage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(prefab.GetComponent<Zensatra.JalnoRel.UI.Tablet>())).gameObject.SetActive(false);
                 }
                 // The shared objects' data: asset table, spawn list, note/model/image templates, tools.
                 ObjectPlaceholders.Fill(prefab);

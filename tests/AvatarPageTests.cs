@@ -22,7 +22,7 @@ namespace Zensatra.Tests
         }
 
         // The first dump of what the player sees of the other that satisfies the condition.
-        static JsonNode Sees(Player player, Func<JsonNode, bool> match, int seconds = 60)
+        internal static JsonNode Sees(Player player, Func<JsonNode, bool> match, int seconds = 60)
         {
             for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(250))
                 if (player.Dump() is JsonNode d && d["remotes"].AsObject().FirstOrDefault().Value is JsonNode other && match(other)) return other;
@@ -108,7 +108,8 @@ namespace Zensatra.Tests
             }
         }
 
-        // The page's volume levels are answered, changed (also in voice-only mode) and kept.
+        // The page's volume levels are answered, changed (also in voice-only mode) and kept; an
+        // offered display size answers its refresh rates.
         [Fact]
         public void VolumesAnswerChangeAndPersist()
         {
@@ -120,6 +121,11 @@ namespace Zensatra.Tests
             alice.Send("Set voice comm", "{\"value\":true}");
             alice.Send("Change volume level", "{\"name\":\"ToolVolume\",\"level\":0.25}");
             Assert.Equal(0.25f, (float)alice.Posted("Tool volume changed")["value"]);
+            alice.Send("Change display resolution", "{\"value\":\"1920 x 1080\"}");
+            var display = alice.Posted("Current display settings");
+            var rates = display["availableRefreshRates"].AsArray().Select(r => (string)r).ToArray();
+            Assert.NotEmpty(rates);
+            Assert.Contains((string)display["currentRefreshRate"], rates);
             alice.Send("Quit");
             Assert.True(alice.Process.WaitForExit(30000), alice.Log);
             Assert.DoesNotContain("[Exception]", alice.Log);

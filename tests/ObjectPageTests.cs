@@ -213,7 +213,7 @@ namespace Zensatra.Tests
         }
 
         // Asks until bob's value is the one expected (null: no such object left).
-        static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
+        internal static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
         {
             for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; System.Threading.Thread.Sleep(300))
             {

@@ -9,7 +9,9 @@
 // user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
 // object's value as "show <Type> <object name> <value>"; "urls" writes the URLs of all the Player's
 // web views as "urls< <url> <url> ..."; "dump" writes "dump< <json>", the avatars' and sounds'
-// state as the program's own lookups find it (PageHost.Dump).
+// state as the program's own lookups find it (PageHost.Dump); "input <KeyCode> down|up", "input <axis> <value>"
+// and "input mousePosition x,y,0" press or release a key or mouse button (Mouse0, Mouse1) of the
+// stand-in keyboard and mouse, set an axis ("Vertical", "Mouse X") or move the pointer.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -56,6 +58,13 @@ namespace Zensatra.Tests
             {
                 if (c[0] == "urls") { Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url))); continue; }
                 if (c[0] == "dump") { Console.WriteLine("dump< " + Dump().ToJsonString()); continue; }
+                if (c[0] == "input" && string.Join(" ", c[1..^1]) is var control)
+                {
+                    if (c[^1] is "down" or "up") UnityEngine.Input.Press(Enum.Parse<KeyCode>(control), c[^1] == "down");
+                    else if (control == "mousePosition") UnityEngine.Input.mousePosition = (Vector3)Vector(c[^1]);
+                    else UnityEngine.Input.SetAxis(control, float.Parse(c[^1]));
+                    continue;
+                }
                 var types = c[1].Split('+').Select(n => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(n, false)).FirstOrDefault(t => t != null)).ToArray();
                 var type = types[0];
                 if (c[0] == "scene")
@@ -101,6 +110,9 @@ namespace Zensatra.Tests
             while (Inbox.TryDequeue(out var message)) view.EmitMessage(message);
         }
 
+        // A body part's place and its pitch and yaw in degrees (x, y, z, pitch, yaw).
+        static JsonArray Pose(Transform t) => new JsonArray(t.position.x, t.position.y, t.position.z, t.eulerAngles.x, t.eulerAngles.y);
+
         // "dump": the avatars' and sounds' state as the program's own lookups find it.
         static JsonObject Dump()
         {
@@ -117,6 +129,8 @@ namespace Zensatra.Tests
                     ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
                     ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
                     ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
+                    ["root"] = Pose(avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform),
+                    ["head"] = Pose(head.transform),
                 };
             }
             var output = new float[4800];

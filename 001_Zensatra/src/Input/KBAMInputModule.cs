@@ -5,7 +5,8 @@ namespace Zensatra.Input
 {
     /// <summary>
     /// Keyboard-and-mouse UI input. In Cursor mode the free mouse points; in Pointer mode (mouse
-    /// look) the screen-centre crosshair does. The left button presses, clicks and drags.
+    /// look) the screen-centre crosshair does. The left and right buttons press, click and drag,
+    /// each on its own pointer data.
     /// </summary>
     public class KBAMInputModule : PointerInputModule
     {
@@ -39,17 +40,28 @@ namespace Zensatra.Input
             m_RaycastResultCache.Clear();
             GameObject target = data.pointerCurrentRaycast.gameObject;
             HandlePointerExitAndEnter(data, target);
+            ProcessButton(data, 0, target);
 
-            if (UnityEngine.Input.GetMouseButtonDown(0))
+            GetPointerData(kMouseRightId, out PointerEventData right, true);
+            right.delta = data.delta;
+            right.position = position;
+            right.button = PointerEventData.InputButton.Right;
+            right.pointerCurrentRaycast = data.pointerCurrentRaycast;
+            ProcessButton(right, 1, target);
+        }
+
+        private void ProcessButton(PointerEventData data, int button, GameObject target)
+        {
+            if (UnityEngine.Input.GetMouseButtonDown(button))
             {
-                data.pressPosition = position;
+                data.pressPosition = data.position;
                 data.pointerPressRaycast = data.pointerCurrentRaycast;
                 data.eligibleForClick = true;
                 data.rawPointerPress = target;
                 data.pointerPress = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
                 data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
             }
-            if (data.pointerDrag != null && UnityEngine.Input.GetMouseButton(0) && data.delta != Vector2.zero)
+            if (data.pointerDrag != null && UnityEngine.Input.GetMouseButton(button) && data.delta != Vector2.zero)
             {
                 if (!data.dragging)
                 {
@@ -58,7 +70,7 @@ namespace Zensatra.Input
                 }
                 ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
             }
-            if (UnityEngine.Input.GetMouseButtonUp(0))
+            if (UnityEngine.Input.GetMouseButtonUp(button))
             {
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                 if (data.eligibleForClick && data.pointerPress != null && data.pointerPress == ExecuteEvents.GetEventHandler<IPointerClickHandler>(target))

@@ -114,6 +114,7 @@ namespace UnityEngine.EventSystems
     public abstract class PointerInputModule : BaseInputModule
     {
         public const int kMouseLeftId = -1;
+        public const int kMouseRightId = -2;
         readonly Dictionary<int, PointerEventData> pointerData = new Dictionary<int, PointerEventData>();
         protected bool GetPointerData(int id, out PointerEventData data, bool create)
         {

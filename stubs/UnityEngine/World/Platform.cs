@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's device and platform services (old Input, KeyCode, Screen,
 // Display, Cursor, QualitySettings, SystemInfo, GUIUtility, Gizmos, AssetBundle, WWW,
-// CrashReportHandler), written from this program's calls only. Devices are plain stand-ins:
-// no key, button or axis is pressed; the screen is a 1920x1080 window.
+// CrashReportHandler), written from this program's calls only. Devices are plain stand-ins: the
+// keyboard and mouse are what a test makes of them through Input's Press, SetAxis and
+// mousePosition (a press or release shows from the next frame on); the screen is a 1920x1080 window.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,27 +16,49 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0, Tab = 9, Escape = 27, Space = 32, Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, BackQuote = 96,
-        A = 97, C = 99, E = 101, I = 105, O = 111, P, R = 114, T = 116, U, V, X = 120, Y, Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F12 = 293, RightControl = 305, LeftControl
+        A = 97, C = 99, E = 101, F, I = 105, O = 111, P, R = 114, T = 116, U, V, X = 120, Y, Delete = 127,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, F12 = 293, LeftShift = 304, RightControl, LeftControl,
+        Mouse0 = 323, Mouse1, Mouse2
     }
     public static class Input
     {
-        public static Vector3 mousePosition { get; internal set; }
+        // The stand-in keyboard and mouse: keys and buttons (KeyCode.Mouse0 + n) go down and up in
+        // the order pressed, one change a key each frame, taken at the frame's start; an axis keeps
+        // the value it is set to.
+        static readonly Queue<(KeyCode key, bool down)> changes = new Queue<(KeyCode, bool)>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), went = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        public static void Press(KeyCode key, bool down) { lock (changes) changes.Enqueue((key, down)); }
+        public static void SetAxis(string axisName, float value) { lock (axes) axes[axisName] = value; }
+        internal static void BeginFrame()
+        {
+            lock (changes)
+            {
+                went.Clear();
+                while (changes.Count > 0 && !went.Contains(changes.Peek().key))
+                {
+                    var (key, down) = changes.Dequeue();
+                    if (down ? held.Add(key) : held.Remove(key)) went.Add(key);
+                }
+            }
+        }
+        public static Vector3 mousePosition { get; set; }
         public static string inputString { get; internal set; } = "";
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static float GetAxis(string axisName) => 0f;
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => went.Contains(key) && held.Contains(key);
+        public static float GetAxis(string axisName) { lock (axes) return axes.TryGetValue(axisName, out var v) ? v : 0f; }
         public static bool GetButtonDown(string buttonName) => false;
         public static bool GetButtonUp(string buttonName) => false;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => went.Contains(KeyCode.Mouse0 + button) && !GetMouseButton(button);
     }
     public struct Resolution
     {
         public int width { get; set; }
         public int height { get; set; }
         public int refreshRate { get; set; }
+        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
     }
     public static class Screen
     {

@@ -1,10 +1,10 @@
 // Blank placeholder for the avatar art that is not written: one avatar base (a prefab of empty
 // objects named as its paths say, with the Avatar, body part, LODGroup, hand definition, VRIK,
 // transform and visibility behaviour components, an Animator, on the head the voice, SALSA lip
-// sync, identity, name tag and eye components, on each hand a laser pointer, and no meshes), its asset list, the v2 template holding it, and one default preset
+// sync, identity, name tag and eye components, on each hand a laser pointer, the tool visualisation, a fingertip and a grab volume, and no meshes), its asset list, the v2 template holding it, and one default preset
 // of that base (Resources/Avatars/Configurator/DefaultAvatars). AvatarFactory's prefab gets the
-// template; AvatarGestureSystem's prefab gets a gesture list with a director template per gesture,
-// the avatars' manager its personal space bubble's settings.
+// template; AvatarGestureSystem's prefab gets a gesture list with a director template per gesture
+// and an empty list of VR heuristics, the avatars' manager its personal space bubble's settings.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -110,7 +110,8 @@ namespace Player
         }
 
         // A hand's definition names its palm and knuckle (empty children); the hand holds a hidden
-        // laser pointer (its own renderer, and the beam's renderer under the base it stretches).
+        // laser pointer (its own renderer, and the beam's renderer under the base it stretches), the
+        // tool visualisation showing the others' tools, the fingertip and the grab volume of the VR tools.
         static void Hand(GameObject hand)
         {
             var field = typeof(AvatarHandDefinition).GetField("definitions", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -130,6 +131,9 @@ namespace Player
             pointer.LaserBaseTransform = Child(pointer.gameObject, "LaserBase").transform;
             pointer.LaserRenderer = Child(pointer.LaserBaseTransform.gameObject, "Laser").AddComponent<MeshRenderer>();
             pointer.gameObject.SetActive(false);
+            hand.AddComponent<ToolVisualizationBehaviour>();
+            Child(hand, "FingerTip").AddComponent<FingerTip>();
+            Child(hand, "GrabVolume").AddComponent<BoxCollider>().gameObject.AddComponent<Zensatra.Tools.GrabVolume>();
         }
 
         // The gestures the code names (the KBAM hotkeys), each a cancelable gesture whose director
@@ -157,6 +161,10 @@ namespace Player
                 return asset;
             }).ToArray();
             typeof(Zensatra.Systems.Avatar.AvatarGestureSystem).GetField("gestureList", field).SetValue(system, list);
+            // The heuristics run in VR while no gesture plays: an empty list.
+            var heuristics = ScriptableObject.CreateInstance<Zensatra.Avatars.Gestures.Heuristics.HeuristicList>();
+            typeof(Zensatra.Avatars.Gestures.Heuristics.AvatarGestureHeuristic).GetField("responseAssets", field).SetValue(heuristics, new AvatarGestureAsset[0]);
+            typeof(Zensatra.Systems.Avatar.AvatarGestureSystem).GetField("vrHeuristic", field).SetValue(system, heuristics);
         }
 
         // The personal space bubble on the avatars' manager (its ring looks it up there): off until

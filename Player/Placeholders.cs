@@ -71,6 +71,7 @@ namespace Player
             desktop.KBAMInputModule = kbamModule;
             desktop.VRInputModule = vrModule;
             Child(go, typeof(LocalInput));
+            VRPlaceholders.Fill(desktop.VR.gameObject);
             var settings = ScriptableObject.CreateInstance<PlatformSettings>();
             typeof(PlatformSettings).GetField("platformPrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, desktop);
             return settings;

@@ -138,6 +138,56 @@ namespace Zensatra.Tests
             Assert.NotNull(Until(alice, d => d["sounds"].AsArray().Any(s => (string)s == "Tools/Help/Press(Clone)"), 10));
         }
 
+        // Alice has the stand-in headset (UNITY_XR_HEADSET=1). Toggle VR starts XR: her page and Bob
+        // learn she is in VR; her headset and right controller move her head and hand, and Bob sees
+        // them; the tablet opens at the tablet pivot; with the pointer tool in her right hand (the
+        // test does the grab, which needs the engine's physics) its trigger turns her laser on, also
+        // on Bob's view of her hand, and off on release; the thumbstick turns her rig by the snap turn
+        // step. Toggled again she is on the desktop. Bob, with no headset, fails to start XR as before.
+        [Fact]
+        public void VRModeRunsOnTheStandInHeadsetAndIsSeenByTheOther()
+        {
+            using var servers = Start(out var alice, out var bob, "UNITY_XR_HEADSET=1");
+            using (alice) using (bob)
+            {
+                Assert.NotNull(alice.Next(l => l.StartsWith("SceneManager: Loading scene completed (Lobby)"), 60));
+                static bool Mode(string line, bool vr) => line.StartsWith("page< ") && line.Contains("VR mode status changed") && line.Contains(vr ? "true" : "false");
+                static string Value(Player p, string type, string member) => ObjectPageTests.Show(p, type, member)?.Split(' ', 4)[3];
+                static bool Near(string a, string b) => a.Trim('(', ')').Split(", ").Zip(b.Trim('(', ')').Split(", ")).All(x => Math.Abs(float.Parse(x.First) - float.Parse(x.Second)) < 0.02f);
+                const string rig = "Zensatra.Input.VRInput", pointer = "Zensatra.Tools.Pointing";
+                alice.Send("Toggle VR");
+                Assert.NotNull(alice.Next(l => Mode(l, true), 30));
+                Assert.NotNull(bob.Next(l => l.StartsWith("RemoteClients::UpdateMode:") && l.EndsWith("mode Vr"), 30));
+                alice.Do("xr Head pose 0.3,1.6,0.2");
+                alice.Do("xr RightHand pose 0.4,1.1,0.5");
+                Assert.NotNull(ObjectPageTests.Poll(alice, rig, "Head.localPosition", "(0.30, 1.60, 0.20)"));
+                Assert.NotNull(ObjectPageTests.Poll(alice, rig, "RightController.transform.localPosition", "(0.40, 1.10, 0.50)"));
+                Assert.DoesNotContain("Initializing XR Failed", alice.Log);
+                string head = Value(alice, rig, "Head.position"), hand = Value(alice, rig, "RightHand.position");
+                Assert.NotNull(Sees(bob, o => Near((string)o["head"], head) && Near((string)o["hand"], hand), 20));
+
+                alice.Send("Open tablet");
+                Assert.NotNull(ObjectPageTests.Poll(alice, "Zensatra.JalnoRel.UI.Tablet", "grabTransform.position", Value(alice, "Zensatra.UI.VR.VRUI", "tabletPivot.position")));
+
+                alice.Do("call Zensatra.UI.GrabbableVRTool TryGrab - RightController");
+                alice.Do("xr RightHand Trigger 1");
+                Assert.NotNull(ObjectPageTests.Poll(alice, pointer, "PointerRenderer.enabled", "True"));
+                Assert.NotNull(Sees(bob, o => (float)o["laser"] == 100, 20));
+                alice.Do("xr RightHand Trigger 0");
+                Assert.NotNull(ObjectPageTests.Poll(alice, pointer, "PointerRenderer.enabled", "False"));
+                Assert.NotNull(Sees(bob, o => (float)o["laser"] == 0, 20));
+
+                alice.Do("xr RightHand Primary2DAxis 1,0");
+                Assert.NotNull(ObjectPageTests.Poll(alice, rig, "transform.eulerAngles.y", null, 20, y => Math.Abs(float.Parse(y) - 30) < 0.01f));
+
+                alice.Send("Toggle VR");
+                Assert.NotNull(alice.Next(l => Mode(l, false), 30));
+                bob.Send("Toggle VR");
+                Assert.NotNull(bob.Next(l => l.Contains("Initializing XR Failed"), 30));
+                Assert.DoesNotContain("[Exception]", alice.Log);
+            }
+        }
+
         // The licence query is refused by the server: Speech Graphics stays off, cleanly.
         [Fact]
         public void SpeechGraphicsStaysOffWhenTheLicenceIsRefused()

@@ -29,7 +29,7 @@ namespace Zensatra.Tests
         public void Dispose() { alice.Dispose(); bob.Dispose(); servers.Dispose(); }
 
         // The value of a member of each live object of the type, as bob's program finds it.
-        static string Show(Player p, string type, string member)
+        internal static string Show(Player p, string type, string member)
         {
             p.Do($"show {type} {member}");
             return p.Next(l => l.StartsWith($"show {type} "), 3);
@@ -213,7 +213,7 @@ namespace Zensatra.Tests
         }
 
         // Asks until bob's value is the one expected (null: no such object left).
-        static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
+        internal static string Poll(Player p, string type, string member, string value, int seconds = 20, Func<string, bool> test = null)
         {
             for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; System.Threading.Thread.Sleep(300))
             {

@@ -6,10 +6,12 @@
 // (PostedMessages) is written out as "page< <json>". A line "do <command>" plays what is not the
 // page's part: "scene <Type>[+<Type>]... <name> [field=value|position=x,y,z]..." puts a scene's object holding the program's
 // components under the active scene; "call <Type> [<member>.]<method> [argument]..." does the
-// user's input on the first live object of the type (a Transform argument is its own); "show <Type> <member>[.<member>]..." writes each live
+// user's input on the first live object of the type (a Transform argument is its own, another component
+// the named object's); "show <Type> <member>[.<member>]..." writes each live
 // object's value as "show <Type> <object name> <value>"; "urls" writes the URLs of all the Player's
 // web views as "urls< <url> <url> ..."; "dump" writes "dump< <json>", the avatars' and sounds'
-// state as the program's own lookups find it (PageHost.Dump).
+// state as the program's own lookups find it (PageHost.Dump); "xr <node> pose x,y,z" and "xr <node>
+// <control> x[,y]" move the stand-in headset's node or set its controller's control (XRHeadset).
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -56,6 +58,14 @@ namespace Zensatra.Tests
             {
                 if (c[0] == "urls") { Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url))); continue; }
                 if (c[0] == "dump") { Console.WriteLine("dump< " + Dump().ToJsonString()); continue; }
+                if (c[0] == "xr")
+                {
+                    var node = Enum.Parse<UnityEngine.XR.XRNode>(c[1]);
+                    var v = (Vector3)Vector(c[3] + ",0,0");
+                    if (c[2] == "pose") UnityEngine.XR.XRHeadset.SetPose(node, v, Quaternion.identity);
+                    else UnityEngine.XR.XRHeadset.SetControl(node, c[2], new Vector2(v.x, v.y));
+                    continue;
+                }
                 var types = c[1].Split('+').Select(n => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(n, false)).FirstOrDefault(t => t != null)).ToArray();
                 var type = types[0];
                 if (c[0] == "scene")
@@ -87,7 +97,7 @@ namespace Zensatra.Tests
                     var path = c[2].Split('.');
                     object target = path.SkipLast(1).Aggregate((object)found[0], (v, m) => v.GetType().GetProperty(m).GetValue(v));
                     var method = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).First(m => m.Name == path[^1] && m.GetParameters().Length == c.Length - 3);
-                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : p.ParameterType == typeof(Color) && Vector(c[i + 3]) is Vector3 rgb ? new Color(rgb.x, rgb.y, rgb.z) : p.ParameterType == typeof(Unity.Mathematics.float2) && Vector(c[i + 3] + ",0") is Vector3 f ? new Unity.Mathematics.float2(f.x, f.y) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
+                    method.Invoke(target, method.GetParameters().Select((p, i) => p.ParameterType == typeof(Transform) ? ((Component)found[0]).transform : typeof(Component).IsAssignableFrom(p.ParameterType) ? GameObject.Find(c[i + 3]).GetComponent(p.ParameterType) : p.ParameterType == typeof(Vector3) ? Vector(c[i + 3]) : p.ParameterType == typeof(Color) && Vector(c[i + 3]) is Vector3 rgb ? new Color(rgb.x, rgb.y, rgb.z) : p.ParameterType == typeof(Unity.Mathematics.float2) && Vector(c[i + 3] + ",0") is Vector3 f ? new Unity.Mathematics.float2(f.x, f.y) : Convert.ChangeType(c[i + 3], p.ParameterType)).ToArray());
                 }
                 if (c[0] == "show")
                     foreach (Component o in found)
@@ -117,6 +127,9 @@ namespace Zensatra.Tests
                     ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
                     ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
                     ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
+                    ["head"] = head.transform.position.ToString(),
+                    ["hand"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand).transform.position.ToString(),
+                    ["laser"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand).GetComponentInChildren<Avatars.Tools.LaserPointing>() is { LaserRenderer.enabled: true } laser ? laser.LaserBaseTransform.localScale.z : 0,
                 };
             }
             var output = new float[4800];

@@ -152,8 +152,14 @@ namespace Zensatra.StandInServer
             On(M.Trigger.Invoke, (p, t, m) => { triggers[t.Name] = t.Clone(); Pass(p, m, true); });
             On(M.Trigger.Request, (p, r, _) => { if (triggers.TryGetValue(r.Name, out var t)) To(p, M.Trigger.Invoke, t); });
 
-            // The sender of Avatar.SetModel gets its model echoed too (LocalAvatar.SetModel compares the echo with its avatar's).
-            On(M.Avatar.SetModel, (p, _, m) => Pass(p, m, true));
+            // The sender of Avatar.SetModel gets its model echoed too (LocalAvatar.SetModel compares the echo with its avatar's),
+            // and is asked for its head's identity event (the nickname; a model carries other events only) for the others'
+            // new avatar of it.
+            On(M.Avatar.SetModel, (p, _, m) =>
+            {
+                Pass(p, m, true);
+                To(p, M.Avatar.GetEvent, new Zensatra.Protocol.Proto.Avatar.GetEvent { ClientId = p.Id, Type = Zensatra.Protocol.Proto.Avatar.EventType.Identity, BodyPart = Zensatra.Protocol.Proto.Avatar.BodyPart.Head });
+            });
             Addressed(M.Avatar.GetModel);
             Addressed(M.Input.SetPosition);
             Addressed(M.Input.SetRotation);

@@ -209,7 +209,7 @@ namespace Zensatra.Network.Avatars
             {
                 // When the echoed data matches the current model, the avatar is not rebuilt.
                 // Rebuilding would raise LocalSet again, which sends the model again.
-                if (!(Zensatra.Avatars.Avatars.Local?.ModelData?.Equals(model.Data) ?? false))
+                if (!(Zensatra.Avatars.Avatars.Local?.ModelData?.SequenceEqual(model.Data) ?? false))
                 {
                     Zensatra.Avatars.Avatars.SetLocal(model.Type, model.Data);
                 }

@@ -29,7 +29,7 @@ namespace Zensatra.Tests
         public void Dispose() { alice.Dispose(); bob.Dispose(); servers.Dispose(); }
 
         // The value of a member of each live object of the type, as bob's program finds it.
-        static string Show(Player p, string type, string member)
+        internal static string Show(Player p, string type, string member)
         {
             p.Do($"show {type} {member}");
             return p.Next(l => l.StartsWith($"show {type} "), 3);

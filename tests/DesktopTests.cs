@@ -32,7 +32,7 @@ namespace Zensatra.Tests
             alice.Send("Spawn object", "{\"id\":\"clock\"}");
             Assert.NotNull(ObjectPageTests.Poll(alice, "Zensatra.UI.ClockDisplay", "name", "clock(Clone)"));
             foreach (var input in new[] { "mousePosition 960,540,0", "Mouse1 down", "Mouse1 up" }) alice.Do("input " + input);
-            Assert.Equal("clock(Clone)", (string)alice.Posted("Open context menu", 20)?["header"]);
+            Assert.True((string)alice.Posted("Open context menu", 20)?["header"] == "clock(Clone)", alice.Log);
 
             foreach (var input in new[] { "Alpha2 down", "Alpha2 up" }) alice.Do("input " + input);
             Assert.False((bool?)alice.Posted("Microphone status changed", 10)?["value"] ?? true);
@@ -49,14 +49,14 @@ namespace Zensatra.Tests
         }
     }
 
-    // The space's raycaster (the engine stand-in's find nothing): the objects whose colliders'
+    // The space's raycaster (the engine stand-in's find nothing): the objects whose enabled colliders'
     // bounding spheres the pointer's ray from the desktop event camera passes through, nearest first.
     public class PointerRaycaster : BaseRaycaster
     {
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
             var ray = KBAMPlatform.EventCamera.ScreenPointToRay(eventData.position);
-            foreach (var c in FindObjectsOfType<Collider>())
+            foreach (var c in FindObjectsOfType<Collider>().Where(c => c.enabled))
             {
                 var to = c.bounds.center - ray.origin;
                 float d = Vector3.Dot(to, ray.direction);

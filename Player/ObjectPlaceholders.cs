@@ -17,6 +17,7 @@ using Zensatra.Network.Handlers;
 using Zensatra.Objects;
 using Zensatra.Tools;
 using Zensatra.UI;
+using static Player.Placeholders;
 
 namespace Player
 {
@@ -113,8 +114,5 @@ namespace Player
                 foreach (var t in tools) t.spawn.SetParent(prefab.transform, false);
             }
         }
-
-        static object Get(Component component, string field) => component.GetType().GetField(field, Fields).GetValue(component);
-        static void Set(Component component, string field, object value) => component.GetType().GetField(field, Fields).SetValue(component, value);
     }
 }

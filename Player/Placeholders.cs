@@ -83,10 +83,9 @@ namespace Player
         // pitch within 80 degrees, F toggles flying.
         static KBAMPlatform Rig(KBAMPlatform kbam)
         {
-            const BindingFlags fields = BindingFlags.Instance | BindingFlags.NonPublic;
-            var input = (KBAMInput)typeof(KBAMPlatform).GetField("input", fields).GetValue(kbam);
-            var photo = (Camera)typeof(KBAMPlatform).GetField("camera", fields).GetValue(kbam);
-            Transform Part(string field) => ((Component)typeof(KBAMInput).GetField(field, fields).GetValue(input)).transform;
+            var input = (KBAMInput)Get(kbam, "input");
+            var photo = (Camera)Get(kbam, "camera");
+            Transform Part(string field) => ((Component)Get(input, field)).transform;
             Part("flyingRoot").SetParent(Part("root"), false);
             Part("head").SetParent(Part("flyingRoot"), false);
             Part("eventCamera").SetParent(Part("head"), false);
@@ -96,6 +95,11 @@ namespace Player
             (input.MouseSensitivity, input.PitchLimit, input.ConstraintTogglerKey) = (2f, 80f, KeyCode.F);
             return kbam;
         }
+
+        // A component's field by name, a private one of a base type too.
+        internal static object Get(Component component, string field) => Field(component.GetType(), field).GetValue(component);
+        internal static void Set(Component component, string field, object value) => Field(component.GetType(), field).SetValue(component, value);
+        static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
 
         // What the code looks up on a prefab's object beside its component.
         static readonly Dictionary<Type, Type[]> Beside = new Dictionary<Type, Type[]>

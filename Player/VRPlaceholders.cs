@@ -8,15 +8,14 @@
 // so one Navigation a hand would turn twice a push). The VR tools (VRTools) hold each hand's default tool
 // (a template: DefaultTool with its line and reticle) and a pointer tool one can grab (Pointing with
 // its GrabbableVRTool, grab collider and model).
-using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.XR;
 using UnityEngine.XR.Interaction.Toolkit;
 using Valve.VR;
 using Zensatra.Input;
 using Zensatra.Tools;
+using static Player.Placeholders;
 
 namespace Player
 {
@@ -88,10 +87,5 @@ namespace Player
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = position;
             return go;
-        }
-
-        static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
-        static object Get(Component component, string field) => Field(component.GetType(), field).GetValue(component);
-        static void Set(Component component, string field, object value) => Field(component.GetType(), field).SetValue(component, value);
-    }
+        }    }
 }

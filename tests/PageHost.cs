@@ -131,6 +131,7 @@ namespace Zensatra.Tests
             {
                 var head = avatar?.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Head);
                 if (head == null) continue;
+                var hand = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand);
                 remotes[$"{id}"] = new JsonObject
                 {
                     ["nick"] = head.GetComponent<Avatars.Behaviours.IdentityBehaviour>().NicknameLabel.text,
@@ -142,8 +143,8 @@ namespace Zensatra.Tests
                     ["model"] = string.Join(" ", avatar.ModelData),
                     ["root"] = Pose(avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform),
                     ["head"] = Pose(head.transform),
-                    ["hand"] = Pose(avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand).transform),
-                    ["laser"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand).GetComponentInChildren<Avatars.Tools.LaserPointing>() is { LaserRenderer.enabled: true } laser ? laser.LaserBaseTransform.localScale.z : 0,
+                    ["hand"] = Pose(hand.transform),
+                    ["laser"] = hand.GetComponentInChildren<Avatars.Tools.LaserPointing>() is { LaserRenderer.enabled: true } laser ? laser.LaserBaseTransform.localScale.z : 0,
                 };
             }
             var output = new float[4800];

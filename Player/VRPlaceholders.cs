@@ -87,5 +87,6 @@ namespace Player
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = position;
             return go;
-        }    }
+        }
+    }
 }

@@ -60,7 +60,8 @@ namespace Zensatra.Tests
         }
 
         // Alice speaks a 440 Hz tone: Bob's avatar of her is marked speaking, its mouth moves and
-        // Bob hears the tone; when she mutes from the page her avatar's mouth rests.
+        // Bob hears the tone; a stall shows her lag tag until she talks again; when she mutes from
+        // the page her avatar's mouth rests.
         [Fact]
         public void SpeakersAvatarIsMarkedSpeakingMovesItsMouthAndRestsWhenMuted()
         {
@@ -76,6 +77,11 @@ namespace Zensatra.Tests
             {
                 Assert.NotNull(Sees(bob, o => (bool)o["speaking"] && (float)o["mouth"] > 0));
                 Assert.NotNull(Until(bob, d => (float)d["pitch"] is > 420 and < 460));
+                // Alice's process stalls: Bob's name tag of her turns to the lag tag, and back when she talks again.
+                System.Diagnostics.Process.Start("kill", $"-STOP {alice.Process.Id}").WaitForExit();
+                Assert.NotNull(Sees(bob, o => !(bool)o["tag"], 15));
+                System.Diagnostics.Process.Start("kill", $"-CONT {alice.Process.Id}").WaitForExit();
+                Assert.NotNull(Sees(bob, o => (bool)o["speaking"] && (bool)o["tag"], 15));
                 alice.Send("Toggle microphone");
                 Assert.NotNull(Sees(bob, o => !(bool)o["speaking"] && (float)o["mouth"] == 0, 10));
             }

@@ -118,7 +118,7 @@ namespace Zensatra.Tests
         }
 
         // An imported image and model reach bob; the image goes when deleted, the model when
-        // hidden. A missing image is reported.
+        // hidden, and comes back when shown again. A missing image is reported.
         [Fact]
         public void ImportedImageAndModelAreSharedDeletedAndHidden()
         {
@@ -133,6 +133,9 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", "model(Clone)"));
             alice.Do("call Zensatra.Network.Handlers.DynamicObject SetPrivate");
             Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", null));
+            alice.Do("call Zensatra.Network.Handlers.DynamicObject SetPublic");
+            Assert.NotNull(Poll(bob, "Zensatra.Objects.ModelAsset", "name", "model(Clone)"));
+            Assert.DoesNotContain("[Exception]", bob.Log + alice.Log);
         }
 
         // Take photo stores a JPEG in the team's files on the server and tells the page; taken

@@ -156,7 +156,6 @@ namespace Zensatra.Network.Managers {
 
 				networkIdentity.AuthorityChanged+=OnAuthorityChanged;
 
-				// Add throws on a duplicate ID.
 				lockedTransforms.Add(response.InstanceId,response.Lock);
 				if(response.Lock)
 					TransformLocked?.Invoke(response.InstanceId);
@@ -378,6 +377,7 @@ namespace Zensatra.Network.Managers {
 				WeakInstance.readyTransforms.Remove(instanceId);
 			else if(WeakInstance.requestedTransforms.ContainsKey(instanceId))
 				WeakInstance.requestedTransforms.Remove(instanceId);
+			WeakInstance.lockedTransforms.Remove(instanceId);
 			
 			transform.GetComponent<NetworkIdentity>().AuthorityChanged-=Instance.OnAuthorityChanged;
 		}

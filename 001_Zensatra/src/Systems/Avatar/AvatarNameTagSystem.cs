@@ -60,17 +60,17 @@ namespace Zensatra.Systems.Avatar
                 NameTagBehaviour nameTag = pair.Value;
                 bool isSpeaking = AvatarLODSystem.Speaking.Contains(id);
                 bool wasSpeaking = speaking.Contains(id);
-                // A client that starts speaking clears its lag timeout; if a fade was in progress
-                // the tag snaps to 0 and the lag tag is hidden.
+                // A client that starts speaking clears its lag timeout and the lag tag is hidden;
+                // if a fade was in progress the tag snaps to 0.
                 if (isSpeaking && !wasSpeaking) // Only update color if speaking state changes
                 {
                     speaking.Add(id);
                     lagTimeouts.Remove(id);
+                    nameTag.SetLagTagActive(false);
                     if (speakingFalloff.ContainsKey(id))
                     {
                         // With no fade running, the color is left as it is.
                         nameTag.SetTagColor(0.0f);
-                        nameTag.SetLagTagActive(false);
                         speakingFalloff.Remove(id);
                     }
                 }

@@ -115,6 +115,7 @@ namespace UnityEngine
             if (mainThread == null) mainThread = Thread.CurrentThread;
             Time.BeginFrame(MathF.Min(deltaTime, Time.maximumDeltaTime));
             Input.BeginFrame();
+            XR.XRHeadset.BeginFrame();
             SceneManager.ProcessPending();
             foreach (var b in behaviours.ToArray())
                 if (!b.started && b.awoken && !b.destroyed && b.isActiveAndEnabled) { b.started = true; Message(b, "Start"); }

@@ -21,17 +21,19 @@ namespace UnityEngine.XR
         internal static bool Running { get; private set; }
         static readonly Dictionary<XRNode, (Vector3 position, Quaternion rotation)> poses = new Dictionary<XRNode, (Vector3, Quaternion)>();
         static Dictionary<(XRNode, string), Vector2> set = new Dictionary<(XRNode, string), Vector2>(), current = new Dictionary<(XRNode, string), Vector2>(), previous = current;
-        static bool hooked;
 
         internal static string Name(XRNode node) => node == XRNode.Head ? "Stand-in Headset" : $"Stand-in Controller {(node == XRNode.LeftHand ? "Left" : "Right")}";
         internal static XRNodeState State(XRNode node) => new XRNodeState { nodeType = node, tracked = Running, pose = Pose(node) };
         internal static (Vector3 position, Quaternion rotation) Pose(XRNode node) => Running && poses.TryGetValue(node, out var p) ? p : (Vector3.zero, Quaternion.identity);
 
         public static void SetPose(XRNode node, Vector3 position, Quaternion rotation) => poses[node] = (position, rotation);
-        public static void SetControl(XRNode node, string control, Vector2 value)
+        public static void SetControl(XRNode node, string control, Vector2 value) => set[(node, control)] = value;
+        // The controls as set, taken at a frame's start (from EngineLoop, as Input's keys are).
+        internal static void BeginFrame()
         {
-            if (!hooked) { hooked = true; EngineLoop.Systems += () => { previous = current; current = new Dictionary<(XRNode, string), Vector2>(set); }; }
-            set[(node, control)] = value;
+            if (!Connected) return;
+            previous = current;
+            current = new Dictionary<(XRNode, string), Vector2>(set);
         }
         // A control's value in this frame (or the one before); zero while the XR subsystems are stopped.
         public static Vector2 Control(XRNode node, string control, bool lastFrame = false) =>

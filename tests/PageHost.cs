@@ -132,16 +132,17 @@ namespace Zensatra.Tests
                 var head = avatar?.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Head);
                 if (head == null) continue;
                 var hand = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.RightHand);
+                var root = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root);
                 remotes[$"{id}"] = new JsonObject
                 {
                     ["nick"] = head.GetComponent<Avatars.Behaviours.IdentityBehaviour>().NicknameLabel.text,
                     ["tag"] = head.GetComponentInChildren<Avatars.NameTagBehaviour>().NormalNametag.activeSelf,
                     ["speaking"] = Systems.AvatarLODSystem.Speaking.Contains(id),
                     ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
-                    ["visible"] = avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
+                    ["visible"] = root.GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,
                     ["gesture"] = Systems.Avatar.AvatarGestureSystem.TryGetPlayingGesture(id, out var g, out _) ? g : null,
                     ["model"] = string.Join(" ", avatar.ModelData),
-                    ["root"] = Pose(avatar.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform),
+                    ["root"] = Pose(root.transform),
                     ["head"] = Pose(head.transform),
                     ["hand"] = Pose(hand.transform),
                     ["laser"] = hand.GetComponentInChildren<Avatars.Tools.LaserPointing>() is { LaserRenderer.enabled: true } laser ? laser.LaserBaseTransform.localScale.z : 0,

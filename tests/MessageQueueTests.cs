@@ -146,6 +146,29 @@ namespace Zensatra.Tests
             Assert.Null(udpError);
         }
 
+        // A datagram to a closed port fails the receive, and the Error handler tears down as SessionClient does:
+        // on the receive thread itself, or waiting on a teardown elsewhere that holds its lock. Neither hangs.
+        [Fact]
+        public void UdpTransportErrorHandlerTearsDownWithoutHanging()
+        {
+            var (server, client, _) = Pair();
+            using (server) using (client)
+                foreach (bool lockedElsewhere in new[] { false, true })
+                {
+                    var teardown = new object();
+                    var udp = new UdpTransport(client);
+                    var raised = new ManualResetEventSlim();
+                    var done = new ManualResetEventSlim();
+                    udp.Error += (_, _) => { raised.Set(); lock (teardown) udp.Dispose(); done.Set(); };
+                    lock (teardown)
+                    {
+                        udp.Connect(client.RemoteEndPoint);
+                        if (lockedElsewhere) Assert.True(raised.Wait(5000) && System.Threading.Tasks.Task.Run(udp.Dispose).Wait(5000));
+                    }
+                    Assert.True(done.Wait(5000));
+                }
+        }
+
         [Fact]
         public void TypeHashOfNameAndTypeIsStable()
         {

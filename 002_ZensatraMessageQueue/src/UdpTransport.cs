@@ -292,7 +292,9 @@ namespace Zensatra.MessageQueue
             {
                 isDisposing = true;
                 socket?.Close();
-                receiveThread?.Join();
+                // An Error handler may tear the connection down on the receive thread itself, or wait there
+                // for a teardown on another thread that disposes this transport: neither waits for good.
+                if (receiveThread != Thread.CurrentThread) receiveThread?.Join(1000);
                 receiveThread = null;
                 sendThread?.Interrupt();
                 sendThread = null;

@@ -251,6 +251,8 @@ namespace Zensatra.StandInServer
         void Leave(Peer peer, string why)
         {
             accepted.TryRemove(peer.Id, out _);
+            // What the peer sent before its connection ended is handled first, as it came before the end.
+            if (peers.ContainsKey(peer.Id)) foreach (var m in peer.Tcp.ReceiveAll()) Handle(peer, m, false);
             if (!peers.Remove(peer.Id)) return;
             Console.WriteLine($"Session {space.Key}: client {peer.Id} left ({why})");
             bool wasMember = peer.Added;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 
 public class AnimatorProxy : MonoBehaviour
@@ -18,8 +19,8 @@ public class AnimatorProxy : MonoBehaviour
 
     public void SetStringAsFloat(string s, string x)
     {
-        // Parsing uses the current culture and throws on malformed text.
-        Animator?.SetFloat(s, float.Parse(x));
+        // Parsing uses the invariant culture and throws on malformed text.
+        Animator?.SetFloat(s, float.Parse(x, CultureInfo.InvariantCulture));
     }
 
     public void SetStringAsInt(string s, string x)

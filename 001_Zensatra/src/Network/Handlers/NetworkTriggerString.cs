@@ -1,3 +1,4 @@
+using System.Globalization;
 using Zensatra.Interfaces;
 using Zensatra.Managers;
 using Zensatra.Protocol;
@@ -69,9 +70,8 @@ namespace Zensatra.Network.Handlers
             if (int.TryParse(value, out int parsedInt)) {
                 OnStringTriggerAsInt?.Invoke(parsedInt);
             }
-            // Parses with the current culture, so "1.5" may fail or read differently on locales
-            // using a comma decimal separator.
-            if (float.TryParse(value, out float parsedFloat)) {
+            // Parses with the invariant culture, so "1.5" reads the same on every locale.
+            if (float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float parsedFloat)) {
                 OnStringTriggerAsFloat?.Invoke(parsedFloat);
             }
         }

@@ -470,11 +470,11 @@ public class TriggerAudioBySpace : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.O))
         {
             // Falls back to this object when no target is assigned.
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent, Target ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent, Target ? Target : gameObject);
         }
         if (Input.GetKeyDown(KeyCode.P))
         {
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent2,  Target2 ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent2,  Target2 ? Target2 : gameObject);
         }
 
 

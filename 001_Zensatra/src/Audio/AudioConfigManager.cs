@@ -18,8 +18,9 @@ namespace Zensatra.Audio
         {
             var audioConfig = AudioSettings.GetConfiguration();
 
-            audioConfig.numRealVoices = MaxRealVoices;
-            audioConfig.numVirtualVoices = MaxVirtualVoices;
+            bool isAndroid = Application.platform == RuntimePlatform.Android;
+            audioConfig.numRealVoices = isAndroid ? AndroidMaxRealVoices : MaxRealVoices;
+            audioConfig.numVirtualVoices = isAndroid ? AndroidMaxVirtualVoices : MaxVirtualVoices;
             AudioSettings.Reset(audioConfig);
         }
     }

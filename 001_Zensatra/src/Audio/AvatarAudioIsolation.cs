@@ -64,11 +64,14 @@ namespace Zensatra.Audio
                 yield return new WaitForSeconds(0.5f);
 
                 // Any isolator collider within 0.1 units of this object counts as isolation.
-                if (Physics.OverlapSphere(transform.position, 0.1f, IsolatorLayerMask).Length >= 1)
+                var localIsolators = Physics.OverlapSphere(transform.position, 0.1f, IsolatorLayerMask);
+                if (localIsolators.Length >= 1)
                 {
                     isIsolated = true;
+                    currentIsolator = localIsolators[localIsolators.Length - 1].gameObject;
                 } else {
                     isIsolated = false;
+                    currentIsolator = null;
                 }
             }
         }

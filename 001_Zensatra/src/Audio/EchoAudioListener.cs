@@ -94,9 +94,9 @@ namespace Zensatra.Audio
 
                     // interleave it and store it for the plugin
                     stereo_interleave(chan_l_dnsample, chan_r_dnsample, ref interleaved_dnsample);
-                    // The same interleaved array is enqueued every time, so queued entries share
-                    // storage and a later frame overwrites earlier ones still in the queue.
-                    farend_frame.Enqueue(interleaved_dnsample);
+                    // Each queued entry is its own copy, so a later frame does not overwrite
+                    // earlier ones still in the queue.
+                    farend_frame.Enqueue((float[])interleaved_dnsample.Clone());
 
                     // make sure the quueue isn't building up
                     while (farend_frame.Count > 3)

@@ -85,9 +85,10 @@ namespace Zensatra.Audio.Events
                         StopCoroutine(waitFadeOutCoroutine);
                     }
                     startVolume = audioSource.volume;
-                    // Tells WaitFadeOut to exit and Stop to skip stopping, so the sound keeps
-                    // playing after the fade-in takes over.
-                    fadeOutStopped = true;
+                    // The pending wait is cancelled, so the sound keeps playing after the fade-in
+                    // takes over, and a later Stop again waits for a fade-out as after Play.
+                    fadeOutStopped = false;
+                    fadeOutCoroutine = null;
                 }
                 else
                 {
@@ -345,7 +346,7 @@ namespace Zensatra.Audio.Events
             }
             else
             {
-                // Skipped when a fade-in has taken over from an interrupted fade-out.
+                // Skipped only while fadeOutStopped is set; a fade-in that takes over clears it.
                 if (!fadeOutStopped)
                 {
                     audioSource.Stop();
@@ -384,6 +385,7 @@ namespace Zensatra.Audio.Events
             }
             else
             {
+                fadeOutOn = false;
                 Stop(audioSource);
             }
         }

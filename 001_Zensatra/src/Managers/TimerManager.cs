@@ -155,7 +155,7 @@ namespace Zensatra.Managers
         {
             AvatarBodyPart bodyPart = Avatars.TryGetLocalBodyPart(BodyPart.Head);
             // Falls back to this manager's object when no local head exists.
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(countdownAudioEvent, bodyPart?.gameObject ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(countdownAudioEvent, bodyPart ? bodyPart.gameObject : gameObject);
         }
 
         private void HapticFeedback()

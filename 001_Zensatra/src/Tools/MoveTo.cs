@@ -19,8 +19,8 @@ namespace Zensatra.Tools
         public void Move()
         {
             // Without a Target the transform stays put, but OnMove is still raised.
-            transform.position = Target?.position ?? transform.position;
-            transform.rotation = Target?.rotation ?? transform.rotation;
+            transform.position = Target ? Target.position : transform.position;
+            transform.rotation = Target ? Target.rotation : transform.rotation;
 
             OnMove?.Invoke();
         }

@@ -13,7 +13,7 @@ namespace Zensatra.Audio.Events
         /// </summary>
         public void Trigger(string audioEvent)
         {
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(audioEvent, Target ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(audioEvent, Target != null ? Target : gameObject);
         }
 
         public void Trigger(string audioEvent, GameObject target)

@@ -30,7 +30,7 @@ namespace Zensatra.Audio.Events
         {
             // The toggle's isOn at click time picks the on or the off event. Without a target,
             // this object is used.
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(toggle.isOn ? onAudioEvent : offAudioEvent, target ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(toggle.isOn ? onAudioEvent : offAudioEvent, target != null ? target : gameObject);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Zensatra.Audio.Events
         /// </summary>
         public void Trigger()
         {
-            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent, Target ?? gameObject);
+            ZensatraManager<AudioEventManager>.Instance?.TriggerAudio(AudioEvent, Target != null ? Target : gameObject);
         }
     }
 }

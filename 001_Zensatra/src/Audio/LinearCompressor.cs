@@ -41,7 +41,7 @@ namespace Zensatra.Audio {
             }
 
             ener_db = ener_db / n_freq;
-            ener_frame = 10 * Mathf.Log10(ener_db);
+            ener_frame = 10 * Mathf.Log10(Mathf.Max(ener_db, float.Epsilon));
 
             if (ener_frame > ener_mem)
             {
@@ -66,7 +66,7 @@ namespace Zensatra.Audio {
             }
             else if (th_gaintwo_gainone < ener_mem)
             {
-                gain = th_lie_gainone - ener_mem;
+                gain = ener_th - th_lie_gainone;
             }
 
             // Decibels are converted to amplitude. For example, +10 dB gives about 3.16.

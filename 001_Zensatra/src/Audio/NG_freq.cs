@@ -155,9 +155,9 @@ namespace Zensatra.Audio {
                     {
                         xrms[j] = xrms[j] + (frame[k].Abs() * frame[k].Abs());
                     }
-                    // An all-zero band gives Log10(0) = -infinity, which then reaches the moving
-                    // average.
-                    xrms[j] = 10*Mathf.Log10(xrms[j]);
+                    // An all-zero band is floored at the smallest positive float, so its level
+                    // stays finite before it reaches the moving average.
+                    xrms[j] = 10*Mathf.Log10(Mathf.Max(xrms[j], float.Epsilon));
                     i = limit1;
                 }
             }

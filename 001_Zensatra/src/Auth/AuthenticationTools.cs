@@ -207,7 +207,7 @@ namespace Zensatra.Auth
             public Verifier(string code_verifier, string code)
             {
                 this.grant_type = "authorization_code";
-                this.client_id = clientId;
+                this.client_id = ConfigManager.Config.AUTH0_AppClientId;
                 this.redirect_uri = AUTH0_RedirectURI;
                 this.code_verifier = code_verifier;
                 this.code = code;
@@ -594,13 +594,14 @@ namespace Zensatra.Auth
 
                 if (userTokenHandler.HasLastUserToken())
                 {
+                    _authorizationToken = null;
                     authorizationToken = userTokenHandler.LoadLastUserToken();
                 }
             }
 
-            // This makes sure the keys are loaded even when no token needed verifying. If the keys
-            // are already cached, it only cycles the status through LoadingKeys and Unknown.
-            yield return StartCoroutine(LoadPublicJWKSIfNotExists());
+            // This makes sure the keys are loaded even when no token needed verifying.
+            if (AUTH0_JWKSkeys == null)
+                yield return StartCoroutine(LoadPublicJWKSIfNotExists());
         }
 
         //GET SERVER'S PUBLIC KEY TO VERIFY TOKENS
@@ -725,8 +726,7 @@ namespace Zensatra.Auth
             //32 byte nonce value encoded as a base64url string
             string state = Base64.URLEncode(SHA256(Guid.NewGuid().ToString()));
 
-            // clientId must be set before the URL is built here, and before a Verifier is later
-            // constructed for the token request.
+            // clientId must be set before the URL is built here.
             clientId = ConfigManager.Config.AUTH0_AppClientId;
 
             //Construct the Authentication URL
@@ -821,9 +821,13 @@ namespace Zensatra.Auth
 
             String URL = string.Format("https://{0}/oauth/token", ConfigManager.Config.AUTH0_Namespace);
 
-            // The JSON payload goes through PostWwwForm as the form data string. The bytes array
-            // above is not sent.
-            UnityWebRequest request = UnityWebRequest.PostWwwForm(URL, payload);
+            // The JSON payload is sent as the raw request body.
+            UnityWebRequest request = new UnityWebRequest(URL, "POST")
+            {
+                uploadHandler = new UploadHandlerRaw(bytes),
+                downloadHandler = new DownloadHandlerBuffer()
+            };
+            request.SetRequestHeader("Content-Type", "application/json");
 
             yield return request.SendWebRequest();
 
@@ -838,9 +842,9 @@ namespace Zensatra.Auth
 
             if (error != null)
             {
-                // Setting the error calls OnUserAuthenticationError, which logs the user off, but
-                // only when the message differs from the previous one. A repeated identical
-                // failure raises nothing.
+                // Setting the error calls OnUserAuthenticationError, which logs the user off. The
+                // previous message is cleared first so a repeated identical failure is raised too.
+                _lastAuthenticationError = null;
                 lastAuthenticationError = error;
                 yield break;
             }
@@ -902,8 +906,7 @@ namespace Zensatra.Auth
             }
 
             // Any of the three configured client ids is accepted as the audience. The matching id
-            // is then stored in the static clientId, so a later Verifier is built with whichever
-            // client issued the last verified token.
+            // is then stored in the static clientId.
             if ((jwt.payload.aud != ConfigManager.Config.AUTH0_AppClientId) && (jwt.payload.aud != ConfigManager.Config.AUTH0_WebClientId) && (jwt.payload.aud != ConfigManager.Config.Cognito_ClientId))
             {
                 Debug.Log("AuthenticationTools: AuthToken clientId invalid");

@@ -158,13 +158,13 @@ namespace Zensatra.Avatars
                                 for (var k = 0; k < numSubmeshes; k++)
                                 {
                                     var matIdx = renderer.SubmeshMaterialIndices[k];
-                                    // A negative index keeps the renderer's own material for that
-                                    // submesh instead of a coloured copy.
+                                    // A negative index keeps a copy of the renderer's own material for
+                                    // that submesh instead of a coloured copy.
                                     if (matIdx >= 0)
                                         materials[k] = assetData.BodyParts[i].Materials[matIdx];
                                     else
-                                        materials[k] = assetData.BodyParts[i].Renderers[partRendererIndex]
-                                            .LODRenderers[lodIdx].sharedMaterials[k];
+                                        materials[k] = new Material(assetData.BodyParts[i].Renderers[partRendererIndex]
+                                            .LODRenderers[lodIdx].sharedMaterials[k]);
                                 }
 
                                 assetData.BodyParts[i].Renderers[partRendererIndex].LODRenderers[lodIdx]

@@ -204,8 +204,8 @@ namespace Zensatra.Avatars.Behaviours
                     combinedVisible &= parentVisibilityBehaviour.Visible;
                 }
 
-                // sharedMaterials are edited directly, so every renderer using the same material
-                // changes too.
+                // sharedMaterials are edited directly; an avatar's renderers hold its own copies
+                // (AvatarTemplateV2), so other avatars are not changed and colour updates still apply.
                 foreach (var m in r.sharedMaterials)
                 {
                     if (combinedVisible) { m?.DisableKeyword("_DITHER_FADE"); }

@@ -96,8 +96,6 @@ namespace Zensatra.Avatars.Gestures
         {
             if (recording)
             {
-                recordingLength += Time.deltaTime;
-
                 // Frames are taken at a fixed rate independent of the render rate: at 60 fps a
                 // 0.05 s frame gives three samples and carries over about 0.0003 s.
                 acc += Time.deltaTime;
@@ -105,6 +103,7 @@ namespace Zensatra.Avatars.Gestures
                 while (acc >= mod)
                 {
                     acc -= mod;
+                    recordingLength += mod;
                     RecordFrame();
                 }
             }
@@ -132,8 +131,8 @@ namespace Zensatra.Avatars.Gestures
 
             for (int i = 0; i < FrameCount; i++)
             {
-                // All key times come from recordingLength, so frames captured in a single update
-                // share one time stamp.
+                // All key times come from recordingLength, which advances by one frame interval
+                // per sample.
                 FrameInfo info = frames[i][(int)bodyPart];
                 keys[0][i] = new Keyframe(info.Time, info.Position.x);
                 keys[1][i] = new Keyframe(info.Time, info.Position.y);

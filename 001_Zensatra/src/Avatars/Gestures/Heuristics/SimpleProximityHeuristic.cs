@@ -40,7 +40,7 @@ namespace Zensatra.Avatars.Gestures.Heuristics
         Debug.Log("SimpleProximityHeuristic: No cadidates for " + name);
         // Without continuous checking, a failed search disables further checks until the next
         // Reset.
-        checkForResponse = false;
+        checkForResponse = checkContinuously;
       }
 
       return HeuristicResult.Continue();

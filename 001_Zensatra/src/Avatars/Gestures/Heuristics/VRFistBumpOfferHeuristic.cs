@@ -98,7 +98,8 @@ namespace Zensatra.Avatars.Gestures.Heuristics
 
                         if (ZensatraManager<RemoteClients>.Instance.Clients.TryGetValue(clientId, out var target))
                         {
-                            var candidate = target.TryGetBodyPart(remoteBodyPart).transform;
+                            var candidatePart = target.TryGetBodyPart(remoteBodyPart);
+                            var candidate = candidatePart ? candidatePart.transform : null;
 
                             if (candidate)
                             {

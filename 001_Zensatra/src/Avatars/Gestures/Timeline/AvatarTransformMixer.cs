@@ -75,7 +75,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
             otherAvatar = Type == GestureAvatarType.Leader ? director?.Follower : director?.Leader;
 
             targetIsLocal = targetAvatar == Avatars.Local;
-            isVRMode = Type == GestureAvatarType.Leader ? director.LeaderIsVRMode : director.FollowerIsVRMode;
+            isVRMode = director != null && (Type == GestureAvatarType.Leader ? director.LeaderIsVRMode : director.FollowerIsVRMode);
             // Only a leader in VR mode can skip the override, when the director's VR flags do not
             // include this avatar's side; followers and desktop users are always driven.
             doNotOverride =
@@ -246,7 +246,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                     position += avatarOffset;
 
                     var rotation = behaviour.Rotation;
-                    rotation = rotationOffset * rotation;
+                    rotation = avatarRotationOffset * rotationOffset * rotation;
 
                     accumulatedPosition += position * weight;
                     accumulatedRotation += GetQuaternionLog(rotation) * weight;

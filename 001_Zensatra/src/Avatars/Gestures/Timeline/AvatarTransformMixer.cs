@@ -258,7 +258,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                     var behaviourPlayable = (ScriptPlayable<ParentConstraintPlayableBehaviour>)playable.GetInput(i);
                     var behaviour = behaviourPlayable.GetBehaviour();
 
-                    if (otherAvatar != null)
+                    if (otherAvatar != null && otherAvatar.TryGetBodyPart(behaviour.TargetBodyPart))
                     {
                         // Parent constraints follow a body part of the other avatar at a fixed
                         // offset, expressed in this body part's parent space.
@@ -281,7 +281,7 @@ namespace Zensatra.Avatars.Gestures.Timeline
                     var behaviourPlayable = (ScriptPlayable<AimConstraintPlayableBehaviour>)playable.GetInput(i);
                     var behaviour = behaviourPlayable.GetBehaviour();
 
-                    if (otherAvatar != null)
+                    if (otherAvatar != null && otherAvatar.TryGetBodyPart(behaviour.TargetBodyPart))
                     {
                         var otherBodyPart = otherAvatar.TryGetBodyPart(behaviour.TargetBodyPart).transform;
 

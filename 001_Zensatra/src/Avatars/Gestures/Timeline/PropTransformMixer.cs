@@ -106,6 +106,11 @@ namespace Zensatra.Avatars.Gestures.Timeline
           }
 
           var bodyPart = constrainToAvatar.TryGetBodyPart(constraintInput.TargetBodyPart);
+          if (bodyPart == null)
+          {
+            continue;
+          }
+
           var target = bodyPart.transform;
           var time = parentConstraintPlayable.GetTime() / parentConstraintPlayable.GetDuration();
           var position = target.TransformPoint(constraintInput.PositionOffset);
@@ -132,6 +137,11 @@ namespace Zensatra.Avatars.Gestures.Timeline
           }
 
           var bodyPart = constrainToAvatar.TryGetBodyPart(constraintInput.TargetBodyPart);
+          if (bodyPart == null)
+          {
+            continue;
+          }
+
           var target = bodyPart.transform;
           var time = aimConstraintPlayable.GetTime() / aimConstraintPlayable.GetDuration();
           // Aims from the prop's current local position toward the target expressed in the

@@ -225,9 +225,9 @@ namespace Zensatra.Avatars
 
             }
 
-            // The field of view is only eased toward values strictly between MinFov and MaxFov, so
-            // targets equal to either bound are never applied here.
-            if(wantedFov < MaxFov && wantedFov > MinFov) {
+            // The field of view is only eased toward values from MinFov to MaxFov inclusive, so
+            // targets outside that range are never applied here.
+            if(wantedFov <= MaxFov && wantedFov >= MinFov) {
                 camera.fieldOfView = Mathf.Lerp(camera.fieldOfView, wantedFov, RotationSpeed * Time.deltaTime);
             }
         }

@@ -118,15 +118,21 @@ namespace Zensatra.Avatars
 
         private void TryFindAvatar()
         {
-            localAvatar = Avatars.Local.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform;
+            var root = Avatars.Local.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root);
+            localAvatar = root != null ? root.transform : null;
         }
 
         private void AddNewAvatar(Avatar a)
         {
+            var root = a.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root);
+            if(root == null) {
+                return;
+            }
+
             PsPAvatar newAvatar = new PsPAvatar();
             newAvatar.Avatar = a;
-            newAvatar.Transform = a.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).transform;
-            newAvatar.Root = a.TryGetBodyPart(Protocol.Proto.Avatar.BodyPart.Root).GetComponent<VisilibityBehaviour>();
+            newAvatar.Transform = root.transform;
+            newAvatar.Root = root.GetComponent<VisilibityBehaviour>();
 
             // A freshly built entry never equals an existing one, so this check does not prevent
             // duplicates.

@@ -43,7 +43,7 @@ namespace Zensatra.Browser.Vuplex
         private void OnWebViewInitialized(object sender, EventArgs eventArgs)
         {
             // Register for failed loading callbacks.
-            WebView.PageLoadFailed += PageLoadFailed;
+            WebView.PageLoadFailed += (s, e) => PageLoadFailed?.Invoke(s, e);
             
             // Take note of the original depth and local scale.
             origResizerDepth = _viewResizer.localScale.y;

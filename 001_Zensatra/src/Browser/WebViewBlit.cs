@@ -262,6 +262,7 @@ namespace Zensatra.Browser
         public void Resize(Vector2Int size)
         {
             sizeInPixels = size;
+            if (texture != null) Destroy(texture);
             CreateTexture();
 
             if (Type == SurfaceType.Canvas)

@@ -112,7 +112,7 @@ namespace Zensatra
             {
                 Point = _convertToNormalizedPoint(eventData),
                 Button = eventData.button,
-                ClickCount = eventData.clickCount,
+                ClickCount = Math.Max(eventData.clickCount, 1),
             };
         }
 

@@ -93,8 +93,8 @@ namespace Zensatra.Input
 
         private void UpdateMouse()
         {
-            Rotate(UnityEngine.Input.GetAxis("Mouse Y") * MouseSensitivity,
-                UnityEngine.Input.GetAxis("Mouse X") * MouseSensitivity * (ReverseMouseY ? -1f : 1f));
+            Rotate(UnityEngine.Input.GetAxis("Mouse Y") * MouseSensitivity * (ReverseMouseY ? -1f : 1f),
+                UnityEngine.Input.GetAxis("Mouse X") * MouseSensitivity);
         }
 
         private void UpdateKeyboard()

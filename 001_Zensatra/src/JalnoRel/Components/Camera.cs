@@ -287,13 +287,17 @@ namespace Zensatra.JalnoRel.Components
 
             if (isCameraRotated)
             {
-                image = RotateTexture(image, !invertedUpRight);
+                Texture2D rotated = RotateTexture(image, !invertedUpRight);
+                Destroy(image);
+                image = rotated;
             }
             else if (invertedUpRight)
             {
                 // Two quarter turns give a half turn for an upside-down camera.
-                image = RotateTexture(image, true);
-                image = RotateTexture(image, true);
+                Texture2D rotated = RotateTexture(image, true);
+                Destroy(image);
+                image = RotateTexture(rotated, true);
+                Destroy(rotated);
             }
 
             // Restores the viewfinder texture before releasing the temporary one, so the camera
@@ -366,6 +370,10 @@ namespace Zensatra.JalnoRel.Components
             catch (Exception e)
             {
                 Debug.LogError($"TabletCamera::TakePicture: Failed to store picture, error {e.Message}");
+            }
+            finally
+            {
+                Destroy(image);
             }
         }
 

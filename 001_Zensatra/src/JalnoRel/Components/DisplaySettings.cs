@@ -67,6 +67,9 @@ namespace Zensatra.JalnoRel.Components
 
             currRate = Screen.currentResolution.refreshRate.ToString();
             fullScreenOn = Screen.fullScreen;
+            w = Screen.width;
+            h = Screen.height;
+            rate = Screen.currentResolution.refreshRate;
 
             Messaging.AddListener(GetResolutionsTopic, GetResolutions);
             Messaging.AddListener(ChangeResolutionTopic, ChangeResolution);
@@ -124,6 +127,10 @@ namespace Zensatra.JalnoRel.Components
                 // When the current rate is not offered for the new size, the first offered rate is
                 // picked, or null if none match.
                 currRate = refreshRateStrings.FirstOrDefault();
+                if (currRate != null)
+                {
+                    rate = int.Parse(currRate);
+                }
             }
 
             Messaging.Send(new Message<Settings>
@@ -204,6 +211,9 @@ namespace Zensatra.JalnoRel.Components
             var values = newRes.Split('x');
             w = int.Parse(values[0]);
             h = int.Parse(values[1]);
+            rate = Screen.currentResolution.refreshRate;
+            currRate = rate.ToString();
+            fullScreenOn = Screen.fullScreen;
             SendDisplaySettings();
         }
 

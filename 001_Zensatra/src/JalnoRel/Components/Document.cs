@@ -77,10 +77,17 @@ namespace Zensatra.JalnoRel.Components
             var directoryInfo = new DirectoryInfo(webCache);
             var fileInfos = directoryInfo.GetFiles();
             // Deletes only files at the top level, because the cache has no subfolders. A locked
-            // file makes Delete throw, which skips the session registration below.
+            // file is logged and left in place.
             foreach (var fileInfo in fileInfos)
             {
-                fileInfo.Delete();
+                try
+                {
+                    fileInfo.Delete();
+                }
+                catch (IOException e)
+                {
+                    Debug.LogWarning($"Document::Start: Could not delete {fileInfo.FullName}: {e.Message}");
+                }
             }
             
             Debug.Log($"Document::Start: {webCache} cleared!");

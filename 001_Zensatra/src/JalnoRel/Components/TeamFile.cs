@@ -298,8 +298,15 @@ namespace Zensatra.JalnoRel.Components
             bool success = false;
             byte[] responseData = null;
             // ReadAllBytes throws on a missing or unreadable file rather than returning null. The
-            // exception ends the coroutine, and no callback runs.
-            responseData = File.ReadAllBytes(filePath);
+            // exception is caught here, so the failure callback runs instead.
+            try
+            {
+                responseData = File.ReadAllBytes(filePath);
+            }
+            catch (Exception e)
+            {
+                Debug.LogError("TeamFile::GetModelDataFromFile: Failed to read " + filePath + ", error " + e.Message);
+            }
             if (responseData != null)
                 success = true;
 

@@ -694,6 +694,27 @@ namespace Zensatra.JalnoRel.Components
                 Debug.Log($"Web::UploadTeamFiles: Uploading file {url}");
             });
 
+            if (localUrls.Any(url => url == null))
+            {
+                uploads[parsedId].Cancel();
+
+                Messaging.Send(new Message<FileUploadStateMessage>
+                {
+                    topic = SetUploadStateTopic,
+                    args = new FileUploadStateMessage
+                    {
+                        instanceId = uploadMessage.instanceId,
+                        state = new FileUploadState()
+                        {
+                            status = FileUploadStatus.Failed,
+                            error = "Download failed",
+                        }
+                    }
+                });
+
+                return;
+            }
+
             uploads[parsedId].Continue(localUrls);
 
             Messaging.Send(new Message<FileUploadStateMessage>
@@ -1076,7 +1097,15 @@ namespace Zensatra.JalnoRel.Components
             var request = UnityWebRequest.Get(itemUrl);
             request.downloadHandler = new DownloadHandlerFile(downloadPath);
 
-            await request.SendWebRequest().ToUniTask();
+            try
+            {
+                await request.SendWebRequest().ToUniTask();
+            }
+            catch (Exception ex)
+            {
+                Debug.Log("Web::DownloadFromTeamFilesAsync: Download failed, error " + ex.Message);
+                return null;
+            }
 
             if (request.result != UnityWebRequest.Result.Success)
             {
@@ -1134,7 +1163,7 @@ namespace Zensatra.JalnoRel.Components
                         instanceId = instanceId.ToString(),
                         fileUrl = e.FilePath
                     } });
-                fileInfos[instanceId].Add(e.FilePath, fInfo);
+                fileInfos[instanceId][e.FilePath] = fInfo;
                 return;
             }
 
@@ -1153,7 +1182,7 @@ namespace Zensatra.JalnoRel.Components
 
             if (e.Type == ProgressChangeType.Finished)
             {
-                fileInfos[instanceId].Remove(e.FilePath);
+                fileInfos[instanceId][e.FilePath] = fInfo;
             }
         }
 

@@ -347,7 +347,7 @@ namespace Zensatra.JalnoRel
             // parameters, which are then kept. For example "?a=1" becomes
             // "?a=1&wait-for-vuplex=yes&backend-url=…".
             if ((uriBuilder.Query != null) && (uriBuilder.Query.Length > 1))
-                uriBuilder.Query = uriBuilder.Query + @"&" + queryStringBuilder.ToString();
+                uriBuilder.Query = uriBuilder.Query.Substring(1) + @"&" + queryStringBuilder.ToString();
             else
                 uriBuilder.Query = queryStringBuilder.ToString();
             return uriBuilder.ToString();

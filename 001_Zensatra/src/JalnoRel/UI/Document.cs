@@ -345,29 +345,47 @@ namespace Zensatra.JalnoRel.UI
         /// </summary>
         public void Close()
         {
-            // Assumes both content and control exist; closing before both initialization callbacks
-            // ran will dereference a null view.
+            // Either view may not exist yet when closing before both initialization callbacks ran,
+            // so each view is cleaned up only if present.
             Debug.Log($"Document::Close: {gameObject.GetInstanceID()}");
 
-            WebViewKeyboardManager.Close(control);
+            if (control != null)
+            {
+                WebViewKeyboardManager.Close(control);
+            }
 
             // Cleanup Control dependencies
-            Messaging.UnregisterMessageListener(control);
+            if (control != null)
+            {
+                Messaging.UnregisterMessageListener(control);
+            }
             Messaging.SendMessage -= OnMessagingSendControlMessage;
             JalnoRel.Components.Document.Unregister(this);
 
             // Cleanup content dependencies
-            content.SetControl(false);
-            UnregisterWebViewListeners(content, contentConsumer);
-            content.LoadProgressChanged -= OnContentLoadProgressChanged;
+            if (content != null)
+            {
+                content.SetControl(false);
+                UnregisterWebViewListeners(content, contentConsumer);
+                content.LoadProgressChanged -= OnContentLoadProgressChanged;
+            }
 
             // Cleanup Control dependencies
-            control.SetControl(false);
-            UnregisterWebViewListeners(control, controlConsumer);
+            if (control != null)
+            {
+                control.SetControl(false);
+                UnregisterWebViewListeners(control, controlConsumer);
+            }
 
             // Post destroy web views
-            MediaManager.Destroy(content.Id);
-            MediaManager.Destroy(control.Id);
+            if (content != null)
+            {
+                MediaManager.Destroy(content.Id);
+            }
+            if (control != null)
+            {
+                MediaManager.Destroy(control.Id);
+            }
 
             // Destroy component
             Destroy(gameObject);

@@ -59,6 +59,7 @@ namespace Zensatra.JalnoRel.UI
 		
 		private void ClearFields()
 		{
+			StopAllCoroutines();
 			errorTopicText.text = "";
 			errorMessageText.text = "";
 			autoConfirmText.text = "";

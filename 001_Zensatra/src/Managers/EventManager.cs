@@ -215,7 +215,7 @@ namespace Zensatra.Managers
 
 
         /// <summary>
-        /// A name whose last listener was removed holds null, and Invoke on it would throw. A
+        /// A name whose last listener was removed holds null, and triggering it does nothing. A
         /// listener that throws stops the listeners after it.
         /// </summary>
         public void TriggerEvent(string eventName)
@@ -223,7 +223,7 @@ namespace Zensatra.Managers
             Action thisEvent = null;
             if (eventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke();
+                thisEvent?.Invoke();
             }
         }
 
@@ -232,7 +232,7 @@ namespace Zensatra.Managers
             Action<bool> thisEvent = null;
             if (boolEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(param);
+                thisEvent?.Invoke(param);
             }
         }
 
@@ -245,7 +245,7 @@ namespace Zensatra.Managers
             Action<string> thisEvent = null;
             if (stringEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(param);
+                thisEvent?.Invoke(param);
             }
         }
 
@@ -254,7 +254,7 @@ namespace Zensatra.Managers
             Action<float> thisEvent = null;
             if (floatEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(param);
+                thisEvent?.Invoke(param);
             }
         }
 
@@ -263,7 +263,7 @@ namespace Zensatra.Managers
             Action<List<string>> thisEvent = null;
             if (stringListEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(param);
+                thisEvent?.Invoke(param);
             }
         }
 
@@ -272,7 +272,7 @@ namespace Zensatra.Managers
             Action<GameObject> thisEvent = null;
             if (goEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(go);
+                thisEvent?.Invoke(go);
             }
         }
 
@@ -281,7 +281,7 @@ namespace Zensatra.Managers
             Action<Vector3> thisEvent = null;
             if (vectorEventDictionary.TryGetValue(eventName, out thisEvent))
             {
-                thisEvent.Invoke(vec);
+                thisEvent?.Invoke(vec);
             }
         }
     }

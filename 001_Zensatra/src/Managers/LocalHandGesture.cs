@@ -88,9 +88,13 @@ namespace Zensatra.Managers
         /// </summary>
         private static bool TrySetLocalHandGestureInternal(HandGestureEvent.Types.HandGesture gesture, int index, HandGesturePriority prio)
         {
-            // A request equal to the pending gesture succeeds without raising the stored priority.
+            // A request equal to the pending gesture succeeds and keeps the higher of the two priorities.
             if (handGestureNext[index] == gesture)
+            {
+                if (priority[index] < prio)
+                    priority[index] = prio;
                 return true;
+            }
             
             // An equal priority overwrites, so among requests of the same priority the last caller
             // in the frame wins.

@@ -177,9 +177,14 @@ namespace Zensatra.Managers
                 StopAndRemoveActivePresentation();
             }
 
-            // For PresentationType.None, and for unknown types, prefab is null and is passed on to
-            // Instantiate unchanged.
+            // For PresentationType.None, and for unknown types, prefab is null and no source is
+            // created.
             var prefab = GetPresentationSourceObjectPrefab(start.Type, out var mediaObjectInitParams);
+            if (prefab == null)
+            {
+                Debug.LogWarning($"MediaManager::OnStartMessage: No source prefab for presentation type {start.Type}");
+                return;
+            }
             var objectName = start.Type.ToString();
 
             CreateMediaObjectInternal(
@@ -460,6 +465,11 @@ namespace Zensatra.Managers
             uint sourceClientId = SessionClient.Instance.ClientId;
 
             var presentationObject = CreatePresentationObject(presentationType, presentationId, sourceClientId, presentationSource);
+            if (presentationObject == null)
+            {
+                Debug.LogError($"MediaManager::StartPresentationInternal: Failed to create {presentationType} presentation!");
+                return;
+            }
             if (presentationObject.StartPresentation(out var sourceState))
             {
                 SetActivePresentation(presentationObject);
@@ -635,8 +645,7 @@ namespace Zensatra.Managers
                 case PresentationType.TextureProxyStream:
                     return new MediaProxyTextureStream(id, sourceClientId, sourceMediaObject);
 
-                // An unknown type returns null. Callers then dereference it with JoinPresentation
-                // or StartPresentation.
+                // An unknown type returns null.
                 default:
                     Debug.LogError($"MediaManager::CreatePresentationObject: Unknown presentation type {type}");
                     break;

@@ -201,6 +201,7 @@ namespace Zensatra.Managers
             if (error.Context != this.activeContext)
             {
                 Debug.LogWarning("ModelManager::OnModelError: AssetLoaderContext mismatch!");
+                return;
             }
             
             // Check that we are still processing the same model
@@ -219,7 +220,7 @@ namespace Zensatra.Managers
             // The path is cut at the first '?', so any query string is not shown; for "a.glb?x=1"
             // the text shows "a.glb".
             this.ShowError("Error loading model\n" + (this.activeModel.Path.Split('?').FirstOrDefault() ?? "with an unknown path") + "\nThis can be due to incompatible format.", this.activeModel.transform);
-            AudioEventManager.Instance.TriggerAudio(this.audioEventImportFail, this.gameObject);
+            AudioEventManager.Instance?.TriggerAudio(this.audioEventImportFail, this.gameObject);
             this.activeModel = null;
             this.activeContext = null;
         }

@@ -404,7 +404,11 @@ namespace Zensatra.Managers
         /// </summary>
         private void InitializeAvatar(Avatar avatar, uint clientId, IEnumerable<ProtoAvatar.SetEvent> events)
         {
-            Clients.TryGetValue(clientId, out Avatar previousAvatar);
+            if (!Clients.TryGetValue(clientId, out Avatar previousAvatar))
+            {
+                Avatars.Avatars.RemoveRemote(avatar);
+                return;
+            }
             bool firstInitialization = previousAvatar == null;
 
             Avatars.Avatars.RemoveRemote(previousAvatar);

@@ -208,10 +208,18 @@ namespace Zensatra.Managers
 					}
 
 					// Deserialize response
-					CreateTeamFileDeferredResponse response = JsonConvert.DeserializeObject<CreateTeamFileDeferredResponse>(json);
+					CreateTeamFileDeferredResponse response = null;
+					try
+					{
+						response = JsonConvert.DeserializeObject<CreateTeamFileDeferredResponse>(json);
+					}
+					catch (JsonException)
+					{
+						response = null;
+					}
 					
 					// Validate errors
-					if (response.errors is { Length: > 0 })
+					if (response?.errors is { Length: > 0 })
 					{
 						// Only the first GraphQL error message reaches the caller.
 						StoreObjectCompleted(() =>
@@ -223,7 +231,14 @@ namespace Zensatra.Managers
 					}
 
 					// Store request result
-					signedUrlData = response.data.createTeamFileDeferred;
+					signedUrlData = response?.data?.createTeamFileDeferred;
+					if (signedUrlData == null)
+					{
+						StoreObjectCompleted(() =>
+						{
+							failedCallback?.Invoke("TeamFilesManager::StoreObjectCoroutine: Invalid signed url response");
+						});
+					}
 				}));
 
 			// Validate that the request returned data

@@ -194,7 +194,7 @@ namespace Zensatra.Media.Objects {
             }
             else {
                 applyToMaterial.Scale = new Vector2(1, 1 / scaledAspect);
-                applyToMaterial.Offset = new Vector2(0, -0.5f + 0.5f / scaledAspect);
+                applyToMaterial.Offset = new Vector2(0, 0.5f - 0.5f / scaledAspect);
             }
         }
 

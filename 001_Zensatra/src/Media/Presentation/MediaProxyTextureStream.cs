@@ -100,7 +100,7 @@ namespace Zensatra.Media.Presentation
                 // same clock reading.
                 realtimeSinceStartup = Time.realtimeSinceStartup;
                 
-                if (enableEncoder)
+                if (enableEncoder && sourceTexture != null)
                 {
                     EnableEncoder();
                     // The flag is cleared only after EnableEncoder returns; a request arriving

@@ -49,7 +49,7 @@ namespace Zensatra.Media.Presentation
         {
             while (true)
             {
-                if (enableEncoder)
+                if (enableEncoder && sourceTexture != null)
                 {
                     EnableEncoder();
                     enableEncoder = false;

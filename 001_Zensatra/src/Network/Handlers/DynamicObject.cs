@@ -52,7 +52,7 @@ namespace Zensatra.Network.Handlers
                     sb.Append(identity.InstanceId.ToString().Reverse().ToArray());
                     return string.Concat(sb.ToString().Reverse());
                 }
-                sb.Append(currentTransform.name);
+                sb.Append(currentTransform.name.Reverse().ToArray());
                 i++;
             }
 

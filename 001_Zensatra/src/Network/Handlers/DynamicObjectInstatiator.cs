@@ -69,7 +69,7 @@ namespace Zensatra.Network.Handlers
         {
             // A null response resolves to id 0, which is looked up like any other id.
             uint id = response?.InstanceId ?? 0;
-            if (networkObjectRegistry.TryGetValue(id, out var networkObject))
+            if (networkObjectRegistry != null && networkObjectRegistry.TryGetValue(id, out var networkObject))
             {
                 // The registry entry is removed by DynamicObject.OnDestroy, not here.
                 Destroy(networkObject.gameObject);
@@ -102,9 +102,10 @@ namespace Zensatra.Network.Handlers
         private void AddResponse(Protocol.Proto.DynamicObject? response)
         {
             if (response?.ClientId != SessionClient.Instance.ClientId) return;
-            // Only the registry is checked; an id still in objectsUnderInstantiation is not
-            // skipped here.
-            if (networkObjectRegistry.ContainsKey(response?.InstanceId ?? 0)) return;
+            // Ids already registered or still in objectsUnderInstantiation are skipped here, and
+            // so is any add before the first scene load; the list requested after it carries it.
+            if (networkObjectRegistry == null || networkObjectRegistry.ContainsKey(response?.InstanceId ?? 0) ||
+                objectsUnderInstantiation.Contains(response?.InstanceId ?? 0)) return;
             InstantiateObject(response!.InstanceId, response.AssetId, response.ParentPath, ObjectCreationMethod.CreatedAfterJoining);
         }
 

@@ -27,6 +27,7 @@ namespace Zensatra.Network.Handlers
         {
             // Accepts broadcasts (target 0) or triggers addressed to this client, of the Data type
             // only, that match this name.
+            if(this == null) return; // Component destroyed; ignore messages still routed here.
             if(trigger?.Name == Name && (trigger?.TargetId == 0 || trigger?.TargetId == SessionClient.Instance?.ClientId)
                                      && trigger?.Type == TriggerType.Empty)
                 OnTriggerReceived();

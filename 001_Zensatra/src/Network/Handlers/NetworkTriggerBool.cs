@@ -50,6 +50,7 @@ namespace Zensatra.Network.Handlers
         private void Invoke(Trigger trigger)
         {
             // Same filter as NetworkTrigger, but only Bool-typed triggers are accepted.
+            if(this == null) return; // Component destroyed; ignore messages still routed here.
             if(trigger?.Name == Name && (trigger?.TargetId == 0 || trigger?.TargetId == SessionClient.Instance?.ClientId)
                                      && trigger?.Type == TriggerType.Bool)
                 OnTriggerReceived(trigger.Bool);

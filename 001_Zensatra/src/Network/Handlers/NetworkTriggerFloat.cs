@@ -47,6 +47,7 @@ namespace Zensatra.Network.Handlers
         private void Invoke(Proto.Trigger trigger) {
             // A TargetId of 0 means broadcast; otherwise only the client with that id accepts it.
             // Name and Type must both match, so an int trigger with the same name is ignored here.
+            if (this == null) return; // Component destroyed; ignore messages still routed here.
             if (trigger?.Name == Name && (trigger?.TargetId == 0 || trigger?.TargetId == ZensatraManager<SessionClient>.Instance?.ClientId) && trigger?.Type == TriggerType.Float) {
                 OnTriggerReceived(trigger.Float);
             }

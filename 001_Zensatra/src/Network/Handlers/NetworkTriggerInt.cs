@@ -48,6 +48,7 @@ namespace Zensatra.Network.Handlers
         private void Invoke(Proto.Trigger trigger) {
             // TargetId 0 is a broadcast; otherwise only the matching client accepts it. A float
             // trigger sharing this Name is rejected by the Type check.
+            if (this == null) return; // Component destroyed; ignore messages still routed here.
             if (trigger?.Name == Name && (trigger?.TargetId == 0 || trigger?.TargetId == ZensatraManager<SessionClient>.Instance?.ClientId) && trigger?.Type == TriggerType.Int) {
                 OnTriggerReceived(trigger.Int);
             }

@@ -54,6 +54,7 @@ namespace Zensatra.Network.Handlers
         private void Invoke(Proto.Trigger trigger) {
             // TargetId 0 is a broadcast; otherwise only the matching client accepts it. Name and
             // Type must both match.
+            if (this == null) return; // Component destroyed; ignore messages still routed here.
             if (trigger?.Name == Name && (trigger?.TargetId == 0 || trigger?.TargetId == ZensatraManager<SessionClient>.Instance?.ClientId) && trigger?.Type == TriggerType.String) {
                 OnTriggerReceived(trigger.String);
             }

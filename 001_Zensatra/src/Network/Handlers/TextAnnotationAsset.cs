@@ -109,7 +109,7 @@ namespace Zensatra.Network.Handlers
             Board = GetComponentInParent<DrawingBoard>();
             if(Board) {
                 transform.SetPositionAndRotation(Board.TopLeft, Board.transform.rotation);
-                transform.Translate(-transform.forward*0.002f);
+                transform.Translate(-0.002f*Vector3.forward, Space.Self);
                 if (Label) {
                     var rect = Board.transform.localScale;
                     Label.rectTransform.sizeDelta = new Vector2(rect.x, rect.y);
@@ -172,7 +172,7 @@ namespace Zensatra.Network.Handlers
                     Content = Label.text,
                     Alignment = ParseAlignmentToProto(),
                     Font = ParseFontToProto(),
-                    FontColor = ((Vector4)Label.color).ToVector4(),
+                    FontColor = ((Vector4)Label.color.gamma).ToVector4(),
                     FontStyle = (uint)Label.fontStyle,
                     FontSize = Label.fontSize,
                     Width = noteMesh.transform.localScale.x,

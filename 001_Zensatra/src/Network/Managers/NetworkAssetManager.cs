@@ -61,6 +61,7 @@ namespace Zensatra.Network.Managers
                 SendPropertyUpdate(new Protocol.Proto.Asset
                 {
                     InstanceId = identity.InstanceId,
+                    ClientId = SessionClient.Instance.ClientId,
                     Path = asset.Path
                 });
             });

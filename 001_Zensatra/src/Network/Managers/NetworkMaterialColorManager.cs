@@ -47,6 +47,7 @@ namespace Zensatra.Network.Managers
                 SendPropertyUpdate(new Protocol.Proto.MaterialColor
                 {
                     InstanceId = identity.InstanceId,
+                    ClientId = SessionClient.Instance.ClientId,
                     Value = Conversions.ToVector4(material.Color)
                 });
             });

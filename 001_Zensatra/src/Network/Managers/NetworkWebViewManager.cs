@@ -30,12 +30,13 @@ namespace Zensatra.Network.Managers {
 
 		/// <summary>
 		/// Runs when the controller reports a state change. The update waits until the identity has
-		/// an instance ID and carries no ClientId, unlike GetCurrentData.
+		/// an instance ID and carries the sender's ClientId, like GetCurrentData.
 		/// </summary>
 		private void OnPropertyChanged(WebViewControllerBase controller) {
 			var identity=controller.GetComponent<NetworkIdentity>();
 			identity.WhenReady(() => SendPropertyUpdate(new WebView {
 				InstanceId=identity.InstanceId,
+				ClientId=ZensatraManager<SessionClient>.Instance.ClientId,
 				Url=controller.Url
 			}));
 		}

@@ -87,6 +87,7 @@ namespace Zensatra.Objects
             gameObject.transform.position = position;
             gameObject.transform.rotation = rotation;
             gameObject.SetActive(true);
+            UpdateButtonStates(desktopView != null && MediaManager.IsPresenting(desktopView.Id));
 
             // Reopening keeps an existing view, so only the first open (or one after Close
             // destroyed it) creates a new one.

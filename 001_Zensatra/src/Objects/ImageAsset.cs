@@ -77,9 +77,9 @@ namespace Zensatra.Objects
 
             if (flippedY)
             {
-                // This reads this object's scale, not the renderer's, so any aspect scale set
-                // above is not kept.
-                Renderer.transform.localScale = new Vector3(transform.localScale.x, -transform.localScale.y, transform.localScale.z);
+                // Keeps the aspect scale set above; without scaling, this object's scale is used.
+                var baseScale = scale ? Renderer.transform.localScale : transform.localScale;
+                Renderer.transform.localScale = new Vector3(baseScale.x, -baseScale.y, baseScale.z);
             }
         }
 

@@ -300,6 +300,32 @@ namespace Zensatra.Objects
             OnDesktopModeChanged(DesktopPlatform.CurrentMode);
         }
 
+        private void OnEnable()
+        {
+            // On the first enable Start has not run yet and creates the tools itself.
+            if (blitMaterial == null)
+            {
+                return;
+            }
+
+            eraser = Instantiate(toolPrefab, eraserPivot.position, eraserPivot.rotation);
+            eraser.SetColor(eraserColor);
+            eraser.SetDrawingSize(3);
+            eraser.Activated += OnEraserActivated;
+            eraser.Deactivated += OnEraserDeactivated;
+
+            marker = Instantiate(toolPrefab, markerPivot.position, markerPivot.rotation);
+            marker.SetDrawingSize(0);
+            marker.Activated += OnMarkerActivated;
+            marker.Deactivated += OnMakerDeactivated;
+
+            RestoreEraserLocation();
+            RestoreMarkerLocation();
+
+            DesktopPlatform.ModeChange += OnDesktopModeChanged;
+            OnDesktopModeChanged(DesktopPlatform.CurrentMode);
+        }
+
         private void OnDisable()
         {
             DesktopPlatform.ModeChange -= OnDesktopModeChanged;
@@ -328,10 +354,14 @@ namespace Zensatra.Objects
 
         private void OnDestroy()
         {
-            // Only drawingImage is released. swapDrawImage is left to Unity's own cleanup.
+            // Both render targets are released.
             if (drawingImage?.IsCreated() ?? false)
             {
                 drawingImage.Release();
+            }
+            if (swapDrawImage?.IsCreated() ?? false)
+            {
+                swapDrawImage.Release();
             }
         }
 
@@ -616,11 +646,15 @@ namespace Zensatra.Objects
                     blitMaterial, 1);
             }
 
-            // After the swap, drawingImage holds the newest result. The surface materials still
-            // point at the texture bound in InstantiateSurfaceMaterial.
+            // After the swap, swapDrawImage holds the newest result, and the surface materials
+            // are pointed at it.
             RenderTexture result = swapDrawImage;
             swapDrawImage        = drawingImage;
             drawingImage         = result;
+            foreach (Material material in materials)
+            {
+                material.SetTexture(ShaderIDs._DrawingTex, swapDrawImage);
+            }
             if(stroke.Order != 0)
             {
                 LatestStroke = stroke.Order;

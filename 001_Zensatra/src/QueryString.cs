@@ -80,17 +80,14 @@ public static class QueryString
                     {
                         if ((value != null) && (value.Length > 0))
                         {
-                            // A repeated name makes Dictionary.Add throw, so duplicate keys abort
-                            // the parse.
-                            parameters.Parameters.Add (
-                                UnityWebRequest.UnEscapeURL(name), 
-                                UnityWebRequest.UnEscapeURL(value));
+                            // A repeated name keeps the last value given for it.
+                            parameters.Parameters[UnityWebRequest.UnEscapeURL(name)] =
+                                UnityWebRequest.UnEscapeURL(value);
                         }
                         else
                         {
-                            parameters.Parameters.Add (
-                                UnityWebRequest.UnEscapeURL(name), 
-                                string.Empty);
+                            parameters.Parameters[UnityWebRequest.UnEscapeURL(name)] =
+                                string.Empty;
                         }
                     }
                 }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace SpeechGraphics {
 
@@ -109,14 +110,30 @@ namespace SpeechGraphics {
         public extern static SG_COM_Error SG_COM_SetMood(System.IntPtr engine_handle, [MarshalAs(UnmanagedType.LPStr)] string mood);
             
         /// <summary>
-        /// The out string is marshalled from native memory; buffersize bounds what the library
-        /// writes.
+        /// The out string is copied from a caller buffer of buffersize characters; buffersize bounds
+        /// what the library writes.
         /// </summary>
-        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
-        public extern static SG_COM_Error SG_COM_GetMood(System.IntPtr engine_handle, [MarshalAs(UnmanagedType.LPStr)] out string mood, uint buffersize);
+        public static SG_COM_Error SG_COM_GetMood(System.IntPtr engine_handle, out string mood, uint buffersize)
+        {
+            StringBuilder buffer = new StringBuilder((int)buffersize);
+            SG_COM_Error error = SG_COM_GetMoodNative(engine_handle, buffer, buffersize);
+            mood = buffer.ToString();
+            return error;
+        }
 
-        [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
-        public extern static SG_COM_Error SG_COM_GetMoodList(System.IntPtr engine_handle, [MarshalAs(UnmanagedType.LPStr)] out string mood_list, uint buffersize);
+        [DllImport(dllName, EntryPoint = "SG_COM_GetMood", CallingConvention = CallingConvention.Cdecl)]
+        private extern static SG_COM_Error SG_COM_GetMoodNative(System.IntPtr engine_handle, [MarshalAs(UnmanagedType.LPStr)] StringBuilder mood, uint buffersize);
+
+        public static SG_COM_Error SG_COM_GetMoodList(System.IntPtr engine_handle, out string mood_list, uint buffersize)
+        {
+            StringBuilder buffer = new StringBuilder((int)buffersize);
+            SG_COM_Error error = SG_COM_GetMoodListNative(engine_handle, buffer, buffersize);
+            mood_list = buffer.ToString();
+            return error;
+        }
+
+        [DllImport(dllName, EntryPoint = "SG_COM_GetMoodList", CallingConvention = CallingConvention.Cdecl)]
+        private extern static SG_COM_Error SG_COM_GetMoodListNative(System.IntPtr engine_handle, [MarshalAs(UnmanagedType.LPStr)] StringBuilder mood_list, uint buffersize);
 
 
 		[DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]

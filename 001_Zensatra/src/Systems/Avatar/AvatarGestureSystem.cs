@@ -273,7 +273,7 @@ namespace Zensatra.Systems.Avatar
             if (clientId == LocalId)
             {
                 // Reset input modes
-                if (DesktopPlatform.CurrentMode == DesktopPlatform.Mode.KBAM)
+                if (states.TryGetValue(clientId, out State endState) ? !endState.IsVRMode : DesktopPlatform.CurrentMode == DesktopPlatform.Mode.KBAM)
                 {
                     // This undoes what PrepareLocal changed for desktop users: the animator is
                     // enabled again and the input mode this system set is released.

@@ -770,18 +770,18 @@ namespace Zensatra.Systems {
                     Debug.LogError("AvatarLODSystem::ScheduleJob: Mismatch between speaking and voice behaviours!");
                 }
 
-                // The local hand, palm and knuckle transforms are read here without null checks,
-                // unlike localHead. If there is no head or no allocation, nothing is scheduled,
+                // The local hand, palm and knuckle positions come from the cached values, which
+                // keep their last value when a transform is missing. If there is no head or no allocation, nothing is scheduled,
                 // and CompleteJob then republishes the last output.
                 if (this.localHead && this.clients.IsCreated) {
                     var calculateProximityJob = new CalculateProximityJob {
                         localHeadPosition = this.localHead.position,
-                        localLeftHandPosition = this.localLeftHand.position,
-                        localLeftPalmPosition = this.localLeftPalm.position,
-                        localLeftKnucklePosition = this.localLeftKnuckle.position,
-                        localRightHandPosition = this.localRightHand.position,
-                        localRightPalmPosition = this.localRightPalm.position,
-                        localRightKnucklePosition = this.localRightKnuckle.position,
+                        localLeftHandPosition = AvatarLODSystem.localLeftHandPosition,
+                        localLeftPalmPosition = AvatarLODSystem.localLeftPalmPosition,
+                        localLeftKnucklePosition = AvatarLODSystem.localLeftKnucklePosition,
+                        localRightHandPosition = AvatarLODSystem.localRightHandPosition,
+                        localRightPalmPosition = AvatarLODSystem.localRightPalmPosition,
+                        localRightKnucklePosition = AvatarLODSystem.localRightKnucklePosition,
                         localHeadDirection = this.localHead.forward,
                         clients = this.clients,
                         headPositions = this.headPositions,

@@ -94,12 +94,15 @@ namespace Zensatra.Systems.IK
         {
             var mask = new List<bool>();
             var hasSetFalse = false;
-            // This adds one entry per enum value while GetIKTransforms only adds parts that exist,
-            // so the two arrays line up only when every part is present.
+            // This adds entries only for parts that GetIKTransforms added, so the two arrays
+            // line up.
             foreach (BodyPart bodyPart in Enum.GetValues(typeof(BodyPart))) {
                 bool mod = consumerOverrides[(int)bodyPart];
                 if(mod) {
                     hasSetFalse = true;
+                }
+                if (bodyPartTransforms[(int)bodyPart] == null) {
+                    continue;
                 }
                 mask.Add(!mod);
             }

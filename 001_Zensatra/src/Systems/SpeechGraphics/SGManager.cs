@@ -76,8 +76,13 @@ namespace Zensatra.Systems.SpeechGraphics {
 				return;
 			}
 			// ReadAllBytes needs a real file path; where streaming assets sit inside an archive
-			// this read fails, which CopyFile's copy to persistent data works around.
-			byte[] tmp_arr = File.ReadAllBytes(Application.streamingAssetsPath + "/SpeechGraphics/" + "Avatar_v2.k");
+			// the file is first copied to persistent data by CopyFile and read from there.
+			string charPath = Application.streamingAssetsPath + "/SpeechGraphics/" + "Avatar_v2.k";
+			if(Application.platform == RuntimePlatform.Android) {
+				CopyResourcesAndroid();
+				charPath = Path.Combine(Application.persistentDataPath + "/Speech Graphics", "Avatar_v2.k");
+			}
+			byte[] tmp_arr = File.ReadAllBytes(charPath);
 			charFileLength = tmp_arr.Length;
 
 			// The character bytes are copied to unmanaged memory so the engine can keep a pointer
@@ -154,9 +159,9 @@ namespace Zensatra.Systems.SpeechGraphics {
 			// Skipped when initialization never finished, so neither the buffer is freed nor
 			// shutdown called; a failed SG_COM_Initialize is therefore never shut down.
 			if(!initialized) return;
-			Marshal.FreeHGlobal(unmanagedCharacterPtr);
 			Debug.Log("SGManager::OnDestroy: Shutting down speech graphics");
 			SG_COM.SG_COM_Error ec = SG_COM.SG_COM_Shutdown();
+			Marshal.FreeHGlobal(unmanagedCharacterPtr);
 			if(ec != SG_COM.SG_COM_Error.SG_COM_ERROR_OK) {
 				Debug.Log("SGManager::OnDestroy: Failed to shutdown SG Com");
 				LogException(ec);

@@ -384,7 +384,7 @@ namespace Zensatra.Systems.SpeechGraphics
                 {
                     nodes = animNodeManagerHandles,
                     boneInfos = bones
-                }.Schedule(transforms);
+                }.Schedule(transforms, animationJobHandle);
             
                 JobHandle.ScheduleBatchedJobs();
             }

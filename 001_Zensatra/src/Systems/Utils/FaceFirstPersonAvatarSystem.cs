@@ -31,6 +31,7 @@ namespace Zensatra.Systems.Utils
         
         private void OnDestroy()
         {
+            faceTargetJobHandle.Complete();
             if (jobTransforms.isCreated)
             {
                 jobTransforms.Dispose();

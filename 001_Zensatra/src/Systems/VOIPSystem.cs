@@ -306,8 +306,9 @@ namespace Zensatra.Systems
                 AudioSources = consumeJobAudioSources,
             };
             
-            // Batch size 3: each worker takes three packets at a time.
-            consumeVOIPMessagesJobHandle = consumeVOIPMultiMessagesJob.Schedule(voipMsgCount, 3);
+            // One batch for all packets: a single worker decodes them in queue order, so no
+            // decoder is used by two workers at once.
+            consumeVOIPMessagesJobHandle = consumeVOIPMultiMessagesJob.Schedule(voipMsgCount, voipMsgCount);
             // The list is disposed only after the job completes, because the job reads its array.
             consumeMessageHandleList.Dispose(consumeVOIPMessagesJobHandle);
         }
@@ -626,6 +627,10 @@ namespace Zensatra.Systems
             
             if (decoders.TryGetValue(clientId, out OpusDecoder opusDecoder))
             {
+                // Jobs may still be decoding with this decoder, so they must finish first.
+                consumeVOIPMessagesJobHandle.Complete();
+                consumeVOIPMessageUpdateJobHandle.Complete();
+                consumeVOIPMessageLateUpdateJobHandle.Complete();
                 opusDecoder.Dispose();
             }
             decoders.Remove(clientId);

@@ -30,6 +30,8 @@ namespace Zensatra.Tablet.Apps
 		private static bool attached = false;
 		private static List<GrabbableVRToolBase> tools = new List<GrabbableVRToolBase>();
 
+		private GrabbableVRToolBase subscribedTool;
+
 		private void Start()
 		{
 			if (mode != TabletMode.VR) return;
@@ -50,6 +52,7 @@ namespace Zensatra.Tablet.Apps
 			}
 
 			Tool.Activated += OnToolActivated;
+			subscribedTool = Tool;
 		}
 
 		private void OnDisable()
@@ -57,6 +60,7 @@ namespace Zensatra.Tablet.Apps
 			if (Tool != null) // don't need to unsubscribe from event while OnDestroy()
 			{
 				Tool.Activated -= OnToolActivated;
+				subscribedTool = null;
 				// Only a tool still attached to the tablet is destroyed; one that has been
 				// activated stays in the world.
 				if (attached)
@@ -67,7 +71,18 @@ namespace Zensatra.Tablet.Apps
 		/// <summary>
 		/// Runs every frame so that a destroyed tool is recreated at the pivot.
 		/// </summary>
-		private void Update() => InitTool();
+		private void Update()
+		{
+			if (mode != TabletMode.VR) return;
+
+			InitTool();
+
+			if (Tool != subscribedTool)
+			{
+				Tool.Activated += OnToolActivated;
+				subscribedTool = Tool;
+			}
+		}
 
 		private void InitTool()
 		{

@@ -110,6 +110,7 @@ namespace Zensatra.Tools
 				// A pending reload would load the old Url after this one, so it is stopped first.
 				if (reloadCoroutine != null) {
 					StopCoroutine(reloadCoroutine);
+					reloadCoroutine = null;
 				}
 				Url = url;
 				LoadUrlInternal(Url);

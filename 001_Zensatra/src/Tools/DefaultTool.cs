@@ -423,7 +423,7 @@ namespace Zensatra.Tools
                 // Focus loss was deferred while interacting, so it is sent here if the ray left
                 // the object during the interaction.
                 if (raycastGameObject != highlightedGameObject)
-                    Array.ForEach(highlightedObjects, o => (o as IFocusableObject)?.ManipulatorFocusLost(Manipulator));
+                    UpdateRaycastObject(raycastGameObject);
             }
         }
 

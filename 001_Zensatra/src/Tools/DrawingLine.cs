@@ -217,8 +217,9 @@ namespace Zensatra.Tools
 						}
 					}
 
-					if (DrawingBoardManager.GetSnappingAndFlatness(pt, out Plane plane, out float flatness))
+					if (DrawingBoardManager.GetSnappingAndFlatness(transform.TransformPoint(pt), out Plane plane, out float flatness))
 					{
+						plane = transform.worldToLocalMatrix.TransformPlane(plane);
 						Ray ray = new Ray(pt, plane.normal);
 						plane.Raycast(ray, out float raycastDist);
 						Vector3 surfacePoint = ray.GetPoint(raycastDist);   
@@ -312,6 +313,7 @@ namespace Zensatra.Tools
 			}
 			meshes.Clear();
 			boardZOffset = 0f;
+			capVertexOffset = 0;
 		}
 
 		public void EndLine()
@@ -320,7 +322,7 @@ namespace Zensatra.Tools
 			{
 				// The end cap goes onto the last chunk that has vertices, since the newest chunk
 				// may still be empty.
-				if (!DrawingBoardManager.GetSnappingAndFlatness(points.Last(), out Plane plane, out float flatness) || flatness < 1f)
+				if (!DrawingBoardManager.GetSnappingAndFlatness(transform.TransformPoint(points.Last()), out Plane plane, out float flatness) || flatness < 1f)
 				{
 					for (int i = meshes.Count - 1; i >= 0; i--)
 					{

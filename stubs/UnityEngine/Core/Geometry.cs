@@ -130,6 +130,7 @@ namespace UnityEngine
         public Plane(Vector3 inNormal, float d) { m_Normal = inNormal.normalized; m_Distance = d; }
         public Plane(Vector3 a, Vector3 b, Vector3 c) { m_Normal = Vector3.Cross(b - a, c - a).normalized; m_Distance = -Vector3.Dot(m_Normal, a); }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
+        public float distance => m_Distance;
         public bool Raycast(Ray ray, out float enter)
         {
             var vdot = Vector3.Dot(ray.direction, m_Normal); var ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;

@@ -132,6 +132,12 @@ namespace UnityEngine
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false; return true; }
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Plane TransformPlane(Plane plane)
+        {
+            var it = inverse; var n = plane.normal;
+            var normal = new Vector3(it.m00 * n.x + it.m10 * n.y + it.m20 * n.z, it.m01 * n.x + it.m11 * n.y + it.m21 * n.z, it.m02 * n.x + it.m12 * n.y + it.m22 * n.z);
+            return new Plane(normal, MultiplyPoint3x4(-plane.distance * n));
+        }
         public Vector3 MultiplyVector(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };

@@ -74,12 +74,12 @@ namespace Zensatra.Tools
 
             prevAngle = transform.localEulerAngles.y;
             // A free-rotating lever covers the full circle, so the inspector MinAngle and MaxAngle
-            // are replaced with 0 and 360 after the snap windows are built from MinAngle.
+            // are replaced with 0 and 360 before the snap windows are built from them.
             if (RotateAroundSelf)
             {
-                CalculateToleranceValues();
                 MinAngle = 0;
                 MaxAngle = 360;
+                CalculateToleranceValues();
             }
         }
 
@@ -301,6 +301,7 @@ namespace Zensatra.Tools
                 currentAngle = angle;
             }
 
+            transform.localRotation = Quaternion.Euler(0, angle, 0);
             if (angle >= prevAngle + EventInterval)
             {
                 IncreaseEventInterval();
@@ -311,7 +312,6 @@ namespace Zensatra.Tools
             }
 
             currentAngle = angle;
-            transform.localRotation = Quaternion.Euler(0, angle, 0);
             // Reports a 0..1 value for clamped levers, while free rotation reports raw degrees.
             ValueChange?.Invoke(NormalizeAngleValue(angle));
         }
@@ -363,7 +363,7 @@ namespace Zensatra.Tools
 
             // Within 5 degrees of MinAngle the easing stops and the lever is pinned at MinAngle,
             // ending the reset loop and raising LeverReset.
-            if (currentAngle <= MinAngle + 5)
+            if (Mathf.Abs(Mathf.DeltaAngle(currentAngle, MinAngle)) <= 5)
             {
                 angle = MinAngle;
                 currentAngle = angle;

@@ -142,8 +142,14 @@ namespace Zensatra.Tools
                 // Two grabbers place the object by their midpoint and direction, and scale it by
                 // how far apart they are now versus at the second grab.
                 Vector3 pos = CalculateHalfwayPoint(grabbers[0].position, grabbers[1].position, out float length, out Vector3 dir);
-                transform.position = pos - positionOffset;
-                transform.rotation = Quaternion.LookRotation(dir, Vector3.up) * rotationOffset;
+                if (supportMove)
+                {
+                    transform.position = pos - positionOffset;
+                }
+                if (supportRotate)
+                {
+                    transform.rotation = Quaternion.LookRotation(dir, Vector3.up) * rotationOffset;
+                }
                 // Example: hands 0.4 apart at the second grab and 0.6 now give 1.5 on every
                 // supported axis.
                 float scaleFactor = length / initialGrabbersDistance;

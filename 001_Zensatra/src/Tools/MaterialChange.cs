@@ -46,11 +46,11 @@ namespace Zensatra.Tools
         {
             foreach (MaterialGroup mp in Groupings)
             {
-                // Stops at the first group too short for CurrentIndex, so later groups keep their
+                // Skips any group too short for CurrentIndex, so that group keeps its
                 // materials.
                 if (CurrentIndex >= mp.MaterialChoises.Length || CurrentIndex < 0)
                 {
-                    return;
+                    continue;
                 }
 
                 if (mp.MaterialChoises[CurrentIndex].Materials != null)

@@ -71,7 +71,7 @@ namespace Zensatra.Tools
             events.TriggerDown -= OnTriggerDown;
             events.TriggerUp -= OnTriggerUp;
 
-            PointerProperties = new Properties { IsPointerOn = true, HitDistance = 0 };
+            PointerProperties = new Properties { IsPointerOn = false, HitDistance = 0 };
             PointerRenderer.enabled = false;
             isPointerOn = false;
             base.Deactivate();
@@ -120,7 +120,7 @@ namespace Zensatra.Tools
             Manipulator.enabled = true;
             isPointerOn = false;
 
-            PointerProperties = new Properties { IsPointerOn = true, HitDistance = 0 };
+            PointerProperties = new Properties { IsPointerOn = false, HitDistance = 0 };
             PointerRenderer.enabled = false;
         }
 

@@ -174,11 +174,13 @@ namespace Zensatra.Tools
             var bounds = new Bounds(boxCollider.center, boxCollider.size);
 
             // The corners are moved into the collider's local space, so they can be tested against
-            // the collider box without rotating it.
-            noteCorners.TopLeft += bounds.center + transformedPosition;
-            noteCorners.TopRight += bounds.center + transformedPosition;
-            noteCorners.BottomRight += bounds.center + transformedPosition;
-            noteCorners.BottomLeft += bounds.center + transformedPosition;
+            // the collider box without rotating it; z keeps the box centre, as only the fit in x
+            // and y is tested.
+            transformedPosition.z += bounds.center.z;
+            noteCorners.TopLeft += transformedPosition;
+            noteCorners.TopRight += transformedPosition;
+            noteCorners.BottomRight += transformedPosition;
+            noteCorners.BottomLeft += transformedPosition;
 
             if (!bounds.Contains(noteCorners.TopLeft)
                 || !bounds.Contains(noteCorners.TopRight)

@@ -554,7 +554,7 @@ namespace Zensatra.Tools.VR
                     TryGetTeleportRayOrigin();
                 }
 
-                Transform target = teleportRayOrigin;
+                Transform target = teleportRayOrigin != null ? teleportRayOrigin : transform;
                 // Dividing by segments - 1 makes the last sample land exactly at t = flight time.
                 float dt = 1 / (TeleportBeamSegments - 1);
                 Vector3 previous = target.transform.position;

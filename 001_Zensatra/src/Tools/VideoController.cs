@@ -192,9 +192,8 @@ namespace Zensatra.Tools
 		{
 			frameBeingSet = true;
 			player.Control.SeekToFrame((int)WantedFrame, 0f);
-			// Waits for an exact frame match; if the player never reports exactly WantedFrame,
-			// this loop does not end.
-			while (player.Control.GetCurrentTimeFrames(0f) != WantedFrame)
+			// Waits until the player reports a frame within the drift tolerance of WantedFrame.
+			while (Mathf.Abs(player.Control.GetCurrentTimeFrames(0f) - WantedFrame) > PlayPosErrorTolerance)
 			{
 				yield return null;
 			}
@@ -330,10 +329,13 @@ namespace Zensatra.Tools
 					case Video.Types.State.Stopped:
 						StopVideoPlayer();
 						player.CloseMedia();
+						firstFrameReady = false;
 						break;
 					case Video.Types.State.Playing:
 						if (!player.Control.IsPlaying() && !preparing)
 						{
+							if (!firstFrameReady)
+								player.OpenMedia(MediaPathType.AbsolutePathOrURL, Url, false);
 							PlayVideoPlayer();
 							while (player.Control == null || !player.Control.IsPlaying() || !firstFrameReady || videoStalled)
 								yield return null;

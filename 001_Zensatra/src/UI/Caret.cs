@@ -71,7 +71,8 @@ namespace Zensatra.UI
                 Debug.Log("PosFromCaret: " + textLocalPosition.ToString());
                 if (previousCharacterCount > TextMesh.textInfo.characterCount)// gone down
                 {
-                    caretPositions.RemoveAt(lastCharIndex);
+                    while (caretPositions.Count > TextMesh.textInfo.characterCount)
+                        caretPositions.RemoveAt(caretPositions.Count - 1);
                 }
                 if (previousCharacterCount < TextMesh.textInfo.characterCount)// gone up
                 {

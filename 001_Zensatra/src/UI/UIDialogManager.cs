@@ -259,11 +259,8 @@ namespace Zensatra.UI
                 return;
             }
             
-            // Listeners get the caller's dismissAction, which may be null, while the record falls
+            // Listeners get a null dismissAction when the caller gave none, while the record falls
             // back to confirmAction.
-            ShowAutoDialog?.Invoke(headerText, breadText, confirmButtonText, dismissButtonText,
-                autoconfirmText,
-                autoconfirmDelay, confirmAction, dismissAction, identifier);
             FatalDialogInfo fdi = new FatalDialogInfo()
             {
                 type = DialogType.AutoConfirm,
@@ -279,6 +276,9 @@ namespace Zensatra.UI
             // The fallback to confirmAction makes dismissing a dialog with no dismiss action
             // behave like confirming it.
             ShowDialog(fdi);
+            ShowAutoDialog?.Invoke(headerText, breadText, confirmButtonText, dismissButtonText,
+                autoconfirmText,
+                autoconfirmDelay, fdi.confirmAction, dismissAction == null ? null : fdi.dismissAction, identifier);
         }
 
         /// <summary>
@@ -319,11 +319,11 @@ namespace Zensatra.UI
                 confirmAction = confirmAction,
                 dismissAction = dismissAction ?? confirmAction
             };
-            // As with auto dialogs, listeners receive the raw dismissAction rather than the
-            // fallback.
-            ShowNormalDialog?.Invoke(headerText, breadText, confirmAction, dismissAction, confirmButtonText,
-            dismissButtonText, identifier);
+            // As with auto dialogs, listeners receive a null dismissAction when the caller gave
+            // none, rather than the fallback.
             ShowDialog(fdi);
+            ShowNormalDialog?.Invoke(headerText, breadText, fdi.confirmAction, dismissAction == null ? null : fdi.dismissAction, confirmButtonText,
+            dismissButtonText, identifier);
         }
     }
 }

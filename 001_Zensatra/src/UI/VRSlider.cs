@@ -85,12 +85,15 @@ namespace Zensatra.UI
                 case Slider.Direction.LeftToRight:
                 case Slider.Direction.RightToLeft:
                     // With width 120 and pivot 0.25, x is 30, so the value is min + 0.25 × (max −
-                    // min); the direction setting does not flip it.
+                    // min); RightToLeft flips the fraction to 0.75.
                     float xPos = 1 / rectTransform.rect.size.x;
                     
                     anchoredPosition.x = rectTransform.rect.width * pivot.x;
                     
-                    slider.value = slider.minValue + anchoredPosition.x * xPos * (slider.maxValue - slider.minValue);
+                    float xNorm = anchoredPosition.x * xPos;
+                    if (slider.direction == Slider.Direction.RightToLeft)
+                        xNorm = 1 - xNorm;
+                    slider.value = slider.minValue + xNorm * (slider.maxValue - slider.minValue);
                     break;
                 
                 case Slider.Direction.BottomToTop:
@@ -99,7 +102,10 @@ namespace Zensatra.UI
                     
                     anchoredPosition.y = rectTransform.rect.height * pivot.y;
 
-                    slider.value = slider.minValue + anchoredPosition.y * yPos * (slider.maxValue - slider.minValue);
+                    float yNorm = anchoredPosition.y * yPos;
+                    if (slider.direction == Slider.Direction.TopToBottom)
+                        yNorm = 1 - yNorm;
+                    slider.value = slider.minValue + yNorm * (slider.maxValue - slider.minValue);
                     break;
             }
         }

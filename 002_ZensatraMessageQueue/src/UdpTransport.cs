@@ -67,7 +67,8 @@ namespace Zensatra.MessageQueue
             {
                 Log.Error("UDP bind failed: {Error}", e);
                 Error?.Invoke(this, new UdpTransportError(UdpTransportError.ErrorCode.ConnectionError, e));
-                return;
+                socket?.Close();
+                throw;
             }
 
             if (customSocket != null)

@@ -121,12 +121,12 @@ namespace Zensatra.Input
 
         void UpdateStickPadAxes()
         {
-            // Reads the action without inputSource, so this is not restricted to this component's
+            // Reads the action for inputSource, so this is restricted to this component's
             // hand.
             SteamVR_Action_Vector2 pad = SteamVR_Input.GetAction<SteamVR_Action_Vector2>(StickPadAxesName);
 
-            Horizontal = pad.axis[0];
-            Vertical = pad.axis[1];
+            Horizontal = pad.GetAxis(inputSource).x;
+            Vertical = pad.GetAxis(inputSource).y;
         }
 
         private void UpdateTrigger()

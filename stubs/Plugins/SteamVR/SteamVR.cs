@@ -13,6 +13,8 @@ namespace Valve.VR
     public class SteamVR_Action_Vector2
     {
         public Vector2 axis;
+        internal string name;
+        public Vector2 GetAxis(SteamVR_Input_Sources source) => SteamVR_Input.Read(name, source);
     }
 
     public class SteamVR
@@ -22,7 +24,7 @@ namespace Valve.VR
 
     public static class SteamVR_Input
     {
-        static Vector2 Read(string action, SteamVR_Input_Sources source, bool lastFrame = false)
+        internal static Vector2 Read(string action, SteamVR_Input_Sources source, bool lastFrame = false)
         {
             Vector2 left = XRHeadset.Control(XRNode.LeftHand, action, lastFrame), right = XRHeadset.Control(XRNode.RightHand, action, lastFrame);
             return source == SteamVR_Input_Sources.LeftHand || source == SteamVR_Input_Sources.Any && left.sqrMagnitude > right.sqrMagnitude ? left : right;
@@ -35,7 +37,7 @@ namespace Valve.VR
         public static T GetAction<T>(string action) where T : new()
         {
             var read = new T();
-            if (read is SteamVR_Action_Vector2 vector) vector.axis = Read(action, SteamVR_Input_Sources.Any);
+            if (read is SteamVR_Action_Vector2 vector) { vector.name = action; vector.axis = Read(action, SteamVR_Input_Sources.Any); }
             return read;
         }
     }

@@ -111,9 +111,15 @@ namespace Zensatra.RTC
 		}
 		public override void Write(byte[] buffer, int offset, int count) 
 		{
-			// Offset is not passed on; only the first count bytes of buffer reach the callback, so
-			// a nonzero offset sends the wrong bytes.
-			connection.sendOrdederdCallback(buffer, count);
+			// The callback reads from the start of its array, so a slice at a nonzero offset is
+			// copied to a new array first.
+			byte[] data = buffer;
+			if (offset != 0)
+			{
+				data = new byte[count];
+				Array.Copy(buffer, offset, data, 0, count);
+			}
+			connection.sendOrdederdCallback(data, count);
 		}
 	} 
 

@@ -746,7 +746,9 @@ public class RandomEyes2D : MonoBehaviour {
     {
         for(int i = 0; i < eyes.Length; i++)
         {
-            if(i != largestEyeIndex && moveProportional)
+            if(eyes[i] == null)
+                continue;
+            if(i != largestEyeIndex && moveProportional && largestEye != null)
             {
                 // The largest eye is the reference size; an eye takes the scaled range only when
                 // strictly smaller, so equal-sized eyes fall through to the full rangeOfMotion

@@ -483,13 +483,13 @@ namespace CrazyMinnow.SALSA
 					// weights are the unsmoothed targets.
 					lookAmount.lookRight = (Mathf.Abs((-100f * (lookDir.x - 0f)) / (1f - 0f) + 0f));
 					currentRightVal = SalsaUtility.Lerp3DEyeTracking(currentRightVal, lookAmount.lookRight, blendSpeed);
-					currentLeftVal -= blendSpeed;
+					lookAmount.lookLeft -= blendSpeed;
 				}
 				if (lookDir.x > 0f)
 				{
 					lookAmount.lookLeft = (Mathf.Abs((-100f * (lookDir.x - 0f)) / (1f - 0f) + 0f));
 					currentLeftVal = SalsaUtility.Lerp3DEyeTracking(currentLeftVal, lookAmount.lookLeft, blendSpeed);
-					currentRightVal -= blendSpeed;
+					lookAmount.lookRight -= blendSpeed;
 				}
 			}
 			else
@@ -1331,12 +1331,8 @@ namespace CrazyMinnow.SALSA
                 {
                     for (int i = mshLst.Count - 1; i >= 0; i--)
                     {
-                        if (i == salsa3D.saySmallIndex)
-                            mshLst.RemoveAt(mshLst[i]);
-                        if (i == salsa3D.sayMediumIndex)
-                            mshLst.RemoveAt(mshLst[i]);
-                        if (i == salsa3D.sayLargeIndex)
-                            mshLst.RemoveAt(mshLst[i]);
+                        if (mshLst[i] == salsa3D.saySmallIndex || mshLst[i] == salsa3D.sayMediumIndex || mshLst[i] == salsa3D.sayLargeIndex)
+                            mshLst.RemoveAt(i);
                     }
                 }
 

@@ -140,12 +140,11 @@ namespace CrazyMinnow.SALSA
         void TalkStatusChanged()
         {
             SalsaStatus status = new SalsaStatus();
-            status.instance = Salsa2D.instance;
+            status.instance = this;
             status.talkerName = gameObject.name;
             status.isTalking = isTalking;
-            // Reads audioSrc.clip.name without a check, so broadcasting needs an audio source with
-            // a clip assigned.
-            status.clipName = audioSrc.clip.name;
+            // The clip name is empty when there is no audio source or no clip assigned.
+            status.clipName = (audioSrc && audioSrc.clip) ? audioSrc.clip.name : "";
             // Receivers that lack Salsa_OnTalkStatusChanged are ignored because of
             // DontRequireReceiver.
             if (broadcastReceivers.Length > 0)

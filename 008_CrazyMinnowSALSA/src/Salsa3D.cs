@@ -204,7 +204,7 @@ namespace CrazyMinnow.SALSA
         void TalkStatusChanged()
         {
             SalsaStatus status = new SalsaStatus();
-            status.instance = Salsa3D.instance;
+            status.instance = this;
             status.talkerName = gameObject.name;
             status.isTalking = isTalking;
             // Needs an audio source with a clip assigned, as the clip name is read without a

@@ -73,7 +73,7 @@ namespace CrazyMinnow.SALSA
             currentValue = ClampValue(currentValue, 100f); // realclamp to ensure we don't get too out of reach
 
             if (targetVal > currentValue) currentValue += speed;
-            if (targetVal < currentValue) currentValue -= speed;
+            else if (targetVal < currentValue) currentValue = target;
             currentValue = ClampValue(currentValue, target);  // clamp the values to keep from overblending
 
             return currentValue;
@@ -109,7 +109,7 @@ namespace CrazyMinnow.SALSA
         // can bring back a value that is otherwise out of outMin/outMax range once inside the inMin/inMax range
         // ex. inMin/Max = 0,10  outMin/Max = 0,5  :: inVal = -3 - goes beyond inMin, normally it should go to 0 as in input < inMin
         // however the formula can continue past it's extremes, so -3 actually becomes 1.5 - even though that is not inside our range
-        // so we employ an abs in addition to a clamp to keep everything within it's bounds so our input extremes are re-spectful
+        // so we employ a clamp to keep everything within it's bounds so our input extremes are re-spectful
         // ex. inMin/Max = 0,10  outMin/Max = 5,10  :: inVal = 5 - inVal is clamped to inMin so our formula gives us 2.5 instead of our
         // our expected return of 5 - so a clamp on the output can come in handy, although, not always neccesary.
         public static float ScaleRange(float val, float inMin, float inMax, float outMin, float outMax)
@@ -117,8 +117,8 @@ namespace CrazyMinnow.SALSA
             // inMin equal to inMax divides by zero. E.g. 0..10 mapped to 0..5 turns 4 into 2.
             val = Mathf.Clamp(val, inMin, inMax);  // clamp the input only once - else we would never be able to reach our intended output
             float temp = (((val - inMin) * (outMax - outMin)) / (inMax - inMin)) + outMin;
-            // Abs then clamp keeps the result within outMin and outMax.
-            return Mathf.Clamp(Mathf.Abs(temp), outMin, outMax);
+            // The clamp keeps the result within outMin and outMax.
+            return Mathf.Clamp(temp, outMin, outMax);
         }
 
         // simple color conversion for values coming in as 255,255,255,255 - used by textui files

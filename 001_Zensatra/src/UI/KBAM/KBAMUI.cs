@@ -41,8 +41,8 @@ namespace Zensatra.UI.KBAM
         {
             if (UnityEngine.Input.GetKeyDown(KeyCode.BackQuote))
             {
-                // The crosshair is only touched when crosshair mode is on. It hides while the
-                // toolbar is open and returns when the toolbar closes.
+                // The crosshair is only touched when crosshair mode is on. It hides when the
+                // toolbar is closed and returns when the toolbar opens.
                 if (Toolbar.Visible && crosshair.gameObject.activeInHierarchy &&
                     (KBAMPlatform.CurrentMode & KBAMPlatform.Mode.Crosshair) == KBAMPlatform.Mode.Crosshair)
                 {

@@ -198,6 +198,7 @@ namespace Zensatra.Tests
 
                 alice.Do("xr RightHand Primary2DAxis 1,0");
                 Assert.NotNull(ObjectPageTests.Poll(alice, rig, "transform.eulerAngles.y", null, 20, y => Math.Abs(float.Parse(y) - 30) < 0.01f));
+                Assert.Equal("0", Value(alice, rig, "leftControllerEvents.Horizontal"));
 
                 alice.Send("Toggle VR");
                 Assert.NotNull(alice.Next(l => Mode(l, false), 30));

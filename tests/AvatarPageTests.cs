@@ -195,6 +195,7 @@ namespace Zensatra.Tests
                 alice.Do("xr RightHand Trigger 0");
                 Assert.NotNull(ObjectPageTests.Poll(alice, pointer, "PointerRenderer.enabled", "False"));
                 Assert.NotNull(Sees(bob, o => (float)o["laser"] == 0, 20));
+                Assert.NotNull(ObjectPageTests.Poll(bob, "Zensatra.Avatars.Tools.LaserPointing", "LaserRenderer.enabled", "False"));
 
                 alice.Do("xr RightHand Primary2DAxis 1,0");
                 Assert.NotNull(ObjectPageTests.Poll(alice, rig, "transform.eulerAngles.y", null, 20, y => Math.Abs(float.Parse(y) - 30) < 0.01f));

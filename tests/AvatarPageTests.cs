@@ -122,7 +122,7 @@ namespace Zensatra.Tests
         }
 
         // The page's volume levels are answered, changed (also in voice-only mode) and kept; an
-        // offered display size answers its refresh rates.
+        // offered display size answers its refresh rates; a changed rate is reverted.
         [Fact]
         public void VolumesAnswerChangeAndPersist()
         {
@@ -139,6 +139,10 @@ namespace Zensatra.Tests
             var rates = display["availableRefreshRates"].AsArray().Select(r => (string)r).ToArray();
             Assert.NotEmpty(rates);
             Assert.Contains((string)display["currentRefreshRate"], rates);
+            alice.Send("Change display refresh rate", "{\"value\":\"144Hz\"}");
+            Assert.Equal("144", (string)alice.Posted("Current display settings")["currentRefreshRate"]);
+            alice.Send("Revert display settings");
+            Assert.Equal((string)display["currentRefreshRate"], (string)alice.Posted("Current display settings")["currentRefreshRate"]);
             alice.Send("Quit");
             Assert.True(alice.Process.WaitForExit(30000), alice.Log);
             Assert.DoesNotContain("[Exception]", alice.Log);

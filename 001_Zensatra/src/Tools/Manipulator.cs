@@ -1,6 +1,11 @@
 using Zensatra.Avatars;
+using Zensatra.Input;
+using Zensatra.Managers;
+using Zensatra.Tools.VR;
 
 using UnityEngine;
+using TMPro;
+using UnityEngine.EventSystems;
 
 namespace Zensatra.Tools
 {

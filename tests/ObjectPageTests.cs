@@ -8,7 +8,7 @@ using Zensatra.StandInServer;
 
 namespace Zensatra.Tests
 {
-    // Issue 17's jobs from the tablet page with two Players in room1: what alice does reaches bob.
+    // The shared objects, drawing, notes, the camera and teleports, from the tablet page with two Players in room1: what alice does reaches bob.
     public class ObjectPageTests : IDisposable
     {
         readonly Servers servers;

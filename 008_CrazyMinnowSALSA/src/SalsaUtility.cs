@@ -11,8 +11,7 @@ namespace CrazyMinnow.SALSA
         // ex. Texture2D backdrop = (Texture2D)SalsaUtility.LoadResource("Salsa/Inspector/Resources/Bg_Editor_Account_V2");
         public static Texture2D LoadResource(string resourceName)
         {
-            Texture2D loadedResource = (Texture2D)Resources.Load(resourceName);
-            return loadedResource;
+            return (Texture2D)Resources.Load(resourceName);
         }
 
         // blendspeed should be set to a value between 1 (slow) and 100 (fast)

@@ -91,7 +91,7 @@ namespace Zensatra.StandInServer
                 TcpClient c;
                 try { c = listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
-                var peer = new Peer { Id = (uint)Interlocked.Increment(ref nextClientId) - 1, Tcp = new StreamTransport() };
+                var peer = new Peer { Id = Interlocked.Increment(ref nextClientId) - 1, Tcp = new StreamTransport() };
                 peer.Tcp.Connected += (_, ep) => inbox.Enqueue(() => { peers[peer.Id] = peer; Console.WriteLine($"Session {space.Key}: client {peer.Id} connected from {ep}"); });
                 peer.Tcp.Disconnected += (_, _) => inbox.Enqueue(() => Leave(peer, "disconnected"));
                 peer.Tcp.Error += (_, e) => inbox.Enqueue(() => Leave(peer, "error " + e.errorCode));

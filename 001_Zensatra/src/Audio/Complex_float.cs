@@ -22,7 +22,7 @@ namespace Zensatra.Audio {
 
         public float Abs()
         {
-            return (float)Mathf.Sqrt((float)(Real * Real + Imag * Imag));
+            return Mathf.Sqrt(Real * Real + Imag * Imag);
         }
 
         public Complex_float Conj()

@@ -60,9 +60,9 @@ namespace Zensatra.Audio {
                 }
                 // Half-angle recurrence: each level halves the twiddle angle starting from pi, and
                 // the sign of the imaginary part picks the forward or inverse direction.
-                wAngle.Imag = (float)Mathf.Sqrt((1.0f - wAngle.Real) / 2.0f);
+                wAngle.Imag = Mathf.Sqrt((1.0f - wAngle.Real) / 2.0f);
                 if (!reverse) wAngle.Imag = -wAngle.Imag;
-                wAngle.Real = (float)Mathf.Sqrt((1.0f + wAngle.Real) / 2.0f);
+                wAngle.Real = Mathf.Sqrt((1.0f + wAngle.Real) / 2.0f);
             }
 
             // Both directions scale by 1/sqrt(N), so a forward transform followed by an inverse

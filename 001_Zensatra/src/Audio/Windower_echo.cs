@@ -98,7 +98,7 @@ namespace Zensatra.Audio {
             float[] win = new float[winlen];
             for (int i = 0; i < winlen; i++)
             {
-                win[i] = (float)(Mathf.Sqrt(0.5f * (1 - Mathf.Cos(Mathf.PI * 2 * i / N))));
+                win[i] = Mathf.Sqrt(0.5f * (1 - Mathf.Cos(Mathf.PI * 2 * i / N)));
             }
             return win;
         }

@@ -741,12 +741,11 @@ namespace Zensatra.Objects
                     string fileName = $"Whiteboard_{date}.png";
                     string filePath = UnityEngine.Application.persistentDataPath + "/" + fileName;
 
-                    bool sharededFolder = true;
                     File.WriteAllBytes(filePath, image.EncodeToPNG());
                     
                     // The upload gets a file postfix, and on success the confirmation modal is
                     // shown.
-                    TeamFilesManager.StoreObject(teamId, filePath, generateFilePostfix:sharededFolder, successCallback:OnUploadSuccess);
+                    TeamFilesManager.StoreObject(teamId, filePath, generateFilePostfix:true, successCallback:OnUploadSuccess);
                 }
 
                 catch (Exception e)

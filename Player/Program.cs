@@ -50,7 +50,7 @@ namespace Player
             return 0;
         }
 
-        // Resources.Load: the text resources shipped in 001_Zensatra/Resources (name.txt), and a
+        // Resources.Load: the text resources shipped in Zensatra/Resources (name.txt), and a
         // blank placeholder for a manager's prefab (Managers/<type>) and for the avatar art.
         static UnityEngine.Object LoadResource(string root, string path, Type type)
         {

@@ -125,8 +125,9 @@ namespace Zensatra.Input
             // hand.
             SteamVR_Action_Vector2 pad = SteamVR_Input.GetAction<SteamVR_Action_Vector2>(StickPadAxesName);
 
-            Horizontal = pad.GetAxis(inputSource).x;
-            Vertical = pad.GetAxis(inputSource).y;
+            Vector2 axis = pad.GetAxis(inputSource);
+            Horizontal = axis.x;
+            Vertical = axis.y;
         }
 
         private void UpdateTrigger()

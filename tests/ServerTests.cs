@@ -140,15 +140,15 @@ namespace Zensatra.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task LogDumpBatchSentFormEncodedIsStored()
+        public async System.Threading.Tasks.Task LogDumpBatchIsStored()
         {
             using var servers = StartServers(out int http, out _);
             using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{http}") };
             var token = (string)JsonNode.Parse(await client.GetStringAsync("/sign-in?name=alice"))["id_token"];
-            // As LogDumper sends it through PostWwwForm: the GraphQL JSON, form-encoded.
+            // As LogDumper sends it: the GraphQL JSON.
             string json = new JsonObject { ["query"] = "mutation PutLogEntry($log: String) { putLogEntry(log: $log) }",
                 ["variables"] = new JsonObject { ["log"] = Convert.ToBase64String(Encoding.UTF8.GetBytes("[LOGENTRY]a+b\n")) } }.ToJsonString();
-            var req = new HttpRequestMessage(HttpMethod.Post, "/api/graphql") { Content = new StringContent(Uri.EscapeDataString(json), Encoding.UTF8, "application/x-www-form-urlencoded") };
+            var req = new HttpRequestMessage(HttpMethod.Post, "/api/graphql") { Content = new StringContent(json, Encoding.UTF8, "application/json") };
             req.Headers.Add("Authorization", "Bearer " + token);
             var reply = JsonNode.Parse(await (await client.SendAsync(req)).Content.ReadAsStringAsync());
             Assert.True((bool)reply["data"]["putLogEntry"]);

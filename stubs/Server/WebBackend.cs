@@ -87,8 +87,6 @@ namespace Zensatra.StandInServer
             }
             JsonNode body;
             string text = await new StreamReader(c.Request.Body).ReadToEndAsync();
-            // PostWwwForm callers (the log dump) send their JSON form-encoded.
-            if (c.Request.ContentType?.StartsWith("application/x-www-form-urlencoded") == true) text = WebUtility.UrlDecode(text);
             try { body = JsonNode.Parse(text); }
             catch (Exception) { body = null; }
             if (body == null) { await Json(c, 400, new JsonObject { ["error"] = "request body is not JSON" }); return; }

@@ -73,10 +73,13 @@ namespace Zensatra.Managers
             // thread.
             Application.logMessageReceivedThreaded += OnLogMessage;
 
+            // A source cancelled by OnDisable stays cancelled, so each enable takes a new one.
+            cancellationTokenSource = new CancellationTokenSource();
             CancellationToken ct = cancellationTokenSource.Token;
-            // The loop runs on the thread pool. Cancelling in OnDisable stops it after the current
-            // delay.
-            Task.Run(() => ContinouslyDumpEntriesToBackendAsync(entries, ct), ct);
+            // The loop starts on the main thread and resumes there after each await, because web
+            // requests may only be made from the main thread. Cancelling in OnDisable stops it
+            // after the current delay.
+            ContinouslyDumpEntriesToBackendAsync(entries, ct);
             Debug.Log("Log dumper has been activated");
         }
 
@@ -123,9 +126,10 @@ namespace Zensatra.Managers
                         // travels as one plain string variable.
                         string graphQlString = MakePutLogEntryGraphQLMessage(Convert.ToBase64String(Encoding.UTF8.GetBytes(ss.ToString())));
 
-                        UnityWebRequest request = UnityWebRequest.PostWwwForm(
-                            url: ConfigManager.Config.ZensatraBaseUrl + "/api/graphql",
-                            postData: graphQlString);
+                        UnityWebRequest request = UnityWebRequest.Post(
+                            uri: ConfigManager.Config.ZensatraBaseUrl + "/api/graphql",
+                            postData: graphQlString,
+                            contentType: "application/json");
 
                         request.SetRequestHeader(name: "Accept",
                             value: "application/json");

@@ -55,7 +55,12 @@ namespace UnityEngine.Networking
         Dictionary<string, string> responseHeaders;
         Task task; CancellationTokenSource cts; volatile bool done; Result res = Result.InProgress;
 
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        public UnityWebRequest(string url, string method)
+        {
+            // As in the engine, a request is made on the main thread only.
+            if (EngineLoop.mainThread != null && Thread.CurrentThread != EngineLoop.mainThread) throw new UnityException("Create can only be called from the main thread.");
+            this.url = url; this.method = method;
+        }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public string url { get; set; }
         public string method { get; set; } = "GET";
@@ -71,11 +76,8 @@ namespace UnityEngine.Networking
         public ulong downloadedBytes { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest PostWwwForm(string url, string postData)
-        {
-            var esc = string.Join("&", (postData ?? "").Split('&').Select(p => string.Join("=", p.Split('=').Select(Uri.EscapeDataString))));
-            return new UnityWebRequest(url, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(esc)) { contentType = "application/x-www-form-urlencoded" });
-        }
+        public static UnityWebRequest Post(string uri, string postData, string contentType) =>
+            new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
         public static string UnEscapeURL(string s) => s == null ? null : WebUtility.UrlDecode(s);
 
         public void SetRequestHeader(string name, string value)

@@ -59,23 +59,29 @@ namespace Zensatra.Tests
             for (var until = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < until; Thread.Sleep(250)) Assert.True(newLook(Sees(bob, _ => true)));
         }
 
-        // Alice speaks a 440 Hz tone: Bob's avatar of her is marked speaking, its mouth moves and
-        // Bob hears the tone; a stall shows her lag tag until she talks again; when she mutes from
-        // the page her avatar's mouth rests.
-        [Fact]
-        public void SpeakersAvatarIsMarkedSpeakingMovesItsMouthAndRestsWhenMuted()
+        // A 48 kHz mono WAV of a 440 Hz tone, sounding in the first toneSamples of every period.
+        static string ToneWav(int period, int toneSamples)
         {
             string wav = Path.Combine(Path.GetTempPath(), "tone-" + Guid.NewGuid().ToString("N") + ".wav");
-            var data = Enumerable.Range(0, 48000).SelectMany(i => BitConverter.GetBytes((short)(16000 * Math.Sin(2 * Math.PI * 440 * i / 48000)))).ToArray();
+            var data = Enumerable.Range(0, period).SelectMany(i => BitConverter.GetBytes((short)(i < toneSamples ? 16000 * Math.Sin(2 * Math.PI * 440 * i / 48000) : 0))).ToArray();
             using (var w = new BinaryWriter(File.Create(wav)))
             {
                 w.Write("RIFF"u8.ToArray()); w.Write(36 + data.Length); w.Write("WAVEfmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
                 w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data"u8.ToArray()); w.Write(data.Length); w.Write(data);
             }
-            using var servers = Start(out var alice, out var bob, "UNITY_MICROPHONE_WAV=" + wav);
+            return wav;
+        }
+
+        // Alice speaks a 440 Hz tone: Bob's avatar of her is marked speaking, its name tag takes the
+        // speaking color, its mouth moves and Bob hears the tone; a stall shows her lag tag until she
+        // talks again; when she mutes from the page her avatar's mouth rests.
+        [Fact]
+        public void SpeakersAvatarIsMarkedSpeakingMovesItsMouthAndRestsWhenMuted()
+        {
+            using var servers = Start(out var alice, out var bob, "UNITY_MICROPHONE_WAV=" + ToneWav(48000, 48000));
             using (alice) using (bob)
             {
-                Assert.NotNull(Sees(bob, o => (bool)o["speaking"] && (float)o["mouth"] > 0));
+                Assert.NotNull(Sees(bob, o => (bool)o["speaking"] && (bool)o["tagSpeaking"] && (float)o["mouth"] > 0));
                 Assert.NotNull(Until(bob, d => (float)d["pitch"] is > 420 and < 460));
                 // Alice's process stalls: Bob's name tag of her turns to the lag tag, and back when she talks again.
                 System.Diagnostics.Process.Start("kill", $"-STOP {alice.Process.Id}").WaitForExit();
@@ -85,6 +91,18 @@ namespace Zensatra.Tests
                 alice.Send("Toggle microphone");
                 Assert.NotNull(Sees(bob, o => !(bool)o["speaking"] && (float)o["mouth"] == 0, 10));
             }
+        }
+
+        // Speech with short pauses (a quarter second of tone, 0.4 s quiet) keeps Alice speaking: each
+        // loud frame holds it for another second.
+        [Fact]
+        public void SpeakingHoldsThroughShortPauses()
+        {
+            using var servers = PlayerTests.StartServers(out int http, out int https, out string dir);
+            using var alice = new Player(http, https, dir, "alice", "room1", "UNITY_MICROPHONE_WAV=" + ToneWav(31200, 12000));
+            Assert.NotNull(alice.Next(l => l == "mic speaking True", 120));
+            Thread.Sleep(12000);
+            Assert.DoesNotContain("mic speaking False", alice.Log);
         }
 
         // With the gesture menu on, Alice's Applause plays on her avatar (her animator off) and on

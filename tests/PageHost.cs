@@ -14,6 +14,7 @@
 // and "input mousePosition x,y,0" press or release a key or mouse button (Mouse0, Mouse1) of the
 // stand-in keyboard and mouse, set an axis ("Vertical", "Mouse X") or move the pointer; "xr <node> pose x,y,z" and "xr <node>
 // <control> x[,y]" move the stand-in headset's node or set its controller's control (XRHeadset).
+// Each change of the microphone's Speaking is written as "mic speaking True|False".
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -51,11 +52,13 @@ namespace Zensatra.Tests
         internal static readonly ConcurrentQueue<string[]> Commands = new ConcurrentQueue<string[]>();
         StandaloneWebView view;
         int posted;
+        static bool micSpeaking;
 
         static object Vector(string xyz) => xyz.Split(',').Select(float.Parse).ToArray() is var v ? new Vector3(v[0], v[1], v[2]) : null;
 
         void Update()
         {
+            if (Audio.Microphone.Speaking != micSpeaking) Console.WriteLine("mic speaking " + (micSpeaking = Audio.Microphone.Speaking));
             while (Commands.TryDequeue(out var c))
             {
                 if (c[0] == "urls") { Console.WriteLine("urls< " + string.Join(" ", StandaloneWebView.Instances.Select(v => v.Url))); continue; }
@@ -137,6 +140,7 @@ namespace Zensatra.Tests
                 {
                     ["nick"] = head.GetComponent<Avatars.Behaviours.IdentityBehaviour>().NicknameLabel.text,
                     ["tag"] = head.GetComponentInChildren<Avatars.NameTagBehaviour>().NormalNametag.activeSelf,
+                    ["tagSpeaking"] = head.GetComponentInChildren<Avatars.NameTagBehaviour>().NormalNametag.GetComponent<UnityEngine.UI.Image>().color == Color.green,
                     ["speaking"] = Systems.AvatarLODSystem.Speaking.Contains(id),
                     ["mouth"] = head.GetComponent<Avatars.Behaviours.SalsaLipSync>().Salsa.average,
                     ["visible"] = root.GetComponent<Avatars.Behaviours.VisilibityBehaviour>().Visible,

@@ -258,12 +258,11 @@ namespace Zensatra.Audio
                 // absolute level above 0.2.
                 if (Amplitude > micFrameSize * SpeakingThreshold)
                 {
+                    // Every loud frame restarts the hold timer; quiet frames count it down.
+                    speakingCutoffTimer = SpeakingDeactivationDuration;
                     if (!Speaking)
                     {
-                        // The hold timer starts only on the transition into speaking. Loud frames
-                        // during speech do not extend it; quiet frames count it down.
                         Speaking = true;
-                        speakingCutoffTimer = SpeakingDeactivationDuration;
                     }
                 }
                 else

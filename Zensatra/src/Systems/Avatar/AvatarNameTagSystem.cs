@@ -60,17 +60,16 @@ namespace Zensatra.Systems.Avatar
                 NameTagBehaviour nameTag = pair.Value;
                 bool isSpeaking = AvatarLODSystem.Speaking.Contains(id);
                 bool wasSpeaking = speaking.Contains(id);
-                // A client that starts speaking clears its lag timeout and the lag tag is hidden;
-                // if a fade was in progress the tag snaps to 0.
+                // A client that starts speaking clears its lag timeout, the lag tag is hidden and
+                // the tag takes the speaking color (0), ending any fade in progress.
                 if (isSpeaking && !wasSpeaking) // Only update color if speaking state changes
                 {
                     speaking.Add(id);
                     lagTimeouts.Remove(id);
                     nameTag.SetLagTagActive(false);
+                    nameTag.SetTagColor(0.0f);
                     if (speakingFalloff.ContainsKey(id))
                     {
-                        // With no fade running, the color is left as it is.
-                        nameTag.SetTagColor(0.0f);
                         speakingFalloff.Remove(id);
                     }
                 }

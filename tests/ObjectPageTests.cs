@@ -55,7 +55,7 @@ namespace Zensatra.Tests
         }
 
         // A spawned clock reaches bob; moved with alice's gizmo shown, it arrives at its new place and
-        // the editor closes without an exception; locked, bob cannot grab it; deleted, it goes. An
+        // the editor closes without an exception; locked, bob cannot grab it; deleted, it and its web view go. An
         // unknown id spawns nothing.
         [Fact]
         public void SpawnedObjectIsSharedMovedLockedAndDeleted()
@@ -75,6 +75,8 @@ namespace Zensatra.Tests
             Assert.NotNull(Poll(bob, "Zensatra.Tools.GrabbableObject", "IsGrabbable", "False"));
             Context("Zensatra.UI.ObjectContext", "Delete");
             Assert.NotNull(Poll(bob, "Zensatra.UI.ClockDisplay", "name", null));
+            // Its web view goes with it.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => bob.Urls()?.Contains("ui=clock") == false, 20000), bob.Log);
         }
 
         const string NoteArgs = "{{\"content\":\"{0}\",\"fontStyle\":\"\",\"width\":0.15,\"height\":0.15,\"bgColor\":\"#FFFF00\",\"fontColor\":\"#000000\",\"fontSize\":1}}";

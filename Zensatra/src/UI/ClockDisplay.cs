@@ -50,6 +50,18 @@ namespace Zensatra.UI
             Messaging.RemoveListener(closeInstanceTopic, Close);
         }
 
+        private void OnDestroy()
+        {
+            // The clock's web view lives under the media manager, so it is released here with its
+            // messaging.
+            Messaging.SendMessage -= OnMessagingSendMessage;
+            if (clock == null)
+                return;
+            Messaging.UnregisterMessageListener(clock);
+            MediaManager.Unsubscribe(clock.Id, consumer);
+            MediaManager.Destroy(clock.Id);
+        }
+
         private void OnClockInitialized(int mediaObjectId)
         {
             clock = MediaManager.GetMediaObject<WebView>(mediaObjectId);

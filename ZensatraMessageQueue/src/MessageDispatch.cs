@@ -20,6 +20,17 @@ namespace Zensatra.MessageQueue
             }
         }
 
+        public void Unlisten(TypeHash type, ListenerCallback callback)
+        {
+            lock (listeners)
+            {
+                if (listeners.TryGetValue(type, out var list))
+                {
+                    list.Remove(callback);
+                }
+            }
+        }
+
         public void Receive(Message message)
         {
             ListenerCallback[] targets;

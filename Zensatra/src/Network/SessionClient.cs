@@ -70,6 +70,9 @@ namespace Zensatra.Network
         }
 
         private MessageDispatch dispatch;
+        // Each ListenReliable callback's listener in the dispatch, so RemoveListenerReliable can
+        // take it out again.
+        private readonly System.Collections.Generic.Dictionary<(TypeHash, Delegate), MessageDispatch.ListenerCallback> reliableListeners = new System.Collections.Generic.Dictionary<(TypeHash, Delegate), MessageDispatch.ListenerCallback>();
         private StreamTransport transport;
         private MessageDispatch udpDispatch;
         private UdpTransport udpTransport;
@@ -812,7 +815,7 @@ namespace Zensatra.Network
         {
             if (this.dispatch != null)
             {
-                this.dispatch.Listen(messageName.Hash, (message) => {
+                this.dispatch.Listen(messageName.Hash, reliableListeners[(messageName.Hash, callback)] = (message) => {
                     callback(message.Unwrap<T>());
                 });
                 Debug.Log($"SessionClient::ListenReliable: Add listener for '{messageName}'");
@@ -820,6 +823,15 @@ namespace Zensatra.Network
             else
             {
                 Debug.LogError($"SessionClient::ListenReliable: Failed to add listener for '{messageName}', dispatch == NULL!");
+            }
+        }
+
+        public void RemoveListenerReliable<T>(MessageName<T> messageName, Action<T> callback)
+            where T : Google.Protobuf.IMessage<T>, new()
+        {
+            if (reliableListeners.Remove((messageName.Hash, callback), out var listener))
+            {
+                this.dispatch?.Unlisten(messageName.Hash, listener);
             }
         }
 

@@ -23,6 +23,13 @@ namespace Zensatra.Network.Handlers
             });
         }
 
+        private void OnDestroy()
+        {
+            // The session's dispatch would otherwise keep calling this destroyed component.
+            if (SessionClient.HasInstance)
+                SessionClient.Instance.RemoveListenerReliable<Trigger>(Message.Trigger.Invoke, Invoke);
+        }
+
         private void Invoke(Trigger trigger)
         {
             // Accepts broadcasts (target 0) or triggers addressed to this client, of the Data type

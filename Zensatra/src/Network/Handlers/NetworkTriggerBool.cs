@@ -47,6 +47,13 @@ namespace Zensatra.Network.Handlers
             });
         }
 
+        private void OnDestroy()
+        {
+            // The session's dispatch would otherwise keep calling this destroyed component.
+            if (SessionClient.HasInstance)
+                SessionClient.Instance.RemoveListenerReliable<Trigger>(Message.Trigger.Invoke, Invoke);
+        }
+
         private void Invoke(Trigger trigger)
         {
             // Same filter as NetworkTrigger, but only Bool-typed triggers are accepted.

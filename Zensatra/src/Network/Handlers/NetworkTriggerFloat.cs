@@ -44,6 +44,12 @@ namespace Zensatra.Network.Handlers
             });
         }
 
+        private void OnDestroy() {
+            // The session's dispatch would otherwise keep calling this destroyed component.
+            if (ZensatraManager<SessionClient>.HasInstance)
+                ZensatraManager<SessionClient>.Instance.RemoveListenerReliable<Proto.Trigger>(Message.Trigger.Invoke, Invoke);
+        }
+
         private void Invoke(Proto.Trigger trigger) {
             // A TargetId of 0 means broadcast; otherwise only the client with that id accepts it.
             // Name and Type must both match, so an int trigger with the same name is ignored here.

@@ -51,6 +51,12 @@ namespace Zensatra.Network.Handlers
             });
         }
 
+        private void OnDestroy() {
+            // The session's dispatch would otherwise keep calling this destroyed component.
+            if (ZensatraManager<SessionClient>.HasInstance)
+                ZensatraManager<SessionClient>.Instance.RemoveListenerReliable<Proto.Trigger>(Message.Trigger.Invoke, Invoke);
+        }
+
         private void Invoke(Proto.Trigger trigger) {
             // TargetId 0 is a broadcast; otherwise only the matching client accepts it. Name and
             // Type must both match.

@@ -220,6 +220,15 @@ namespace Zensatra.Media.Presentation
                 outbound = null;
             }
 
+            // Outbound socket
+            if (server != null)
+            {
+                server.ClientConnected -= OnWebSocketServerClientConnected;
+                server.ClientDisconnected -= OnWebSocketServerClientDisconnected;
+                server.Close();
+                server = null;
+            }
+
             if (fallbackCts != null)
             {
                 fallbackCts.Cancel();

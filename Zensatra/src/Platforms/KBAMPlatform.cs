@@ -301,9 +301,6 @@ namespace Zensatra.Platforms
 					grabbableHelper.position = grabPoint;
 				}
 
-				// Grab grabbable object
-				this.grabbableObject = grabbableObject;
-
 				NetworkIdentity networkIdentity = grabbableObject.GetComponent<NetworkIdentity>();
 				if (networkIdentity != null)
 				{
@@ -318,6 +315,8 @@ namespace Zensatra.Platforms
 						networkIdentity.GetAuthority();
 					}
 				}
+				// Grab grabbable object
+				this.grabbableObject = grabbableObject;
 				grabbableObject.TryGrab(grabbableHelper, null);
 			}
 		}

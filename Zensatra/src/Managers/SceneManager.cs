@@ -279,7 +279,7 @@ namespace Zensatra.Managers
                         File.Delete(bundlePath);
                         if (loadedBundles.TryGetValue(info.FullName, out AssetBundle loadedBundle))
                         {
-                            Debug.Log("SceneManager::DownloadBundledSceneEnumerator: Unloading " + loadedBundle.name);
+                            Debug.Log("SceneManager::DownloadBundledSceneEnumerator: Unloading " + loadedBundle?.name);
                             loadedBundle?.Unload(true);
                             loadedBundles.Remove(info.FullName);
                             RemoveScenesByPath(info.FullName);
@@ -442,7 +442,7 @@ namespace Zensatra.Managers
                 File.Delete(path);
                 if (loadedBundles.TryGetValue(info.FullName, out AssetBundle loadedBundle))
                 {
-                    Debug.Log("SceneManager::DeteleBundleByPath: Unloading " + loadedBundle.name);
+                    Debug.Log("SceneManager::DeteleBundleByPath: Unloading " + loadedBundle?.name);
                     loadedBundle?.Unload(true);
                     loadedBundles.Remove(info.FullName);
                     RemoveScenesByPath(info.FullName);
@@ -472,7 +472,7 @@ namespace Zensatra.Managers
 
                 if(loadedBundles.TryGetValue(info.FullName, out AssetBundle loadedBundle))
                 {
-                    Debug.Log("SceneManager::UnloadBundleByPath: Unloading " + loadedBundle.name);
+                    Debug.Log("SceneManager::UnloadBundleByPath: Unloading " + loadedBundle?.name);
                     loadedBundle?.Unload(true);
                     loadedBundles.Remove(info.FullName);
                     RemoveScenesByPath(info.FullName);

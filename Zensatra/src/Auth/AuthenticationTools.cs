@@ -569,7 +569,7 @@ namespace Zensatra.Auth
             // The code exchange runs only if a verifier was stored by a login started on this
             // device. The verifier is deleted before the exchange, so a code can be redeemed at
             // most once. If a code and state arrive with no stored verifier, nothing happens here
-            // and only the keys are loaded.
+            // and only the keys are loaded. A login already ongoing is left to finish.
             if (loginStatus != LoginStatus.LoginOngoing && !string.IsNullOrEmpty(Code) && !string.IsNullOrEmpty(State))
             {
                 //zensatra-vr://authenticated?code=hdydi...&state=CeAdeef
@@ -585,7 +585,7 @@ namespace Zensatra.Auth
                     yield return StartCoroutine(GetAuthorizationToken(verifier, Code));
                 }
             }
-            else
+            else if (loginStatus != LoginStatus.LoginOngoing)
             {
                 loginStatus = LoginStatus.NotLoggedIn;
 

@@ -260,10 +260,7 @@ namespace Zensatra.Audio
                 {
                     // Every loud frame restarts the hold timer; quiet frames count it down.
                     speakingCutoffTimer = SpeakingDeactivationDuration;
-                    if (!Speaking)
-                    {
-                        Speaking = true;
-                    }
+                    Speaking = true;
                 }
                 else
                 {

@@ -68,10 +68,7 @@ namespace Zensatra.Systems.Avatar
                     lagTimeouts.Remove(id);
                     nameTag.SetLagTagActive(false);
                     nameTag.SetTagColor(0.0f);
-                    if (speakingFalloff.ContainsKey(id))
-                    {
-                        speakingFalloff.Remove(id);
-                    }
+                    speakingFalloff.Remove(id);
                 }
                 else if (!isSpeaking & wasSpeaking) // Only update color if speaking state changes
                 {
